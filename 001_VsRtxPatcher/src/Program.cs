@@ -47,7 +47,7 @@ internal static class Program
                     Console.Error.WriteLine("       VsRtx.Patcher apply <VintagestoryLib.dll> <VsRtx.Hooks.dll> <out.dll> [<game folder>]");
                     Console.Error.WriteLine("       VsRtx.Patcher patch --game <folder> --data <folder> --hooks <VsRtx.Hooks.dll> [--wait-pid <id>] [--relaunch-args <args.json> [--relaunch-exe <exe>]]");
                     Console.Error.WriteLine("       VsRtx.Patcher setup --game <folder> --data <folder> --hooks <VsRtx.Hooks.dll> [--fetch id@min,...] [--game-version 1.22.7]");
-                    Console.Error.WriteLine("                     [--mods <folder>] [--no-patch] [--wait-pid <id>] [--relaunch-args <args.json> [--relaunch-exe <exe>]] [--pause-on-error yes]");
+                    Console.Error.WriteLine("                     [--mods <folder>] [--no-patch yes] [--wait-pid <id>] [--relaunch-args <args.json> [--relaunch-exe <exe>]] [--pause-on-error yes]");
                     Console.Error.WriteLine("                     [--own-window yes] [--restart-from-launcher yes]");
                     Console.Error.WriteLine("       VsRtx.Patcher restore --game <folder> --data <folder> [--own-window yes] [--restart-from-launcher yes]");
                     Console.Error.WriteLine("       VsRtx.Patcher status --game <folder> --data <folder>");

@@ -90,16 +90,16 @@ internal sealed class ModulePatcher(ModuleDefinition module)
     };
 
     /// <summary>
-    /// Returns every match, and throws unless there are exactly expected of them; with expected 0
+    /// Returns every match, and throws unless there are exactly count of them; with count 0
     /// it returns an empty list and proves the anchor is absent.
     /// </summary>
     public static List<Instruction> Find(
-        MethodDefinition method, Func<Instruction, bool> match, int expected = 1, string what = null)
+        MethodDefinition method, Func<Instruction, bool> match, int count = 1, string description = null)
     {
         var found = method.Body.Instructions.Where(match).ToList();
-        if (found.Count != expected)
-            throw new PatchException($"{method.FullName}: {what ?? "anchor"} matched {found.Count} times, "
-                                   + $"expected {expected}.");
+        if (found.Count != count)
+            throw new PatchException($"{method.FullName}: {description ?? "anchor"} matched {found.Count} times, "
+                                   + $"expected {count}.");
         return found;
     }
 
