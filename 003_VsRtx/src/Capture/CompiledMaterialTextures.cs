@@ -46,7 +46,7 @@ public sealed class CompiledMaterialTextures : IMaterialTextures, IDisposable
 
             int configs = reader.ReadInt32();
             for (int i = 0; i < configs; i++)
-                ruleFiles.Add(new MaterialRuleFile(Domain: reader.ReadString(), Name: reader.ReadString(), Json: reader.ReadString(), Serial: 0));
+                ruleFiles.Add(new MaterialRuleFile(Domain: reader.ReadString(), Name: reader.ReadString(), Json: reader.ReadString(), Layer: 0));
 
             int knownProblems = reader.ReadInt32();
             for (int i = 0; i < knownProblems; i++)

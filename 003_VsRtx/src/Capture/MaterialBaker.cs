@@ -790,7 +790,7 @@ public static class MaterialBaker
             }
             // Only the colour result is built. It is compared with the capture page in the same
             // way as the single-image check.
-            byte[]? built = CompositeBaker.Build(name, parts, w, h, colourOnly: true)?.Colour;
+            byte[]? built = CompositeBaker.Build(name, parts, w, h, alwaysColour: true)?.Colour;
             if (built is null)
             {
                 return;
@@ -876,7 +876,7 @@ public static class MaterialBaker
 
             // Build gets the full output size. A null result returns before any rule is applied,
             // so the entry keeps its defaults.
-            CompositeMaps? maps = CompositeBaker.Build(name, parts, w, h, colourOnly: false);
+            CompositeMaps? maps = CompositeBaker.Build(name, parts, w, h, alwaysColour: false);
             if (maps is null)
             {
                 return null;

@@ -442,8 +442,8 @@ public static class MaterialPackBuilder {
                 // The last of the other packs' pictures for this path gives the size. If there is
                 // none, the game's own texture is tried; game may be null here.
                 if (mods.PicturesOf(source.Domain, source.Path) is { } shipped) {
-                    var shippedImage = PngReader.Read(shipped[^1].Picture);
-                    size = (shippedImage.Width, shippedImage.Height); wherePixels = $"{mods.NameOf(shipped[^1].Origin)}'s texture";
+                    var shippedImage = PngReader.Read(shipped[^1].File);
+                    size = (shippedImage.Width, shippedImage.Height); wherePixels = $"{mods.NameOf(shipped[^1].Layer)}'s texture";
                 }
                 else if (game?.Game(source.Domain, source.Path) is { } gameImage) {
                     size = (gameImage.Width, gameImage.Height); wherePixels = "the game's texture";
@@ -464,8 +464,8 @@ public static class MaterialPackBuilder {
                 problems.Add(string.Create(CultureInfo.InvariantCulture,
                     $"{Relative(project, source.Files[name])}: is {image.Width}x{image.Height}, but "
                     + $"{source.Domain}:{source.Path} is {size.Value.Width}x{size.Value.Height} ({wherePixels}). "
-                    + "Every channel must be the texture's size, texel for texel (or 1x1 for one value "
-                    + "everywhere); its maps are not built."));
+                    + $"Every channel must be the texture's size, texel for texel (or 1x1 for one value "
+                    + $"everywhere); its maps are not built."));
                 return null;
             }
         }

@@ -83,7 +83,7 @@ public static class PngWriter
                     residual[x] = (byte)(line[x] - predicted);
                     // Reading the residual as signed makes 255 score as 1 rather than 255, so
                     // small negative differences count as small.
-                    sum += Math.Abs((sbyte)residual[x]);
+                    sum += Math.Abs((int)(sbyte)residual[x]);
                 }
                 // The strict comparison keeps the earlier filter on a tie, so None beats Sub when
                 // their sums are equal. The winner is copied out at once because the residual
