@@ -25,8 +25,8 @@ namespace VsRtx.Patcher;
 /// </remarks>
 internal static class Setup
 {
-    // The Mod DB's own address.
-    private static readonly Uri ModDb = new("https://mods.vintagestory.at/");
+    // The Mod DB's own address; VSPT_MOD_DB names another, such as a local stand-in.
+    private static readonly Uri ModDb = new(Environment.GetEnvironmentVariable("VSPT_MOD_DB") is { Length: > 0 } other ? other : "https://mods.vintagestory.at/");
 
     /// <summary>
     /// Shared by both writers of setup-result.json so the file has the same layout whichever path

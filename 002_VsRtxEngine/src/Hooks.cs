@@ -109,12 +109,16 @@ public static class RtxPacing {
 }
 
 /// <summary>
-/// Run is 0, so an unset field of this type reads as Run.
+/// Run is 0, so an unset field of this type reads as Run. Draws, LeftOut and Replace are the
+/// add-on's names for the same three decisions.
 /// </summary>
 public enum RtxRendererMode {
         Run = 0,
         Silent = 1,
-        Skip = 2
+        Skip = 2,
+        Draws = Run,
+        LeftOut = Skip,
+        Replace = Skip
 }
 
 public interface IRtxDrawRecorder {

@@ -33,9 +33,9 @@ public static class RtxChunkSites
 {
     /// <summary>
     /// Assigned only by RegisterDropPools, and DropPools dereferences it without a null check, so
-    /// registration has to come before any drop.
+    /// registration has to come before any drop. RtxSeams finds the game's map through it.
     /// </summary>
-    static ChunkRenderer? dropRenderer;
+    internal static ChunkRenderer? dropRenderer;
 
     /// <summary>
     /// Remembers which renderer the server drop empties its pools through.

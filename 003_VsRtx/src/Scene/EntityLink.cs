@@ -1309,7 +1309,7 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
     }
 
     /// <summary>Splits the transparent faces off a mesh. Null where it has none.</summary>
-    static (MeshData Glass, MeshData Rest)? SplitOffGlass(MeshData part)
+    static (MeshData Glass, MeshData Remainder)? SplitOffGlass(MeshData part)
     {
         // First scans for any transparent face, then splits into two meshes. When no opaque face
         // remains, the rest is an empty clone rather than null.

@@ -16,7 +16,7 @@ namespace VsRtx.Scene;
 /// Height is stored as 16 bits; rainfall, temperature and the densities are stored as bytes
 /// through <see cref="FarTerrainGrid.Quantise"/>.
 /// </remarks>
-public readonly record struct FarColumn(
+public record struct FarColumn(
     int Height,
     int ClimateColour,
     float Rainfall,

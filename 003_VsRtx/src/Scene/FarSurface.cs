@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 namespace VsRtx.Scene;
 
-public readonly record struct FarSurface(int AtlasPage, float U, float V, int Flags, int TintTemplate, int RenderPass = 0);
+public record struct FarSurface(int AtlasPage, float U, float V, int Flags = 0, int TintTemplate = 0, int RenderPass = 0);
 public readonly record struct FarTile(int AtlasPage, float U0, float V0, float USpan, float VSpan);
 public sealed record FarWalls(IReadOnlyList<(float Density, float LiquidLevel)> Soil, IReadOnlyList<(float Density, float LiquidLevel)> Rock,
     IReadOnlyList<bool> SoilTopped)

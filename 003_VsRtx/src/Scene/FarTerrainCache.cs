@@ -234,6 +234,30 @@ public static class FarTerrainCache
     /// A save → its folder under the cache root: the save's identifier with every character other
     /// than an ASCII letter, digit, '-' or '_' replaced by '_', or "unnamed" when that is empty.
     /// </summary>
+    /// <summary>
+    /// The body of a cache file that <see cref="Write"/> wrote for this same key, or null when the
+    /// file is from another format, world, sampler or margin, or is cut short.
+    /// </summary>
+    public static byte[]? TryReadBody(Stream source, FarTerrainCacheKey key)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        ArgumentNullException.ThrowIfNull(key);
+        using var reader = new BinaryReader(source, Encoding.UTF8, leaveOpen: true);
+        try
+        {
+            if (!reader.ReadBytes(Magic.Length).AsSpan().SequenceEqual(Magic) || reader.ReadInt32() != FormatVersion
+                || reader.ReadInt64() != key.Seed || reader.ReadInt32() != key.RegionSize || reader.ReadInt32() != key.GridSize
+                || reader.ReadInt32() != key.MapSizeY || reader.ReadInt32() != key.SeaLevel || reader.ReadString() != key.SamplerTag)
+                return null;
+            int length = reader.ReadInt32();
+            if (length < BodyHeaderBytes) return null;
+            byte[] body = reader.ReadBytes(length);
+            // The margin is the one key field only the body carries.
+            return body.Length == length && BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(4)) == key.Margin ? body : null;
+        }
+        catch (EndOfStreamException) { return null; }
+    }
+
     public static string FolderFor(string savegameIdentifier)
     {
         ArgumentNullException.ThrowIfNull(savegameIdentifier);

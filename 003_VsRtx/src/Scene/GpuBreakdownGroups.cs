@@ -4,7 +4,7 @@ namespace VsRtx.Scene;
 internal static class GpuBreakdownGroups
 {
     // each group's name and its band's colour
-    public static readonly (string Name, byte Red, byte Green, byte Blue)[] Groups =
+    public static readonly (string Name, byte R, byte G, byte B)[] Groups =
     [
         ("Smooth particles", 230, 120, 200),
         ("Fog and clouds", 170, 170, 200),

@@ -54,6 +54,30 @@ internal sealed class GpuBreakdownPie : IDisposable
         Array.Fill(rowGroups, -1);
     }
 
+    // From the render thread, at most twice a second: the core's timed regions of the last
+    // frame, summed into their groups and ordered longest first.
+    public unsafe void Update(nint live)
+    {
+        long now = Environment.TickCount64;
+        if (live == 0 || now - readAt < 500) return;
+        readAt = now;
+        var slices = stackalloc LiveNative.GpuSlice[Capacity];
+        int traceSplit = 0;
+        int count;
+        try { count = LiveNative.GpuBreakdown(live, slices, Capacity, &traceSplit); }
+        catch (EntryPointNotFoundException) { count = 0; }
+        have = count > 0;
+        if (!have) return;
+        Array.Clear(groupMs);
+        for (int i = 0; i < Math.Min(count, Capacity); i++)
+            groupMs[GpuBreakdownGroups.GroupOf(LiveLink.Utf8(slices[i].Name))] += slices[i].Ms;
+        total = 0f;
+        foreach (float ms in groupMs) total += ms;
+        split = traceSplit != 0;
+        for (int i = 0; i < order.Length; i++) order[i] = i;
+        Array.Sort(order, CompareByTimeDescending);
+    }
+
     // The vertical space the pie takes to stay round (Radius + Pad above and below):
     // the caller sets it aside before drawing the legend beneath it.
     public static float Height(float radius, float pad)

@@ -10,6 +10,7 @@
 using System;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 
 namespace VsRtx.Scene;
@@ -79,6 +80,77 @@ internal sealed class HandAim
         identity = Vintagestory.API.MathTools.Mat4f.Create();
         heldInverse = new float[16];
         bodyModel = new float[16];
+    }
+
+    /// <summary>
+    /// Turns the holder's shoulder so the held item's lens axis (<paramref name="axis"/> through
+    /// <paramref name="point"/>, in the item's own space) points at <paramref name="target"/>. One
+    /// Newton step a frame on the three shoulder offsets, with the derivatives taken by trial, then
+    /// quantised, clamped and eased toward, so the arm settles without twitching.
+    /// </summary>
+    public void Aim(Entity entity, ItemSlot slot, bool right, float[] heldModel, Vec3d camera, Vec3d target, double[] point, double[] axis)
+    {
+        var animator = (entity as EntityAgent)?.AnimManager?.Animator;
+        var attached = animator?.GetAttachmentPointPose(right ? "RightHand" : "LeftHand");
+        var side = right ? "R" : "L";
+        var torso = animator?.GetPosebyName("UpperTorso");
+        var shoulder = animator?.GetPosebyName("UpperArm" + side);
+        var elbow = animator?.GetPosebyName("LowerArm" + side);
+        var hand = attached?.CachedPose;
+        if (torso == null || shoulder == null || elbow == null || hand == null)
+        {
+            Report("the holder's shape has no torso, upper arm, lower arm and hand to aim with.");
+            Release();
+            return;
+        }
+        int version = entity.Properties?.Client?.LoadedShapeForEntity?.AnimationsVersion ?? 0;
+        if (!Matches(torso, shoulder, version))
+        {
+            Report("the upper arm does not hang from the torso in this pose; left as animated.");
+            Release();
+            return;
+        }
+        var info = capi.Render.GetItemStackRenderInfo(slot, right ? EnumItemRenderTarget.HandTp : EnumItemRenderTarget.HandTpOff, 0);
+        // The body's matrix is what the held matrix was built on: held = body × hand part, so
+        // body = held × (hand part)⁻¹, the hand part being the held matrix on an identity body.
+        var handPart = ItemMeshes.HeldMatrix(identity, attached, info);
+        if (handPart == null || Mat4f.Invert(heldInverse, handPart) == null)
+        {
+            Report("the held item has no transform to aim.");
+            return;
+        }
+        Mat4f.Mul(bodyModel, heldModel, heldInverse);
+        if (!ReferenceEquals(shoulderSet, shoulder)) Release();
+
+        float[] now = [shoulder.degOffX, shoulder.degOffY, shoulder.degOffZ];
+        Span<double> r0 = stackalloc double[3], rk = stackalloc double[3];
+        if (!Residual(torso, shoulder, elbow, hand, attached, info, version, now, camera, target, point, axis, r0)) return;
+        var jacobian = new double[3, 3];
+        for (int k = 0; k < 3; k++)
+        {
+            var trial = (float[])now.Clone();
+            trial[k] += StepDegrees;
+            if (!Residual(torso, shoulder, elbow, hand, attached, info, version, trial, camera, target, point, axis, rk)) return;
+            for (int r = 0; r < 3; r++) jacobian[r, k] = (rk[r] - r0[r]) / StepDegrees;
+        }
+        var step = Solve3(jacobian, [-r0[0], -r0[1], -r0[2]]);
+        if (step == null)
+        {
+            Report("the arm cannot turn toward the target from this pose.");
+            return;
+        }
+        double seconds = clock.Elapsed.TotalSeconds;
+        // Eases toward the solve: a longer frame moves further, never past it.
+        float follow = 1f - MathF.Exp(-FollowPerSecond * (float)Math.Min(0.25, seconds - lastSeconds));
+        lastSeconds = seconds;
+        for (int k = 0; k < 3; k++)
+        {
+            float wanted = Math.Clamp(MathF.Round((now[k] + (float)step[k]) / StepDegrees) * StepDegrees, -MaxDegrees, MaxDegrees);
+            now[k] = Math.Abs(wanted - now[k]) < Damping ? wanted : now[k] + (wanted - now[k]) * follow;
+        }
+        Restore(shoulder, now);
+        shoulderSet = shoulder;
+        Report("following the target.");
     }
 
     /// <summary>Log a resolution only when it differs from the last one reported.</summary>

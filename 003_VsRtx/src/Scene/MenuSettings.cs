@@ -113,7 +113,7 @@ internal static class MenuSettings
 
         // A new mouse tab object is made on every Install, whereas the other two tabs are built
         // once in Attach.
-        MouseTabContent mouse = new(() => Current, Apply);
+        MouseTabContent mouse = new(() => Current, Apply, menuApi?.ModLoader?.IsModEnabled("nomousesmoothing") ?? false);
         RtxSettingsTab.AddMouseRows = mouse.AddRows;
         RtxSettingsTab.MouseComposed = mouse.Composed;
     }

@@ -177,7 +177,7 @@ internal static class ModMaterials
                 FormattableString.Invariant($"{LogPrefix}{summary.Origin.Name}: {summary.Maps} maps, {summary.RuleFiles} rule files"));
         }
 
-        api.Logger.Notification(FormattableString.Invariant(
+        api.Logger.Notification(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{LogPrefix}{origins.Count} mod asset folders read in {scanMilliseconds} ms;"
             + $" {index.Summaries.Count(s => s.Maps > 0 || s.RuleFiles > 0)} ship maps or rules,"
             + $" {index.Summaries.Count(s => s.Pictures > 0)} ship textures; {found.Count} problems"));

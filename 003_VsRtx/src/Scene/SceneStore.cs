@@ -157,24 +157,24 @@ internal sealed class SceneStore
 		{
 			if (part.Pass == EnumChunkRenderPass.Transparent)
 				LanternGlass.Apply(xyz, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify);
-			else if (Lanterns!.CandleTexel() is var candle && candle is { } c && c.Atlas == part.AtlasNumber)
-				LanternGlass.ApplyFlame(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify, c.U0, c.V0, c.U1, c.V1, 3.5f);
+			else if (Lanterns!.CandleTexel() is var candle && candle is { } c && c.atlasNumber == part.AtlasNumber)
+				LanternGlass.ApplyFlame(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify, c.u, c.v, c.width, c.height, 3.5f);
 		}
 		// The oil lamps' flames, where their fire texel is on this part's atlas.
-		if (OilLamps?.Fire() is var oilFire && oilFire is { } of && of.Atlas == part.AtlasNumber)
+		if (OilLamps?.Fire() is var oilFire && oilFire is { } of && of.Page == part.AtlasNumber)
 		{
 			Func<int, int, int, bool>? oilLamp = OilLamps.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
-			if (oilLamp is not null) OilLampFlame.Apply(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, oilLamp, of.U0, of.V0, of.U1, of.V1);
+			if (oilLamp is not null) OilLampFlame.Apply(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, oilLamp, of.X, of.Y, of.W, of.H);
 		}
 		// And the firepits: a fire mesh of their own, on the custom translucent pass.
-		if (part.Pass == EnumChunkRenderPass.OpaqueNoCull && Firepits?.Fire() is var pitFire && pitFire is { } pf && pf.Atlas == part.AtlasNumber)
+		if (part.Pass == EnumChunkRenderPass.OpaqueNoCull && Firepits?.Fire() is var pitFire && pitFire is { } pf && pf.Page == part.AtlasNumber)
 		{
-			Func<int, int, int, int>? pit = Firepits.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
+			Func<int, int, int, bool>? pit = Firepits.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
 			// The flame becomes a separate mesh on the TranslucentCustom pass, whatever the part's
 			// own pass, with an all-zero colour stream of four bytes per vertex. The part's own
 			// mesh is still added at the end.
 			if (pit is not null)
-				if (FirepitFlame.Build(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, pit, pf.U0, pf.V0, pf.U1, pf.V1) is { } flame)
+				if (FirepitFlame.Build(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, pit, pf.X, pf.Y, pf.W, pf.H) is { } flame)
 					region.Meshes.Add(new CaptureMesh
 					{
 						RenderPass = (int)RenderPass.TranslucentCustom,
@@ -201,16 +201,16 @@ internal sealed class SceneStore
 			Func<int, int, int, JonasLampKind>? bulbs = JonasLamps.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
 			if (bulbs is not null)
 			{
-				if (host.Atlas == part.AtlasNumber)
+				if (host.Page == part.AtlasNumber)
 				{
-					JonasLampLight.Apply(xyz, uv, flags, indices, vertexCount, indices.Length, bulbs, host.U0, host.V0, host.U1, host.V1);
+					JonasLampLight.Apply(xyz, uv, flags, indices, vertexCount, indices.Length, bulbs, host.X, host.Y, host.W, host.H);
 				}
-				else if (JonasLampLight.Extract(xyz, uv, flags, indices, vertexCount, indices.Length, new VertexStreams(mesh.CustomInts?.Values, mesh.CustomInts?.Count ?? 0, mesh.CustomShorts?.Values, mesh.CustomShorts?.Count ?? 0, mesh.CustomFloats?.Values, mesh.CustomFloats?.Count ?? 0, mesh.Rgba), bulbs, host.U0, host.V0, host.U1, host.V1) is { } extracted)
+				else if (JonasLampLight.Extract(xyz, uv, flags, indices, vertexCount, indices.Length, new VertexStreams(mesh.CustomInts?.Values, mesh.CustomInts?.Count ?? 0, mesh.CustomShorts?.Values, mesh.CustomShorts?.Count ?? 0, mesh.CustomFloats?.Values, mesh.CustomFloats?.Count ?? 0, mesh.Rgba), bulbs, host.X, host.Y, host.W, host.H) is { } extracted)
 				{
 					region.Meshes.Add(new CaptureMesh
 					{
 						RenderPass = (int)part.Pass,
-						AtlasNumber = host.Atlas,
+						AtlasNumber = host.Page,
 						Lod = lod,
 						VertexCount = extracted.VertexCount,
 						Xyz = extracted.Xyz,

@@ -6,6 +6,7 @@
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 
 namespace VsRtx.Scene;
 

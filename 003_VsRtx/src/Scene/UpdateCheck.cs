@@ -22,8 +22,8 @@ namespace VsRtx.Scene;
 /// </summary>
 internal static class UpdateCheck
 {
-    /// <summary>The mod database's public data root.</summary>
-    private static readonly Uri ModDb = new("https://mods.vintagestory.at/");
+    /// <summary>The mod database's public data root; VSPT_MOD_DB names another, such as a local stand-in.</summary>
+    private static readonly Uri ModDb = new(Environment.GetEnvironmentVariable("VSPT_MOD_DB") is { Length: > 0 } other ? other : "https://mods.vintagestory.at/");
 
     private const string LogPrefix = "[vspt] ";
 

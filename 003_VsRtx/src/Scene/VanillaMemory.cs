@@ -96,7 +96,7 @@ internal sealed class VanillaMemory
             ulong after = ProcessBytes();
             // The larger value minus the smaller keeps the unsigned difference from wrapping, and
             // the sign is written separately.
-            api.Logger.Notification(FormattableString.Invariant(
+            api.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
                 $"{LogPrefix}OpenGL memory, {pendingWhat}: the process {Mib(pendingBefore)} MiB before, {Mib(after)} MiB a second after "
                 + $"({(after >= pendingBefore ? "+" : "-")}{Mib(after >= pendingBefore ? after - pendingBefore : pendingBefore - after)}); {Describe()}"));
             // Cleared so each rebuild is reported once; a second rebuild within the settle time

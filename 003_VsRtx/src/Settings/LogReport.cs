@@ -217,7 +217,7 @@ public static class LogReport
     [
         new CsvLog("vspt-frames-", "start_qpc", "qpc_frequency", TimeSpan.FromMinutes(1), 4194304L),
         new CsvLog("vspt-game-frames-", "end_qpc", "qpc_frequency", TimeSpan.FromMinutes(1), 2097152L),
-        new CsvLog("vspt-memory-", "seconds", null, TimeSpan.FromHours(1), 1048576L),
+        new CsvLog("vspt-ram-", "seconds", null, TimeSpan.FromHours(1), 1048576L),
     ];
 
     /// <summary>The listed settings out of the settings file, one "key: value" line each, as the file writes

@@ -77,7 +77,7 @@ public sealed class GraphicsTabContent(
         this.recomposeTab = recompose;
         this.viewDistanceAlarm = viewDistanceAlarm;
 
-        var rows = new RowLayout(composer, y: 82);
+        var rows = new RowLayout(composer, top: 82);
         rows.Column(0);
         rows.Heading("Graphics");
         rows.Switch(SettingsText.RayTracing, "rayTracing", ToggleRayTracing);
@@ -140,7 +140,7 @@ public sealed class GraphicsTabContent(
             "ambient occlusion, bloom, god rays, colour grading, resolution and the like do nothing to the traced " +
             "picture. Path tracing's own quality settings are on the Path Tracing tab. Turn path tracing off to " +
             "see the game's again.",
-            links: 4);
+            lines: 4);
     }
 
     /// <summary>Sets the controls' current values once the dialog is composed.</summary>

@@ -43,7 +43,7 @@ internal sealed class MouseTabContent
         text = text.BelowCopy(fixedDeltaY: 3);
         control = control.BelowCopy(fixedDeltaY: 21);
         return composer
-            .AddStaticText(Tr.Get(SettingsText.RawMouseInput.English), CairoFont.WhiteSmallishText(), text)
+            .AddStaticText(Tr.Get(SettingsText.RawMouseInput.Name), CairoFont.WhiteSmallishText(), text)
             .AddSwitch(OnSwitch, control, SwitchKey)
             .AddHoverText(
                 Tr.Get(SettingsText.RawMouseInput.Tooltip), CairoFont.WhiteSmallText(), 250,

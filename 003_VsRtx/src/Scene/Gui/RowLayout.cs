@@ -12,6 +12,7 @@ using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using VsRtx.Settings;
 
 namespace VsRtx.Scene.Gui;
 

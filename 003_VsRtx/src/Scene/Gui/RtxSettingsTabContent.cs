@@ -783,7 +783,7 @@ public sealed class RtxSettingsTabContent
         var timeBounds = ElementBounds.Fixed(left, top, nameWidth, 25);
         composer.AddStaticText(name, font, timeBounds);
         // The hover text covers the same area as the label, through a copy of its bounds.
-        composer.AddHoverText(Tr.Get(SettingsText.TimeOfDay.Description), CairoFont.WhiteSmallText(), 320,
+        composer.AddHoverText(Tr.Get(SettingsText.TimeOfDay.Tooltip), CairoFont.WhiteSmallText(), 320,
             timeBounds.FlatCopy());
         // Release-only triggering is not applied here, so the preview follows the drag; the
         // handler returns true after every move.
@@ -795,7 +795,7 @@ public sealed class RtxSettingsTabContent
 
         var switchesBounds = ElementBounds.Fixed(seeThroughOffset, top, seeThroughWidth, 25);
         composer.AddStaticText(seeThrough, font, switchesBounds);
-        composer.AddHoverText(Tr.Get(SettingsText.MenuSeeThrough.Description), CairoFont.WhiteSmallText(),
+        composer.AddHoverText(Tr.Get(SettingsText.MenuSeeThrough.Tooltip), CairoFont.WhiteSmallText(),
             320, switchesBounds.FlatCopy());
         // The switch sits at x 850, the edge the label is measured back from, at the tab row's top
         // and height. It recomposes so the menu background slider's greying follows it.

@@ -1192,40 +1192,40 @@ internal static class SettingsText
     /// built for; Off comes last.
     /// </summary>
     public static readonly IReadOnlyList<(Upscaler Value, string Name)> UpscalerNames = [
-        (Upscaler.DlssRayReconstruction, "DLSS Ray Reconstruction"),
-        (Upscaler.DlssSuperResolution, "DLSS Super Resolution"),
-        (Upscaler.Off, "Off"),
+        (Settings.Upscaler.DlssRayReconstruction, "DLSS Ray Reconstruction"),
+        (Settings.Upscaler.DlssSuperResolution, "DLSS Super Resolution"),
+        (Settings.Upscaler.Off, "Off"),
     ];
 
     public static readonly IReadOnlyList<(LightReuse Value, string Name)> LightReuseNames = [
-        (LightReuse.Full, "Full"),
-        (LightReuse.DirectAndIndirect, "Direct and bounced light"),
-        (LightReuse.Direct, "Direct light only"),
-        (LightReuse.Off, "Off"),
+        (Settings.LightReuse.Full, "Full"),
+        (Settings.LightReuse.DirectAndIndirect, "Direct and bounced light"),
+        (Settings.LightReuse.Direct, "Direct light only"),
+        (Settings.LightReuse.Off, "Off"),
     ];
 
     public static readonly IReadOnlyList<(EmitterLight Value, string Name)> EmitterLightNames = [
-        (EmitterLight.DirectAndBounce, "Direct and first bounce"),
-        (EmitterLight.Direct, "Direct only"),
-        (EmitterLight.Off, "Off"),
+        (Settings.EmitterLight.DirectAndBounce, "Direct and first bounce"),
+        (Settings.EmitterLight.Direct, "Direct only"),
+        (Settings.EmitterLight.Off, "Off"),
     ];
 
     public static readonly IReadOnlyList<(FarTerrainShape Value, string Name)> FarTerrainShapeNames = [
-        (FarTerrainShape.Voxels, "Blocks"),
-        (FarTerrainShape.Smooth, "Smooth"),
-        (FarTerrainShape.Off, "Off"),
+        (Settings.FarTerrainShape.Voxels, "Blocks"),
+        (Settings.FarTerrainShape.Smooth, "Smooth"),
+        (Settings.FarTerrainShape.Off, "Off"),
     ];
 
     public static readonly IReadOnlyList<(FarTerrainFaces Value, string Name)> FarTerrainFacesNames = [
-        (FarTerrainFaces.Vanilla, "Game-style"),
-        (FarTerrainFaces.Lit, "Sunlit"),
-        (FarTerrainFaces.Plain, "Even"),
+        (Settings.FarTerrainFaces.Vanilla, "Game-style"),
+        (Settings.FarTerrainFaces.Lit, "Sunlit"),
+        (Settings.FarTerrainFaces.Plain, "Even"),
     ];
 
     public static readonly IReadOnlyList<(FoliageRays Value, string Name)> FoliageRaysNames = [
-        (FoliageRays.AllRays, "Every ray"),
-        (FoliageRays.FirstBounce, "Up to the first bounce"),
-        (FoliageRays.CameraAndShadows, "What you see and its shadows"),
+        (Settings.FoliageRays.AllRays, "Every ray"),
+        (Settings.FoliageRays.FirstBounce, "Up to the first bounce"),
+        (Settings.FoliageRays.CameraAndShadows, "What you see and its shadows"),
     ];
 
     /// <summary>
@@ -1233,24 +1233,24 @@ internal static class SettingsText
     /// multiple counts the traced frame as well as the made ones.
     /// </summary>
     public static readonly IReadOnlyList<(FrameGeneration Value, string Name)> FrameGenerationNames = [
-        (FrameGeneration.Off, "Off"),
-        (FrameGeneration.Fsr3, "AMD FSR 3"),
-        (FrameGeneration.Dlss2x, "DLSS 2x"),
-        (FrameGeneration.Dlss3x, "DLSS 3x"),
-        (FrameGeneration.Dlss4x, "DLSS 4x"),
-        (FrameGeneration.Dlss5x, "DLSS 5x"),
-        (FrameGeneration.Dlss6x, "DLSS 6x"),
+        (Settings.FrameGeneration.Off, "Off"),
+        (Settings.FrameGeneration.Fsr3, "AMD FSR 3"),
+        (Settings.FrameGeneration.Dlss2x, "DLSS 2x"),
+        (Settings.FrameGeneration.Dlss3x, "DLSS 3x"),
+        (Settings.FrameGeneration.Dlss4x, "DLSS 4x"),
+        (Settings.FrameGeneration.Dlss5x, "DLSS 5x"),
+        (Settings.FrameGeneration.Dlss6x, "DLSS 6x"),
     ];
 
     /// <summary>
     /// Runs from DLAA, traced at full size, down to Ultra Performance, the smallest trace.
     /// </summary>
     public static readonly IReadOnlyList<(DlssMode Value, string Name)> DlssModeNames = [
-        (DlssMode.Dlaa, "DLAA (full size)"),
-        (DlssMode.Quality, "Quality"),
-        (DlssMode.Balanced, "Balanced"),
-        (DlssMode.Performance, "Performance"),
-        (DlssMode.UltraPerformance, "Ultra Performance"),
+        (Settings.DlssMode.Dlaa, "DLAA (full size)"),
+        (Settings.DlssMode.Quality, "Quality"),
+        (Settings.DlssMode.Balanced, "Balanced"),
+        (Settings.DlssMode.Performance, "Performance"),
+        (Settings.DlssMode.UltraPerformance, "Ultra Performance"),
     ];
 
     public static readonly IReadOnlyList<(ToneMapping Value, string Name)> ToneMappingNames = [
@@ -1266,9 +1266,9 @@ internal static class SettingsText
     ];
 
     public static readonly IReadOnlyList<(OceanWaves Value, string Name)> OceanWavesNames = [
-        (OceanWaves.Off, "Off"),
-        (OceanWaves.Shading, "Shading"),
-        (OceanWaves.Geometry, "Waves near you"),
+        (Settings.OceanWaves.Off, "Off"),
+        (Settings.OceanWaves.Shading, "Shading"),
+        (Settings.OceanWaves.Geometry, "Waves near you"),
     ];
 
     public static readonly IReadOnlyList<(CausticsLook Value, string Name)> CausticsNames = [
@@ -1285,8 +1285,8 @@ internal static class SettingsText
         " from texel to texel. It costs nothing measurable.");
 
     public static readonly IReadOnlyList<(ShadowLook Value, string Name)> ShadowLookNames = [
-        (ShadowLook.Smooth, "Smooth"),
-        (ShadowLook.Texelated, "Texelated"),
+        (Settings.ShadowLook.Smooth, "Smooth"),
+        (Settings.ShadowLook.Texelated, "Texelated"),
     ];
 
     /// <summary>
@@ -1294,21 +1294,21 @@ internal static class SettingsText
     /// presets, from Ultra down to Low.
     /// </summary>
     public static readonly IReadOnlyList<(BounceRate Value, string Name)> BounceRateNames = [
-        (BounceRate.EveryPixel, "Every pixel"),
-        (BounceRate.ThreeQuarters, "Three in four"),
-        (BounceRate.Half, "One in two"),
+        (Settings.BounceRate.EveryPixel, "Every pixel"),
+        (Settings.BounceRate.ThreeQuarters, "Three in four"),
+        (Settings.BounceRate.Half, "One in two"),
     ];
 
     public static readonly IReadOnlyList<(CloudQuality Value, string Name)> CloudQualityNames = [
-        (CloudQuality.Low, "Low"),
-        (CloudQuality.Medium, "Medium"),
-        (CloudQuality.High, "High"),
-        (CloudQuality.Ultra, "Ultra"),
+        (Settings.CloudQuality.Low, "Low"),
+        (Settings.CloudQuality.Medium, "Medium"),
+        (Settings.CloudQuality.High, "High"),
+        (Settings.CloudQuality.Ultra, "Ultra"),
     ];
 
     public static readonly IReadOnlyList<(CloudStyle Value, string Name)> CloudStyleNames = [
-        (CloudStyle.Smooth, "Smooth"),
-        (CloudStyle.Crisp, "Crisp"),
+        (Settings.CloudStyle.Smooth, "Smooth"),
+        (Settings.CloudStyle.Crisp, "Crisp"),
     ];
 
     /// <summary>
@@ -1321,9 +1321,9 @@ internal static class SettingsText
     ];
 
     public static readonly IReadOnlyList<(AvoidClip Value, string Name)> AvoidClipNames = [
-        (AvoidClip.LightsOnly, "Lights only"),
-        (AvoidClip.All, "All"),
-        (AvoidClip.None, "None"),
+        (Settings.AvoidClip.LightsOnly, "Lights only"),
+        (Settings.AvoidClip.All, "All"),
+        (Settings.AvoidClip.None, "None"),
     ];
 
     /// <summary>
@@ -1331,30 +1331,30 @@ internal static class SettingsText
     /// also offered on its own.
     /// </summary>
     public static readonly IReadOnlyList<(TestEffect Value, string Name)> TestEffectNames = [
-        (TestEffect.None, "None"),
-        (TestEffect.NightVision, "Night vision mask"),
-        (TestEffect.TemporalGlitch, "Temporal storm (bent space and rust)"),
-        (TestEffect.BentSpace, "Bent space"),
-        (TestEffect.Rust, "Rust"),
-        (TestEffect.Drunk, "Drunk (double vision)"),
-        (TestEffect.Frost, "Freezing (frosted lens)"),
-        (TestEffect.Psychedelic, "Psychedelic (dispersion)"),
-        (TestEffect.Damage, "Damage vignette"),
-        (TestEffect.LowHealth, "Low health (sepia)"),
+        (Settings.TestEffect.None, "None"),
+        (Settings.TestEffect.NightVision, "Night vision mask"),
+        (Settings.TestEffect.TemporalGlitch, "Temporal storm (bent space and rust)"),
+        (Settings.TestEffect.BentSpace, "Bent space"),
+        (Settings.TestEffect.Rust, "Rust"),
+        (Settings.TestEffect.Drunk, "Drunk (double vision)"),
+        (Settings.TestEffect.Frost, "Freezing (frosted lens)"),
+        (Settings.TestEffect.Psychedelic, "Psychedelic (dispersion)"),
+        (Settings.TestEffect.Damage, "Damage vignette"),
+        (Settings.TestEffect.LowHealth, "Low health (sepia)"),
     ];
 
     /// <summary>
     /// None shows the normal picture; each other entry replaces it with one internal buffer.
     /// </summary>
     public static readonly IReadOnlyList<(DebugView Value, string Name)> DebugViewNames = [
-        (DebugView.None, "None"),
-        (DebugView.LuminanceFalseColour, "Luminance in nits (false colour)"),
-        (DebugView.NoisyInput, "Before denoising"),
-        (DebugView.DiffuseAlbedo, "Diffuse albedo"),
-        (DebugView.SpecularAlbedo, "Specular albedo"),
-        (DebugView.Normals, "Normals"),
-        (DebugView.Roughness, "Roughness"),
-        (DebugView.MotionVectors, "Motion vectors"),
-        (DebugView.Depth, "Depth"),
+        (Settings.DebugView.None, "None"),
+        (Settings.DebugView.LuminanceFalseColour, "Luminance in nits (false colour)"),
+        (Settings.DebugView.NoisyInput, "Before denoising"),
+        (Settings.DebugView.DiffuseAlbedo, "Diffuse albedo"),
+        (Settings.DebugView.SpecularAlbedo, "Specular albedo"),
+        (Settings.DebugView.Normals, "Normals"),
+        (Settings.DebugView.Roughness, "Roughness"),
+        (Settings.DebugView.MotionVectors, "Motion vectors"),
+        (Settings.DebugView.Depth, "Depth"),
     ];
 }

@@ -1,0 +1,261 @@
+/*
+ * Stand-in for the game engine's side-neutral API objects, the game stand-in's part: the core API
+ * both sides hand their mods, with its events and tick listeners, chat commands, network channels
+ * between the integrated server and the client in one process, the world and the player, and the
+ * log that writes each side's lines to the console and to its file in Logs/.
+ */
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Client.NoObf;
+
+namespace Vintagestory.Common;
+
+/// <summary>Log lines to the console and to one file in Logs/ per side.</summary>
+public class FileLogger(string file, string side = "") : ILogger
+{
+    readonly object sync = new();
+
+    public void Log(string level, string format, params object[] args)
+    {
+        string line = $"[{side}{level}] " + (args.Length == 0 ? format : string.Format(format, args));
+        lock (sync)
+        {
+            // Debug lines go to the file only, as the game keeps its console to the rest.
+            if (level != "Debug") Console.WriteLine(line);
+            Directory.CreateDirectory(GamePaths.Logs);
+            File.AppendAllText(Path.Combine(GamePaths.Logs, file), $"{DateTime.Now:d.M.yyyy HH:mm:ss} {line}{Environment.NewLine}");
+        }
+    }
+}
+
+/// <summary>What both sides hand a mod.</summary>
+public class CoreApi : Facade
+{
+    public ILogger Logger;
+    public IModLoader ModLoader;
+    public IChatCommandApi ChatCommands;
+    public IWorldAccessor World;
+    public GameEvents Event;
+    public string DataBasePath => GamePaths.DataPath;
+
+    public string GetOrCreateDataPath(string foldername) => Directory.CreateDirectory(Path.Combine(GamePaths.DataPath, foldername)).FullName;
+}
+
+/// <summary>The events of one side: tick listeners and callbacks on the side's game time, main-thread tasks, and the named events.</summary>
+public class GameEvents : Facade
+{
+    internal EventManager ticks = new();
+    /// <summary>The side's game time in milliseconds, which the listeners run on.</summary>
+    internal Func<long> clock;
+    internal Action<Action, string> enqueue;
+    internal ClientEventManager renderers;
+    readonly Dictionary<long, GameTickListener> listeners = new();
+    readonly List<(string Phase, Action Handler)> runPhases = new();
+    long nextId;
+
+    public event Action<Entity, EntityDespawnData> OnEntityDespawn;
+    public event Action LevelFinalize, BlockTexturesLoaded, LeaveWorld, SaveGameLoaded;
+    public event KeyEventDelegate KeyDown, KeyUp;
+    public event MouseEventDelegate MouseDown, MouseUp, MouseMove;
+    public event Action<BlockPos, Block> BlockChanged;
+    public event Action<int, string, EnumChatType, string> ChatMessage;
+    public event PlayerDelegate PlayerNowPlaying, PlayerDisconnect;
+
+    public void EnqueueMainThreadTask(Action action, string code) => enqueue(action, code);
+
+    public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
+    {
+        GameTickListener listener = ticks.AddGameTickListener(onGameTick, millisecondInterval);
+        listener.LastUpdateMilliseconds = Now + initialDelayOffsetMs;
+        listeners[++nextId] = listener;
+        return nextId;
+    }
+
+    public void UnregisterGameTickListener(long listenerId)
+    {
+        if (listeners.Remove(listenerId, out GameTickListener listener)) ticks.GameTickListeners.Remove(listener);
+    }
+
+    /// <summary>A listener that unregisters itself the first time it runs.</summary>
+    public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay)
+    {
+        long id = 0;
+        id = RegisterGameTickListener(dt => { UnregisterGameTickListener(id); onDelayedCallback(dt); }, millisecondDelay);
+        return id;
+    }
+
+    public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+        => renderers.RegisterRenderer(renderer, renderStage, profilingName ?? renderer.GetType().Name);
+
+    public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => renderers.UnregisterRenderer(renderer, renderStage);
+
+    public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhases.Add((runPhase.ToString(), handler));
+
+    internal long Now => clock();
+
+    internal void Tick() => ticks.TriggerGameTick(Now, null);
+
+    internal void TriggerRunPhase(string phase)
+    {
+        foreach (var (_, handler) in runPhases.Where(p => p.Phase == phase).ToArray()) handler();
+    }
+
+    internal void TriggerLevelFinalize() { BlockTexturesLoaded?.Invoke(); LevelFinalize?.Invoke(); }
+    internal void TriggerLeaveWorld() => LeaveWorld?.Invoke();
+    internal void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
+    internal void TriggerKey(KeyEvent e, bool down) => (down ? KeyDown : KeyUp)?.Invoke(e);
+    internal void TriggerMouse(MouseEvent e, bool down) => (down ? MouseDown : MouseUp)?.Invoke(e);
+    internal void TriggerChat(int groupId, string message, EnumChatType type, string data) => ChatMessage?.Invoke(groupId, message, type, data);
+    internal void TriggerPlayer(IServerPlayer player, bool joined) => (joined ? PlayerNowPlaying : PlayerDisconnect)?.Invoke(player);
+}
+
+/// <summary>The chat commands of one side, each a tree of sub commands with parsed arguments.</summary>
+public class ChatCommandApi : Facade
+{
+    internal readonly Dictionary<string, ChatCommand> commands = new();
+    public CommandArgumentParsers Parsers { get; } = new();
+
+    public IChatCommand Create(string name) => (IChatCommand) (commands[name] = ChatCommand.New(name, null));
+
+    /// <summary>Runs "name args..."; a leading / or . is the side's prefix and is dropped.</summary>
+    public void ExecuteUnparsed(string message, TextCommandCallingArgs args, Action<TextCommandResult> onCommandComplete = null)
+    {
+        string line = message.TrimStart('/', '.');
+        string name = line.Split(' ')[0];
+        TextCommandResult result = commands.TryGetValue(name, out ChatCommand command)
+            ? command.Run(args, line[name.Length..])
+            : new TextCommandResult { Status = EnumCommandStatus.UnknownCommand, StatusMessage = "No such command: " + name };
+        onCommandComplete?.Invoke(result);
+    }
+}
+
+/// <summary>A chat command: its arguments and handler, or sub commands chosen by the next word.</summary>
+public class ChatCommand : Facade
+{
+    string name, description;
+    ChatCommand parent;
+    readonly Dictionary<string, ChatCommand> subCommands = new();
+    ICommandArgumentParser[] parsers = [];
+    OnCommandDelegate handler;
+
+    internal static ChatCommand New(string name, ChatCommand parent)
+    {
+        var command = Create<IChatCommand, ChatCommand>();
+        command.name = name;
+        command.parent = parent;
+        return command;
+    }
+
+    IChatCommand Self => (IChatCommand) (object) this;
+    public IChatCommand WithDescription(string description) { this.description = description; return Self; }
+    public IChatCommand RequiresPrivilege(string privilege) => Self;
+    public IChatCommand RequiresPlayer() => Self;
+    public IChatCommand WithArgs(params ICommandArgumentParser[] parsers) { this.parsers = parsers; return Self; }
+    public IChatCommand HandleWith(OnCommandDelegate handler) { this.handler = handler; return Self; }
+    public IChatCommand BeginSubCommand(string name) => (IChatCommand) (subCommands[name] = New(name, this));
+    public IChatCommand EndSubCommand() => parent.Self;
+
+    internal TextCommandResult Run(TextCommandCallingArgs args, string rest)
+    {
+        rest = rest.Trim();
+        string word = rest.Split(' ')[0];
+        if (subCommands.TryGetValue(word, out ChatCommand sub)) return sub.Run(args, rest[word.Length..]);
+        if (handler == null)
+            return TextCommandResult.Error($"{description ?? name}: choose one of {string.Join(", ", subCommands.Keys)}");
+        var raw = new CmdArgs(rest);
+        foreach (ICommandArgumentParser parser in parsers)
+            if (!parser.TryParse(raw)) return TextCommandResult.Error($"{name}: bad value for {parser.ArgName}");
+        args.Parsers = parsers;
+        args.RawArgs = raw;
+        return handler(args);
+    }
+}
+
+/// <summary>A side's network: channels by name, each joined to the same-named channel of the other side.</summary>
+public class GameNetwork : Facade
+{
+    internal readonly Dictionary<string, NetworkChannel> channels = new();
+    internal GameNetwork peer;
+    internal Action<Action> deliver;
+    /// <summary>The player at the other end of the client's channels; null on the server's side.</summary>
+    internal IServerPlayer player;
+
+    /// <summary>The channel, made for the side's channel interface.</summary>
+    public object RegisterChannel(string channelName)
+    {
+        if (!channels.TryGetValue(channelName, out NetworkChannel channel))
+        {
+            channel = channels[channelName] = (NetworkChannel) Create(player == null ? typeof(IServerNetworkChannel) : typeof(IClientNetworkChannel), typeof(NetworkChannel));
+            channel.network = this;
+            channel.name = channelName;
+        }
+        return channel;
+    }
+}
+
+/// <summary>One channel: messages of registered types, handed to the other side's handler on its main thread.</summary>
+public class NetworkChannel : Facade
+{
+    internal GameNetwork network;
+    internal string name;
+    readonly Dictionary<Type, Action<IServerPlayer, object>> handlers = new();
+
+    NetworkChannel Peer => network.peer?.channels.GetValueOrDefault(name);
+    public bool Connected => Peer != null;
+
+    public object RegisterMessageType(Type type) => this;
+    public object SetMessageHandler<T>(Action<T> handler) { handlers[typeof(T)] = (_, m) => handler((T) m); return this; }
+    public object SetMessageHandler<T>(Action<IServerPlayer, T> handler) { handlers[typeof(T)] = (p, m) => handler(p, (T) m); return this; }
+    public void SendPacket<T>(T message) => Send(message);
+    public void SendPacket<T>(T message, params IServerPlayer[] players) => Send(message);
+
+    void Send(object message)
+    {
+        NetworkChannel peer = Peer;
+        if (peer?.handlers.GetValueOrDefault(message.GetType()) is { } handler)
+            peer.network.deliver(() => handler(network.player, message));
+    }
+}
+
+/// <summary>The world one side sees.</summary>
+public class GameWorld : Facade
+{
+    public ICoreAPI Api;
+    public int Seed = 1, SeaLevel = 110;
+    public string SavegameIdentifier = "standin-world";
+    public GamePlayer Player;
+    public IPlayer[] AllOnlinePlayers => Player == null ? [] : [(IPlayer) (object) Player];
+    public IDictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
+    public IList<Block> Blocks = new List<Block>();
+    public IList<Item> Items = new List<Item>();
+    public IList<CollectibleObject> Collectibles = new List<CollectibleObject>();
+    public long ElapsedMilliseconds => ((CoreApi) Api).Event.Now;
+    public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? (IPlayer) (object) Player : null;
+    public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => ((CoreApi) Api).Event.RegisterCallback(onDelayedCallback, millisecondDelay);
+    public Entity GetEntityById(long entityId) => LoadedEntities.TryGetValue(entityId, out Entity entity) ? entity : null;
+}
+
+/// <summary>The one player, as each side sees it; on the server, messages go to the client's chat.</summary>
+public class GamePlayer : Facade
+{
+    public string PlayerUID = "standin-player", PlayerName = "Player";
+    public EntityPlayer Entity;
+    public IWorldPlayerData WorldData;
+    public BlockSelection CurrentBlockSelection;
+    public float CameraPitch, CameraYaw;
+    internal Action<int, string, EnumChatType, string> toChat;
+
+    public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => toChat(groupId, message, chatType, data);
+    public void BroadcastPlayerData(bool sendInventory = false) { }
+}
+
+/// <summary>The player's game mode and movement flags.</summary>
+public class PlayerData : Facade
+{
+    public EnumGameMode CurrentGameMode = EnumGameMode.Creative;
+    public bool FreeMove, NoClip;
+}

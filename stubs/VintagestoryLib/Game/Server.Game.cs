@@ -1,0 +1,154 @@
+/*
+ * Stand-in for the game engine's integrated server at run time, the game stand-in's part: it runs
+ * in the client's process with its own mod loader and API, generates a small world around the
+ * spawn on its chunk thread, sends the chunks to the client, takes the player's chat and commands,
+ * and stops when the player leaves.
+ */
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+using Vintagestory.Client;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+
+namespace Vintagestory.Server;
+
+/// <summary>What the server side hands a mod.</summary>
+public class ServerApi : CoreApi
+{
+    internal ServerMain server;
+    public object Network, WorldManager;
+    public EnumAppSide Side => EnumAppSide.Server;
+}
+
+/// <summary>The world's size, the save's data and chunk loading, for the server's mods.</summary>
+public class WorldManager : Facade
+{
+    internal ServerMain server;
+    readonly Dictionary<string, byte[]> data = new();
+    public int MapSizeY => server.MapChunksY * ClientChunk.Size;
+    public int RegionSize => 512;
+    public ISaveGame SaveGame => (ISaveGame) (object) this;
+    public void StoreData(string name, byte[] value) => data[name] = value;
+    public byte[] GetData(string name) => data.GetValueOrDefault(name);
+    public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => server.supply.RequestColumn(chunkX, chunkZ);
+    public void BroadcastChunk(int chunkX, int chunkY, int chunkZ, bool onlyIfInRange = true) => server.SendChunk(chunkX, chunkY, chunkZ);
+}
+
+public partial class ServerMain
+{
+    /// <summary>The columns around the spawn, in chunks each way.</summary>
+    const int SpawnRadius = 1;
+    internal ServerApi api;
+    internal ServerSystemSupplyChunks supply;
+    ModLoader mods;
+    GamePlayer player;
+    ClientMain client;
+    long elapsedMilliseconds;
+
+    /// <summary>Starts the server's mod systems and generates the columns around the spawn.</summary>
+    public void StartIntegrated(List<ModContainer> verifiedMods)
+    {
+        ILogger logger = new FileLogger("server-main.log", "Server ");
+        api = Facade.Create<ICoreServerAPI, ServerApi>();
+        api.server = this;
+        api.Logger = logger;
+        api.ModLoader = (IModLoader) (object) (mods = ModLoader.For(EnumAppSide.Server, verifiedMods));
+        api.ChatCommands = (IChatCommandApi) (object) Facade.Create<IChatCommandApi, ChatCommandApi>();
+        api.Event = Facade.Create<IServerEventAPI, GameEvents>();
+        api.Event.enqueue = (action, code) => EnqueueMainThreadTask(action);
+        api.Event.clock = () => elapsedMilliseconds;
+        var world = Facade.Create<IServerWorldAccessor, GameWorld>();
+        world.Api = (ICoreAPI) (object) api;
+        api.World = (IWorldAccessor) (object) world;
+        var manager = Facade.Create<IWorldManagerAPI, WorldManager>();
+        manager.server = this;
+        api.WorldManager = manager;
+        api.Network = GameNetwork.Create<IServerNetworkAPI, GameNetwork>();
+        ((GameNetwork) api.Network).deliver = EnqueueMainThreadTask;
+        logger.Notification("Starting the integrated server");
+        mods.Start((ICoreServerAPI) (object) api);
+        supply = new ServerSystemSupplyChunks(this);
+        for (int x = -SpawnRadius; x <= SpawnRadius; x++)
+            for (int z = -SpawnRadius; z <= SpawnRadius; z++) supply.RequestColumn(x + 512, z + 512);
+        supply.StartChunkThread();
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (LoadedColumns.Count < (2 * SpawnRadius + 1) * (2 * SpawnRadius + 1) && waited.ElapsedMilliseconds < 10000)
+        {
+            ProcessMainThreadTasks();
+            Thread.Sleep(1);
+        }
+        api.Event.TriggerSaveGameLoaded();
+        foreach (string phase in new[] { "GameReady", "WorldReady", "RunGame" }) api.Event.TriggerRunPhase(phase);
+        logger.Notification("World of {0} columns generated", LoadedColumns.Count);
+    }
+
+    /// <summary>The player joins from the client in this process: both sides' views of it, and the network between them.</summary>
+    internal GamePlayer Join(ClientApi capi, ClientMain game)
+    {
+        client = game;
+        // The player stands on the generated ground, in the middle of the spawn column.
+        var entity = new API.Common.EntityPlayer();
+        entity.Pos.X = entity.Pos.Z = 512 * ClientChunk.Size + ClientChunk.Size / 2;
+        entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size + 1;
+        var data = Facade.Create<IWorldPlayerData, PlayerData>();
+        player = Facade.Create<IServerPlayer, GamePlayer>();
+        player.Entity = entity;
+        player.WorldData = (IWorldPlayerData) (object) data;
+        player.toChat = (group, message, type, extra) => game.EnqueueMainThreadTask(() => capi.ReceiveChat(group, message, type, extra), "chat");
+        ((GameWorld) (object) api.World).Player = player;
+        var network = GameNetwork.Create<IClientNetworkAPI, GameNetwork>();
+        network.player = (IServerPlayer) (object) player;
+        network.deliver = action => game.EnqueueMainThreadTask(action, "network");
+        network.peer = (GameNetwork) api.Network;
+        ((GameNetwork) api.Network).peer = network;
+        capi.Network = (IClientNetworkAPI) (object) network;
+        var own = Facade.Create<IClientPlayer, GamePlayer>();
+        own.Entity = entity;
+        own.WorldData = player.WorldData;
+        return own;
+    }
+
+    /// <summary>Every loaded chunk to the client.</summary>
+    internal void SendWorld()
+    {
+        foreach (var ((x, z), column) in LoadedColumns)
+            for (int y = 0; y < column.Chunks.Length; y++) SendChunk(x, y, z);
+    }
+
+    internal void SendChunk(int x, int y, int z)
+    {
+        if (LoadedColumns.GetValueOrDefault((x, z))?.Chunks is { } chunks && y < chunks.Length)
+            client.HandlePacket(new Packet_Server { Id = Packet_ServerIdEnum.Chunk, Chunk = new Packet_ServerChunk { X = x, Y = y, Z = z, Blocks = chunks[y] } });
+    }
+
+    internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
+
+    /// <summary>One server turn: its queued tasks, then the tick listeners on its game time.</summary>
+    public void Tick(float dt)
+    {
+        elapsedMilliseconds += (long) (dt * 1000);
+        ProcessMainThreadTasks();
+        api.Event.Tick();
+    }
+
+    /// <summary>The player's chat line: a /command runs here and answers the player, other text goes to everyone.</summary>
+    public void Chat(string line)
+    {
+        var serverPlayer = (IServerPlayer) (object) player;
+        if (line.StartsWith('/'))
+            api.ChatCommands.ExecuteUnparsed(line, new TextCommandCallingArgs { Caller = new Caller { Player = serverPlayer, CallerPrivileges = ["*"] } },
+                result => serverPlayer.SendMessage(0, result.StatusMessage, result.Status == EnumCommandStatus.Success ? EnumChatType.CommandSuccess : EnumChatType.CommandError));
+        else serverPlayer.SendMessage(0, player.PlayerName + ": " + line, EnumChatType.OthersMessage);
+    }
+
+    /// <summary>The player leaves and the server shuts down: its mod systems are disposed.</summary>
+    public void Stop()
+    {
+        api.Event.TriggerPlayer((IServerPlayer) (object) player, false);
+        api.Event.TriggerRunPhase("Shutdown");
+        mods.Dispose((ICoreAPI) (object) api);
+        Stopping = true;
+        api.Logger.Notification("Server stopped");
+    }
+}

@@ -1,0 +1,38 @@
+/*
+ * Starts the game stand-in as the README does, with typed input on stdin, and reads what it prints.
+ */
+using System.Diagnostics;
+using System.Reflection;
+using Xunit;
+
+namespace VsRtx.Game.Tests;
+
+public class GameTests
+{
+    static (int Exit, string Output) Run(string dataPath, string input)
+    {
+        string game = typeof(GameTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Game").Value!;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        start.ArgumentList.Add(game);
+        start.ArgumentList.Add("--dataPath");
+        start.ArgumentList.Add(dataPath);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
+        return (process.ExitCode, output.Result);
+    }
+
+    /// <summary>A world starts with the mods' systems on both sides, a server command answers in the chat, and quit leaves cleanly.</summary>
+    [Fact]
+    public void ServerCommandAnswersInChatAndQuitLeavesCleanly()
+    {
+        string data = Directory.CreateTempSubdirectory("game-").FullName;
+        var (exit, output) = Run(data, "world\n/nosuchcommand\nframes 3\nquit\n");
+        Assert.Equal(0, exit);
+        Assert.Contains("[Chat] No such command: nosuchcommand", output);
+        Assert.Contains("Left the world", output);
+        Assert.True(File.Exists(Path.Combine(data, "Logs", "server-main.log")));
+    }
+}
