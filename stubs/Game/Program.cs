@@ -38,11 +38,20 @@ public static class Program
         Directory.SetCurrentDirectory(GamePaths.Binaries);
         foreach (string folder in new[] { GamePaths.DataPathMods, GamePaths.ModConfig, GamePaths.Logs }) Directory.CreateDirectory(folder);
         // Each start begins new log files, as the game's do.
-        foreach (string log in Directory.GetFiles(GamePaths.Logs, "*-main.log")) File.Delete(log);
+        foreach (string log in Directory.GetFiles(GamePaths.Logs, "client-*.log").Concat(Directory.GetFiles(GamePaths.Logs, "server-*.log"))) File.Delete(log);
         ClientSettings.Load();
         ScreenManager.ConsoleInput = Read;
         var client = new ClientProgram(new FileLogger("client-main.log"));
-        client.Start(parsed, args);
+        try
+        {
+            client.Start(parsed, args);
+        }
+        catch (Exception e)
+        {
+            // As the game does, a crash is written to its own log, and the game ends.
+            new FileLogger("client-crash.log").Log("Fatal", "The game crashed: {0}", e);
+            return 1;
+        }
         // The window is closed, by quit or by a mod: the world is left and the settings kept.
         client.screenManager.LeaveWorld();
         ClientSettings.Save();

@@ -254,7 +254,7 @@ public partial class BlockEntityFruitPress : BlockEntity
     public JuiceableProperties getJuiceableProps(ItemStack stack) => stack?.ItemAttributes?["juiceableProperties"].AsObject<JuiceableProperties>();
 }
 
-public partial class JuiceableProperties { public float LitresPerItem; }
+public partial class JuiceableProperties { }
 
 public partial class BlockEntityPitKiln : BlockEntity
 {
@@ -345,8 +345,6 @@ public partial class BlockLiquidContainerBase : Block
 /// <summary>How a liquid sits in a container: its texture and what it becomes when spilled.</summary>
 public partial class WaterTightContainableProps
 {
-    public float ItemsPerLitre = 1;
-    public bool AllowSpill = true;
     public CompositeTexture Texture;
     public WhenSpilledProps WhenSpilled;
 }

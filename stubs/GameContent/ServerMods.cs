@@ -59,7 +59,7 @@ namespace Vintagestory.ServerMods.NoObf
     {
         public AssetLocation Generator;
         public EnumTreeHabitat Habitat;
-        public float Weight = 100, MinSize = 0.2f, MaxSize = 1;
+        public float Weight = 100;
         public float TempMid = 0.5f, TempRange = 1, RainMid = 0.5f, RainRange = 1, FertMid = 0.5f, FertRange = 1,
             ForestMid = 0.5f, ForestRange = 1, HeightMid = 0.5f, HeightRange = 1;
     }
@@ -67,6 +67,5 @@ namespace Vintagestory.ServerMods.NoObf
     public partial class TreeGenProperties
     {
         public TreeVariant[] TreeGens = [];
-        public TreeVariant[] ShrubGens = [];
     }
 }

@@ -129,10 +129,10 @@ public partial class GuiCompositeSettings
     void OnInterfaceOptions(bool on) => Show(ComposerHeader("gamesettings-interface", "interface"));
     void OnDeveloperOptions(bool on) => Show(ComposerHeader("gamesettings-developer", "developer"));
 
-    int GetWindowModeIndex() => ClientSettings.GameWindowMode;
+    static int GetWindowModeIndex() => ClientSettings.GameWindowMode;
 
     /// <summary>Applies a window mode: 0 windowed, 1 fullscreen, 2 maximised borderless, else fullscreen on top.</summary>
-    void SetWindowMode(int mode)
+    static void SetWindowMode(int mode)
     {
         ClientSettings.GameWindowMode = mode;
         if (ScreenManager.Platform is not ClientPlatformWindows { window: var window }) return;

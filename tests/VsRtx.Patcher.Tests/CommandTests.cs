@@ -79,6 +79,35 @@ public sealed class CommandTests : IDisposable
     }
 
     [Fact]
+    public void PatchStatusAndRestoreRoundTripAKnownEngine()
+    {
+        // The engine with its symbols and the assemblies it references, as a game folder holds them.
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(ReferenceTests.Built("stubs/VintagestoryLib", "VintagestoryLib.dll"))!))
+            File.Copy(file, Path.Combine(Game, Path.GetFileName(file)), true);
+        var engine = Path.Combine(Game, "VintagestoryLib.dll");
+        var original = Install.Hash(engine);
+        // The stand-in engine is known only inside this test.
+        var known = (Dictionary<string, string>)typeof(Install).GetField("KnownVanilla", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        known[original] = "the stand-in engine";
+        try
+        {
+            var (patch, said) = Run("patch", "--game", Game, "--data", Data, "--hooks", ReferenceTests.Built("002_VsRtxEngine", "VsRtx.Hooks.dll"));
+            Assert.True(patch == 0, said);
+            Assert.Contains("Patched 174 sites.", said);
+            Assert.NotEqual(original, Install.Hash(engine));
+            Assert.Contains("patched by vspt", Run("status", "--game", Game, "--data", Data).Output);
+            var (restore, told) = Run("restore", "--game", Game, "--data", Data);
+            Assert.Equal(0, restore);
+            Assert.Equal(original, Install.Hash(engine));
+            Assert.Contains("original the stand-in engine", Run("status", "--game", Game, "--data", Data).Output);
+        }
+        finally
+        {
+            known.Remove(original);
+        }
+    }
+
+    [Fact]
     public void SetupCopiesAModFromTheOfflineSourceAndWritesItsResult()
     {
         var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;

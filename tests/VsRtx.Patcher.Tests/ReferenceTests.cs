@@ -15,7 +15,7 @@ public sealed class ReferenceTests : IDisposable
     public void Dispose() => Directory.Delete(folder, true);
 
     /// <summary>A project's build output; this test runs from tests/VsRtx.Patcher.Tests/bin/&lt;configuration&gt;/net10.0.</summary>
-    private static string Built(string project, string file)
+    internal static string Built(string project, string file)
         => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", project, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", file));
 
     [Fact]

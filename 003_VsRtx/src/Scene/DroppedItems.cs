@@ -8,6 +8,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 
@@ -53,6 +54,65 @@ internal sealed class DroppedItems
     public DroppedItems(ICoreClientAPI api)
     {
         this.api = api;
+    }
+
+    /// <summary>
+    ///     The dropped item's model matrix relative to <paramref name="camera"/>, as the game lays it
+    ///     out: eased toward the entity's position, turned by the renderer's own roll, tumbling while it
+    ///     falls and settling flat once it lies, and placed by the stack's ground transform. Marks the
+    ///     item seen for this frame. Null where the stack has no ground transform.
+    /// </summary>
+    public float[]? Model(EntityItem item, EntityItemRenderer renderer, Vec3d camera, float deltaTime)
+    {
+        if (!this.items.TryGetValue(item.EntityId, out State? state))
+        {
+            this.items[item.EntityId] = state = new State
+            {
+                ScaleRand = ScaleRandField?.GetValue(renderer) as float? ?? 0f,
+                YRotRand = YRotRandField?.GetValue(renderer) as float? ?? 0f,
+                RotateWhenFalling = item.Itemstack?.Collectible?.Attributes?["rotateWhenFalling"].AsBool(true) ?? true,
+            };
+            state.LerpedPos.Set(item.Pos.X, item.Pos.InternalY, item.Pos.Z);
+        }
+        state.Seen = true;
+        ItemRenderInfo? info = this.api.Render.GetItemStackRenderInfo(item.Slot, EnumItemRenderTarget.Ground, deltaTime);
+        if (info?.Transform is null) return null;
+
+        // Eases toward where the entity is, so a server step does not jump the item.
+        float ease = Math.Min(1f, deltaTime * 10f);
+        state.LerpedPos.Add((item.Pos.X - state.LerpedPos.X) * ease, (item.Pos.InternalY - state.LerpedPos.Y) * ease, (item.Pos.Z - state.LerpedPos.Z) * ease);
+        long now = this.api.World.ElapsedMilliseconds;
+        if (item.OnGround)
+        {
+            if (state.TouchGroundMs == 0) state.TouchGroundMs = now;
+            // Lying down, the tumble settles flat within a fifth of a second.
+            float settle = Math.Min(1f, deltaTime * 5f);
+            state.XAngle -= state.XAngle * settle;
+            state.ZAngle -= state.ZAngle * settle;
+        }
+        else
+        {
+            state.TouchGroundMs = 0;
+            if (state.RotateWhenFalling)
+            {
+                state.XAngle += deltaTime * 3f;
+                state.YAngle += deltaTime * 2f;
+                state.ZAngle += deltaTime * 1.5f;
+            }
+        }
+
+        ModelTransform transform = info.Transform.EnsureDefaultValues();
+        float scale = 1f + state.ScaleRand;
+        Mat4f.Identity(this.matrix);
+        Mat4f.Translate(this.matrix, this.matrix, (float)(state.LerpedPos.X - camera.X), (float)(state.LerpedPos.Y - camera.Y), (float)(state.LerpedPos.Z - camera.Z));
+        Mat4f.Translate(this.matrix, this.matrix, transform.Translation.X, transform.Translation.Y, transform.Translation.Z);
+        Mat4f.Translate(this.matrix, this.matrix, transform.Origin.X, transform.Origin.Y, transform.Origin.Z);
+        Mat4f.RotateY(this.matrix, this.matrix, state.YAngle + state.YRotRand + transform.Rotation.Y * GameMath.DEG2RAD);
+        Mat4f.RotateX(this.matrix, this.matrix, state.XAngle + transform.Rotation.X * GameMath.DEG2RAD);
+        Mat4f.RotateZ(this.matrix, this.matrix, state.ZAngle + transform.Rotation.Z * GameMath.DEG2RAD);
+        Mat4f.Scale(this.matrix, this.matrix, [transform.ScaleXYZ.X * scale, transform.ScaleXYZ.Y * scale, transform.ScaleXYZ.Z * scale]);
+        Mat4f.Translate(this.matrix, this.matrix, -transform.Origin.X, -transform.Origin.Y, -transform.Origin.Z);
+        return this.matrix;
     }
 
     /// <summary>

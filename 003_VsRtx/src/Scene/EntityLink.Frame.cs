@@ -44,9 +44,15 @@ internal sealed partial class EntityLink
         int count = 0;
         bool firstPerson = api.World.Player.CameraMode == EnumCameraMode.FirstPerson;
 
+        posedUndrawn = 0;
         foreach (Entity entity in api.World.LoadedEntities.Values)
         {
             if (entity is EntityBlockFalling || !WithinReach(entity, camera)) continue;
+            if (entity is EntityItem dropped)
+            {
+                if (traceItems) PoseDropped(dropped, camera, deltaTime, ref count);
+                continue;
+            }
             if (entity.Properties?.Client?.Renderer is not EntityShapeRenderer renderer) continue;
             if (renderer is EntityPlayerShapeRenderer playerRenderer) OwnPlayerFor(playerRenderer);
             bool own = entity == self;
@@ -75,6 +81,7 @@ internal sealed partial class EntityLink
                 PoseHeldItem(agent, model, camera, deltaTime, false, hands | EntityNative.Attached, ref count);
             }
             MarkSeaRide(from, count, SeaRide(entity, self));
+            if (count > from && !entity.IsRendered) posedUndrawn++;
             Probe(state, entity, count > from ? from : -1);
         }
 
@@ -89,6 +96,11 @@ internal sealed partial class EntityLink
             animatedBlocks.Forgotten.Clear();
         }
         droppedItems.EndFrame();
+        // Dropped items gone from reach (or picked up) leave the core with their meshes.
+        foreach (long id in droppedBefore)
+            if (!droppedPosed.Contains(id)) itemsGone.Add(id);
+        (droppedBefore, droppedPosed) = (droppedPosed, droppedBefore);
+        droppedPosed.Clear();
         PoseSources(camera, deltaTime, ref count);
         ForgetOverhaulParts();
         ForgetGoneItems();
@@ -96,6 +108,21 @@ internal sealed partial class EntityLink
         SetPoses(count);
         LogSlowAsks();
         LogWindow(now);
+    }
+
+    /// <summary>This frame's and last frame's posed dropped items, compared as ForgetOverhaulParts does.</summary>
+    HashSet<long> droppedPosed = new(), droppedBefore = new();
+
+    /// <summary>A dropped item, as its stack's own mesh where the game lays it.</summary>
+    void PoseDropped(EntityItem item, Vec3d camera, float deltaTime, ref int count)
+    {
+        ItemStack stack = item.Itemstack;
+        if (stack is null || item.Properties?.Client?.Renderer is not EntityItemRenderer renderer
+            || droppedItems.Model(item, renderer, camera, deltaTime) is not { } model || !SendItemMesh(item.EntityId, stack)) return;
+        AddItemPose(item.EntityId, model, camera, 0, ref count);
+        poses[count - 1].LampLumens = LampLumens(stack);
+        poses[count - 1].Temperature = HotItems.Celsius(api.World, stack);
+        droppedPosed.Add(item.EntityId);
     }
 
     /// <summary>

@@ -41,7 +41,8 @@ internal sealed partial class LiveLink
         // Frame generation needs the swap chain built for it, so it is chosen at the start.
         StartupSwitch("VS_RTX_FSR3_FRAME_GENERATION", ref fsrSwitchByHand, settings.FrameGeneration == FrameGeneration.Fsr3);
         StartupSwitch("VS_RTX_DLSS_FRAME_GENERATION", ref dlssSwitchByHand, settings.FrameGeneration >= FrameGeneration.Dlss2x);
-        var (display, surface) = WaylandOverlay.Handles();
+        // Over the game's window the core draws into it; its own window has no parent.
+        var (display, surface) = overlay ? WaylandOverlay.Handles() : default;
         // Chunks around a view of this many blocks, each with its centre and edge parts, over the
         // map's height of 32-block chunks.
         int across = 2 * (ClientSettings.ViewDistance / 32) + 3;
@@ -49,8 +50,8 @@ internal sealed partial class LiveLink
         return new LiveNative.LiveDesc
         {
             AbiVersion = LiveNative.AbiVersion,
-            Flags = (GamePresents ? LiveNative.FlagGamePresents : 0) | (overlay ? 0 : LiveNative.FlagStartAsync),
-            ParentWindow = OperatingSystem.IsWindows() ? WindowHandle() : 0,
+            Flags = GamePresents ? LiveNative.FlagGamePresents : 0,
+            ParentWindow = overlay && OperatingSystem.IsWindows() ? WindowHandle() : 0,
             Log = &OnNativeLog,
             MaxVertices = vertices,
             MaxIndices = vertices / 2 * 3,
@@ -68,7 +69,7 @@ internal sealed partial class LiveLink
 
     public unsafe void OnRenderFrame(float deltaTime, EnumRenderStage stage)
     {
-        if (live == 0 || api.World.Player?.Entity is not { } player) return;
+        if (live == 0 || api.World.Player?.Entity is null) return;
         EnsureLinks();
         FollowUnloads();
         FollowViewReach();
@@ -114,7 +115,7 @@ internal sealed partial class LiveLink
         }
 
         var frame = new LiveNative.Frame();
-        FillFrame(ref frame, effective, player, shown, deltaTime);
+        FillFrame(ref frame, effective, shown, deltaTime);
         LiveNative.SetFrame(live, &frame);
         aurora.Update(live, deltaTime);
         rifts.Update(live, deltaTime);
@@ -167,7 +168,7 @@ internal sealed partial class LiveLink
         terrainBudgetSent = near;
     }
 
-    unsafe void FillFrame(ref LiveNative.Frame frame, RtxSettings effective, EntityPlayer player, bool shown, float deltaTime)
+    unsafe void FillFrame(ref LiveNative.Frame frame, RtxSettings effective, bool shown, float deltaTime)
     {
         Vec3d eye = Snapshot.Eye;
         IGameCalendar calendar = api.World.Calendar;
@@ -343,7 +344,9 @@ internal sealed partial class LiveLink
         fixed (byte* basePath = path)
         {
             var capture = new PhotoNative.Capture { StructSize = (uint)sizeof(PhotoNative.Capture), PathsPerPixel = 64, SettleFrames = 8, BasePath = basePath };
-            var begun = PhotoNative.Take(live, &capture) == 1;
+            bool begun;
+            try { begun = PhotoNative.Take(live, &capture) == 1; }
+            catch (EntryPointNotFoundException) { begun = false; }
             api.Logger.Notification($"{LogPrefix}VS_RTX_LIVE_SHOT: {(begun ? "taking the picture to " + shotFile : "the core did not take the picture")}.");
         }
     }

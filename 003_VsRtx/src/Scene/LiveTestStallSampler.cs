@@ -61,6 +61,7 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
     /// thread for the right thread to be watched.
     /// </summary>
     readonly uint gameThread = GetCurrentThreadId();
+    bool nativeWatch;
     readonly int ownProcess = Environment.ProcessId;
     /// <summary>
     /// Per-process processor total from the latest snapshot; previousCpu keeps the one before, so
@@ -126,6 +127,9 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
         // As a background thread it does not keep the process alive if Dispose is never called.
         watcher = new Thread(Watch) { IsBackground = true, Name = "vsrtx stall sampler", Priority = ThreadPriority.Highest };
         watcher.Start();
+        // The native core watches the same thread from its side; a core without the watch says nothing.
+        try { nativeWatch = LiveNative.StallWatchStart(gameThread, (float)thresholdMs) == 1; }
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
         api.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
             $"{LogPrefix}Stall sampler: on, the game thread {gameThread} sampled every 2 ms once it has been {thresholdMs:0} ms away from a frame"));
     }
@@ -349,5 +353,6 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
         api.Event.UnregisterRenderer(this, EnumRenderStage.Done);
         Marshal.FreeHGlobal(buffer);
         buffer = 0;
+        if (nativeWatch) LiveNative.StallWatchStop();
     }
 }

@@ -2,7 +2,6 @@
  * GL.cs. There is no GPU here: the calls keep the state a context would (names, bindings, switches,
  * texture storage), so that what is uploaded, cleared, copied or blitted reads back. Enum values
  * are OpenGL's own numbers, since callers cast some of them to int. */
-
 using TexParam = OpenTK.Graphics.OpenGL.GetTextureParameter;
 
 namespace OpenTK.Graphics.OpenGL;
@@ -18,11 +17,10 @@ public static partial class GL
     static readonly Dictionary<int, int> colorAttachments = new();
     static readonly HashSet<int> names = new();
     static readonly HashSet<EnableCap> enabled = new();
-    static readonly Dictionary<int, string> shaderSources = new(), infoLogs = new();
+    static readonly Dictionary<int, string> shaderSources = new();
     static int boundRenderbuffer, boundVertexArray;
     static bool depthMask = true;
     static float[] clearColor = new float[4];
-    static ErrorCode error = ErrorCode.NoError;
 
     static int Gen() { int name = nextName++; names.Add(name); return name; }
     static void Delete(int name) { names.Remove(name); images.Remove(name); colorAttachments.Remove(name); }
@@ -60,7 +58,8 @@ public static partial class GL
     public static void ClearColor(float red, float green, float blue, float alpha) => clearColor = [red, green, blue, alpha];
     public static void Flush() { }
 
-    public static ErrorCode GetError() { var last = error; error = ErrorCode.NoError; return last; }
+    /// <summary>No call fails in a context with no driver behind it.</summary>
+    public static ErrorCode GetError() => ErrorCode.NoError;
     public static bool GetBoolean(GetPName name) => name == GetPName.DepthWritemask ? depthMask : GetInteger(name) != 0;
     public static void GetInteger(GetPName name, int[] values) { if (name == GetPName.Viewport) (values[0], values[1], values[2], values[3]) = ViewportRect; else values[0] = GetInteger(name); }
     public static int GetInteger(GetPName name) => name switch
@@ -191,11 +190,11 @@ public static partial class GL
     public static void ShaderSource(int shader, string source) => shaderSources[shader] = source;
     public static void CompileShader(int shader) { }
     public static void GetShader(int shader, ShaderParameter name, out int value) => value = shaderSources.ContainsKey(shader) ? 1 : 0;
-    public static string GetShaderInfoLog(int shader) => infoLogs.GetValueOrDefault(shader, "");
+    public static string GetShaderInfoLog(int shader) => "";
     public static void AttachShader(int program, int shader) { }
     public static void LinkProgram(int program) { }
     public static void GetProgram(int program, GetProgramParameterName name, out int value) => value = names.Contains(program) ? 1 : 0;
-    public static string GetProgramInfoLog(int program) => infoLogs.GetValueOrDefault(program, "");
+    public static string GetProgramInfoLog(int program) => "";
     public static int GetUniformLocation(int program, string name) => -1;
     /// <summary>Reads a texture's RGBA8 texels, all or a region, into an array.</summary>
     public static void GetTextureImage(int texture, int level, PixelFormat format, PixelType type, int bufSize, byte[] pixels)

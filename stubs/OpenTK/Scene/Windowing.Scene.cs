@@ -39,13 +39,6 @@ namespace OpenTK.Windowing.GraphicsLibraryFramework
 
 namespace OpenTK.Mathematics
 {
-    public partial struct Matrix4
-    {
-        /// <summary>The element at a row and column.</summary>
-        public float this[int row, int column] => (row switch { 0 => Row0, 1 => Row1, 2 => Row2, _ => Row3 }) switch
-        { var r => column switch { 0 => r.X, 1 => r.Y, 2 => r.Z, _ => r.W } };
-    }
-
     /// <summary>A rectangle of integer corners.</summary>
     public partial struct Box2i(Vector2i min, Vector2i max)
     {
@@ -63,9 +56,14 @@ namespace OpenTK.Windowing.Desktop
     {
         /// <summary>Pixels: the same as the client size, with no scaling window system.</summary>
         public Vector2i FramebufferSize => ClientSize;
-        public Box2i ClientRectangle { get => new(Location, new(Location.X + ClientSize.X, Location.Y + ClientSize.Y)); set { Location = value.Min; Resized(value.Size); } }
         public bool Exists => !IsExiting;
-        public event Action<FramebufferResizeEventArgs> FramebufferResize;
+        Action<FramebufferResizeEventArgs> framebufferResize;
+        /// <summary>Raised with each resize, since the pixels follow the client size.</summary>
+        public event Action<FramebufferResizeEventArgs> FramebufferResize
+        {
+            add { if (framebufferResize is null) Resize += e => framebufferResize?.Invoke(new(e.Size)); framebufferResize += value; }
+            remove => framebufferResize -= value;
+        }
     }
 
     public partial struct VideoMode { public int Width, Height, RefreshRate; }

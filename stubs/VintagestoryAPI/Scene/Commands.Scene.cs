@@ -69,5 +69,5 @@ public enum EnumCommandStatus { Success, Error, UnknownCommand }
 public partial class BlockUpdate
 {
     public BlockPos Pos;
-    public int OldBlockId, NewBlockId;
+    public int NewBlockId;
 }

@@ -34,7 +34,7 @@ public partial class BakedBitmap : IBitmap
 }
 /// <summary>Which layer of a block position to read.</summary>
 public static partial class BlockLayersAccess { public const int Default = 0, Solid = 1, Fluid = 2, MostSolid = 3; }
-public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
+public enum EnumGetClimateMode { WorldGenValues, NowValues }
 /// <summary>The game's own assets folder.</summary>
 public partial class GameOrigin : PathOrigin
 {

@@ -12,8 +12,6 @@ public static partial class GlobalConstants
     /// <summary>The share of motion kept each physics step, in air and in water.</summary>
     public const float AirDragAlways = 0.98f, WaterDrag = 0.9f;
     public const float TooHotToTouchTemperature = 300;
-    /// <summary>Hours the game has run this session, counted by the server's clock.</summary>
-    public static double OverallSessionTotalHours;
 }
 
 public enum EnumWindowBorder { Resizable, Fixed, Hidden }
@@ -21,7 +19,7 @@ public enum EnumWindowBorder { Resizable, Fixed, Hidden }
 /// <summary>The game's version.</summary>
 public static partial class GameVersion
 {
-    public const string ShortGameVersion = "1.22.7", OverallVersion = "1.22";
+    public const string ShortGameVersion = "1.22.7";
 }
 
 public static partial class RuntimeEnv

@@ -71,12 +71,7 @@ namespace Vintagestory.API.Common.Entities
     }
 
     /// <summary>Why an entity went.</summary>
-    public partial class EntityDespawnData
-    {
-        public EnumDespawnReason Reason;
-    }
-
-    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+    public partial class EntityDespawnData { }
 
     public partial class Entity
     {
@@ -87,7 +82,7 @@ namespace Vintagestory.API.Common.Entities
         public IAnimationManager AnimManager;
         public Cuboidf CollisionBox, SelectionBox;
         public byte[] LightHsv;
-        public bool Swimming, FeetInLiquid, ShapeFresh;
+        public bool Swimming, FeetInLiquid, OnGround, ShapeFresh;
         public double SwimmingOffsetY;
         public Vec3d LocalEyePos = new();
         public ITreeAttribute WatchedAttributes = new TreeAttribute();
@@ -116,7 +111,6 @@ namespace Vintagestory.API.Common
     {
         public ItemSlot RightHandItemSlot, LeftHandItemSlot;
         public IMountable MountedOn;
-        public EntityControls Controls = new();
     }
 
     public partial class EntityPlayer : EntityAgent
@@ -127,7 +121,8 @@ namespace Vintagestory.API.Common
 
     public partial class EntityItem : Entity
     {
-        public ItemSlot Slot;
+        public ItemSlot Slot = new DummySlot();
+        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
     }
 
     /// <summary>What the controls ask an entity to do.</summary>

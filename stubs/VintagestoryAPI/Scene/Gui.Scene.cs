@@ -8,10 +8,10 @@ using Vintagestory.API.Config;
 
 namespace Vintagestory.API.Client;
 
-public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, CenterTop, CenterMiddle, CenterBottom, RightTop, RightMiddle, RightBottom }
+public enum EnumDialogArea { None, CenterMiddle, RightMiddle }
 public enum ElementSizing { Fixed, Percentual, FitToChildren }
-public enum EnumButtonStyle { None, Normal, Small }
-public enum EnumLinebreakBehavior { Default, None, AfterWord, AfterCharacter }
+public enum EnumButtonStyle { None, Normal }
+public enum EnumLinebreakBehavior { Default, AfterWord }
 public enum EnumDialogType { Dialog, HUD }
 
 public static partial class GuiStyle
@@ -145,8 +145,8 @@ public partial class GuiElementSwitch(Action<bool> onToggle, ElementBounds bound
 
 public partial class GuiElementDropDown
 {
+    /// <summary>Shows the entry without running the handler, as a dialog does on showing.</summary>
     public void SetSelectedIndex(int index) => SelectedIndex = index;
-    public void SetSelectedValue(params string[] values) => SelectedIndex = Math.Max(0, Array.IndexOf(Values, values.FirstOrDefault()));
 }
 
 /// <summary>A button that runs its handler when clicked.</summary>
@@ -225,7 +225,7 @@ public abstract partial class GuiDialog
     protected ICoreClientAPI capi;
     bool opened;
     public GuiComposer SingleComposer { get; set; }
-    protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; capi.Gui.LoadedGuis.Add(this); }
+    protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; capi.Gui?.LoadedGuis?.Add(this); }
     public abstract string ToggleKeyCombinationCode { get; }
     public virtual bool PrefersUngrabbedMouse => false;
     public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
@@ -234,7 +234,7 @@ public abstract partial class GuiDialog
     {
         if (opened) return false;
         opened = true;
-        capi.Gui.OpenedGuis.Add(this);
+        capi.Gui?.OpenedGuis?.Add(this);
         OnGuiOpened();
         return true;
     }
@@ -242,7 +242,7 @@ public abstract partial class GuiDialog
     {
         if (!opened) return false;
         opened = false;
-        capi.Gui.OpenedGuis.Remove(this);
+        capi.Gui?.OpenedGuis?.Remove(this);
         OnGuiClosed();
         return true;
     }

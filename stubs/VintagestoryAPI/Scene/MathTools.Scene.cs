@@ -5,7 +5,7 @@ namespace Vintagestory.API.MathTools;
 
 public static partial class GameMath
 {
-    public const float PI = MathF.PI, TWOPI = 2 * MathF.PI, PIHALF = MathF.PI / 2, DEG2RAD = MathF.PI / 180, RAD2DEG = 180 / MathF.PI;
+    public const float PI = MathF.PI, TWOPI = 2 * MathF.PI, PIHALF = MathF.PI / 2, DEG2RAD = MathF.PI / 180;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -132,17 +132,13 @@ public static partial class Mat4d
     }
 }
 
-public enum EnumDistribution { UNIFORM }
-
 /// <summary>A random value around avg, spread by var: uniform between avg - var and avg + var.</summary>
 public partial class NatFloat
 {
     public float avg, var;
-    public EnumDistribution dist;
-    public NatFloat(float averagevalue, float variance, EnumDistribution distribution) { avg = averagevalue; var = variance; dist = distribution; }
-    public static NatFloat createUniform(float averagevalue, float variance) => new(averagevalue, variance, EnumDistribution.UNIFORM);
+    public NatFloat(float averagevalue, float variance) { avg = averagevalue; var = variance; }
+    public static NatFloat createUniform(float averagevalue, float variance) => new(averagevalue, variance);
     public float nextFloat() => avg + var * (2 * Random.Shared.NextSingle() - 1);
-    public NatFloat Clone() => new(avg, var, dist);
 }
 
 /// <summary>A value that changes over a particle's life by a function of its age.</summary>

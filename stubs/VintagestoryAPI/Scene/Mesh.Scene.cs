@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 namespace Vintagestory.API.Client;
 
 public enum EnumDrawMode { Triangles, Lines, LineStrip }
-public enum EnumItemRenderTarget { Gui, HandFp, HandTp, HandTpOff, Ground }
+public enum EnumItemRenderTarget { Gui, HandTp, HandTpOff, Ground }
 public enum EnumFrameBuffer { Default, Primary, Transparent, Shadowmapnear, Shadowmapfar, GlowReflection }
 
 /// <summary>A custom per-vertex stream of a mesh, possibly interleaved or per instance.</summary>
@@ -26,13 +26,6 @@ public partial class CustomMeshDataPart<T>
         if (Values is null || Count + values.Length > Values.Length) Array.Resize(ref Values, Math.Max(Count + values.Length, (Values?.Length ?? 0) * 2));
         values.CopyTo(Values, Count);
         Count += values.Length;
-    }
-    public void SetInterleaveSizes(params int[] sizes)
-    {
-        InterleaveSizes = sizes;
-        InterleaveOffsets = new int[sizes.Length];
-        InterleaveStride = 0;
-        for (int i = 0; i < sizes.Length; i++) { InterleaveOffsets[i] = InterleaveStride; InterleaveStride += sizes[i] * 4; }
     }
     protected void CopyTo(CustomMeshDataPart<T> copy)
     {
@@ -228,7 +221,6 @@ public partial class LoadedTexture : IDisposable
 public partial class TextureAtlasPosition
 {
     public byte atlasNumber;
-    public float reflectiveMode;
 }
 
 /// <summary>Where the textures of a shape are in the atlases, by texture code.</summary>

@@ -26,16 +26,12 @@ namespace Vintagestory.API.Config
 namespace Vintagestory.API.Client
 {
     public enum EnumCameraMode { FirstPerson, ThirdPerson, Overhead }
-    public enum HotkeyType { GUIOrOtherControls, MovementControls, CharacterControls, HelpAndOverlays, DevTool, MouseModifiers, CreativeTool, CreativeOrSpectatorTool }
+    public enum HotkeyType { CharacterControls, DevTool }
     public enum EnumHighlightBlocksMode { Absolute }
     public enum EnumHighlightShape { Arbitrary }
 
-    /// <summary>Key codes, with the values of the window's keys.</summary>
-    public enum GlKeys
-    {
-        Unknown = 0, Space = 51, Escape = 131, Enter = 49, Tab = 52, PageUp = 112, PageDown = 113, KeypadEnter = 82,
-        F1 = 10, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-    }
+    /// <summary>Key codes, as KeyEvent.KeyCode and KeyCombination.KeyCode carry them.</summary>
+    public enum GlKeys { Unknown, Enter, KeypadEnter, Escape, Space, Tab, PageUp, PageDown, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
 
     /// <summary>A key with its modifiers.</summary>
     public partial class KeyCombination
@@ -111,11 +107,6 @@ namespace Vintagestory.API.Client
         void RenderMesh(MeshRef meshRef);
     }
 
-    public partial class CairoFont
-    {
-        public static CairoFont ButtonText() => new() { FontSize = GuiStyle.NormalFontSize };
-    }
-
     public partial class ElementBounds
     {
         public double fixedAlignmentOffsetX, fixedAlignmentOffsetY;
@@ -137,10 +128,10 @@ namespace Vintagestory.API.Client
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumMouseButton { Left, Middle, Right, Button4, Button5, None = 255 }
-    public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
-    public enum EnumChatType { Notification, OwnMessage, OthersMessage, CommandSuccess, CommandError }
-    public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
+    public enum EnumMouseButton { Left, Middle, Right }
+    public enum EnumAppSide { Server, Client, Universal }
+    public enum EnumChatType { Notification, OthersMessage, CommandSuccess, CommandError }
+    public enum EnumClientState { Offline, Connected, Playing }
     public enum EnumModSourceType { CS, DLL, ZIP, Folder }
     public enum EnumPrecipitationType { Auto, Rain, Snow, Hail }
 
@@ -324,7 +315,6 @@ namespace Vintagestory.API.MathTools
     {
         long state = seed;
         public int NextInt(int max) { state = state * 6364136223846793005L + 1442695040888963407L; return (int)((ulong)state >> 33) % max; }
-        public float NextFloat() => NextInt(1 << 24) / (float)(1 << 24);
     }
 
     public partial class EvolvingNatFloat
@@ -336,7 +326,7 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Server
 {
-    public enum EnumServerRunPhase { Start, Initialization, Configuration, LoadGamePre, GameReady, WorldReady, RunGame, Shutdown, Exit }
+    public enum EnumServerRunPhase { Start, WorldReady, RunGame, Shutdown }
 
     /// <summary>Who may run which commands.</summary>
     public static partial class Privilege
@@ -501,7 +491,6 @@ namespace Vintagestory.API.MathTools
     public partial class Cuboidf
     {
         public float XSize => X2 - X1;
-        public float YSize => Y2 - Y1;
         public float ZSize => Z2 - Z1;
     }
 

@@ -61,8 +61,6 @@ namespace Vintagestory.API.MathTools
         public BlockPos Copy() => new(X, Y, Z, dimension);
         public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
-        public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
-        public Vec3d ToVec3d() => new(X, Y, Z);
         /// <summary>The distance from the block's centre to a point.</summary>
         public double DistanceTo(Vec3d pos) => Math.Sqrt((X + 0.5 - pos.X) * (X + 0.5 - pos.X) + (Y + 0.5 - pos.Y) * (Y + 0.5 - pos.Y) + (Z + 0.5 - pos.Z) * (Z + 0.5 - pos.Z));
         public bool Equals(BlockPos other) => other is not null && X == other.X && Y == other.Y && Z == other.Z && dimension == other.dimension;
@@ -114,6 +112,5 @@ namespace Vintagestory.API.Common
             ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true,
         };
         public static T FromBytes<T>(byte[] data) => JsonSerializer.Deserialize<T>(data, Options);
-        public static T FromString<T>(string text) => JsonSerializer.Deserialize<T>(text, Options);
     }
 }

@@ -11,7 +11,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Other }
+    public enum EnumBlockMaterial { Air, Glass, Ice }
     public enum EnumRandomizeAxes { XYZ, XZ }
 
     /// <summary>A code with a domain, as "domain:path"; "game" when none is given.</summary>
@@ -51,12 +51,11 @@ namespace Vintagestory.API.Common
         public Dictionary<string, string> Variant = new();
         public CompositeShape Shape;
         public abstract EnumItemClass ItemClass { get; }
-        public string LastCodePart(int posFromRight = 0) { string[] parts = Code?.Path.Split('-') ?? [""]; return parts[Math.Max(0, parts.Length - 1 - posFromRight)]; }
         public string FirstCodePart(int posFromLeft = 0) { string[] parts = Code?.Path.Split('-') ?? [""]; return parts[Math.Min(posFromLeft, parts.Length - 1)]; }
+        public string LastCodePart(int posFromRight = 0) { string[] parts = Code?.Path.Split('-') ?? [""]; return parts[Math.Max(0, parts.Length - 1 - posFromRight)]; }
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack) => (float)(itemstack.Attributes.GetTreeAttribute("temperature")?.GetFloat("temperature", 20) ?? 20);
         /// <summary>The first behaviour, or this itself, that is a T.</summary>
         public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
-        public virtual string GetHeldItemName(ItemStack itemStack) => Code?.ToShortString();
     }
 
     public partial class Block : CollectibleObject
@@ -244,7 +243,6 @@ namespace Vintagestory.API.Datastructures
         public bool IsTrue(string key) => this[key].AsBool();
         public bool AsBool(bool defaultValue = false) => token is JsonValue v && v.TryGetValue(out bool b) ? b : defaultValue;
         public float AsFloat(float defaultValue = 0) => token is JsonValue v && v.TryGetValue(out double d) ? (float)d : defaultValue;
-        public int AsInt(int defaultValue = 0) => token is JsonValue v && v.TryGetValue(out int i) ? i : defaultValue;
         public string AsString(string defaultValue = null) => token is JsonValue v && v.TryGetValue(out string s) ? s : defaultValue;
         public T[] AsArray<T>(T[] defaultValue = null) => token is JsonArray ? AsObject<T[]>() : defaultValue;
         public T AsObject<T>(T defaultValue = default) => token is null ? defaultValue
@@ -261,8 +259,9 @@ namespace Vintagestory.API.MathTools
         public readonly int Index, HorizontalAngleIndex;
         public readonly string Code;
         public readonly Vec3i Normali;
-        /// <summary>The face's normal packed into vertex flags (bits 15 to 27).</summary>
-        public int NormalPackedFlags => (Normali.X + 1) << 15 | (Normali.Y + 1) << 19 | (Normali.Z + 1) << 23;
+        /// <summary>The face's normal packed into vertex flags: per axis a sign bit (13, 17, 21) and a magnitude of 7 above it.</summary>
+        public int NormalPackedFlags => Pack(Normali.X, 13) | Pack(Normali.Y, 17) | Pack(Normali.Z, 21);
+        static int Pack(int axis, int signBit) => axis == 0 ? 0 : (axis < 0 ? 1 << signBit : 0) | 7 << (signBit + 1);
         BlockFacing(int index, string code, int horizontalAngleIndex, Vec3i normal) { Index = index; Code = code; HorizontalAngleIndex = horizontalAngleIndex; Normali = normal; }
         public static readonly BlockFacing NORTH = new(0, "north", 1, new(0, 0, -1)), EAST = new(1, "east", 0, new(1, 0, 0)),
             SOUTH = new(2, "south", 3, new(0, 0, 1)), WEST = new(3, "west", 2, new(-1, 0, 0)), UP = new(4, "up", -1, new(0, 1, 0)), DOWN = new(5, "down", -1, new(0, -1, 0));

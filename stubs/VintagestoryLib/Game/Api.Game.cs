@@ -37,6 +37,7 @@ public class CoreApi : Facade
 {
     public ILogger Logger;
     public IModLoader ModLoader;
+    public IAssetManager Assets;
     public IChatCommandApi ChatCommands;
     public IWorldAccessor World;
     public GameEvents Event;
@@ -52,6 +53,7 @@ public class GameEvents : Facade
     /// <summary>The side's game time in milliseconds, which the listeners run on.</summary>
     internal Func<long> clock;
     internal Action<Action, string> enqueue;
+    internal ILogger logger;
     internal ClientEventManager renderers;
     readonly Dictionary<long, GameTickListener> listeners = new();
     readonly List<(string Phase, Action Handler)> runPhases = new();
@@ -104,13 +106,23 @@ public class GameEvents : Facade
         foreach (var (_, handler) in runPhases.Where(p => p.Phase == phase).ToArray()) handler();
     }
 
-    internal void TriggerLevelFinalize() { BlockTexturesLoaded?.Invoke(); LevelFinalize?.Invoke(); }
-    internal void TriggerLeaveWorld() => LeaveWorld?.Invoke();
-    internal void TriggerSaveGameLoaded() => SaveGameLoaded?.Invoke();
-    internal void TriggerKey(KeyEvent e, bool down) => (down ? KeyDown : KeyUp)?.Invoke(e);
-    internal void TriggerMouse(MouseEvent e, bool down) => (down ? MouseDown : MouseUp)?.Invoke(e);
-    internal void TriggerChat(int groupId, string message, EnumChatType type, string data) => ChatMessage?.Invoke(groupId, message, type, data);
-    internal void TriggerPlayer(IServerPlayer player, bool joined) => (joined ? PlayerNowPlaying : PlayerDisconnect)?.Invoke(player);
+    internal void TriggerLevelFinalize() { Each(BlockTexturesLoaded); Each(LevelFinalize); }
+    internal void TriggerLeaveWorld() => Each(LeaveWorld);
+    internal void TriggerSaveGameLoaded() => Each(SaveGameLoaded);
+    internal void TriggerKey(KeyEvent e, bool down) => Each(down ? KeyDown : KeyUp, e);
+    internal void TriggerMouse(MouseEvent e, bool down) => Each(down ? MouseDown : MouseUp, e);
+    internal void TriggerChat(int groupId, string message, EnumChatType type, string data) => Each(ChatMessage, groupId, message, type, data);
+    internal void TriggerPlayer(IServerPlayer player, bool joined) => Each(joined ? PlayerNowPlaying : PlayerDisconnect, player);
+
+    /// <summary>Each handler in turn; one that throws is logged, and the rest still run.</summary>
+    void Each(Delegate handlers, params object[] args)
+    {
+        foreach (Delegate handler in handlers?.GetInvocationList() ?? [])
+        {
+            try { handler.DynamicInvoke(args); }
+            catch (System.Reflection.TargetInvocationException e) { logger.Error("An event handler of {0} failed: {1}", handler.Method.DeclaringType?.Name, e.InnerException); }
+        }
+    }
 }
 
 /// <summary>The chat commands of one side, each a tree of sub commands with parsed arguments.</summary>
@@ -221,6 +233,112 @@ public class NetworkChannel : Facade
     }
 }
 
+/// <summary>The assets in the mods' assets folders and the game's, each a file at domain/path under one.</summary>
+public class GameAssets : Facade
+{
+    public List<IAssetOrigin> Origins = new();
+
+    /// <summary>The assets of the enabled mods, which come before the game's own.</summary>
+    public static IAssetManager For(IEnumerable<Mod> mods)
+    {
+        var assets = Create<IAssetManager, GameAssets>();
+        foreach (ModContainer mod in mods.OfType<ModContainer>())
+            if (mod.FolderPath != null && Directory.Exists(Path.Combine(mod.FolderPath, "assets")))
+                assets.Origins.Add(new PathOrigin(mod.Info.ModID, Path.Combine(mod.FolderPath, "assets")));
+        assets.Origins.Add(new GameOrigin(GamePaths.AssetsPath));
+        return (IAssetManager) (object) assets;
+    }
+
+    public IAsset TryGet(AssetLocation location, bool loadAsset = true)
+    {
+        foreach (IAssetOrigin origin in Origins)
+        {
+            string file = Path.Combine(origin.OriginPath, location.Domain, location.Path);
+            if (!File.Exists(file)) continue;
+            var asset = Create<IAsset, GameAsset>();
+            asset.Location = location;
+            asset.Data = loadAsset ? File.ReadAllBytes(file) : null;
+            return (IAsset) (object) asset;
+        }
+        return null;
+    }
+
+    public bool Exists(AssetLocation location) => TryGet(location, false) != null;
+}
+
+public class GameAsset : Facade
+{
+    public AssetLocation Location;
+    public byte[] Data;
+}
+
+/// <summary>The blocks of the loaded chunks, read by block id from the side's own chunk data.</summary>
+public class BlockAccessor : Facade
+{
+    internal Func<BlockPos, int> blockId;
+    internal GameWorld world;
+    public int MapSizeY, RegionSize = 512;
+
+    public static IBlockAccessor For(GameWorld world, int mapSizeY, Func<BlockPos, int> blockId)
+    {
+        var accessor = Create<IBlockAccessor, BlockAccessor>();
+        (accessor.world, accessor.MapSizeY, accessor.blockId) = (world, mapSizeY, blockId);
+        return (IBlockAccessor) (object) accessor;
+    }
+
+    public Block GetBlock(BlockPos pos) => world.GetBlock(pos.Y < 0 || pos.Y >= MapSizeY ? 0 : blockId(pos));
+    public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+
+    /// <summary>The height of the topmost block that is not air.</summary>
+    public int GetTerrainMapheightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
+
+    /// <summary>The generated world has one temperate climate everywhere.</summary>
+    public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => new()
+    {
+        Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, ForestDensity = 0.5f, ShrubDensity = 0.5f, Fertility = 0.5f
+    };
+
+    public int GetRainMapHeightAt(int posX, int posZ)
+    {
+        for (int y = MapSizeY - 1; y > 0; y--)
+            if (blockId(new BlockPos(posX, y, posZ, 0)) != 0) return y;
+        return 0;
+    }
+}
+
+/// <summary>The world's clock: it starts at noon and runs with the side's game time; the sun rises in the east at 6 and sets in the west at 18.</summary>
+public class Calendar : Facade
+{
+    internal GameEvents events;
+    double addedHours = 12;
+    public float HoursPerDay = 24, SpeedOfTime = 60;
+    public double TotalHours => addedHours + events.Now / 1000.0 * SpeedOfTime / 3600;
+    public double TotalDays => TotalHours / HoursPerDay;
+    public float HourOfDay => (float) (TotalHours % HoursPerDay);
+    public float DayLightStrength => Math.Max(0, (float) Math.Sin((HourOfDay - 6) / 12 * Math.PI));
+    public Vec3f SunPositionNormalized => GetSunPosition(null, TotalDays);
+    public void Add(float hours) => addedHours += hours;
+    public Vec3f GetSunPosition(Vec3d pos, double totalDays)
+    {
+        double angle = (totalDays * HoursPerDay % HoursPerDay - 6) / 12 * Math.PI;
+        return new Vec3f((float) Math.Cos(angle), (float) Math.Sin(angle), 0);
+    }
+    public Vec3f GetMoonPosition(Vec3d pos, double totalDays)
+    {
+        Vec3f sun = GetSunPosition(pos, totalDays);
+        return new Vec3f(-sun.X, -sun.Y, 0);
+    }
+}
+
+/// <summary>The client's ambient: the stand-in world's clear weather, full scene light and no fog.</summary>
+public class Ambient : Facade
+{
+    public AmbientModifier Base = new();
+    public IDictionary<string, AmbientModifier> CurrentModifiers = new Dictionary<string, AmbientModifier>();
+    public float BlendedSceneBrightness = 1, BlendedFogBrightness = 1, BlendedFogDensity, BlendedFogMin;
+    public Vec4f BlendedFogColor = new(1, 1, 1, 1);
+}
+
 /// <summary>The world one side sees.</summary>
 public class GameWorld : Facade
 {
@@ -230,12 +348,28 @@ public class GameWorld : Facade
     public GamePlayer Player;
     public IPlayer[] AllOnlinePlayers => Player == null ? [] : [(IPlayer) (object) Player];
     public IDictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
-    public IList<Block> Blocks = new List<Block>();
+    /// <summary>Air and the rock the world is generated from, by their ids in the chunks.</summary>
+    public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
+    public IBlockAccessor BlockAccessor;
+    public IGameCalendar Calendar;
     public IList<Item> Items = new List<Item>();
+    public IBlockAccessor GetLockFreeBlockAccessor() => BlockAccessor;
     public IList<CollectibleObject> Collectibles = new List<CollectibleObject>();
     public long ElapsedMilliseconds => ((CoreApi) Api).Event.Now;
     public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? (IPlayer) (object) Player : null;
     public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => ((CoreApi) Api).Event.RegisterCallback(onDelayedCallback, millisecondDelay);
+    /// <summary>The generated world has no colour maps, so a colour stays as it is.</summary>
+    public int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int rgba, int posX, int posY, int posZ, bool flipRb = true) => rgba;
+
+    internal static IGameCalendar CalendarFor(GameEvents events)
+    {
+        var calendar = Create<IGameCalendar, Calendar>();
+        calendar.events = events;
+        return (IGameCalendar) (object) calendar;
+    }
+
+    public Block GetBlock(int blockId) => Blocks.FirstOrDefault(b => b.Id == blockId);
+    public Block GetBlock(AssetLocation blockCode) => Blocks.FirstOrDefault(b => b.Code.Equals(blockCode));
     public Entity GetEntityById(long entityId) => LoadedEntities.TryGetValue(entityId, out Entity entity) ? entity : null;
 }
 
@@ -247,6 +381,7 @@ public class GamePlayer : Facade
     public IWorldPlayerData WorldData;
     public BlockSelection CurrentBlockSelection;
     public float CameraPitch, CameraYaw;
+    public EnumCameraMode CameraMode;
     internal Action<int, string, EnumChatType, string> toChat;
 
     public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => toChat(groupId, message, chatType, data);

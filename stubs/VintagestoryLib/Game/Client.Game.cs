@@ -13,6 +13,7 @@ using OpenTK.Windowing.Common;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.Client.NoObf;
 using Vintagestory.Common;
@@ -98,6 +99,9 @@ namespace Vintagestory.Client
         public IGuiAPI Gui;
         public IClientNetworkAPI Network;
         public IRenderAPI Render;
+        public ITextureAtlasAPI BlockTextureAtlas, ItemTextureAtlas, EntityTextureAtlas;
+        public IAmbientManager Ambient = (IAmbientManager) (object) Create<IAmbientManager, Ambient>();
+        public ITesselatorManager TesselatorManager = (ITesselatorManager) (object) Create<ITesselatorManager, Tesselators>();
         public bool IsGamePaused, OpenedToLan, HideGuis;
 
         public EnumAppSide Side => EnumAppSide.Client;
@@ -127,7 +131,9 @@ namespace Vintagestory.Client
             api.Logger = logger;
             api.ModLoader = mods;
             api.ChatCommands = Create<IChatCommandApi, ChatCommandApi>() as IChatCommandApi;
+            api.Assets = GameAssets.For(mods.Mods);
             api.Event = Create<IClientEventAPI, GameEvents>();
+            api.Event.logger = logger;
             api.Event.enqueue = game != null ? game.EnqueueMainThreadTask : (action, code) => ScreenManager.EnqueueMainThreadTask(action);
             // In a world, the listeners run in the game's own tick; at the menu, in the screen manager's.
             api.Event.renderers = game?.eventManager ?? new ClientEventManager();
@@ -138,6 +144,9 @@ namespace Vintagestory.Client
             }
             else api.Event.clock = () => screens.menuMilliseconds;
             api.Render = new RenderAPIBase(screens.GamePlatform);
+            api.BlockTextureAtlas = TextureAtlas.For(capi);
+            api.ItemTextureAtlas = TextureAtlas.For(capi);
+            api.EntityTextureAtlas = TextureAtlas.For(capi);
             var input = Create<IInputAPI, GameInput>();
             input.platform = screens.GamePlatform;
             api.Input = (IInputAPI) (object) input;
@@ -147,6 +156,7 @@ namespace Vintagestory.Client
             api.Settings = (ISettings) (object) GameSettings.Shared;
             var world = Create<IClientWorldAccessor, GameWorld>();
             world.Api = capi;
+            world.Calendar = GameWorld.CalendarFor(api.Event);
             api.World = (IWorldAccessor) (object) world;
             return api;
         }
@@ -263,6 +273,7 @@ namespace Vintagestory.Client
         internal ServerMain server;
         ILogger logger;
         ModLoader clientMods;
+        Dictionary<string, HotKey> menuHotKeys;
         int framesOwed;
         internal long menuMilliseconds;
 
@@ -343,6 +354,7 @@ namespace Vintagestory.Client
         public void StartWorld()
         {
             if (runningGame != null) return;
+            menuHotKeys = new(hotkeyManager.HotKeys);
             server = new ServerMain();
             server.StartIntegrated(verifiedMods);
             DoGameInitStage1();
@@ -358,6 +370,11 @@ namespace Vintagestory.Client
             GamePlayer player = server.Join(capi, game);
             ((GameWorld) (object) capi.World).Player = player;
             game.player = new ClientPlayer { Entity = player.Entity };
+            // In a world the client is the world mods are handed, serving the rest from the game's.
+            var world = (GameWorld) (object) capi.World;
+            world.BlockAccessor = BlockAccessor.For(world, server.MapChunksY * ClientChunk.Size, game.WorldMap.GetBlockId);
+            game.World = (IClientWorldAccessor) capi.World;
+            capi.World = game;
             var escape = new GuiDialogEscapeMenu((ICoreClientAPI) (object) capi, LeaveWorld);
             hotkeyManager.HotKeys["escapemenudialog"] = new HotKey
             {
@@ -369,7 +386,7 @@ namespace Vintagestory.Client
             StartSeparateThreads(game);
             game.HandlePacket(new Packet_Server { Id = Packet_ServerIdEnum.LevelFinalize });
             server.NowPlaying();
-            logger.Notification("Entered the world {0}", ((GameWorld) (object) capi.World).SavegameIdentifier);
+            logger.Notification("Entered the world {0}", game.SavegameIdentifier);
         }
 
         /// <summary>The client systems that tick on their own threads, until the game is disposed.</summary>
@@ -396,7 +413,9 @@ namespace Vintagestory.Client
             game.disposed = true;
             server.Stop();
             server = null;
+            // The world's hot keys go with it; the menu's come back.
             hotkeyManager.HotKeys.Clear();
+            foreach (var (code, hotkey) in menuHotKeys) hotkeyManager.HotKeys[code] = hotkey;
             runningGame = null;
             logger.Notification("Left the world");
             initMainMenu();
@@ -409,7 +428,7 @@ namespace Vintagestory.Client
         {
             ClientApi capi = Current;
             if (line.StartsWith('.'))
-                capi.ChatCommands.ExecuteUnparsed(line, new TextCommandCallingArgs { Caller = new Caller { Player = ((GameWorld) (object) capi.World).Player as IPlayer } },
+                capi.ChatCommands.ExecuteUnparsed(line, new TextCommandCallingArgs { Caller = new Caller { Player = (capi.World as IClientWorldAccessor)?.Player } },
                     result => capi.ShowChatMessage(result.StatusMessage));
             else if (server != null) server.Chat(line);
             else capi.ShowChatMessage("Only client commands (.) work outside a world.");
@@ -538,5 +557,90 @@ namespace Vintagestory.Client
                 default: return "Cannot click " + element.GetType().Name;
             }
         }
+    }
+}
+
+namespace Vintagestory.Client
+{
+    /// <summary>The blocks' default meshes: the stand-in's blocks have no shapes, so they are empty.</summary>
+    public class Tesselators : Facade
+    {
+        public MeshData GetDefaultBlockMesh(Block block) => new();
+    }
+
+    /// <summary>A texture atlas of one page: textures go left to right in rows, and the page's pixels are uploaded after each.</summary>
+    public class TextureAtlas : Facade
+    {
+        const int Edge = 1024;
+        internal IAssetManager assets;
+        readonly int[] pixels = new int[Edge * Edge];
+        readonly List<TextureAtlasPosition> positions = new();
+        readonly Dictionary<AssetLocation, int> byLocation = new();
+        int x, y, rowHeight;
+        public Size2i Size = new(Edge, Edge);
+        public List<LoadedTexture> AtlasTextures = new();
+        public TextureAtlasPosition UnknownTexturePosition;
+        public float SubPixelPaddingX, SubPixelPaddingY;
+        public TextureAtlasPosition[] Positions => [.. positions];
+        public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.TryGetValue(textureLocation, out int id) ? positions[id] : null;
+
+        /// <summary>An atlas whose first texture, the one shown for what is missing, is magenta.</summary>
+        internal static ITextureAtlasAPI For(ICoreClientAPI capi)
+        {
+            var atlas = Create<ITextureAtlasAPI, TextureAtlas>();
+            atlas.assets = capi.Assets;
+            atlas.AtlasTextures.Add(new LoadedTexture(capi, OpenTK.Graphics.OpenGL.GL.GenTexture(), Edge, Edge));
+            atlas.InsertTexture(new BitmapRef { Width = 2, Height = 2, Pixels = [unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF)] },
+                out _, out atlas.UnknownTexturePosition);
+            return (ITextureAtlasAPI) (object) atlas;
+        }
+
+        public bool InsertTexture(IBitmap bmp, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0)
+        {
+            if (x + bmp.Width > Edge) (x, y, rowHeight) = (0, y + rowHeight, 0);
+            if (bmp.Width > Edge || y + bmp.Height > Edge)
+            {
+                (textureSubId, texPos) = (0, UnknownTexturePosition);
+                return false;
+            }
+            for (int row = 0; row < bmp.Height; row++) Array.Copy(bmp.Pixels, row * bmp.Width, pixels, (y + row) * Edge + x, bmp.Width);
+            texPos = new TextureAtlasPosition
+            {
+                atlasTextureId = AtlasTextures[0].TextureId, x1 = (float) x / Edge, y1 = (float) y / Edge, x2 = (float) (x + bmp.Width) / Edge, y2 = (float) (y + bmp.Height) / Edge
+            };
+            (x, rowHeight) = (x + bmp.Width, Math.Max(rowHeight, bmp.Height));
+            OpenTK.Graphics.OpenGL.GL.BindTexture(OpenTK.Graphics.OpenGL.TextureTarget.Texture2D, AtlasTextures[0].TextureId);
+            OpenTK.Graphics.OpenGL.GL.TexSubImage2D(OpenTK.Graphics.OpenGL.TextureTarget.Texture2D, 0, 0, 0, Edge, Edge, pixels);
+            textureSubId = positions.Count;
+            positions.Add(texPos);
+            return true;
+        }
+
+        /// <summary>A texture by its location: the one placed before, or the asset's picture (or what onCreate makes) placed now.</summary>
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, CreateTextureDelegate onCreate = null, float alphaTest = 0)
+        {
+            if (byLocation.TryGetValue(path, out textureSubId))
+            {
+                texPos = positions[textureSubId];
+                return true;
+            }
+            IBitmap bmp = onCreate?.Invoke() ?? Decode(assets.TryGet(new AssetLocation(path.Domain, path.Path.EndsWith(".png") ? path.Path : "textures/" + path.Path + ".png"))?.Data);
+            if (bmp == null || !InsertTexture(bmp, out textureSubId, out texPos, alphaTest))
+            {
+                (textureSubId, texPos) = (0, UnknownTexturePosition);
+                return false;
+            }
+            byLocation[path] = textureSubId;
+            return true;
+        }
+
+        static BitmapRef Decode(byte[] png)
+        {
+            using SkiaSharp.SKBitmap decoded = png == null ? null : SkiaSharp.SKBitmap.Decode(png);
+            return decoded == null ? null : new BitmapRef { Width = decoded.Width, Height = decoded.Height, Pixels = [.. decoded.Pixels.Select(c => (int) (uint) c)] };
+        }
+
+        /// <summary>The stand-in's blocks carry no textures of their own.</summary>
+        public TextureAtlasPosition GetPosition(Block block, string textureName, bool returnNullWhenMissing = false) => returnNullWhenMissing ? null : UnknownTexturePosition;
     }
 }

@@ -21,24 +21,29 @@ public class ServerApi : CoreApi
     public EnumAppSide Side => EnumAppSide.Server;
 }
 
-/// <summary>The world's size, the save's data and chunk loading, for the server's mods.</summary>
+/// <summary>The world's size, its save and chunk loading, for the server's mods.</summary>
 public class WorldManager : Facade
 {
     internal ServerMain server;
-    readonly Dictionary<string, byte[]> data = new();
+    public object SaveGame = Create<ISaveGame, SaveGame>();
     public int MapSizeY => server.MapChunksY * ClientChunk.Size;
     public int RegionSize => 512;
-    public ISaveGame SaveGame => (ISaveGame) (object) this;
-    public void StoreData(string name, byte[] value) => data[name] = value;
-    public byte[] GetData(string name) => data.GetValueOrDefault(name);
     public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => server.supply.RequestColumn(chunkX, chunkZ);
     public void BroadcastChunk(int chunkX, int chunkY, int chunkZ, bool onlyIfInRange = true) => server.SendChunk(chunkX, chunkY, chunkZ);
 }
 
+/// <summary>The save's data by name, kept while the world runs.</summary>
+public class SaveGame : Facade
+{
+    readonly Dictionary<string, byte[]> data = new();
+    public void StoreData(string name, byte[] value) => data[name] = value;
+    public byte[] GetData(string name) => data.GetValueOrDefault(name);
+}
+
 public partial class ServerMain
 {
-    /// <summary>The columns around the spawn, in chunks each way.</summary>
-    const int SpawnRadius = 1;
+    /// <summary>The spawn's column, in the middle of the map, and the columns around it, in chunks each way.</summary>
+    const int SpawnChunk = 512, SpawnRadius = 1;
     internal ServerApi api;
     internal ServerSystemSupplyChunks supply;
     ModLoader mods;
@@ -55,11 +60,15 @@ public partial class ServerMain
         api.Logger = logger;
         api.ModLoader = (IModLoader) (object) (mods = ModLoader.For(EnumAppSide.Server, verifiedMods));
         api.ChatCommands = (IChatCommandApi) (object) Facade.Create<IChatCommandApi, ChatCommandApi>();
+        api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
+        api.Event.logger = logger;
         api.Event.enqueue = (action, code) => EnqueueMainThreadTask(action);
         api.Event.clock = () => elapsedMilliseconds;
         var world = Facade.Create<IServerWorldAccessor, GameWorld>();
         world.Api = (ICoreAPI) (object) api;
+        world.Calendar = GameWorld.CalendarFor(api.Event);
+        world.BlockAccessor = BlockAccessor.For(world, MapChunksY * ClientChunk.Size, BlockId);
         api.World = (IWorldAccessor) (object) world;
         var manager = Facade.Create<IWorldManagerAPI, WorldManager>();
         manager.server = this;
@@ -70,7 +79,7 @@ public partial class ServerMain
         mods.Start((ICoreServerAPI) (object) api);
         supply = new ServerSystemSupplyChunks(this);
         for (int x = -SpawnRadius; x <= SpawnRadius; x++)
-            for (int z = -SpawnRadius; z <= SpawnRadius; z++) supply.RequestColumn(x + 512, z + 512);
+            for (int z = -SpawnRadius; z <= SpawnRadius; z++) supply.RequestColumn(x + SpawnChunk, z + SpawnChunk);
         supply.StartChunkThread();
         var waited = System.Diagnostics.Stopwatch.StartNew();
         while (LoadedColumns.Count < (2 * SpawnRadius + 1) * (2 * SpawnRadius + 1) && waited.ElapsedMilliseconds < 10000)
@@ -89,7 +98,7 @@ public partial class ServerMain
         client = game;
         // The player stands on the generated ground, in the middle of the spawn column.
         var entity = new API.Common.EntityPlayer();
-        entity.Pos.X = entity.Pos.Z = 512 * ClientChunk.Size + ClientChunk.Size / 2;
+        entity.Pos.X = entity.Pos.Z = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
         entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size + 1;
         var data = Facade.Create<IWorldPlayerData, PlayerData>();
         player = Facade.Create<IServerPlayer, GamePlayer>();
@@ -120,6 +129,14 @@ public partial class ServerMain
     {
         if (LoadedColumns.GetValueOrDefault((x, z))?.Chunks is { } chunks && y < chunks.Length)
             client.HandlePacket(new Packet_Server { Id = Packet_ServerIdEnum.Chunk, Chunk = new Packet_ServerChunk { X = x, Y = y, Z = z, Blocks = chunks[y] } });
+    }
+
+    /// <summary>The block id at a position in the loaded columns, air outside them.</summary>
+    int BlockId(API.MathTools.BlockPos pos)
+    {
+        const int size = ClientChunk.Size;
+        return LoadedColumns.GetValueOrDefault((pos.X / size, pos.Z / size))?.Chunks is { } chunks && pos.Y / size < chunks.Length
+            ? chunks[pos.Y / size][((pos.Y % size) * size + pos.Z % size) * size + pos.X % size] : 0;
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
