@@ -144,8 +144,10 @@ internal static class RtxScreenSites
     {
         if (RtxSettingsTab.OwnsGraphics?.Invoke() != true || RtxSettingsTab.AddGraphicsElements is not { } add) return false;
         var composer = dialog.ComposerHeader("gamesettings-graphics", "graphics");
-        // The game's own view distance slider carries no alarm either.
-        add(composer, () => ComposeGraphics(dialog), null);
+        // The game's own view distance slider carries no alarm either. Composed again, the page is
+        // the game's own once path tracing is off, through its private graphics page handler.
+        add(composer, () => typeof(GuiCompositeSettings).GetMethod("OnGraphicsOptions",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(dialog, [true]), null);
         Show(dialog, composer);
         RtxSettingsTab.GraphicsComposed?.Invoke(composer);
         return true;

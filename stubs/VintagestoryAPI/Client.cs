@@ -23,11 +23,7 @@ namespace Vintagestory.API.Client
         public byte[] TextureIndices = [];
 
         /// <summary>A copy that owns its arrays, so the tesselator may reuse this one.</summary>
-        public MeshData CloneUsingRecycler() => new()
-        {
-            xyz = (float[]) xyz.Clone(), VerticesCount = VerticesCount, IndicesCount = IndicesCount,
-            TextureIds = TextureIds, TextureIndices = (byte[]) TextureIndices.Clone()
-        };
+        public MeshData CloneUsingRecycler() => Clone();
     }
 
     /// <summary>A mesh uploaded to the GPU, as the platform hands it out.</summary>

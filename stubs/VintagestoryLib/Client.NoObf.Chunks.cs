@@ -125,7 +125,13 @@ public partial class ChunkTesselator
     static MeshData[][][] NewMeshes(List<float> quads)
     {
         MeshData[][] passes = [.. Enum.GetValues<EnumChunkRenderPass>().Select(_ => Enumerable.Range(0, Lods).Select(_ => new MeshData()).ToArray())];
-        passes[(int) EnumChunkRenderPass.Opaque][0] = new MeshData { xyz = quads.ToArray(), VerticesCount = quads.Count / 3, IndicesCount = quads.Count / 12 * 6 };
+        // Each quad as two triangles, with texture coordinates and flags (no normal) as the game's meshes have them.
+        var top = passes[(int) EnumChunkRenderPass.Opaque][0];
+        for (int q = 0; q < quads.Count; q += 12)
+        {
+            for (int v = 0; v < 4; v++) top.AddVertexWithFlagsSkipColor(quads[q + v * 3], quads[q + v * 3 + 1], quads[q + v * 3 + 2], 0, 0, 0);
+            foreach (int i in (int[]) [0, 1, 2, 0, 2, 3]) top.AddIndex(top.VerticesCount - 4 + i);
+        }
         return [passes];
     }
 

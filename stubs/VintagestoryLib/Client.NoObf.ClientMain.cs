@@ -33,13 +33,13 @@ public partial class ClientMain
     public readonly List<object> SentPackets = new();
     public readonly FrustumCuller frustumCuller = new();
     public ClientPlatformAbstract Platform;
-    public ChunkRenderer chunkRenderer;
+    internal ChunkRenderer chunkRenderer;
     public ILogger Logger = new ConsoleLogger();
     public ItemSlot ActiveSlot = new();
     public Vec3d CameraPos = new();
     public bool ShouldTesselateTerrain = true, extendedDebugInfo, disposed;
     public long ElapsedMilliseconds;
-    internal double MouseDeltaX, MouseDeltaY, mouseYaw, mousePitch, DropShadowIntensity = 1;
+    public double MouseDeltaX, MouseDeltaY, mouseYaw, mousePitch, DropShadowIntensity = 1;
 
     internal readonly object dirtyChunksLock = new(), dirtyChunksPriorityLock = new(), mainThreadTasksLock = new();
     internal Queue<long> dirtyChunks = new(), dirtyChunksPriority = new();
@@ -191,7 +191,7 @@ public partial class ConsoleLogger : ILogger
 
     public void Log(string level, string format, params object[] args)
     {
-        if (Verbose || level != "Debug") Console.WriteLine($"[{level}] " + string.Format(format, args));
+        if (Verbose || level != "Debug") Console.WriteLine($"[{level}] " + (args.Length == 0 ? format : string.Format(format, args)));
     }
 }
 
@@ -277,9 +277,12 @@ public partial class FrustumCuller
         => Math.Sqrt(x * x + y * y + z * z) - radius <= ClientSettings.ViewDistance;
 }
 
-/// <summary>The debug overlay with its frame time graph.</summary>
-public partial class HudDebugScreen(ClientMain game)
+/// <summary>The debug overlay with its frame time graph: a HUD the world loads, drawn at the ortho stage.</summary>
+public partial class HudDebugScreen(ClientMain game) : GuiDialog((ICoreClientAPI) (object) game.api)
 {
+    public override string ToggleKeyCombinationCode => "fpsgraph";
+    public override EnumDialogType DialogType => EnumDialogType.HUD;
+
     internal bool displayFullDebugInfo, displayOnlyFpsDebugInfo;
     internal readonly Queue<float> frameTimes = new();
     public int GraphPoints;
@@ -315,7 +318,7 @@ public partial class SystemRenderer(Action<float> render, double order) : IRende
 /// <summary>The client's engine-side events: renderers by stage, chunk events, shader reloads.</summary>
 public partial class ClientEventManager : EventManager
 {
-    readonly List<RenderHandler>[] renderersByStage = Enum.GetValues<EnumRenderStage>().Select(_ => new List<RenderHandler>()).ToArray();
+    public readonly List<RenderHandler>[] renderersByStage = Enum.GetValues<EnumRenderStage>().Select(_ => new List<RenderHandler>()).ToArray();
     public bool profileRenderers;
 
     public event Func<bool> ReloadShader;

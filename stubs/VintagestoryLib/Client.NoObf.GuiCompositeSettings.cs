@@ -56,6 +56,8 @@ public partial class GuiCompositeSettings
         GuiComposer composer = new GuiComposer(dialogKey);
         CairoFont font = this.font;
         ElementBounds bgBounds = ElementBounds.Fixed(0, 0, 900, 600);
+        // The page's rows are placed in, and fitted to, the dialog's background.
+        composer.Bounds = bgBounds;
         updateButtonBounds();
         if (handler.IsIngame)
         {

@@ -58,7 +58,7 @@ public partial class ScreenManager
     public ClientProgramArgs args;
     internal ICoreClientAPI api;
     internal List<ModContainer> verifiedMods = new();
-    public GuiScreen CurrentScreen, mainScreen;
+    internal GuiScreen CurrentScreen, mainScreen;
     public ClientMain runningGame;
 
     public ScreenManager(ClientPlatformAbstract platform, ClientProgramArgs args)

@@ -88,6 +88,7 @@ typedef struct {
     int tilesAcross, floatsPerTile, bolts; float riftCounter, riftClose, sea[4];
     PhotoStatus photo; char photoBase[480];
     int cloudMessages, reloadAsked; char cloudMessage[1024], dumpTo[512];
+    int cloudKind, cloudSwitches; float cloudHigh, cloudMid, cloudCover, cloudSwitch[32];
 } Live;
 typedef struct { MenuDesc desc; MenuStatus status; MenuFrame frame; Gui gui; uint64_t raised; } Menu;
 
@@ -1010,6 +1011,18 @@ int vsrtx_live_clouds_dump(void *live, const char *folder)
     if (!folder || !*folder) return 0;
     LOCK;
     snprintf(((Live *)live)->dumpTo, sizeof ((Live *)live)->dumpTo, "%s", folder);
+    UNLOCK;
+    return 1;
+}
+
+/* The debug command's overrides, kept as sent (the whole set each time). */
+int vsrtx_live_clouds_debug(void *live, int kind, float high, float mid, float cover, const float *switches, int count)
+{
+    Live *l = live;
+    if (count < 0 || count > 32) return 0;
+    LOCK;
+    l->cloudKind = kind; l->cloudHigh = high; l->cloudMid = mid; l->cloudCover = cover; l->cloudSwitches = count;
+    if (count) memcpy(l->cloudSwitch, switches, count * sizeof *switches);
     UNLOCK;
     return 1;
 }

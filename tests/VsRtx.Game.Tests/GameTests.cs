@@ -24,13 +24,15 @@ public class GameTests
         return (process.ExitCode, output.Result);
     }
 
-    /// <summary>A world starts with the mods' systems on both sides, a server command answers in the chat, and quit leaves cleanly.</summary>
+    /// <summary>With the add-on disabled in the settings, a world starts, a server command answers in the chat, and quit leaves cleanly.</summary>
     [Fact]
     public void ServerCommandAnswersInChatAndQuitLeavesCleanly()
     {
         string data = Directory.CreateTempSubdirectory("game-").FullName;
+        File.WriteAllText(Path.Combine(data, "clientsettings.json"), """{ "disabledMods": ["vspt"] }""");
         var (exit, output) = Run(data, "world\n/nosuchcommand\nframes 3\nquit\n");
         Assert.Equal(0, exit);
+        Assert.Contains("Mod vspt 0.1.0 (vspt), disabled", output);
         Assert.Contains("[Chat] No such command: nosuchcommand", output);
         Assert.Contains("Left the world", output);
         Assert.True(File.Exists(Path.Combine(data, "Logs", "server-main.log")));

@@ -22,4 +22,8 @@ internal static class CloudsNative
     /// <summary>Asks for the next frame's cloud maps to be written into a new folder (UTF-8 path); above 0 = asked.</summary>
     [DllImport(Library, EntryPoint = "vsrtx_live_clouds_dump", CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int Dump(nint live, byte* utf8Path);
+
+    /// <summary>Hands the debug command's overrides over as one set (kind, high, mid, cover, the switches; NaN = the environment's); above 0 = taken.</summary>
+    [DllImport(Library, EntryPoint = "vsrtx_live_clouds_debug", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe int SetDebug(nint live, int kind, float high, float mid, float cover, float* switches, int count);
 }

@@ -47,7 +47,7 @@ internal interface IPoseSource
 /// What the engine's draw recorder (VsRtx.Engine.IRtxDrawRecorder) is told, with the same names and
 /// parameter types, so <see cref="RecorderSink"/> can forward to it.
 /// </summary>
-internal interface IDrawTarget
+public interface IDrawTarget
 {
     void Renderer(IRenderer renderer, string profilingName, EnumRenderStage stage);
     void Use(ShaderProgramBase program);

@@ -20,7 +20,7 @@ public sealed record UpdatePlan(IReadOnlyList<(string Id, string Installed, stri
     public static string LauncherFooter => Tr.Get("The game will close and update. Then start it again from your launcher.");
 
     /// <summary>One line for each update, for the log and the dialog.</summary>
-    public IEnumerable<string> Lines => Updates.Select(u => Tr.Format("{0} {1} is out; you have {2}.", NameOf(u.Id), u.Newest, u.Installed));
+    public IEnumerable<string> Lines => Updates.Select(u => Tr.Format("{0} {1} is out; you have {2}", NameOf(u.Id), u.Newest, u.Installed));
 
     /// <summary>The Mod DB's call, relative to its address, for the newest releases of the mods for a game version.</summary>
     public static string Query(string gameVersion, IReadOnlyList<string> mods) =>

@@ -72,12 +72,14 @@ public static partial class GL
         GetPName.MajorVersion => 4,
         GetPName.MinorVersion => 6,
         GetPName.Samples => 1,
+        GetPName.NumExtensions => 1,
         _ => 0,
     };
     /// <summary>Names the context: a plain one with no driver behind it.</summary>
     public static string GetString(StringName name) => name switch { StringName.Vendor => "stand-in", StringName.Renderer => "no GPU", _ => "4.6" };
-    /// <summary>No extension is offered: there is no driver behind this context.</summary>
-    public static string GetString(StringNameIndexed name, int index) => "";
+    /// <summary>The one extension offered is the memory sharing that <see cref="Ext"/> stands in for.</summary>
+    public static string GetString(StringNameIndexed name, int index)
+        => index == 0 ? (OperatingSystem.IsWindows() ? "GL_EXT_memory_object_win32" : "GL_EXT_memory_object_fd") : "";
 
     public static void TexStorage2D(TextureTarget2d target, int levels, SizedInternalFormat format, int width, int height)
         => images[BoundTexture] = new Image { Width = width, Height = height, Texels = new byte[width * height * 4] };

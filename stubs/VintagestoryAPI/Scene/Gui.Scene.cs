@@ -248,6 +248,12 @@ public abstract partial class GuiDialog
     }
     public virtual void OnGuiOpened() { }
     public virtual void OnGuiClosed() { }
+    /// <summary>Closes the dialog and drops it from the GUI manager for good.</summary>
+    public virtual void Dispose()
+    {
+        TryClose();
+        capi.Gui?.LoadedGuis?.Remove(this);
+    }
 }
 
 /// <summary>Measures and draws text lines on a Cairo context.</summary>

@@ -352,6 +352,9 @@ public class GameWorld : Facade
     public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
     public IBlockAccessor BlockAccessor;
     public IGameCalendar Calendar;
+    /// <summary>Brightness by light level, 0 to 31, rising evenly; the sky is at full brightness.</summary>
+    public float[] SunLightLevels = [.. Enumerable.Range(0, 32).Select(level => level / 31f)];
+    public int SunBrightness = 31;
     public IList<Item> Items = new List<Item>();
     public IBlockAccessor GetLockFreeBlockAccessor() => BlockAccessor;
     public IList<CollectibleObject> Collectibles = new List<CollectibleObject>();

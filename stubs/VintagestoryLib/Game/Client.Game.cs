@@ -277,6 +277,18 @@ namespace Vintagestory.Client
         int framesOwed;
         internal long menuMilliseconds;
 
+        /// <summary>Writes the window's pixels to a PNG in the screenshots folder, as the game's F12 does.</summary>
+        bool SaveScreenshot()
+        {
+            using BitmapRef shot = GamePlatform.GrabScreenshot(false, false);
+            using var bitmap = new SkiaSharp.SKBitmap(shot.Width, shot.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul);
+            System.Runtime.InteropServices.Marshal.Copy(shot.Pixels, 0, bitmap.GetPixels(), shot.Pixels.Length);
+            string path = Path.Combine(Directory.CreateDirectory(GamePaths.Screenshots).FullName, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".png");
+            using (FileStream file = File.Create(path)) bitmap.Encode(file, SkiaSharp.SKEncodedImageFormat.Png, 100);
+            logger.Notification("Screenshot saved to {0}", path);
+            return true;
+        }
+
         public static void EnqueueMainThreadTask(Action action)
         {
             lock (mainThreadTasks) mainThreadTasks.Enqueue(action);
@@ -298,6 +310,9 @@ namespace Vintagestory.Client
             verifiedMods.AddRange(ModContainer.Scan(folders, ClientSettings.DisabledMods, Path.Combine(GamePaths.Cache, "unpack"), logger));
             api = (ICoreClientAPI) (object) ClientApi.For(this, null, logger, (IModLoader) (object) ModLoader.For(EnumAppSide.Client, verifiedMods));
             Windows.window.UpdateFrame += OnUpdateFrame;
+            // The game's screenshot key, F12, at the menu and in a world.
+            var f12 = new KeyCombination { KeyCode = (int) GlKeys.F12 };
+            hotkeyManager.HotKeys["screenshot"] = new HotKey { Code = "screenshot", Name = "Take screenshot", DefaultMapping = f12, CurrentMapping = f12.Clone(), Handler = _ => SaveScreenshot() };
             Windows.OnKey = OnKey;
             Windows.OnMouseButton = OnMouseButton;
             return true;
@@ -367,12 +382,11 @@ namespace Vintagestory.Client
             game.api = capi;
             game.PacketHandlers[Packet_ServerIdEnum.Chunk] = game.HandleChunk;
             game.eventApi.RegisterLevelFinalize(_ => capi.Event.TriggerLevelFinalize());
-            GamePlayer player = server.Join(capi, game);
-            ((GameWorld) (object) capi.World).Player = player;
-            game.player = new ClientPlayer { Entity = player.Entity };
-            // In a world the client is the world mods are handed, serving the rest from the game's.
             var world = (GameWorld) (object) capi.World;
+            world.Player = server.Join(capi, game);
             world.BlockAccessor = BlockAccessor.For(world, server.MapChunksY * ClientChunk.Size, game.WorldMap.GetBlockId);
+            game.player = new ClientPlayer { Entity = world.Player.Entity };
+            // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;
             capi.World = game;
             var escape = new GuiDialogEscapeMenu((ICoreClientAPI) (object) capi, LeaveWorld);
@@ -381,6 +395,14 @@ namespace Vintagestory.Client
                 Code = "escapemenudialog", Name = "Escape menu", CurrentMapping = new KeyCombination { KeyCode = (int) GlKeys.Escape },
                 Handler = _ => escape.IsOpened() ? escape.TryClose() : escape.TryOpen()
             };
+            // The game's debug screen, on its Alt+F3 key, drawn with the GUIs.
+            var debug = new HudDebugScreen(game);
+            hotkeyManager.HotKeys["fpsgraph"] = new HotKey
+            {
+                Code = "fpsgraph", Name = "Frame graph", CurrentMapping = new KeyCombination { KeyCode = (int) GlKeys.F3, Alt = true },
+                Handler = keys => { debug.OnKeyDebugScreenAndGraph(keys); return true; }
+            };
+            game.eventManager.RegisterRenderer(debug.OnRenderGUI, EnumRenderStage.Ortho, "debugscreen", 1);
             clientMods.Start((ICoreClientAPI) (object) capi);
             server.SendWorld();
             StartSeparateThreads(game);
@@ -497,7 +519,11 @@ namespace Vintagestory.Client
                 return [$"Question {question.Title}: {question.Text}", $"cancel TextButton = {question.CancelText}", $"confirm TextButton = {question.ConfirmText}"];
             GuiComposer composer = Dialog();
             if (composer == null) return ["No dialog is open."];
-            return composer.Elements.Select(e => $"{e.Key} {e.Value.GetType().Name.Replace("GuiElement", "")}{(e.Value.Enabled ? "" : " (disabled)")} = {ValueOf(e.Value)}")
+            // Unkeyed buttons and texts follow, by the window point that `mouse` clicks them at.
+            var unkeyed = composer.Order.Where(e => e.Bounds != null && !string.IsNullOrEmpty(e.Text) && e is not GuiElementHoverText && !composer.Elements.ContainsValue(e))
+                .Select(e => { e.Bounds.CalcWorldBounds(); return ($"@{(int) (e.Bounds.absX + e.Bounds.OuterWidth / 2)},{(int) (e.Bounds.absY + e.Bounds.OuterHeight / 2)}", e); });
+            return composer.Elements.Select(e => (e.Key, e.Value)).Concat(unkeyed)
+                .Select(e => $"{e.Item1} {e.Item2.GetType().Name.Replace("GuiElement", "")}{(e.Item2.Enabled ? "" : " (disabled)")} = {ValueOf(e.Item2)}")
                 .Prepend("Dialog " + composer.DialogKey);
         }
 

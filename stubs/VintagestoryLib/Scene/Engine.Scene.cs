@@ -114,7 +114,7 @@ namespace Vintagestory.Client.NoObf
     public partial class HudDebugScreen
     {
         /// <summary>The debug key: from closed to the full screen, to the frame graph only, to closed.</summary>
-        void OnKeyDebugScreenAndGraph(KeyCombination combination)
+        internal void OnKeyDebugScreenAndGraph(KeyCombination combination)
             => (displayFullDebugInfo, displayOnlyFpsDebugInfo) = displayFullDebugInfo ? (false, true) : displayOnlyFpsDebugInfo ? (false, false) : (true, false);
         public bool IsOpened() => displayFullDebugInfo || displayOnlyFpsDebugInfo;
         public bool ShouldReceiveRenderEvents() => IsOpened();
