@@ -40,6 +40,10 @@ public static class Program
         // Each start begins new log files, as the game's do.
         foreach (string log in Directory.GetFiles(GamePaths.Logs, "client-*.log").Concat(Directory.GetFiles(GamePaths.Logs, "server-*.log"))) File.Delete(log);
         ClientSettings.Load();
+        // Cairo comes in with the machine's older Brotli library among its own, loaded for all;
+        // one round trip first binds the runtime's Brotli calls to the runtime's own copy, which
+        // would otherwise reach the older one and crash.
+        System.IO.Compression.BrotliDecoder.TryDecompress(new byte[] { 0x3B }, new byte[1], out _);
         ScreenManager.ConsoleInput = Read;
         var client = new ClientProgram(new FileLogger("client-main.log"));
         try

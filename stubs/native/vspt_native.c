@@ -70,7 +70,7 @@ typedef struct { int width, height, logicalWidth, logicalHeight; float bx, by, b
     float peak, paperWhite, uiWhite, exposure; } MenuFrame;
 
 /* ---- what it holds ---- */
-typedef struct { int ox, oy, oz, dim, committed; int64_t ticket; uint32_t vertices, indices, swaying; float *xyz; } Chunk;
+typedef struct { int ox, oy, oz, dim, edge, committed; int64_t ticket; uint32_t vertices, indices, swaying; float *xyz; } Chunk;
 typedef struct { int64_t id; uint32_t meshes, vertices; float *xyz; } Entity;
 typedef struct { int w, h, n; uint8_t **rgba, **normal; uint32_t materials; } PageSet;
 typedef struct { uint32_t gen; int w, h, image, reading; intptr_t fd[3]; } Gui;
@@ -283,12 +283,13 @@ int vsrtx_live_pipeline_progress(void *live, uint32_t *elapsed, uint32_t *compil
 }
 
 /* ---- chunks ---- */
-static Chunk *find(Live *l, int ox, int oy, int oz, int dim, int committed, int64_t ticket)
+/* A committed chunk unit by place and half (edge -1: either half), a staged one by ticket. */
+static Chunk *find(Live *l, int ox, int oy, int oz, int dim, int edge, int committed, int64_t ticket)
 {
     for (int i = 0; i < l->nChunks; i++) {
         Chunk *c = &l->chunks[i];
         if (c->committed != committed) continue;
-        if (committed ? c->ox == ox && c->oy == oy && c->oz == oz && c->dim == dim : c->ticket == ticket) return c;
+        if (committed ? c->ox == ox && c->oy == oy && c->oz == oz && c->dim == dim && (edge < 0 || c->edge == edge) : c->ticket == ticket) return c;
     }
     return NULL;
 }
@@ -299,14 +300,14 @@ static void removeAt(Live *l, Chunk *c)
     *c = l->chunks[--l->nChunks];
 }
 
-static Chunk *addChunk(Live *l, int ox, int oy, int oz, int dim, Mesh *meshes, int n)
+static Chunk *addChunk(Live *l, int ox, int oy, int oz, int dim, int edge, Mesh *meshes, int n)
 {
     if (n < 0 || (n > 0 && !meshes)) return NULL;
     l->chunks = grow(l->chunks, &l->capChunks, l->nChunks + 1, sizeof(Chunk));
     if (l->nChunks >= l->capChunks) return NULL;
     Chunk *c = &l->chunks[l->nChunks++];
     memset(c, 0, sizeof *c);
-    c->ox = ox; c->oy = oy; c->oz = oz; c->dim = dim;
+    c->ox = ox; c->oy = oy; c->oz = oz; c->dim = dim; c->edge = edge;
     for (int m = 0; m < n; m++) { c->vertices += meshes[m].vertices; c->indices += meshes[m].indices; }
     c->xyz = c->vertices ? take((size_t)c->vertices * 12, S_CHUNKS) : NULL;
     for (int m = 0, at = 0; m < n; at += meshes[m].vertices, m++) {
@@ -319,7 +320,7 @@ static Chunk *addChunk(Live *l, int ox, int oy, int oz, int dim, Mesh *meshes, i
 
 static void commit(Live *l, Chunk *c)
 {
-    Chunk *old = find(l, c->ox, c->oy, c->oz, c->dim, 1, 0);
+    Chunk *old = find(l, c->ox, c->oy, c->oz, c->dim, c->edge, 1, 0);
     if (old) {
         if (c == &l->chunks[l->nChunks - 1]) c = old;
         removeAt(l, old);
@@ -330,7 +331,7 @@ static void commit(Live *l, Chunk *c)
 int vsrtx_live_update_region(void *live, int ox, int oy, int oz, int dim, int edge, Mesh *meshes, int n)
 {
     LOCK;
-    Chunk *c = addChunk(live, ox, oy, oz, dim, meshes, n);
+    Chunk *c = addChunk(live, ox, oy, oz, dim, edge, meshes, n);
     if (c) commit(live, c);
     UNLOCK;
     return c != NULL;
@@ -340,7 +341,7 @@ int64_t vsrtx_live_stage_region(void *live, int ox, int oy, int oz, int dim, int
 {
     Live *l = live;
     LOCK;
-    Chunk *c = addChunk(l, ox, oy, oz, dim, meshes, n);
+    Chunk *c = addChunk(l, ox, oy, oz, dim, edge, meshes, n);
     int64_t ticket = c ? (c->ticket = ++l->tickets) : -1;
     UNLOCK;
     return ticket;
@@ -349,7 +350,7 @@ int64_t vsrtx_live_stage_region(void *live, int ox, int oy, int oz, int dim, int
 int vsrtx_live_commit_region(void *live, int64_t ticket)
 {
     LOCK;
-    Chunk *c = find(live, 0, 0, 0, 0, 0, ticket);
+    Chunk *c = find(live, 0, 0, 0, 0, 0, 0, ticket);
     if (c) commit(live, c);
     UNLOCK;
     return c != NULL;
@@ -359,7 +360,7 @@ int vsrtx_live_drop_region(void *live, int64_t ticket)
 {
     Live *l = live;
     LOCK;
-    Chunk *c = find(l, 0, 0, 0, 0, 0, ticket);
+    Chunk *c = find(l, 0, 0, 0, 0, 0, 0, ticket);
     if (c) { removeAt(l, c); l->dropped++; }
     UNLOCK;
     return c != NULL;
@@ -368,10 +369,11 @@ int vsrtx_live_drop_region(void *live, int64_t ticket)
 int vsrtx_live_remove_chunk(void *live, int ox, int oy, int oz, int dim)
 {
     LOCK;
-    Chunk *c = find(live, ox, oy, oz, dim, 1, 0);
-    if (c) removeAt(live, c);
+    Chunk *c;
+    int n = 0;
+    for (; (c = find(live, ox, oy, oz, dim, -1, 1, 0)); n++) removeAt(live, c); /* both halves */
     UNLOCK;
-    return c != NULL;
+    return n != 0;
 }
 
 int vsrtx_live_mark_changed(void *live, int x, int y, int z, int dim, int draws) { ((Live *)live)->marked++; return 1; }
@@ -876,7 +878,16 @@ int vsrtx_live_room(void *live, Room *r)
 
 /* No ocean simulation, meter, depth probe, boats or GPU timers here: nothing to read. */
 int vsrtx_live_ocean_surface(void *live, double x, double z, double *y) { return 0; }
-int vsrtx_live_ocean_probe(void *live, float *values, int count) { return 0; }
+/* The sea under the camera: no waves are simulated here, so once the sea level is known the reading
+   is "no sea" (the surface at sea level, no water top known); before that, nothing. */
+int vsrtx_live_ocean_probe(void *live, float *values, int count)
+{
+    Live *l = live;
+    if (!l->seaSet || count < 6) return 0;
+    float reading[6] = { 0, l->sea[2], -1, 0, 0, 0 };
+    memcpy(values, reading, sizeof reading);
+    return 6;
+}
 int vsrtx_live_exposure(void *live, float *values, int count) { return 0; }
 int vsrtx_live_probe(void *live, float *u, float *v, float *depth) { return 0; }
 int vsrtx_live_sea_spray(void *live, void *out, int cap) { return 0; }

@@ -86,6 +86,8 @@ internal sealed partial class LiveLink
         if (LiveNative.GetStats(live, &stats) != 1) stats = default;
         long now = api.ElapsedMilliseconds;
         bool wanted = Visible;
+        // The overlay flag follows the setting, as Visible says.
+        visible = wanted || !overlay;
         var step = handover.Update(now, wanted, stats.Failed != 0, stats.Chunks, stats.PendingChunks, stats.Ready != 0, NearChunksShown(), worldHeld);
         if (step.Opened)
         {

@@ -374,6 +374,35 @@ public class GameWorld : Facade
     public Block GetBlock(int blockId) => Blocks.FirstOrDefault(b => b.Id == blockId);
     public Block GetBlock(AssetLocation blockCode) => Blocks.FirstOrDefault(b => b.Code.Equals(blockCode));
     public Entity GetEntityById(long entityId) => LoadedEntities.TryGetValue(entityId, out Entity entity) ? entity : null;
+    public bool ForceLiquidSelectable;
+
+    /// <summary>
+    /// The first block on the line from <paramref name="fromPos"/> to <paramref name="toPos"/> that the filter takes, a liquid only
+    /// when forced selectable; the generated world's blocks are whole cubes. It has no entity to hit.
+    /// </summary>
+    public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter, EntityFilter efilter)
+    {
+        (blockSelection, entitySelection) = (null, null);
+        double[] from = [fromPos.X, fromPos.Y, fromPos.Z], along = [toPos.X - fromPos.X, toPos.Y - fromPos.Y, toPos.Z - fromPos.Z];
+        int[] cell = [.. from.Select(v => (int) Math.Floor(v))];
+        // From cell to cell along the line (t 0 to 1), always across the nearest cell wall.
+        for (double t = 0; t <= 1;)
+        {
+            var pos = new BlockPos(cell[0], cell[1], cell[2], 0);
+            Block block = BlockAccessor.GetBlock(pos);
+            if (block is { Id: > 0 } && (ForceLiquidSelectable || !block.IsLiquid()) && bfilter?.Invoke(pos, block) != false)
+            {
+                blockSelection = new BlockSelection { Position = pos, Block = block, HitPosition = new Vec3d(from[0] + along[0] * t - cell[0], from[1] + along[1] * t - cell[1], from[2] + along[2] * t - cell[2]) };
+                return;
+            }
+            int axis = -1;
+            t = double.MaxValue;
+            for (int i = 0; i < 3; i++)
+                if (along[i] != 0 && (cell[i] + (along[i] > 0 ? 1 : 0) - from[i]) / along[i] is var wall && wall < t) (t, axis) = (wall, i);
+            if (axis < 0) return;
+            cell[axis] += Math.Sign(along[axis]);
+        }
+    }
 }
 
 /// <summary>The one player, as each side sees it; on the server, messages go to the client's chat.</summary>

@@ -248,11 +248,13 @@ namespace Vintagestory.Client
         }
     }
 
+    /// <summary>A setting the engine keeps in <see cref="ClientSettings"/> (fieldOfView, ...) is read and written there, as in the game; others are kept here.</summary>
     public class SettingsMap<T> : Facade
     {
         readonly Dictionary<string, T> values = new();
-        public T this[string key] { get => values.GetValueOrDefault(key); set => values[key] = value; }
-        public T Get(string key, T defaultValue = default) => values.TryGetValue(key, out T value) ? value : defaultValue;
+        static PropertyInfo Engine(string key) => typeof(ClientSettings).GetProperty(key, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase) is { PropertyType: var type } p && type == typeof(T) ? p : null;
+        public T this[string key] { get => Get(key); set { if (Engine(key) is { } p) p.SetValue(null, value); else values[key] = value; } }
+        public T Get(string key, T defaultValue = default) => Engine(key) is { } p ? (T) p.GetValue(null) : values.TryGetValue(key, out T value) ? value : defaultValue;
     }
 
     public partial class GuiScreenMainMenu
@@ -385,6 +387,8 @@ namespace Vintagestory.Client
             var world = (GameWorld) (object) capi.World;
             world.Player = server.Join(capi, game);
             world.BlockAccessor = BlockAccessor.For(world, server.MapChunksY * ClientChunk.Size, game.WorldMap.GetBlockId);
+            // The shaders' world uniforms, as the game's renderer keeps them.
+            capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
             // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;

@@ -107,8 +107,14 @@ namespace Vintagestory.Client.NoObf
         }
         public void ClearFrameBuffer(EnumFrameBuffer framebuffer) => GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
         public virtual void UnloadFrameBuffer(EnumFrameBuffer framebuffer) => CurrentFrameBuffer = null;
-        /// <summary>The window's pixels, as the platform reads them back.</summary>
-        public virtual BitmapRef GrabScreenshot(bool withAlpha, bool scale) => new() { Width = WindowSize.Width, Height = WindowSize.Height, Pixels = new int[WindowSize.Width * WindowSize.Height] };
+        /// <summary>The window's pixels (blank: nothing is drawn here), as the platform reads them back, in a Skia bitmap as the game's.</summary>
+        public virtual BitmapRef GrabScreenshot(bool withAlpha, bool scale)
+        {
+            int[] pixels = new int[WindowSize.Width * WindowSize.Height];
+            var bmp = new SkiaSharp.SKBitmap(WindowSize.Width, WindowSize.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul);
+            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, bmp.GetPixels(), pixels.Length);
+            return new BitmapExternal { bmp = bmp, Width = bmp.Width, Height = bmp.Height, Pixels = pixels };
+        }
     }
 
     public partial class HudDebugScreen
