@@ -58,6 +58,7 @@ public partial class ClientMain
         clientSystems.Add(new SystemRenderParticles(this));
         clientSystems.Add(new ClientSystemStartup(this));
         clientSystems.Add(new ClientSystemEntities(this));
+        clientSystems.Add(new SystemHighlightBlocks(this));
     }
 
     public void EnqueueMainThreadTask(Action action, string code)
@@ -92,6 +93,8 @@ public partial class ClientMain
         eventManager.TriggerGameTick(ElapsedMilliseconds, null);
         eventApi.TriggerFrame(dt);
         UpdateCameraYawPitch(dt);
+        // The camera follows the player in first person: its origin is the player's position, the eyes above it.
+        if (player?.Entity is { } self) CameraPos = self.CameraPos.Set(self.Pos.X, self.Pos.Y, self.Pos.Z);
         MainRenderLoop(dt);
     }
 

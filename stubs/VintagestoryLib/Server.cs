@@ -11,6 +11,8 @@ public partial class ChunkColumnLoadRequest(int chunkX, int chunkZ)
     public int chunkX = chunkX, chunkZ = chunkZ;
     public int[][] Chunks;
     public bool Disposed;
+    /// <summary>Run on the main thread once the column is loaded.</summary>
+    public Action OnLoaded;
 }
 
 /// <summary>The server: its columns and the tasks queued for its main thread.</summary>
@@ -48,9 +50,9 @@ public partial class ServerSystemSupplyChunks(ServerMain server) : ServerSystem(
     readonly Queue<ChunkColumnLoadRequest> requestedChunkColumns = new();
     Thread chunkthread;
 
-    public void RequestColumn(int chunkX, int chunkZ)
+    public void RequestColumn(int chunkX, int chunkZ, Action onLoaded = null)
     {
-        lock (requestedChunkColumns) requestedChunkColumns.Enqueue(new ChunkColumnLoadRequest(chunkX, chunkZ));
+        lock (requestedChunkColumns) requestedChunkColumns.Enqueue(new ChunkColumnLoadRequest(chunkX, chunkZ) { OnLoaded = onLoaded });
     }
 
     /// <summary>Starts the chunk thread, which ticks until the server stops.</summary>
@@ -95,6 +97,8 @@ public partial class ServerSystemSupplyChunks(ServerMain server) : ServerSystem(
     /// <summary>Makes a generated column part of the world.</summary>
     internal void mainThreadLoadChunkColumn(ChunkColumnLoadRequest chunkRequest)
     {
-        if (!chunkRequest.Disposed) server.LoadedColumns[(chunkRequest.chunkX, chunkRequest.chunkZ)] = chunkRequest;
+        if (chunkRequest.Disposed) return;
+        server.LoadedColumns[(chunkRequest.chunkX, chunkRequest.chunkZ)] = chunkRequest;
+        chunkRequest.OnLoaded?.Invoke();
     }
 }

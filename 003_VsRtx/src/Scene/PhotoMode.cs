@@ -453,7 +453,6 @@ namespace VsRtx.Scene
             }
             if (vanilla == Vanilla.Waiting)
             {
-                if (framesOpen % 500 == 0) Console.Error.WriteLine("DBG wait " + vanillaClock.Elapsed.TotalSeconds + " " + lastChunkMeshed);
                 double now = vanillaClock.Elapsed.TotalSeconds;
                 // Worked example: with the last mesh at 2.0 s and now at 2.8 s, 0.8 exceeds 0.75
                 // and 2.8 exceeds 1.5, so Grab is set. If no chunk was meshed, lastChunkMeshed
@@ -708,7 +707,7 @@ namespace VsRtx.Scene
             if (vanilla == Vanilla.Waiting)
             {
                 // Only the time is kept; the chunk data itself is not used here.
-                lastChunkMeshed = vanillaClock.Elapsed.TotalSeconds; Console.Error.WriteLine("DBG mesh " + lastChunkMeshed + " " + originX + "," + originY + "," + originZ);
+                lastChunkMeshed = vanillaClock.Elapsed.TotalSeconds;
             }
         }
 

@@ -19,6 +19,7 @@ public static partial class GL
     static readonly HashSet<EnableCap> enabled = new();
     static readonly Dictionary<int, string> shaderSources = new();
     static int boundRenderbuffer, boundVertexArray;
+    static ErrorCode error;
     static bool depthMask = true;
     static float[] clearColor = new float[4];
 
@@ -47,7 +48,12 @@ public static partial class GL
     public static bool IsBuffer(int buffer) => names.Contains(buffer);
 
     public static void BindRenderbuffer(RenderbufferTarget target, int renderbuffer) => boundRenderbuffer = renderbuffer;
-    public static void BindVertexArray(int array) => boundVertexArray = array;
+    /// <summary>A name never generated is refused, as a context refuses it, and leaves its error.</summary>
+    public static void BindVertexArray(int array)
+    {
+        if (array != 0 && !names.Contains(array)) error = ErrorCode.InvalidOperation;
+        else boundVertexArray = array;
+    }
 
     public static void Enable(EnableCap cap) => enabled.Add(cap);
     public static void Disable(EnableCap cap) => enabled.Remove(cap);
@@ -58,8 +64,8 @@ public static partial class GL
     public static void ClearColor(float red, float green, float blue, float alpha) => clearColor = [red, green, blue, alpha];
     public static void Flush() { }
 
-    /// <summary>No call fails in a context with no driver behind it.</summary>
-    public static ErrorCode GetError() => ErrorCode.NoError;
+    /// <summary>The error left since the last read, cleared by reading it; only a refused bind leaves one here.</summary>
+    public static ErrorCode GetError() { ErrorCode left = error; error = ErrorCode.NoError; return left; }
     public static bool GetBoolean(GetPName name) => name == GetPName.DepthWritemask ? depthMask : GetInteger(name) != 0;
     public static void GetInteger(GetPName name, int[] values) { if (name == GetPName.Viewport) (values[0], values[1], values[2], values[3]) = ViewportRect; else values[0] = GetInteger(name); }
     public static int GetInteger(GetPName name) => name switch
@@ -282,6 +288,6 @@ public enum PrimitiveType { Triangles = 4 }
 public enum TextureParameterName { TextureMagFilter = 0x2800, TextureMinFilter = 0x2801 }
 public enum TextureMinFilter { Nearest = 0x2600, Linear = 0x2601 }
 public enum TextureMagFilter { Nearest = 0x2600, Linear = 0x2601 }
-public enum ErrorCode { NoError = 0 }
+public enum ErrorCode { NoError = 0, InvalidOperation = 0x0502 }
 public enum StringName { Vendor = 0x1F00, Renderer = 0x1F01, Version = 0x1F02 }
 public enum ExternalHandleType { HandleTypeOpaqueFdExt = 0x9586, HandleTypeOpaqueWin32Ext = 0x9587 }

@@ -276,6 +276,9 @@ public class GameAsset : Facade
 public class BlockAccessor : Facade
 {
     internal Func<BlockPos, int> blockId;
+    internal Action<BlockPos, int> setBlockId;
+    /// <summary>A bulk accessor's blocks, set on Commit; null for a plain accessor.</summary>
+    internal List<(BlockPos, int)> staged;
     internal GameWorld world;
     public int MapSizeY, RegionSize = 512;
 
@@ -288,6 +291,20 @@ public class BlockAccessor : Facade
 
     public Block GetBlock(BlockPos pos) => world.GetBlock(pos.Y < 0 || pos.Y >= MapSizeY ? 0 : blockId(pos));
     public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+
+    /// <summary>Sets a block in the side's chunk data (the server's only), or stages it for Commit.</summary>
+    public void SetBlock(int blockId, BlockPos pos)
+    {
+        if (staged != null) staged.Add((pos.Copy(), blockId));
+        else setBlockId?.Invoke(pos, blockId);
+    }
+
+    public List<BlockUpdate> Commit()
+    {
+        foreach (var (pos, id) in staged) setBlockId?.Invoke(pos, id);
+        staged.Clear();
+        return [];
+    }
 
     /// <summary>The height of the topmost block that is not air.</summary>
     public int GetTerrainMapheightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
@@ -351,12 +368,22 @@ public class GameWorld : Facade
     /// <summary>Air and the rock the world is generated from, by their ids in the chunks.</summary>
     public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
     public IBlockAccessor BlockAccessor;
+    /// <summary>Where the player joins; set by the server.</summary>
+    public EntityPos DefaultSpawnPosition;
     public IGameCalendar Calendar;
     /// <summary>Brightness by light level, 0 to 31, rising evenly; the sky is at full brightness.</summary>
     public float[] SunLightLevels = [.. Enumerable.Range(0, 32).Select(level => level / 31f)];
     public int SunBrightness = 31;
     public IList<Item> Items = new List<Item>();
     public IBlockAccessor GetLockFreeBlockAccessor() => BlockAccessor;
+    /// <summary>An accessor over the same chunk data that sets its blocks on Commit.</summary>
+    public IBulkBlockAccessor GetBlockAccessorBulkUpdate(bool synchronize, bool relight, bool debug = false)
+    {
+        var own = (BlockAccessor) (object) BlockAccessor;
+        var bulk = Create<IBulkBlockAccessor, BlockAccessor>();
+        (bulk.world, bulk.MapSizeY, bulk.blockId, bulk.setBlockId, bulk.staged) = (this, own.MapSizeY, own.blockId, own.setBlockId, []);
+        return (IBulkBlockAccessor) (object) bulk;
+    }
     public IList<CollectibleObject> Collectibles = new List<CollectibleObject>();
     public long ElapsedMilliseconds => ((CoreApi) Api).Event.Now;
     public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? (IPlayer) (object) Player : null;
@@ -414,6 +441,8 @@ public class GamePlayer : Facade
     public BlockSelection CurrentBlockSelection;
     public float CameraPitch, CameraYaw;
     public EnumCameraMode CameraMode;
+    /// <summary>The one player is there only while the world runs, so always playing.</summary>
+    public EnumClientState ConnectionState = EnumClientState.Playing;
     internal Action<int, string, EnumChatType, string> toChat;
 
     public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => toChat(groupId, message, chatType, data);

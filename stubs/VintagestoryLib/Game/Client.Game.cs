@@ -50,8 +50,14 @@ namespace Vintagestory.Client.NoObf
     public partial class GuiDialogEscapeMenu : GuiDialog, IGameSettingsHandler
     {
         readonly Action leave;
+        /// <summary>The settings dialog the Settings button opens.</summary>
+        internal readonly GuiCompositeSettings gameSettingsMenu;
 
-        public GuiDialogEscapeMenu(ICoreClientAPI capi, Action leave) : base(capi) => this.leave = leave;
+        public GuiDialogEscapeMenu(ICoreClientAPI capi, Action leave) : base(capi)
+        {
+            this.leave = leave;
+            gameSettingsMenu = new GuiCompositeSettings(this);
+        }
 
         public override string ToggleKeyCombinationCode => "escapemenudialog";
         public bool IsIngame => true;
@@ -62,7 +68,7 @@ namespace Vintagestory.Client.NoObf
             capi.PauseGame(true);
             SingleComposer = capi.Gui.CreateCompo("escapemenu", ElementStdBounds.AutosizedMainDialog)
                 .AddSmallButton(Lang.Get("Return to game"), () => TryClose(), ElementBounds.Fixed(0, 0, 300, 40), key: "back")
-                .AddSmallButton(Lang.Get("Settings"), () => { new GuiCompositeSettings(this).Open(); return true; }, ElementBounds.Fixed(0, 50, 300, 40), key: "settings")
+                .AddSmallButton(Lang.Get("Settings"), () => { gameSettingsMenu.Open(); return true; }, ElementBounds.Fixed(0, 50, 300, 40), key: "settings")
                 .AddSmallButton(Lang.Get("Leave world"), () => { leave(); return true; }, ElementBounds.Fixed(0, 100, 300, 40), key: "leave")
                 .Compose();
         }
@@ -79,6 +85,9 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientMain
     {
         internal ClientApi api;
+
+        /// <summary>Leaves the world for the main menu, after the frame that asks for it.</summary>
+        public void DestroyGameSession(bool gotDisconnected) => ScreenManager.EnqueueMainThreadTask(api.screenManager.LeaveWorld);
 
         /// <summary>A chunk from the server replaces the one at its place.</summary>
         internal void HandleChunk(Packet_Server packet)
@@ -367,6 +376,9 @@ namespace Vintagestory.Client
             return bounds.PointInside(x, y);
         }
 
+        /// <summary>Opens a save from the menu: the stand-in has one small world, entered anew.</summary>
+        public void ConnectToSingleplayer(string filename) => EnqueueMainThreadTask(StartWorld);
+
         /// <summary>Enters a new small world: the integrated server starts, the client loads, both run their mod systems, the player joins.</summary>
         public void StartWorld()
         {
@@ -387,6 +399,11 @@ namespace Vintagestory.Client
             var world = (GameWorld) (object) capi.World;
             world.Player = server.Join(capi, game);
             world.BlockAccessor = BlockAccessor.For(world, server.MapChunksY * ClientChunk.Size, game.WorldMap.GetBlockId);
+            // The generated rock has one plain grey texture in the block atlas, for what colours blocks by their textures.
+            var rock = new CompositeTexture(new AssetLocation("game:block/stone/rock/granite1"));
+            rock.Bake(capi.Assets);
+            capi.BlockTextureAtlas.InsertTexture(new BitmapRef { Width = 2, Height = 2, Pixels = [.. Enumerable.Repeat(unchecked((int) 0xFF808080), 4)] }, out rock.Baked.TextureSubId, out _);
+            world.GetBlock(1).Textures["all"] = rock;
             // The shaders' world uniforms, as the game's renderer keeps them.
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
@@ -501,7 +518,7 @@ namespace Vintagestory.Client
             {
                 GuiDialogEscapeMenu escape = Current.Gui.LoadedGuis.OfType<GuiDialogEscapeMenu>().First();
                 escape.TryOpen();
-                new GuiCompositeSettings(escape).Open();
+                escape.gameSettingsMenu.Open();
             }
         }
 

@@ -28,7 +28,12 @@ public class WorldManager : Facade
     public object SaveGame = Create<ISaveGame, SaveGame>();
     public int MapSizeY => server.MapChunksY * ClientChunk.Size;
     public int RegionSize => 512;
-    public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => server.supply.RequestColumn(chunkX, chunkZ);
+    /// <summary>A column loaded already is kept as it is; the callback runs on the main thread once it is loaded.</summary>
+    public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
+    {
+        if (!server.LoadedColumns.ContainsKey((chunkX, chunkZ))) server.supply.RequestColumn(chunkX, chunkZ, options?.OnLoaded);
+        else if (options?.OnLoaded is { } loaded) server.EnqueueMainThreadTask(loaded);
+    }
     public void BroadcastChunk(int chunkX, int chunkY, int chunkZ, bool onlyIfInRange = true) => server.SendChunk(chunkX, chunkY, chunkZ);
 }
 
@@ -69,6 +74,7 @@ public partial class ServerMain
         world.Api = (ICoreAPI) (object) api;
         world.Calendar = GameWorld.CalendarFor(api.Event);
         world.BlockAccessor = BlockAccessor.For(world, MapChunksY * ClientChunk.Size, BlockId);
+        ((BlockAccessor) (object) world.BlockAccessor).setBlockId = SetBlockId;
         api.World = (IWorldAccessor) (object) world;
         var manager = Facade.Create<IWorldManagerAPI, WorldManager>();
         manager.server = this;
@@ -100,6 +106,8 @@ public partial class ServerMain
         var entity = new API.Common.EntityPlayer();
         entity.Pos.X = entity.Pos.Z = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
         entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size + 1;
+        entity.Properties ??= new API.Common.Entities.EntityProperties { EyeHeight = 1.7 };
+        ((GameWorld) (object) api.World).DefaultSpawnPosition = entity.Pos.Copy();
         var data = Facade.Create<IWorldPlayerData, PlayerData>();
         player = Facade.Create<IServerPlayer, GamePlayer>();
         player.Entity = entity;
@@ -121,7 +129,8 @@ public partial class ServerMain
     /// <summary>Every loaded chunk to the client.</summary>
     internal void SendWorld()
     {
-        foreach (var ((x, z), column) in LoadedColumns)
+        // Nearest the spawn first, as a server sends a joining player's surroundings.
+        foreach (var ((x, z), column) in LoadedColumns.OrderBy(c => Math.Max(Math.Abs(c.Key.Item1 - SpawnChunk), Math.Abs(c.Key.Item2 - SpawnChunk))))
             for (int y = 0; y < column.Chunks.Length; y++) SendChunk(x, y, z);
     }
 
@@ -137,6 +146,13 @@ public partial class ServerMain
         const int size = ClientChunk.Size;
         return LoadedColumns.GetValueOrDefault((pos.X / size, pos.Z / size))?.Chunks is { } chunks && pos.Y / size < chunks.Length
             ? chunks[pos.Y / size][((pos.Y % size) * size + pos.Z % size) * size + pos.X % size] : 0;
+    }
+
+    void SetBlockId(API.MathTools.BlockPos pos, int id)
+    {
+        const int size = ClientChunk.Size;
+        if (pos.Y >= 0 && LoadedColumns.GetValueOrDefault((pos.X / size, pos.Z / size))?.Chunks is { } chunks && pos.Y / size < chunks.Length)
+            chunks[pos.Y / size][((pos.Y % size) * size + pos.Z % size) * size + pos.X % size] = id;
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);

@@ -43,7 +43,7 @@ public partial class ClientMain : IClientWorldAccessor
     public IPlayer PlayerByUid(string playerUid) => World.PlayerByUid(playerUid);
     public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) => World.SpawnParticles(particlePropertiesProvider, dualCallByPlayer);
     public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1f)
-        => World.HighlightBlocks(player, slotId, blocks, mode, shape, scale);
+        => clientSystems.OfType<SystemHighlightBlocks>().First().Highlight(slotId, [.. blocks], []);
     public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => World.RegisterCallback(onDelayedCallback, millisecondDelay);
     public int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int rgba, int posX, int posY, int posZ, bool flipRb = true)
         => World.ApplyColorMapOnRgba(climateColorMap, seasonColorMap, rgba, posX, posY, posZ, flipRb);

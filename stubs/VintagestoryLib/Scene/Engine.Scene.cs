@@ -13,7 +13,7 @@ namespace Vintagestory.Client.NoObf
     public partial class ClientMain
     {
         public PlayerCamera MainCamera = new();
-        public SystemRenderDecals decalSystem;
+        public SystemRenderDecals decalSystem = new();
         public TextureAtlasManager BlockAtlasManager = new(), ItemAtlasManager = new(), EntityAtlasManager = new();
         public BlockSelection BlockSelection;
         public ShaderProgramGui guiShaderProg = new();
