@@ -19,6 +19,8 @@ public class Issue11Tests
     static string Run(string data, string input, params (string Name, string Value)[] environment)
     {
         var start = new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data]) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        // The update check asks this machine, never the real Mod DB; a run may name its own.
+        start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
         foreach (var (name, value) in environment) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();

@@ -28,6 +28,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
             start.ArgumentList.Add("--dataPath");
             start.ArgumentList.Add(data);
             start.Environment["HOME"] = home;
+            start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
             using var process = Process.Start(start)!;
             var output = process.StandardOutput.ReadToEndAsync();
             process.StandardInput.Write(input);
