@@ -1,7 +1,9 @@
 /*
- * The settings and setup jobs, run from the game stand-in with typed input: two game runs, each job
+ * The settings and setup jobs, run from the game stand-in with typed input: four game runs, each job
  * its own assertion. The first runs the built game with a damaged settings file; the second a copy
- * of it, so that Remove's restore changes only the copy.
+ * of it, so that Remove's restore changes only the copy, and then that copy marked as an Optimum
+ * install; the last the built game without the materials companion, on a GL stand-in that names an
+ * RTX card, so that the setup plan gets past the machine check.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -18,10 +20,15 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
     {
         public static readonly string Game = typeof(Runs).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Game").Value!;
         public readonly Lazy<(string Output, string Data)> Settings = new(RunSettings);
-        public readonly Lazy<(string Output, string Game, string Original)> Setup = new(RunSetup);
+        public readonly Lazy<(string Output, string Game, string Original, string Optimum)> Setup = new(RunSetup);
+        public readonly Lazy<(string Output, string Data)> Offer = new(RunOffer);
+
+        /// <summary>What the GL stand-in names as the device: a supported card and driver by MachineCheck's rules.</summary>
+        static readonly (string, string)[] Rtx = [("VS_STANDIN_GL_VENDOR", "NVIDIA Corporation"),
+            ("VS_STANDIN_GL_RENDERER", "NVIDIA GeForce RTX 4070/PCIe/SSE2"), ("VS_STANDIN_GL_VERSION", "4.6.0 NVIDIA 560.35.03")];
 
         /// <summary>Starts the game with the input, HOME set to <paramref name="home"/>; the output of every process that inherits it.</summary>
-        static string Run(string game, string data, string home, string input)
+        static string Run(string game, string data, string home, string input, params (string Name, string Value)[] environment)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(game);
@@ -29,6 +36,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
             start.ArgumentList.Add(data);
             start.Environment["HOME"] = home;
             start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
+            foreach (var (name, value) in environment) start.Environment[name] = value;
             using var process = Process.Start(start)!;
             var output = process.StandardOutput.ReadToEndAsync();
             process.StandardInput.Write(input);
@@ -86,7 +94,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
         }
 
         /// <summary>A copy of the game whose engine is recorded as patched from the stand-in original, as `patch` records it, without the materials companion.</summary>
-        static (string, string, string) RunSetup()
+        static (string, string, string, string) RunSetup()
         {
             string root = Directory.CreateTempSubdirectory("issue12-").FullName, copy = Path.Combine(root, "game");
             string built = Path.GetDirectoryName(Game)!;
@@ -104,7 +112,26 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
             Directory.Delete(Path.Combine(copy, "Mods", "vsptmaterials"), true);
             string output = Run(Path.Combine(copy, "Vintagestory.dll"), Path.Combine(root, "data"), root,
                 "world\nframes 3\n.vspt setup\nsettings\nclick vspt\nset pages 3\nmouse 670 708\nmouse 561 708\nframes 5\n");
-            return (output, copy, vanilla);
+            Directory.CreateDirectory(Path.Combine(copy, ".optimum"));
+            string optimum = Run(Path.Combine(copy, "Vintagestory.dll"), Path.Combine(root, "data"), root, "world\nframes 3\n.vspt setup\n", Rtx);
+            return (output, copy, vanilla, optimum);
+        }
+
+        /// <summary>
+        /// The built game loading only the add-on and its runtime: the menu's question, then the setup window, declined,
+        /// a next world, and the command's window accepted: the patcher copies the materials from a folder and restarts.
+        /// </summary>
+        static (string, string) RunOffer()
+        {
+            string home = Directory.CreateTempSubdirectory("issue12-").FullName, data = Path.Combine(home, "d");
+            string mods = Directory.CreateDirectory(Path.Combine(home, "m")).FullName, source = Directory.CreateDirectory(Path.Combine(home, "s")).FullName;
+            foreach (string id in new[] { "vspt", "vsptruntimelinux" })
+                Directory.CreateSymbolicLink(Path.Combine(mods, id), Path.Combine(Path.GetDirectoryName(Game)!, "Mods", id));
+            ZipFile.CreateFromDirectory(Path.Combine(Path.GetDirectoryName(Game)!, "Mods", "vsptmaterials"), Path.Combine(source, "vsptmaterials_0.2.7.zip"));
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "clientsettings.json"), $$"""{ "modPaths": ["{{mods}}"] }""");
+            return (Run(Game, data, home, "frames 3\nlist\nclick cancel\nworld\nframes 3\nlist\nmouse 283 130\nframes 1\nleave\nworld\nframes 3\n.vspt setup\nlist\nmouse 108 130\nframes 5\n",
+                [.. Rtx, ("VSPT_SETUP_SOURCE", source)]), data);
         }
 
         public static string Hash(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
@@ -179,7 +206,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
     [Fact]
     public void RemoveRestoresTheOriginalEngineAndRestarts()
     {
-        var (output, game, original) = runs.Setup.Value;
+        var (output, game, original, _) = runs.Setup.Value;
         Assert.Contains("Setup: the patcher runs (restore)", output);
         Assert.Contains("Starting the game again.", output);
         Assert.Equal(2, Regex.Matches(output, "Client starting").Count);
@@ -195,4 +222,44 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
         // Once when the world loads and once for the command.
         Assert.Equal(2, Regex.Matches(runs.Setup.Value.Output, @"\[Chat\] VSPT needs an NVIDIA GeForce RTX graphics card, and this computer has no GPU\.").Count);
     }
+
+    /// <summary>Job 18 past the machine check: the window offers setup; Not now is saved and said, the next world only reminds, and the command offers it again.</summary>
+    [Fact]
+    public void SetupOffersItsWindowRemembersNotNowAndTheCommandOffersItAgain()
+    {
+        string output = runs.Offer.Value.Output;
+        const string declined = "[Chat] VSPT is installed but not set up. Type .vspt setup to set it up.";
+        int offered = output.IndexOf("Dialog vspt-prompt"), requested = output.IndexOf("[Chat] VSPT needs setting up");
+        Assert.True(offered > 0 && output.IndexOf("TextButton = Set up and restart", offered) > offered);
+        Assert.Contains("= Download VSPT: Materials from the Mod DB (about 59 MB).", output);
+        // Once for Not now, once for the next world's reminder, and no window between them.
+        Assert.Equal(2, Regex.Matches(output[..requested], Regex.Escape(declined)).Count);
+        Assert.Equal(offered, output.LastIndexOf("Dialog vspt-prompt", requested));
+        Assert.True(output.IndexOf("Dialog vspt-prompt", requested) > requested);
+    }
+
+    /// <summary>Job 18: Set up and restart clears the decline and runs the plan: the patcher fetches the missing companion and the game starts again with it.</summary>
+    [Fact]
+    public void SetupAndRestartFetchesTheMissingCompanionAndStartsAgain()
+    {
+        var (output, data) = runs.Offer.Value;
+        Assert.Contains("[vspt] Setup: the patcher runs (setup)", output);
+        Assert.Contains("Mod vsptmaterials 0.2.7 (vsptmaterials_0.2.7.zip)", output[output.IndexOf("Starting the game again.")..]);
+        Assert.Contains("\"Ok\": true", File.ReadAllText(Path.Combine(data, "vspt", "setup-result.json")));
+        Assert.Contains("\"SetupDeclined\": false", File.ReadAllText(Path.Combine(data, "ModConfig", "vspt.json")));
+    }
+
+    /// <summary>Issue 11 job 3 on a supported card: with a companion missing the main menu asks to fix it.</summary>
+    [Fact]
+    public void MissingCompanionOnASupportedCardAsksAtTheMainMenu()
+    {
+        string output = runs.Offer.Value.Output;
+        Assert.Contains("Question VSPT needs fixing: VSPT is off: VSPT: Materials is missing or too old.", output);
+        Assert.Contains("confirm TextButton = Fix and restart", output);
+    }
+
+    /// <summary>Job 18: an Optimum install refuses setup with its reason, on a supported card.</summary>
+    [Fact]
+    public void SetupRefusesAnOptimumInstall()
+        => Assert.Contains("[Chat] VSPT cannot set up here: this is an Optimum install", runs.Setup.Value.Optimum);
 }

@@ -1,7 +1,8 @@
 /* Stand-in for OpenTK 4's OpenGL bindings (OpenTK.Graphics.OpenGL): the calls the add-on makes beyond
  * GL.cs. There is no GPU here: the calls keep the state a context would (names, bindings, switches,
  * texture storage), so that what is uploaded, cleared, copied or blitted reads back. Enum values
- * are OpenGL's own numbers, since callers cast some of them to int. */
+ * are OpenGL's own numbers, since callers cast some of them to int. The device it names (GetString)
+ * is "stand-in", "no GPU", "4.6"; a test names another in VS_STANDIN_GL_VENDOR, _RENDERER, _VERSION. */
 using TexParam = OpenTK.Graphics.OpenGL.GetTextureParameter;
 
 namespace OpenTK.Graphics.OpenGL;
@@ -81,8 +82,9 @@ public static partial class GL
         GetPName.NumExtensions => 1,
         _ => 0,
     };
-    /// <summary>Names the context: a plain one with no driver behind it.</summary>
-    public static string GetString(StringName name) => name switch { StringName.Vendor => "stand-in", StringName.Renderer => "no GPU", _ => "4.6" };
+    /// <summary>Names the context: a plain one with no driver behind it, unless VS_STANDIN_GL_VENDOR, _RENDERER or _VERSION name a device.</summary>
+    public static string GetString(StringName name) => Environment.GetEnvironmentVariable("VS_STANDIN_GL_" + name.ToString().ToUpperInvariant())
+        ?? name switch { StringName.Vendor => "stand-in", StringName.Renderer => "no GPU", _ => "4.6" };
     /// <summary>The one extension offered is the memory sharing that <see cref="Ext"/> stands in for.</summary>
     public static string GetString(StringNameIndexed name, int index)
         => index == 0 ? (OperatingSystem.IsWindows() ? "GL_EXT_memory_object_win32" : "GL_EXT_memory_object_fd") : "";
