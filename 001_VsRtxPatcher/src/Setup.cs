@@ -322,9 +322,10 @@ internal static class Setup
             var version = Property(document.RootElement, "version") ?? "0.0.0";
             if (!string.Equals(id, spec.Id, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"it is {id}, not {spec.Id}");
-            // Only the part before '-' is compared against MinVersion: with a minimum of 1.2.0,
-            // "1.2.0-pre.1" passes as 1.2.0, and "1.1.9" or a missing version ("0.0.0") fails.
-            if (!(Version.TryParse(version.Split('-')[0], out var parsed) && parsed >= Version.Parse(spec.MinVersion)))
+            // Only the part before '-' or '+' is compared against MinVersion, as RemoveOlder reads it:
+            // with a minimum of 1.2.0, "1.2.0-pre.1" and "1.2.0+build" pass as 1.2.0, and "1.1.9" or a
+            // missing version ("0.0.0") fails.
+            if (!(Version.TryParse(version.Split('-', '+')[0], out var parsed) && parsed >= Version.Parse(spec.MinVersion)))
                 throw new InvalidDataException($"it is version {version}, and VSPT needs {spec.MinVersion} or later. Try again once the Mod DB has it");
             return version;
         }

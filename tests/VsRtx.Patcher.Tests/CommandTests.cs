@@ -113,13 +113,14 @@ public sealed class CommandTests : IDisposable
         var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
         using (var zip = ZipFile.Open(Path.Combine(source, "vsptmaterials_0.2.7.zip"), ZipArchiveMode.Create))
         using (var info = new StreamWriter(zip.CreateEntry("modinfo.json").Open()))
-            info.Write("{\"modid\":\"vsptmaterials\",\"version\":\"0.2.7\"}");
+            info.Write("{\"modid\":\"vsptmaterials\",\"version\":\"0.2.7+1\"}");
         Environment.SetEnvironmentVariable("VSPT_SETUP_SOURCE", source);
         try
         {
             var (code, output) = Run("setup", "--game", Game, "--data", Data, "--fetch", "vsptmaterials@0.2.7", "--no-patch", "yes");
             Assert.Equal(0, code);
-            Assert.Contains("Installed vsptmaterials 0.2.7.", output);
+            // Build metadata after '+' counts as the release it is attached to.
+            Assert.Contains("Installed vsptmaterials 0.2.7+1.", output);
         }
         finally
         {
