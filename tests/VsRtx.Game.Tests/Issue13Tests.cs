@@ -45,6 +45,7 @@ public class Issue13Tests
         world
         ~[vspt] Handover: the traced view has the screen
         .vspt live
+        ~figures posed
         key Alt+F3
         frames 5
         key F7
@@ -115,6 +116,10 @@ public class Issue13Tests
         Assert.Contains(said, output);
         Assert.Equal(mode == "off", output.Contains("chunk units") == false);
     }
+
+    [Fact]
+    public void PlayersOwnBodyReachesTheCore()
+        => Assert.Matches(@"\[vspt\] Entities: .* figures posed .*, [1-9]\d* shown \(was", Out);
 
     [Fact]
     public void HandoverCoversWithCompileProgressAndPausesUntilDone()

@@ -137,6 +137,7 @@ namespace Vintagestory.API.Common
     {
         public Dictionary<string, AssetLocation> Textures = new();
         public Dictionary<string, int> JointsByName = new();
+        public ShapeElement[] Elements = [];
         /// <summary>The shape at a path (under shapes/, .json added), or null when it is missing or bad.</summary>
         public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
         {
@@ -151,6 +152,8 @@ namespace Vintagestory.API.Common
     {
         public string Name;
         public int JointId;
+        /// <summary>The element's box, from corner to corner in sixteenths of a block.</summary>
+        public double[] From, To;
         /// <summary>The element's own transform for this pose, into output.</summary>
         public float[] GetLocalTransformMatrix(int animVersion, float[] output = null, ElementPose tf = null)
         {

@@ -46,6 +46,23 @@ namespace Vintagestory.Client.NoObf
             Stored.ToDictionary(p => JsonNamingPolicy.CamelCase.ConvertName(p.Name), p => p.GetValue(null)), new JsonSerializerOptions { WriteIndented = true }));
     }
 
+    /// <summary>The tesselator mods are handed: a shape's elements as boxes, in sixteenths of a block.</summary>
+    public partial class ShapeTesselator : Facade
+    {
+        public void TesselateShape(TesselationMetaData meta, Shape shapeBase, out MeshData modeldata)
+        {
+            modeldata = new MeshData(24, 36);
+            foreach (ShapeElement element in shapeBase.Elements)
+            {
+                if (meta.SelectiveElements is { } only && !only.Contains(element.Name)) continue;
+                var (from, to) = (element.From, element.To);
+                modeldata.AddMeshData(CubeMeshUtil.GetCubeOnlyScaleXyz(0.5f, 0.5f, new Vec3f(0.5f, 0.5f, 0.5f))
+                    .Scale((float) (to[0] - from[0]) / 16, (float) (to[1] - from[1]) / 16, (float) (to[2] - from[2]) / 16)
+                    .Translate((float) from[0] / 16, (float) from[1] / 16, (float) from[2] / 16));
+            }
+        }
+    }
+
     /// <summary>The escape menu: its own buttons, or the settings pages when asked for them; the single player game pauses under it.</summary>
     public partial class GuiDialogEscapeMenu : GuiDialog, IGameSettingsHandler
     {
@@ -111,6 +128,7 @@ namespace Vintagestory.Client
         public ITextureAtlasAPI BlockTextureAtlas, ItemTextureAtlas, EntityTextureAtlas;
         public IAmbientManager Ambient = (IAmbientManager) (object) Create<IAmbientManager, Ambient>();
         public ITesselatorManager TesselatorManager = (ITesselatorManager) (object) Create<ITesselatorManager, Tesselators>();
+        public ITesselatorAPI Tesselator = (ITesselatorAPI) (object) Create<ITesselatorAPI, ShapeTesselator>();
         public bool IsGamePaused, OpenedToLan, HideGuis;
 
         public EnumAppSide Side => EnumAppSide.Client;
@@ -407,6 +425,11 @@ namespace Vintagestory.Client
             // The shaders' world uniforms, as the game's renderer keeps them.
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
+            // The player's body as the game gives it: a plain shape of boxes, drawn by the content's player renderer (found by name, as the class registry would).
+            EntityPlayer self = world.Player.Entity;
+            self.Properties.Client = new() { LoadedShapeForEntity = new() { Elements = [new() { Name = "Body", From = [4, 0, 6], To = [12, 22, 10] }, new() { Name = "Head", From = [4, 22, 4], To = [12, 30, 12] }] } };
+            self.Properties.Client.Renderer = (EntityRenderer) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent.EntityPlayerShapeRenderer, VSEssentials", true), self, capi);
+            game.LoadedEntities[self.EntityId] = self;
             // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;
             capi.World = game;
