@@ -56,6 +56,7 @@ public partial class ClientMain
         clientSystems.Add(new SystemUnloadChunks(this));
         clientSystems.Add(new SystemRenderEntities(this));
         clientSystems.Add(new SystemRenderParticles(this));
+        clientSystems.Add(new SystemMouseInWorldInteractions(this));
         clientSystems.Add(new ClientSystemStartup(this));
         clientSystems.Add(new ClientSystemEntities(this));
         clientSystems.Add(new SystemHighlightBlocks(this));

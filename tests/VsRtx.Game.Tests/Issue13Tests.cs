@@ -45,6 +45,7 @@ public class Issue13Tests
         world
         ~[vspt] Handover: the traced view has the screen
         .vspt live
+        mouse 640 700
         ~figures posed
         key Alt+F3
         frames 5
@@ -120,6 +121,15 @@ public class Issue13Tests
     [Fact]
     public void PlayersOwnBodyReachesTheCore()
         => Assert.Matches(@"\[vspt\] Entities: .* figures posed .*, [1-9]\d* shown \(was", Out);
+
+    /// <summary>A left click below the view's centre breaks the block ahead; its chunk reaches the core again, tesselated anew.</summary>
+    [Fact]
+    public void ClickBreaksTheBlockAndTheCoreGetsItsChunkAgain()
+    {
+        var vertices = System.Text.RegularExpressions.Regex.Matches(Out, @"\[Chat\] overlay on, \d+ chunk units \(0 pending, 0 dropped\), ([\d,]+) vertices").Select(m => m.Groups[1].Value).ToList();
+        Assert.True(vertices.Count >= 2 && vertices[0] != vertices[1], Out);
+        Assert.Contains("Break 1 at ", File.ReadAllText(Path.Combine(World.Value.Data, "Logs", "client-main.log")));
+    }
 
     [Fact]
     public void HandoverCoversWithCompileProgressAndPausesUntilDone()

@@ -139,6 +139,13 @@ public class Issue16Tests
     }
 
     [Fact]
+    public void SpawnedEntitiesArriveOnTheClient()
+    {
+        string output = Faults.Value.Output;
+        Assert.Matches(@"\[vspt\] Test spawn: game:chicken 2 of 2 arrived \d+ ms after asking; 3 entities loaded\.", output);
+    }
+
+    [Fact]
     public void MenuAutomationPressesYesAndTakesTheGivenAnswer()
     {
         string answer = Path.Combine(Directory.CreateTempSubdirectory("issue16-").FullName, "answer.json");

@@ -59,6 +59,7 @@ public class GameEvents : Facade
     readonly List<(string Phase, Action Handler)> runPhases = new();
     long nextId;
 
+    public event Action<Entity> OnEntitySpawn;
     public event Action<Entity, EntityDespawnData> OnEntityDespawn;
     public event Action LevelFinalize, BlockTexturesLoaded, LeaveWorld, SaveGameLoaded;
     public event KeyEventDelegate KeyDown, KeyUp;
@@ -113,6 +114,7 @@ public class GameEvents : Facade
     internal void TriggerMouse(MouseEvent e, bool down) => Each(down ? MouseDown : MouseUp, e);
     internal void TriggerChat(int groupId, string message, EnumChatType type, string data) => Each(ChatMessage, groupId, message, type, data);
     internal void TriggerPlayer(IServerPlayer player, bool joined) => Each(joined ? PlayerNowPlaying : PlayerDisconnect, player);
+    internal void TriggerEntitySpawn(Entity entity) => Each(OnEntitySpawn, entity);
 
     /// <summary>Each handler in turn; one that throws is logged, and the rest still run.</summary>
     void Each(Delegate handlers, params object[] args)

@@ -109,6 +109,18 @@ namespace Vintagestory.Client.NoObf
         /// <summary>A chunk from the server replaces the one at its place.</summary>
         internal void HandleChunk(Packet_Server packet)
             => WorldMap.OverloadChunkMT(packet.Chunk, new ClientChunk { Blocks = packet.Chunk.Blocks });
+
+        /// <summary>
+        /// An entity's body as the game gives it: a plain shape of boxes, drawn by the content's renderer of that class (found by
+        /// name, as the class registry would), loaded in the client's world; one the server spawned is announced to the mods.
+        /// </summary>
+        internal void AddEntity(API.Common.Entities.Entity entity, string renderer, bool spawned = false)
+        {
+            entity.Properties.Client = new() { LoadedShapeForEntity = new() { Elements = [new() { Name = "Body", From = [4, 0, 6], To = [12, 22, 10] }, new() { Name = "Head", From = [4, 22, 4], To = [12, 30, 12] }] } };
+            entity.Properties.Client.Renderer = (EntityRenderer) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent." + renderer + ", VSEssentials", true), entity, api);
+            LoadedEntities[entity.EntityId] = entity;
+            if (spawned) api.Event.TriggerEntitySpawn(entity);
+        }
     }
 }
 
@@ -425,11 +437,7 @@ namespace Vintagestory.Client
             // The shaders' world uniforms, as the game's renderer keeps them.
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
-            // The player's body as the game gives it: a plain shape of boxes, drawn by the content's player renderer (found by name, as the class registry would).
-            EntityPlayer self = world.Player.Entity;
-            self.Properties.Client = new() { LoadedShapeForEntity = new() { Elements = [new() { Name = "Body", From = [4, 0, 6], To = [12, 22, 10] }, new() { Name = "Head", From = [4, 22, 4], To = [12, 30, 12] }] } };
-            self.Properties.Client.Renderer = (EntityRenderer) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent.EntityPlayerShapeRenderer, VSEssentials", true), self, capi);
-            game.LoadedEntities[self.EntityId] = self;
+            game.AddEntity(world.Player.Entity, "EntityPlayerShapeRenderer");
             // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;
             capi.World = game;

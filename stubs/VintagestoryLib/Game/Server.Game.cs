@@ -54,7 +54,7 @@ public partial class ServerMain
     ModLoader mods;
     GamePlayer player;
     ClientMain client;
-    long elapsedMilliseconds;
+    long elapsedMilliseconds, lastEntityId;
 
     /// <summary>Starts the server's mod systems and generates the columns around the spawn.</summary>
     public void StartIntegrated(List<ModContainer> verifiedMods)
@@ -65,6 +65,8 @@ public partial class ServerMain
         api.Logger = logger;
         api.ModLoader = (IModLoader) (object) (mods = ModLoader.For(EnumAppSide.Server, verifiedMods));
         api.ChatCommands = (IChatCommandApi) (object) Facade.Create<IChatCommandApi, ChatCommandApi>();
+        CommandArgumentParsers parsers = api.ChatCommands.Parsers;
+        api.ChatCommands.Create("entity").BeginSubCommand("spawn").WithArgs(parsers.OptionalWord("type"), parsers.OptionalInt("amount", 1)).HandleWith(SpawnEntities).EndSubCommand();
         api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
         api.Event.logger = logger;
@@ -153,6 +155,26 @@ public partial class ServerMain
         const int size = ClientChunk.Size;
         if (pos.Y >= 0 && LoadedColumns.GetValueOrDefault((pos.X / size, pos.Z / size))?.Chunks is { } chunks && pos.Y / size < chunks.Length)
             chunks[pos.Y / size][((pos.Y % size) * size + pos.Z % size) * size + pos.X % size] = id;
+    }
+
+    /// <summary>
+    /// /entity spawn &lt;type&gt; &lt;amount&gt;: that many entities of the code, side by side two blocks in front of the player, each
+    /// loaded on the server and handed to the client. The stand-in has no entity types to look codes up in, so any code is a plain body.
+    /// </summary>
+    TextCommandResult SpawnEntities(TextCommandCallingArgs args)
+    {
+        if (args[0] is not string code) return TextCommandResult.Error("entity spawn: which entity type?");
+        int amount = (int) args[1];
+        API.Common.Entities.EntityPos at = player.Entity.Pos;
+        for (int i = 0; i < amount; i++)
+        {
+            var entity = new API.Common.Entities.Entity { EntityId = ++lastEntityId, Code = new API.Common.AssetLocation(code), Properties = new() };
+            double side = i - (amount - 1) / 2.0;
+            entity.Pos.SetPos(at.X + 2 * Math.Sin(at.Yaw) + side * Math.Cos(at.Yaw), at.Y, at.Z + 2 * Math.Cos(at.Yaw) - side * Math.Sin(at.Yaw));
+            api.World.LoadedEntities[entity.EntityId] = entity;
+            client.EnqueueMainThreadTask(() => client.AddEntity(entity, "EntityShapeRenderer", true), "entityspawn");
+        }
+        return TextCommandResult.Success($"Spawned {amount} {code}");
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
