@@ -262,7 +262,23 @@ public class GameAssets : Facade
             asset.Data = loadAsset ? File.ReadAllBytes(file) : null;
             return (IAsset) (object) asset;
         }
-        return null;
+        // The stand-in ships no texture files; its break-stage decals are made here.
+        var stage = System.Text.RegularExpressions.Regex.Match(location.Domain + ":" + location.Path, @"^game:textures/decal/destroy_stage_(\d)\.png$");
+        if (!stage.Success) return null;
+        var decal = Create<IAsset, GameAsset>();
+        decal.Location = location;
+        decal.Data = loadAsset ? BreakStage(stage.Groups[1].Value[0] - '0') : null;
+        return (IAsset) (object) decal;
+    }
+
+    /// <summary>Break stage 0 to 9 as a 16-pixel PNG: a dark cross of cracks from the middle, longer each stage, clear elsewhere.</summary>
+    static byte[] BreakStage(int stage)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(16, 16, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Unpremul);
+        for (int y = 0; y < 16; y++)
+            for (int x = 0; x < 16; x++)
+                bitmap.SetPixel(x, y, (x == y || x == 15 - y) && Math.Abs(x - 7.5) < (stage + 1) * 0.8 ? new SkiaSharp.SKColor(40, 40, 40, 255) : SkiaSharp.SKColors.Transparent);
+        return bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
     }
 
     public bool Exists(AssetLocation location) => TryGet(location, false) != null;
