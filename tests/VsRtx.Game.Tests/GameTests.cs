@@ -1,8 +1,6 @@
 /*
  * Starts the game stand-in as the README does, with typed input on stdin, and reads what it prints.
  */
-using System.Diagnostics;
-using System.Reflection;
 using Xunit;
 
 namespace VsRtx.Game.Tests;
@@ -11,12 +9,7 @@ public class GameTests
 {
     static (int Exit, string Output) Run(string dataPath, string input)
     {
-        string game = typeof(GameTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Game").Value!;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-        start.ArgumentList.Add(game);
-        start.ArgumentList.Add("--dataPath");
-        start.ArgumentList.Add(dataPath);
-        using var process = Process.Start(start)!;
+        using var process = GameStandIn.Start(["--dataPath", dataPath], []);
         var output = process.StandardOutput.ReadToEndAsync();
         process.StandardInput.Write(input);
         process.StandardInput.Close();

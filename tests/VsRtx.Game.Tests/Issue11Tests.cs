@@ -6,30 +6,17 @@
  */
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Reflection;
 using Xunit;
 
 namespace VsRtx.Game.Tests;
 
 public class Issue11Tests
 {
-    static string Built(string key) => typeof(Issue11Tests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+    static string Built(string key) => GameStandIn.Built(key);
     static readonly string GameMods = Path.Combine(Path.GetDirectoryName(Built("Game"))!, "Mods");
 
     static string Run(string data, string input, params (string Name, string Value)[] environment)
-    {
-        var start = new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data]) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        // The update check asks this machine, never the real Mod DB; a run may name its own.
-        start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
-        Assert.True(process.ExitCode == 0, output.Result);
-        return output.Result;
-    }
+        => GameStandIn.Run(["--dataPath", data], input, environment);
 
     /// <summary>A data folder, with the incompatible mod (one asset) in its Mods/, or loading only the named mods of the build.</summary>
     static string Data(bool incompatible = false, params string[] only)

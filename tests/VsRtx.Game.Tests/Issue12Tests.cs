@@ -7,7 +7,6 @@
  */
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,7 +17,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
 {
     public sealed class Runs
     {
-        public static readonly string Game = typeof(Runs).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Game").Value!;
+        public static readonly string Game = GameStandIn.Built("Game");
         public readonly Lazy<(string Output, string Data)> Settings = new(RunSettings);
         public readonly Lazy<(string Output, string Game, string Original, string Optimum)> Setup = new(RunSetup);
         public readonly Lazy<(string Output, string Data)> Offer = new(RunOffer);

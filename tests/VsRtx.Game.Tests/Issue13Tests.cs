@@ -13,16 +13,13 @@ namespace VsRtx.Game.Tests;
 
 public class Issue13Tests
 {
-    static string Built(string key) => typeof(Issue13Tests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+    static string Built(string key) => GameStandIn.Built(key);
 
     /// <summary>Types the lines one by one; a line "~text" runs frames until the output holds that text (the game's timers count wall time).</summary>
     static (string Data, string Output) Run(string input, params (string Name, string Value)[] environment)
     {
         string data = Directory.CreateTempSubdirectory("issue13-").FullName;
-        var start = new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data]) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        using var process = Process.Start(start)!;
+        using var process = GameStandIn.Start(["--dataPath", data], environment);
         var output = new System.Text.StringBuilder();
         process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
         process.BeginOutputReadLine();

@@ -7,7 +7,6 @@
  */
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -16,13 +15,11 @@ namespace VsRtx.Game.Tests;
 
 public class Issue14Tests
 {
-    static string Built(string key) => typeof(Issue14Tests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
-
     /// <summary>The data folder and what the game printed.</summary>
     static readonly Lazy<(string Data, string Output)> PhotoRun = new(() =>
     {
         string data = Directory.CreateTempSubdirectory("issue14-").FullName;
-        using var process = Process.Start(new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data]) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        using var process = GameStandIn.Start(["--dataPath", data], []);
         var output = new StringBuilder();
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();

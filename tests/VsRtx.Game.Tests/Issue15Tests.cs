@@ -3,8 +3,6 @@
  * typed input. One world with the terrain sampler stand-in (and the slab room), the same save again
  * (the region cache, the ledger switched off), and one world without the sampler.
  */
-using System.Diagnostics;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -12,22 +10,10 @@ namespace VsRtx.Game.Tests;
 
 public class Issue15Tests
 {
-    static string Built(string key) => typeof(Issue15Tests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+    static string Built(string key) => GameStandIn.Built(key);
 
     static string Run(string data, string input, string? mods = null, params (string Name, string Value)[] environment)
-    {
-        var start = new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data, .. mods is null ? Array.Empty<string>() : ["--addModPath", mods]])
-            { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
-        Assert.True(process.ExitCode == 0, output.Result);
-        return output.Result;
-    }
+        => GameStandIn.Run(["--dataPath", data, .. mods is null ? Array.Empty<string>() : ["--addModPath", mods]], input, environment);
 
     static int Number(string output, string pattern) => int.Parse(Regex.Match(output, pattern).Groups[1].Value);
 

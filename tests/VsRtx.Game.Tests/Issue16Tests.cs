@@ -3,32 +3,21 @@
  * with its variable set. Jobs that can share a world share one run: the timed jobs, the fault and
  * live-test switches, the main menu's automation, and the far-terrain viewpoint.
  */
-using System.Diagnostics;
-using System.Reflection;
 using Xunit;
 
 namespace VsRtx.Game.Tests;
 
 public class Issue16Tests
 {
-    static string Built(string key) => typeof(Issue16Tests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+    static string Built(string key) => GameStandIn.Built(key);
 
     static (string Data, string Output) Run(string input, Action<string>? prepare, params (string Name, string Value)[] environment)
     {
         string data = Directory.CreateTempSubdirectory("issue16-").FullName;
         Directory.CreateDirectory(Path.Combine(data, "extra"));
         prepare?.Invoke(data);
-        var start = new ProcessStartInfo("dotnet", [Built("Game"), "--dataPath", data, "--addModPath", Path.Combine(data, "extra")])
-            { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
-        foreach (var (name, value) in environment) start.Environment[name.StartsWith("VS") ? name : "VS_RTX_" + name] = value;
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
-        Assert.True(process.ExitCode == 0, output.Result);
-        return (data, output.Result);
+        return (data, GameStandIn.Run(["--dataPath", data, "--addModPath", Path.Combine(data, "extra")], input,
+            environment.Select(e => (e.Name.StartsWith("VS") ? e.Name : "VS_RTX_" + e.Name, e.Value))));
     }
 
     /// <summary>Thirteen seconds of a world with the timed jobs on.</summary>
