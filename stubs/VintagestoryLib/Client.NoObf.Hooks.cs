@@ -49,11 +49,6 @@ namespace Vintagestory.Client.NoObf
         public bool DelayedPoolLocationRemoval;
 
         public void DisposeAllPools(ICoreClientAPI api) => Pools.Clear();
-
-        // ClientMain.api is the game stand-in's ClientApi, which implements ICoreClientAPI only at
-        // run time; these take it as the engine's ICoreClientAPI.
-        public MeshDataPoolMasterManager(ClientApi api) : this((ICoreClientAPI) (object) api) { }
-        public void DisposeAllPools(ClientApi api) => DisposeAllPools((ICoreClientAPI) (object) api);
     }
 
     public partial class ClientSettings

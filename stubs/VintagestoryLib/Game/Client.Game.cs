@@ -101,10 +101,10 @@ namespace Vintagestory.Client.NoObf
 
     public partial class ClientMain
     {
-        internal ClientApi api;
+        internal ICoreClientAPI api;
 
         /// <summary>Leaves the world for the main menu, after the frame that asks for it.</summary>
-        public void DestroyGameSession(bool gotDisconnected) => ScreenManager.EnqueueMainThreadTask(api.screenManager.LeaveWorld);
+        public void DestroyGameSession(bool gotDisconnected) => ScreenManager.EnqueueMainThreadTask(((ClientApi) (object) api).screenManager.LeaveWorld);
 
         /// <summary>A chunk from the server replaces the one at its place.</summary>
         internal void HandleChunk(Packet_Server packet)
@@ -119,7 +119,7 @@ namespace Vintagestory.Client.NoObf
             entity.Properties.Client = new() { LoadedShapeForEntity = new() { Elements = [new() { Name = "Body", From = [4, 0, 6], To = [12, 22, 10] }, new() { Name = "Head", From = [4, 22, 4], To = [12, 30, 12] }] } };
             entity.Properties.Client.Renderer = (EntityRenderer) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent." + renderer + ", VSEssentials", true), entity, api);
             LoadedEntities[entity.EntityId] = entity;
-            if (spawned) api.Event.TriggerEntitySpawn(entity);
+            if (spawned) ((ClientApi) (object) api).Event.TriggerEntitySpawn(entity);
         }
     }
 }
@@ -423,7 +423,7 @@ namespace Vintagestory.Client
             game.Logger = logger;
             clientMods = ModLoader.For(EnumAppSide.Client, verifiedMods);
             ClientApi capi = ClientApi.For(this, game, logger, (IModLoader) (object) clientMods);
-            game.api = capi;
+            game.api = (ICoreClientAPI) (object) capi;
             game.PacketHandlers[Packet_ServerIdEnum.Chunk] = game.HandleChunk;
             game.eventApi.RegisterLevelFinalize(_ => capi.Event.TriggerLevelFinalize());
             var world = (GameWorld) (object) capi.World;
@@ -482,7 +482,7 @@ namespace Vintagestory.Client
         {
             ClientMain game = runningGame;
             if (game == null) return;
-            game.api.Event.TriggerLeaveWorld();
+            ((ClientApi) (object) game.api).Event.TriggerLeaveWorld();
             clientMods.Dispose((ICoreAPI) (object) game.api);
             game.disposed = true;
             server.Stop();
