@@ -148,6 +148,8 @@ public partial class GuiScreenRunningGame(ScreenManager screenManager, ClientMai
         runningGame.MainGameLoop(dt);
     }
 
+    public override void RenderAfterBlit(float dt) => runningGame.TriggerRenderStage(EnumRenderStage.AfterBlit, dt);
+
     public override void RenderToDefaultFramebuffer(float dt) => runningGame.RenderToDefaultFramebuffer(dt);
 
     void handOverRenderingToRunningGame() => renderingHandedOver = true;

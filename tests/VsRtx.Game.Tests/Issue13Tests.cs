@@ -41,6 +41,7 @@ public class Issue13Tests
     static readonly Lazy<(string Data, string Output)> World = new(() => Run("""
         world
         ~[vspt] Handover: the traced view has the screen
+        frames 30
         .vspt live
         mouse 640 700
         ~figures posed

@@ -159,4 +159,12 @@ public class Issue16Tests
             ("FAR_TERRAIN_VIEW", "200,90,6")).Output;
         Assert.Contains("[vspt] Far terrain viewpoint: Player lifted to 200, free move on, clock wound to 6.0.", output);
     }
+
+    [Fact]
+    public void FrameProbeReadsTheWindowOverTheTracedFrame()
+    {
+        string output = Run("world\nframes 300\nquit\n", null, ("LIVE", "game"), ("FRAME_PROBE", "1")).Output;
+        Assert.Contains("[vspt] Traced frames 1280x720 shared with the game, which shows them.", output);
+        Assert.Matches(@"\[vspt\] Frame probe, window RGB at the centre and the four quarter points:( \(\d+,\d+,\d+\)){5}", output);
+    }
 }
