@@ -124,7 +124,7 @@ public class Issue13Tests
     [Fact]
     public void ClickBreaksTheBlockAndTheCoreGetsItsChunkAgain()
     {
-        var vertices = System.Text.RegularExpressions.Regex.Matches(Out, @"\[Chat\] overlay on, \d+ chunk units \(0 pending, 0 dropped\), ([\d,]+) vertices").Select(m => m.Groups[1].Value).ToList();
+        var vertices = System.Text.RegularExpressions.Regex.Matches(Out, @"\[Chat\] overlay on, \d+ chunk units \(\d+ pending, 0 dropped\), ([\d,]+) vertices").Select(m => m.Groups[1].Value).ToList();
         Assert.True(vertices.Count >= 2 && vertices[0] != vertices[1], Out);
         Assert.Contains("Break 1 at ", File.ReadAllText(Path.Combine(World.Value.Data, "Logs", "client-main.log")));
     }

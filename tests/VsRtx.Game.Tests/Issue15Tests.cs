@@ -87,4 +87,8 @@ public class Issue15Tests
         Assert.Contains("[vspt] Particle light:", output);
         Assert.Contains("[vspt] Plaques:", output);
     }
+
+    [Fact]
+    public void AtlasPagesAreCappedBeforeTheyAreMade()
+        => Assert.Contains("[vspt] The block texture atlas: the game's limit is 8192x4096 (clientsettings.json); VSPT makes its pages 4096x4096", PlainRun.Value.Output);
 }

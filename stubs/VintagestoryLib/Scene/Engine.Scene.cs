@@ -76,10 +76,11 @@ namespace Vintagestory.Client.NoObf
         public static bool SupressShaderAndBufferReloads;
     }
 
+    /// <summary>An atlas's pages, sized by the limit in the client settings, as the game's.</summary>
     public partial class TextureAtlasManager
     {
-        public Size2i Size = new(4096, 4096);
-        public Vec2f SizeAsVec2f = new(4096, 4096);
+        public Size2i Size = new(ClientSettings.MaxTextureAtlasWidth, ClientSettings.MaxTextureAtlasHeight);
+        public Vec2f SizeAsVec2f = new(ClientSettings.MaxTextureAtlasWidth, ClientSettings.MaxTextureAtlasHeight);
         public List<LoadedTexture> AtlasTextures = new();
     }
 
