@@ -160,11 +160,48 @@ public class Issue16Tests
         Assert.Contains("[vspt] Far terrain viewpoint: Player lifted to 200, free move on, clock wound to 6.0.", output);
     }
 
+    static readonly string Shot = Path.Combine(Directory.CreateTempSubdirectory("issue16-").FullName, "shot.png");
+
+    /// <summary>Twenty-five seconds of a world whose traced frames the game shows (VS_RTX_LIVE=game), then the same save again.</summary>
+    static readonly Lazy<(string Data, string Output)> Presented = new(() => Run("world\nframes 1500\nquit\n", null,
+        ("LIVE", "game"), ("FRAME_PROBE", "1"), ("TEST_OFF_PAGE", "1"), ("LIVE_SHOT", Shot), ("LIVE_TEST_SECOND_WORLD", "standin-world")));
+
     [Fact]
     public void FrameProbeReadsTheWindowOverTheTracedFrame()
     {
-        string output = Run("world\nframes 300\nquit\n", null, ("LIVE", "game"), ("FRAME_PROBE", "1")).Output;
+        string output = Presented.Value.Output;
         Assert.Contains("[vspt] Traced frames 1280x720 shared with the game, which shows them.", output);
         Assert.Matches(@"\[vspt\] Frame probe, window RGB at the centre and the four quarter points:( \(\d+,\d+,\d+\)){5}", output);
+    }
+
+    [Fact]
+    public void OffPageDrawIsCaughtByTheEntityAtlasCopy()
+        => Assert.Matches(@"\[vspt\] Something drew \d+x\d+ at \(\d+, \d+\) into an atlas page of \d+x\d+ \(GL texture \d+\), partly off it", Presented.Value.Output);
+
+    [Fact]
+    public void LiveShotTakesOnePictureOnceTheViewHeldStill()
+    {
+        string output = Presented.Value.Output;
+        Assert.Contains($"[vspt] VS_RTX_LIVE_SHOT: taking the picture to {Shot}.", output);
+        Assert.True(File.Exists(Path.ChangeExtension(Shot, ".hdr")), output);
+    }
+
+    [Fact]
+    public void SecondWorldTestLeavesAndOpensTheSave()
+    {
+        string output = Presented.Value.Output;
+        Assert.Contains("[vspt] Test second world: leaving the first world.", output);
+        Assert.Contains("[vspt] Test second world: opening standin-world.", output);
+        Assert.Equal(2, output.Split("Entered the world standin-world").Length - 1);
+    }
+
+    [Fact]
+    public void ToggleSwitchesTheViewAndMouseTurnsItDuringTheWalk()
+    {
+        string output = Run("world\nframes 400\nquit\n", null, ("LIVE_TEST_TOGGLE", "1"), ("LIVE_TEST_MOVE", "4"),
+            ("LIVE_TEST_MOVE_AFTER", "1"), ("LIVE_TEST_MOVE_SECONDS", "2"), ("LIVE_TEST_MOUSE", "30,20")).Output;
+        Assert.Contains("[vspt] Test toggle: view off (1 switches).", output);
+        Assert.Contains("[vspt] Test toggle: view on (2 switches).", output);
+        Assert.Contains("[vspt] Test mouse: turning 30 degrees a second, to and fro over 20.", output);
     }
 }
