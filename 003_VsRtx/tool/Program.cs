@@ -78,11 +78,12 @@ public static class Program
         modId ??= new string(Path.GetFileName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)))
             .ToLowerInvariant().Where(char.IsAsciiLetterOrDigit).ToArray());
         if (File.Exists(Path.Combine(folder, "pack.json"))) throw new IOException($"{folder} already holds a pack.json.");
+        // Checked before anything is written, so a refused modid leaves the folder as it was.
+        MaterialPackProject.CheckModId(modId);
         Directory.CreateDirectory(Path.Combine(folder, "textures", "game"));
         Directory.CreateDirectory(Path.Combine(folder, "rules", "game"));
         var pack = new JsonObject { ["modid"] = modId, ["name"] = Path.GetFileName(Path.GetFullPath(folder)), ["version"] = "1.0.0" };
         File.WriteAllText(Path.Combine(folder, "pack.json"), pack.ToJsonString(Indented) + "\n");
-        // Load checks what was written, so a folder name with no usable modid fails here.
         var project = MaterialPackProject.Load(folder);
         Console.WriteLine($"{project.Folder}: pack.json (modid {project.ModId}), textures/game/, rules/game/");
     }

@@ -100,13 +100,20 @@ public sealed class MaterialPackProject
         // The full path is resolved here, so Folder, TexturesFolder and RulesFolder stay absolute
         // even when a relative folder was passed in.
         var project = new MaterialPackProject(Path.GetFullPath(folder), json);
-        // A missing modid reads as empty and fails here. Only a-z and 0-9 pass: "mypack2" is
-        // accepted, while "MyPack" and "my-pack" are rejected.
-        if (project.ModId.Length == 0 || !project.ModId.All(c =>
+        // A missing modid reads as empty and fails here.
+        CheckModId(project.ModId);
+        return project;
+    }
+
+    /// <summary>Refuses a modid the game does not take. Only a-z and 0-9 pass: "mypack2" is
+    /// accepted, while "MyPack" and "my-pack" are rejected.</summary>
+    /// <exception cref="InvalidDataException">The modid is empty or has other characters.</exception>
+    public static void CheckModId(string modId)
+    {
+        if (modId.Length == 0 || !modId.All(c =>
                 (c is >= 'a' and <= 'z') || (c is >= '0' and <= '9')))
             throw new InvalidDataException(
-                $"pack.json: \"modid\" is \"{project.ModId}\"; the game takes lowercase letters and digits only, no spaces or hyphens.");
-        return project;
+                $"pack.json: \"modid\" is \"{modId}\"; the game takes lowercase letters and digits only, no spaces or hyphens.");
     }
 
     /// <summary>The pack.json keys the tool reads; the rest are species.</summary>
