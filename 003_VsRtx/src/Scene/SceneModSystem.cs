@@ -203,12 +203,8 @@ namespace VsRtx.Scene
             // Each handler reads its arguments by index, in WithArgs order. Optional ints arrive
             // as 0 when omitted and optional words as null, which the handlers take to mean no
             // argument; for capture, radius 0 means every region.
-            api.ChatCommands.Create("vspt")
-                .WithDescription("VSPT")
-                .BeginSubCommand("setup").WithDescription(Tr.Get("Set up VSPT: download what is missing and patch the game engine"))
-                    .HandleWith(_ => api.ModLoader.GetModSystem<SetupModSystem>()?.RunCommand()
-                        ?? TextCommandResult.Error(Tr.Get("VSPT setup has not started.")))
-                .EndSubCommand()
+            SetupModSystem.AddCommand(api, api.ChatCommands.Create("vspt")
+                .WithDescription("VSPT"))
                 .BeginSubCommand("report").WithDescription(Tr.Get("Package your logs and settings into one zip to send with a bug report"))
                     .HandleWith(_ =>
                     {
@@ -634,6 +630,7 @@ namespace VsRtx.Scene
             entityDrawHooks = null;
             changedBlocks?.Dispose();
             changedBlocks = null;
+            ChangeTrace.Stop();
             highlights?.Dispose();
             highlights = null;
             outline?.Dispose();

@@ -4,7 +4,9 @@
  * it in a window, reminds a player who declined, or says why VSPT can't be set up here. The
  * `.vspt setup` command asks the same question as a request, so it offers setup even after a
  * decline. It loads on any engine, patched or not, since an unpatched one is what it is for; on
- * that engine the settings system does not run, so the settings are read and saved directly.
+ * that engine the settings system does not run, so the settings are read and saved directly, and
+ * SceneModSystem, which holds the .vspt command, does not load, so this system registers the
+ * command with its setup subcommand itself.
  */
 using OpenTK.Graphics.OpenGL;
 using Vintagestory.API.Client;
@@ -27,7 +29,16 @@ public sealed class SetupModSystem : ModSystem
     {
         this.api = api;
         api.Event.LevelFinalize += OnLevelFinalize;
+        // SceneModSystem loads only on a patched engine; elsewhere the reminder's command would not exist.
+        if (!EngineState.IsPatched) AddCommand(api, api.ChatCommands.Create("vspt").WithDescription("VSPT"));
     }
+
+    /// <summary>Adds the <c>setup</c> subcommand to the <c>.vspt</c> command, SceneModSystem's or this system's own.</summary>
+    public static IChatCommand AddCommand(ICoreClientAPI api, IChatCommand vspt) => vspt
+        .BeginSubCommand("setup").WithDescription(Tr.Get("Set up VSPT: download what is missing and patch the game engine"))
+            .HandleWith(_ => api.ModLoader.GetModSystem<SetupModSystem>()?.RunCommand()
+                ?? TextCommandResult.Error(Tr.Get("VSPT setup has not started.")))
+        .EndSubCommand();
 
     /// <summary>What the game knows of the graphics card, judged by MachineCheck; the same details go to the log for bug reports.</summary>
     public static MachineSupport ReadMachine(ICoreClientAPI api)
