@@ -88,7 +88,8 @@ internal sealed partial class LiveLink
         bool wanted = Visible;
         // The overlay flag follows the setting, as Visible says.
         visible = wanted || !overlay;
-        var step = handover.Update(now, wanted, stats.Failed != 0, stats.Chunks, stats.PendingChunks, stats.Ready != 0, NearChunksShown(), worldHeld);
+        // The test's cold compile counts as not ready, as PipelineCompiling says, so the cover stays and the world can be held.
+        var step = handover.Update(now, wanted, stats.Failed != 0, stats.Chunks, stats.PendingChunks, stats.Ready != 0 && !TestColdCompiling, NearChunksShown(), worldHeld);
         if (step.Opened)
         {
             shownFrom = now;
@@ -106,7 +107,7 @@ internal sealed partial class LiveLink
             if (step.Shown) gui.LoadingHeld = false;
         }
         if (presenter is not null) presenter.Showing = shown;
-        HoldWorld(step.ViewAlone || (step.Shown && PipelineCompiling()), covering);
+        HoldWorld(step.ViewAlone, covering);
         viewOnScreen = shown;
         RtxWorldDraws.CoveredWindow = covering;
         if (handoverTrace && now - lastHandoverTraceMs >= 1000)
