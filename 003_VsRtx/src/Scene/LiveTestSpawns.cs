@@ -7,6 +7,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 
 namespace VsRtx.Scene;
@@ -48,7 +49,8 @@ internal sealed class LiveTestSpawns : IDisposable
 
     void OnSpawn(Entity entity)
     {
-        if (askedAt == 0 || entity.Code?.Path != code) return;
+        // The path alone is compared, so a code given with its domain ("game:sheep") matches as one without does.
+        if (askedAt == 0 || entity.Code?.Path != new AssetLocation(code).Path) return;
         arrived++;
         api.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
             $"[vspt] Test spawn: {entity.Code} {arrived} of {count} arrived {Stopwatch.GetElapsedTime(askedAt).TotalMilliseconds:0} ms after asking; {api.World.LoadedEntities.Count} entities loaded."));
