@@ -22,7 +22,7 @@ public class Issue21Tests
     {
         string data = Directory.CreateTempSubdirectory("issue21-").FullName;
         using var process = GameStandIn.Start(["--dataPath", data],
-            [("VS_RTX_LIVE_TEST_COLD_COMPILE", "6"), ("VS_RTX_LIVE_TEST_SPAWN", "game:sheep,2,1"), ("VS_RTX_TRACE_CHANGES", "1")]);
+            [("VS_RTX_LIVE_TEST_COLD_COMPILE", "30"), ("VS_RTX_LIVE_TEST_SPAWN", "game:sheep,2,1"), ("VS_RTX_TRACE_CHANGES", "1")]);
         var output = new StringBuilder();
         process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
         process.BeginOutputReadLine();
