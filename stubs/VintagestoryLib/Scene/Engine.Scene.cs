@@ -120,9 +120,9 @@ namespace Vintagestory.Client.NoObf
 
     public partial class HudDebugScreen
     {
-        /// <summary>The debug key: from closed to the full screen, to the frame graph only, to closed.</summary>
+        /// <summary>The debug keys: with Alt (the frame graph key) the graph alone on and off; without, the full screen on and off.</summary>
         internal void OnKeyDebugScreenAndGraph(KeyCombination combination)
-            => (displayFullDebugInfo, displayOnlyFpsDebugInfo) = displayFullDebugInfo ? (false, true) : displayOnlyFpsDebugInfo ? (false, false) : (true, false);
+            => (displayFullDebugInfo, displayOnlyFpsDebugInfo) = combination?.Alt == true ? (false, !displayOnlyFpsDebugInfo) : (!displayFullDebugInfo, false);
         public bool IsOpened() => displayFullDebugInfo || displayOnlyFpsDebugInfo;
         public bool ShouldReceiveRenderEvents() => IsOpened();
     }
