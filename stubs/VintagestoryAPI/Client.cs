@@ -145,7 +145,8 @@ namespace Vintagestory.API.Client
             return this;
         }
 
-        public GuiComposer Compose() { Composed = true; return this; }
+        /// <summary>Lays the dialog out, so what reads its bounds before a click finds them.</summary>
+        public GuiComposer Compose() { Composed = true; Bounds?.CalcWorldBounds(); return this; }
     }
 
     public partial class GuiElementSlider(ActionConsumable<int> onNewValue, ElementBounds bounds) : GuiElement(bounds)
@@ -164,21 +165,21 @@ namespace Vintagestory.API.Client
     public static partial class GuiComposerHelpers
     {
         public static GuiComposer AddToggleButton(this GuiComposer composer, string text, CairoFont font, Action<bool> onToggle, ElementBounds bounds, string key = null)
-            => composer.Add(new GuiElementToggleButton(text, onToggle, bounds) { Text = text }, key);
+            => composer.Add(new GuiElementToggleButton(text, onToggle, bounds) { Text = text }, key, bounds);
 
         public static GuiElementToggleButton GetToggleButton(this GuiComposer composer, string key)
             => composer.Elements.GetValueOrDefault(key) as GuiElementToggleButton;
 
         public static GuiComposer AddShadedDialogBG(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, double strokeWidth = 5.0, float alpha = 0.75f)
-            => composer.Add(new GuiElement(bounds));
+            => composer.Add(new GuiElement(bounds), null, bounds);
 
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
-            => composer.Add(new GuiElement(bounds) { Text = text }, key);
+            => composer.Add(new GuiElement(bounds) { Text = text }, key, bounds);
 
         public static GuiComposer AddSlider(this GuiComposer composer, ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null)
-            => composer.Add(new GuiElementSlider(onNewSliderValue, bounds), key);
+            => composer.Add(new GuiElementSlider(onNewSliderValue, bounds), key, bounds);
 
         public static GuiComposer AddDropDown(this GuiComposer composer, string[] values, string[] names, int selectedIndex, Action<string, bool> onSelectionChanged, ElementBounds bounds, string key = null)
-            => composer.Add(new GuiElementDropDown(values, names, selectedIndex, onSelectionChanged, bounds), key);
+            => composer.Add(new GuiElementDropDown(values, names, selectedIndex, onSelectionChanged, bounds), key, bounds);
     }
 }

@@ -180,7 +180,7 @@ public partial class SystemRenderOITLayers(ClientMain game) : ClientSystem(game)
 /// <summary>A texture atlas: its textures by name and where each sits.</summary>
 public partial class TextureAtlasManager
 {
-    Dictionary<string, int> textureNamesDict = new();
+    internal Dictionary<string, int> textureNamesDict = new();
     public readonly List<TextureAtlasPosition> Positions = new();
     public int AtlasTextureId = 1;
 

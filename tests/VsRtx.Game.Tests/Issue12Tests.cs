@@ -129,7 +129,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
             ZipFile.CreateFromDirectory(Path.Combine(Path.GetDirectoryName(Game)!, "Mods", "vsptmaterials"), Path.Combine(source, "vsptmaterials_0.2.7.zip"));
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "clientsettings.json"), $$"""{ "modPaths": ["{{mods}}"] }""");
-            return (Run(Game, data, home, "frames 3\nlist\nclick cancel\nworld\nframes 3\nlist\nmouse 283 130\nframes 1\nleave\nworld\nframes 3\n.vspt setup\nlist\nmouse 108 130\nframes 5\n",
+            return (Run(Game, data, home, "frames 3\nlist\nclick cancel\nworld\nframes 3\nlist\nmouse 643 417\nframes 1\nleave\nworld\nframes 3\n.vspt setup\nlist\nmouse 468 417\nframes 5\n",
                 [.. Rtx, ("VSPT_SETUP_SOURCE", source)]), data);
         }
 

@@ -77,19 +77,33 @@ public partial class ElementBounds
     public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
     public ElementBounds BelowCopy(double fixedDeltaX = 0, double fixedDeltaY = 0, double fixedDeltaWidth = 0, double fixedDeltaHeight = 0)
         => Fixed(fixedX + fixedDeltaX, fixedY + fixedHeight + fixedDeltaY, fixedWidth + fixedDeltaWidth, fixedHeight + fixedDeltaHeight);
-    /// <summary>Lays this out in screen pixels under its parent, fitting children where asked.</summary>
+    /// <summary>Lays this out in screen pixels inside its parent's padding, fitting children where asked and placed by its alignment.</summary>
     public void CalcWorldBounds()
     {
         ParentBounds?.CalcWorldBounds();
         double scale = RuntimeEnv.GUIScale;
-        absX = (ParentBounds?.absX ?? 0) + (fixedX + fixedOffsetX) * scale;
-        absY = (ParentBounds?.absY ?? 0) + (fixedY + fixedOffsetY) * scale;
-        double width = fixedWidth, height = fixedHeight;
-        if (verticalSizing == ElementSizing.FitToChildren) height = ChildBounds.Count == 0 ? 0 : ChildBounds.Max(c => c.fixedY + c.fixedHeight);
-        if (horizontalSizing == ElementSizing.FitToChildren) width = ChildBounds.Count == 0 ? 0 : ChildBounds.Max(c => c.fixedX + c.fixedWidth);
-        OuterWidth = (width + 2 * fixedPaddingX) * scale;
-        OuterHeight = (height + 2 * fixedPaddingY) * scale;
+        ElementBounds parent = ParentBounds ?? new ElementBounds();
+        absX = parent.absX + (parent.fixedPaddingX + fixedX + fixedOffsetX) * scale;
+        absY = parent.absY + (parent.fixedPaddingY + fixedY + fixedOffsetY) * scale;
+        (double width, double height) = OuterSize();
+        OuterWidth = width * scale;
+        OuterHeight = height * scale;
+        // An aligned bounds (a dialog in the window) takes the room its parent leaves, centred or to the right, then its offset.
+        double roomX = parent.OuterWidth - 2 * parent.fixedPaddingX * scale - OuterWidth, roomY = parent.OuterHeight - 2 * parent.fixedPaddingY * scale - OuterHeight;
+        if (Alignment != EnumDialogArea.None)
+        {
+            absX += (Alignment == EnumDialogArea.RightMiddle ? roomX : roomX / 2) + fixedAlignmentOffsetX * scale;
+            absY += roomY / 2 + fixedAlignmentOffsetY * scale;
+        }
         bgDrawX = bgDrawY = 0;
+    }
+    /// <summary>The size with padding, unscaled: fixed, or fitted to the children's own sizes however deep they nest.</summary>
+    (double Width, double Height) OuterSize()
+    {
+        double width = fixedWidth, height = fixedHeight;
+        if (verticalSizing == ElementSizing.FitToChildren) height = ChildBounds.Count == 0 ? 0 : ChildBounds.Max(c => c.fixedY + c.OuterSize().Height);
+        if (horizontalSizing == ElementSizing.FitToChildren) width = ChildBounds.Count == 0 ? 0 : ChildBounds.Max(c => c.fixedX + c.OuterSize().Width);
+        return (width + 2 * fixedPaddingX, height + 2 * fixedPaddingY);
     }
     public bool PointInside(int x, int y) => x >= absX && x < absX + OuterWidth && y >= absY && y < absY + OuterHeight;
 }
@@ -189,9 +203,9 @@ public partial class GuiComposer
     readonly Stack<ElementBounds> parents = new();
     public ElementBounds CurParentBounds => parents.Count > 0 ? parents.Peek() : Bounds;
 
-    GuiComposer Add(GuiElement element, string key, ElementBounds bounds)
+    internal GuiComposer Add(GuiElement element, string key, ElementBounds bounds)
     {
-        if (bounds is not null && CurParentBounds is { } parent && !ReferenceEquals(bounds, parent)) parent.WithChildren(bounds);
+        if (bounds is not null && CurParentBounds is { } parent && !ReferenceEquals(bounds, parent) && !parent.ChildBounds.Contains(bounds)) parent.WithChildren(bounds);
         return Add(element, key);
     }
     public GuiComposer BeginChildElements(ElementBounds bounds) { Add(new GuiElement(bounds), null, bounds); parents.Push(bounds); return this; }

@@ -122,6 +122,9 @@ namespace Vintagestory.Client.NoObf
             if (spawned) ((ClientApi) (object) api).Event.TriggerEntitySpawn(entity);
         }
     }
+
+    /// <summary>The engine's atlas manager is what the game hands mods as an atlas, so the API's atlases are hosts of this class.</summary>
+    public partial class TextureAtlasManager : Facade;
 }
 
 namespace Vintagestory.Client
@@ -250,7 +253,12 @@ namespace Vintagestory.Client
         public List<GuiDialog> LoadedGuis = new(), OpenedGuis = new();
         public TextTextureUtil TextTexture => new(capi);
 
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(dialogName) { Bounds = bounds };
+        /// <summary>A dialog's composer; a dialog's bounds are laid out in the window.</summary>
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds)
+        {
+            bounds.ParentBounds ??= ElementBounds.Fixed(0, 0, capi.Render.FrameWidth / RuntimeEnv.GUIScale, capi.Render.FrameHeight / RuntimeEnv.GUIScale);
+            return new(dialogName) { Bounds = bounds };
+        }
 
         /// <summary>Keeps the surface's pixels in the texture, as an upload would.</summary>
         public void LoadOrUpdateCairoTexture(ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
@@ -429,10 +437,10 @@ namespace Vintagestory.Client
             var world = (GameWorld) (object) capi.World;
             world.Player = server.Join(capi, game);
             world.BlockAccessor = BlockAccessor.For(world, server.MapChunksY * ClientChunk.Size, game.WorldMap.GetBlockId);
-            // The generated rock has one plain grey texture in the block atlas, for what colours blocks by their textures.
+            // The generated rock has one plain grey texture in the block atlas, named by its location, for what colours blocks by their textures.
             var rock = new CompositeTexture(new AssetLocation("game:block/stone/rock/granite1"));
             rock.Bake(capi.Assets);
-            capi.BlockTextureAtlas.InsertTexture(new BitmapRef { Width = 2, Height = 2, Pixels = [.. Enumerable.Repeat(unchecked((int) 0xFF808080), 4)] }, out rock.Baked.TextureSubId, out _);
+            capi.BlockTextureAtlas.GetOrInsertTexture(rock.Base, out rock.Baked.TextureSubId, out _, () => new BitmapRef { Width = 2, Height = 2, Pixels = [.. Enumerable.Repeat(unchecked((int) 0xFF808080), 4)] });
             world.GetBlock(1).Textures["all"] = rock;
             // The shaders' world uniforms, as the game's renderer keeps them.
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
@@ -646,27 +654,27 @@ namespace Vintagestory.Client
         public MeshData GetDefaultBlockMesh(Block block) => new();
     }
 
-    /// <summary>A texture atlas of one page: textures go left to right in rows, and the page's pixels are uploaded after each.</summary>
-    public class TextureAtlas : Facade
+    /// <summary>
+    /// A texture atlas of one page, kept in the engine's atlas manager: textures go left to right in rows, and the page's pixels are
+    /// uploaded after each; a texture placed by its location is named by it, as the game's atlases name their textures.
+    /// </summary>
+    public class TextureAtlas : TextureAtlasManager
     {
         const int Edge = 1024;
         internal IAssetManager assets;
         readonly int[] pixels = new int[Edge * Edge];
-        readonly List<TextureAtlasPosition> positions = new();
-        readonly Dictionary<AssetLocation, int> byLocation = new();
         int x, y, rowHeight;
-        public Size2i Size = new(Edge, Edge);
-        public List<LoadedTexture> AtlasTextures = new();
         public TextureAtlasPosition UnknownTexturePosition;
         public float SubPixelPaddingX, SubPixelPaddingY;
-        public TextureAtlasPosition[] Positions => [.. positions];
-        public TextureAtlasPosition this[AssetLocation textureLocation] => byLocation.TryGetValue(textureLocation, out int id) ? positions[id] : null;
+        public new TextureAtlasPosition[] Positions => [.. base.Positions];
+        public TextureAtlasPosition this[AssetLocation textureLocation] => Get(textureLocation.ToString());
 
         /// <summary>An atlas whose first texture, the one shown for what is missing, is magenta.</summary>
         internal static ITextureAtlasAPI For(ICoreClientAPI capi)
         {
             var atlas = Create<ITextureAtlasAPI, TextureAtlas>();
             atlas.assets = capi.Assets;
+            atlas.Size = new(Edge, Edge);
             atlas.AtlasTextures.Add(new LoadedTexture(capi, OpenTK.Graphics.OpenGL.GL.GenTexture(), Edge, Edge));
             atlas.InsertTexture(new BitmapRef { Width = 2, Height = 2, Pixels = [unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF), unchecked((int) 0xFFFF00FF)] },
                 out _, out atlas.UnknownTexturePosition);
@@ -689,17 +697,17 @@ namespace Vintagestory.Client
             (x, rowHeight) = (x + bmp.Width, Math.Max(rowHeight, bmp.Height));
             OpenTK.Graphics.OpenGL.GL.BindTexture(OpenTK.Graphics.OpenGL.TextureTarget.Texture2D, AtlasTextures[0].TextureId);
             OpenTK.Graphics.OpenGL.GL.TexSubImage2D(OpenTK.Graphics.OpenGL.TextureTarget.Texture2D, 0, 0, 0, Edge, Edge, pixels);
-            textureSubId = positions.Count;
-            positions.Add(texPos);
+            textureSubId = base.Positions.Count;
+            base.Positions.Add(texPos);
             return true;
         }
 
         /// <summary>A texture by its location: the one placed before, or the asset's picture (or what onCreate makes) placed now.</summary>
         public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, CreateTextureDelegate onCreate = null, float alphaTest = 0)
         {
-            if (byLocation.TryGetValue(path, out textureSubId))
+            if (textureNamesDict.TryGetValue(path.ToString(), out textureSubId))
             {
-                texPos = positions[textureSubId];
+                texPos = base.Positions[textureSubId];
                 return true;
             }
             IBitmap bmp = onCreate?.Invoke() ?? Decode(assets.TryGet(new AssetLocation(path.Domain, path.Path.EndsWith(".png") ? path.Path : "textures/" + path.Path + ".png"))?.Data);
@@ -708,7 +716,7 @@ namespace Vintagestory.Client
                 (textureSubId, texPos) = (0, UnknownTexturePosition);
                 return false;
             }
-            byLocation[path] = textureSubId;
+            textureNamesDict[path.ToString()] = textureSubId;
             return true;
         }
 
