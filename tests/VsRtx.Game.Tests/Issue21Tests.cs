@@ -64,7 +64,7 @@ public class Issue21Tests
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         // The setup window's "Not now", then the command the reminder names.
-        process.StandardInput.Write("world\nframes 3\nmouse 283 149\n.vspt setup\nlist\nquit\n");
+        process.StandardInput.Write("world\nframes 3\nmouse 643 426\n.vspt setup\nlist\nquit\n");
         process.StandardInput.Close();
         Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
         string seen = output.Result;
@@ -72,7 +72,7 @@ public class Issue21Tests
         Assert.DoesNotContain("No such command", seen);
         // The command offers the setup window again, as on the patched engine.
         Assert.Contains("[Chat] VSPT needs setting up", seen);
-        Assert.Contains("@108,149 TextButton = Set up and restart", seen[seen.IndexOf("[Chat] VSPT needs setting up")..]);
+        Assert.Contains("@468,426 TextButton = Set up and restart", seen[seen.IndexOf("[Chat] VSPT needs setting up")..]);
     }
 
     [Fact]
