@@ -228,6 +228,8 @@ public partial class BlockEntityDisplay : BlockEntityContainer
 
 public partial class BlockEntityGroundStorage : BlockEntityDisplay
 {
+    /// <summary>Ground storage holds its four slots from the start, for what is put down on it.</summary>
+    public BlockEntityGroundStorage() => Inventory.Slots.AddRange([new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot()]);
     public void DetermineStorageProperties(ItemSlot sourceSlot) { if (Inventory.Count == 0) Inventory.Slots.AddRange([new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot()]); }
     public void MarkDirty(bool redrawOnClient = false) { }
 }

@@ -65,6 +65,8 @@ namespace Vintagestory.API.Common
         public EnumChunkRenderPass RenderPass;
         public EnumBlockMaterial BlockMaterial;
         public string LiquidCode;
+        /// <summary>The class of the block entity placed with the block, or null.</summary>
+        public string EntityClass;
         public int LiquidLevel;
         public bool ForFluidsLayer, RandomizeRotations, Frostable;
         public EnumRandomizeAxes RandomizeAxes;

@@ -98,6 +98,21 @@ public class GameEvents : Facade
 
     public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhases.Add((runPhase.ToString(), handler));
 
+    /// <summary>Where the client's particles go: the world's spawning, once in a world.</summary>
+    internal Action<IParticlePropertiesProvider> spawnParticles;
+
+    /// <summary>
+    /// A spawner of particles beyond the blocks' own: the game runs it on its particle thread, the stand-in on the side's ticks, each
+    /// particle kind it spawns going to the world's spawning; it runs until it answers false.
+    /// </summary>
+    public void RegisterAsyncParticleSpawner(Func<float, IAsyncParticleManager, bool> handler)
+    {
+        var manager = Create<IAsyncParticleManager, AsyncParticles>();
+        manager.spawn = provider => spawnParticles?.Invoke(provider);
+        long id = 0;
+        id = RegisterGameTickListener(dt => { if (!handler(dt, (IAsyncParticleManager) (object) manager)) UnregisterGameTickListener(id); }, 33);
+    }
+
     internal long Now => clock();
 
     internal void Tick() => ticks.TriggerGameTick(Now, null);
@@ -125,6 +140,13 @@ public class GameEvents : Facade
             catch (System.Reflection.TargetInvocationException e) { logger.Error("An event handler of {0} failed: {1}", handler.Method.DeclaringType?.Name, e.InnerException); }
         }
     }
+}
+
+/// <summary>What an async particle spawner is handed: each kind it spawns goes on to the world.</summary>
+public class AsyncParticles : Facade
+{
+    internal Action<IParticlePropertiesProvider> spawn;
+    public int Spawn(IParticlePropertiesProvider particleProperties) { spawn(particleProperties); return 1; }
 }
 
 /// <summary>The chat commands of one side, each a tree of sub commands with parsed arguments.</summary>
@@ -235,10 +257,17 @@ public class NetworkChannel : Facade
     }
 }
 
+/// <summary>A mod's assets folder, which holds a folder per domain, as the game lays mods out (assets/&lt;domain&gt;/...).</summary>
+public class FolderOrigin(string fullPath) : IAssetOrigin
+{
+    public string OriginPath { get; } = fullPath;
+}
+
 /// <summary>The assets in the mods' assets folders and the game's, each a file at domain/path under one.</summary>
 public class GameAssets : Facade
 {
     public List<IAssetOrigin> Origins = new();
+    static readonly System.Text.Json.JsonDocumentOptions Lenient = new() { AllowTrailingCommas = true, CommentHandling = System.Text.Json.JsonCommentHandling.Skip };
 
     /// <summary>The assets of the enabled mods, which come before the game's own.</summary>
     public static IAssetManager For(IEnumerable<Mod> mods)
@@ -246,10 +275,57 @@ public class GameAssets : Facade
         var assets = Create<IAssetManager, GameAssets>();
         foreach (ModContainer mod in mods.OfType<ModContainer>())
             if (mod.FolderPath != null && Directory.Exists(Path.Combine(mod.FolderPath, "assets")))
-                assets.Origins.Add(new PathOrigin(mod.Info.ModID, Path.Combine(mod.FolderPath, "assets")));
+                assets.Origins.Add(new FolderOrigin(Path.Combine(mod.FolderPath, "assets")));
         assets.Origins.Add(new GameOrigin(GamePaths.AssetsPath));
         return (IAssetManager) (object) assets;
     }
+
+    /// <summary>
+    /// The block types of every origin's domains, from their blocktypes/*.json, one type a file: its variant groups make one block a
+    /// variant (code-state-state...). Read are only the parts the add-on and the stand-in use: the code, variant groups, creative tabs,
+    /// liquid code, light, block entity class, particles (model and vertex flags) and textures.
+    /// </summary>
+    internal IEnumerable<Block> BlockTypes()
+    {
+        foreach (IAssetOrigin origin in Origins.Where(o => Directory.Exists(o.OriginPath)))
+            foreach (string domain in Directory.GetDirectories(origin.OriginPath).Order(StringComparer.Ordinal))
+            {
+                string folder = Path.Combine(domain, "blocktypes");
+                if (!Directory.Exists(folder)) continue;
+                foreach (string file in Directory.EnumerateFiles(folder, "*.json", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+                {
+                    using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(file), Lenient);
+                    foreach (Block block in BlockType(Path.GetFileName(domain), json.RootElement)) yield return block;
+                }
+            }
+    }
+
+    static IEnumerable<Block> BlockType(string domain, System.Text.Json.JsonElement type)
+    {
+        var variants = new List<(string Code, Dictionary<string, string> Variant)> { (Get(type, "code")?.GetString(), new()) };
+        foreach (var group in Get(type, "variantgroups")?.EnumerateArray().ToArray() ?? [])
+            variants = [.. variants.SelectMany(v => Get(group, "states").Value.EnumerateArray().Select(state =>
+                (v.Code + "-" + state.GetString(), new Dictionary<string, string>(v.Variant) { [Get(group, "code").Value.GetString()] = state.GetString() })))];
+        foreach (var (code, variant) in variants)
+            yield return new Block
+            {
+                Code = new AssetLocation(domain, code), Variant = variant,
+                CreativeInventoryTabs = Get(type, "creativeinventory")?.EnumerateObject().Select(tab => tab.Name).ToArray(),
+                LiquidCode = Get(type, "liquidCode")?.GetString(),
+                EntityClass = Get(type, "entityClass")?.GetString(),
+                LightHsv = Get(type, "lightHsv")?.EnumerateArray().Select(v => v.GetByte()).ToArray(),
+                ParticleProperties = Get(type, "particleProperties")?.EnumerateArray().Select(p => new AdvancedParticleProperties
+                {
+                    ParticleModel = Enum.Parse<EnumParticleModel>(Get(p, "particleModel")?.GetString() ?? "Cube", true),
+                    VertexFlags = Get(p, "vertexFlags")?.GetInt32() ?? 0
+                }).ToArray(),
+                Textures = Get(type, "textures")?.EnumerateObject().ToDictionary(t => t.Name, t => new CompositeTexture(AssetLocation.Create(Get(t.Value, "base").Value.GetString(), domain))) ?? new()
+            };
+    }
+
+    /// <summary>A property by its name in any case, as the game reads its JSON.</summary>
+    static System.Text.Json.JsonElement? Get(System.Text.Json.JsonElement element, string name)
+        => element.EnumerateObject().Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(p => (System.Text.Json.JsonElement?) p.Value).FirstOrDefault();
 
     public IAsset TryGet(AssetLocation location, bool loadAsset = true)
     {
@@ -262,7 +338,7 @@ public class GameAssets : Facade
             asset.Data = loadAsset ? File.ReadAllBytes(file) : null;
             return (IAsset) (object) asset;
         }
-        // The stand-in ships no texture files; its break-stage decals are made here.
+        // The stand-in ships no break-stage decals; they are made here.
         var stage = System.Text.RegularExpressions.Regex.Match(location.Domain + ":" + location.Path, @"^game:textures/decal/destroy_stage_(\d)\.png$");
         if (!stage.Success) return null;
         var decal = Create<IAsset, GameAsset>();
@@ -288,6 +364,8 @@ public class GameAsset : Facade
 {
     public AssetLocation Location;
     public byte[] Data;
+
+    public BitmapRef ToBitmap(ICoreClientAPI capi) => Vintagestory.Client.TextureAtlas.Decode(Data);
 }
 
 /// <summary>The blocks of the loaded chunks, read by block id from the side's own chunk data.</summary>
@@ -309,17 +387,40 @@ public class BlockAccessor : Facade
 
     public Block GetBlock(BlockPos pos) => world.GetBlock(pos.Y < 0 || pos.Y >= MapSizeY ? 0 : blockId(pos));
     public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+    public BlockEntity GetBlockEntity(BlockPos position) => world.BlockEntities.GetValueOrDefault(position);
 
     /// <summary>Sets a block in the side's chunk data (the server's only), or stages it for Commit.</summary>
     public void SetBlock(int blockId, BlockPos pos)
     {
         if (staged != null) staged.Add((pos.Copy(), blockId));
-        else setBlockId?.Invoke(pos, blockId);
+        else Place(pos.Copy(), blockId);
+    }
+
+    /// <summary>The block, with the block entity of its class when it names one, in place of what was there.</summary>
+    void Place(BlockPos pos, int id)
+    {
+        if (setBlockId == null) return;
+        setBlockId(pos, id);
+        world.BlockEntities.Remove(pos);
+        if (world.GetBlock(id)?.EntityClass is { } entityClass)
+        {
+            // The class by its name, as the game's class registry maps it, from the game's content.
+            var entity = (BlockEntity) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent.BlockEntity" + entityClass + ", VSEssentials", true));
+            (entity.Pos, entity.Api, entity.Block) = (pos, world.Api, world.GetBlock(id));
+            world.BlockEntities[pos] = entity;
+        }
+    }
+
+    /// <summary>A decor block on one face of a position, kept beside the chunk data.</summary>
+    public bool SetDecor(Block block, BlockPos position, BlockFacing onFace)
+    {
+        world.Decors[(position.Copy(), onFace.Code)] = block;
+        return true;
     }
 
     public List<BlockUpdate> Commit()
     {
-        foreach (var (pos, id) in staged) setBlockId?.Invoke(pos, id);
+        foreach (var (pos, id) in staged) Place(pos, id);
         staged.Clear();
         return [];
     }
@@ -353,6 +454,8 @@ public class Calendar : Facade
     public float DayLightStrength => Math.Max(0, (float) Math.Sin((HourOfDay - 6) / 12 * Math.PI));
     public Vec3f SunPositionNormalized => GetSunPosition(null, TotalDays);
     public void Add(float hours) => addedHours += hours;
+    /// <summary>Forward to the next time the clock shows that hour.</summary>
+    internal void SetHour(float hour) => addedHours += ((hour - HourOfDay) % HoursPerDay + HoursPerDay) % HoursPerDay;
     public Vec3f GetSunPosition(Vec3d pos, double totalDays)
     {
         double angle = (totalDays * HoursPerDay % HoursPerDay - 6) / 12 * Math.PI;
@@ -385,6 +488,9 @@ public class GameWorld : Facade
     public IDictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
     /// <summary>Air and the rock the world is generated from, by their ids in the chunks.</summary>
     public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
+    /// <summary>The block entities of the placed blocks that name a class, and the decors on faces; the server's.</summary>
+    internal Dictionary<BlockPos, BlockEntity> BlockEntities = new();
+    internal Dictionary<(BlockPos, string), Block> Decors = new();
     public IBlockAccessor BlockAccessor;
     /// <summary>Where the player joins; set by the server.</summary>
     public EntityPos DefaultSpawnPosition;
@@ -408,6 +514,16 @@ public class GameWorld : Facade
     public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => ((CoreApi) Api).Event.RegisterCallback(onDelayedCallback, millisecondDelay);
     /// <summary>The generated world has no colour maps, so a colour stays as it is.</summary>
     public int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int rgba, int posX, int posY, int posZ, bool flipRb = true) => rgba;
+
+    /// <summary>The block types of the assets, after air and the rock, numbered in the order read, as each side reads the same assets.</summary>
+    internal void AddBlockTypes(IAssetManager assets)
+    {
+        foreach (Block block in ((GameAssets) (object) assets).BlockTypes().Where(b => GetBlock(b.Code) == null))
+        {
+            block.Id = Blocks.Count;
+            Blocks.Add(block);
+        }
+    }
 
     internal static IGameCalendar CalendarFor(GameEvents events)
     {

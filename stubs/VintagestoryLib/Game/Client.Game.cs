@@ -49,6 +49,9 @@ namespace Vintagestory.Client.NoObf
     /// <summary>The tesselator mods are handed: a shape's elements as boxes, in sixteenths of a block.</summary>
     public partial class ShapeTesselator : Facade
     {
+        /// <summary>A block's mesh: the stand-in's blocks are whole cubes, none with glowing vertices.</summary>
+        public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = CubeMeshUtil.GetCubeOnlyScaleXyz(0.5f, 0.5f, new Vec3f(0.5f, 0.5f, 0.5f));
+
         public void TesselateShape(TesselationMetaData meta, Shape shapeBase, out MeshData modeldata)
         {
             modeldata = new MeshData(24, 36);
@@ -434,6 +437,13 @@ namespace Vintagestory.Client
             rock.Bake(capi.Assets);
             capi.BlockTextureAtlas.InsertTexture(new BitmapRef { Width = 2, Height = 2, Pixels = [.. Enumerable.Repeat(unchecked((int) 0xFF808080), 4)] }, out rock.Baked.TextureSubId, out _);
             world.GetBlock(1).Textures["all"] = rock;
+            // The assets' block types, as the server has them, with their textures baked into the block atlas.
+            world.AddBlockTypes(capi.Assets);
+            foreach (CompositeTexture texture in world.Blocks.SelectMany(b => b.Textures.Values).Where(t => t.Baked == null))
+            {
+                texture.Bake(capi.Assets);
+                capi.BlockTextureAtlas.GetOrInsertTexture(texture.Base, out texture.Baked.TextureSubId, out _);
+            }
             // The shaders' world uniforms, as the game's renderer keeps them.
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
@@ -441,6 +451,7 @@ namespace Vintagestory.Client
             // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;
             capi.World = game;
+            capi.Event.spawnParticles = provider => game.SpawnParticles(provider);
             var escape = new GuiDialogEscapeMenu((ICoreClientAPI) (object) capi, LeaveWorld);
             hotkeyManager.HotKeys["escapemenudialog"] = new HotKey
             {
@@ -712,7 +723,7 @@ namespace Vintagestory.Client
             return true;
         }
 
-        static BitmapRef Decode(byte[] png)
+        internal static BitmapRef Decode(byte[] png)
         {
             using SkiaSharp.SKBitmap decoded = png == null ? null : SkiaSharp.SKBitmap.Decode(png);
             return decoded == null ? null : new BitmapRef { Width = decoded.Width, Height = decoded.Height, Pixels = [.. decoded.Pixels.Select(c => (int) (uint) c)] };

@@ -2,10 +2,11 @@
  * Stand-in for the game engine's integrated server at run time, the game stand-in's part: it runs
  * in the client's process with its own mod loader and API, generates a small world around the
  * spawn on its chunk thread, sends the chunks to the client, takes the player's chat and commands,
- * and stops when the player leaves.
+ * keeps the save's data in the data folder, and stops when the player leaves.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 using Vintagestory.Client;
 using Vintagestory.Client.NoObf;
@@ -37,12 +38,26 @@ public class WorldManager : Facade
     public void BroadcastChunk(int chunkX, int chunkY, int chunkZ, bool onlyIfInRange = true) => server.SendChunk(chunkX, chunkY, chunkZ);
 }
 
-/// <summary>The save's data by name, kept while the world runs.</summary>
+/// <summary>The save's data by name, one file a name in the world's folder under the data folder's Saves/, so it reaches the next session in that world.</summary>
 public class SaveGame : Facade
 {
     readonly Dictionary<string, byte[]> data = new();
+    internal string folder;
     public void StoreData(string name, byte[] value) => data[name] = value;
     public byte[] GetData(string name) => data.GetValueOrDefault(name);
+
+    /// <summary>What an earlier session in the world saved.</summary>
+    internal void Load()
+    {
+        if (Directory.Exists(folder))
+            foreach (string file in Directory.GetFiles(folder)) data[Path.GetFileName(file)] = File.ReadAllBytes(file);
+    }
+
+    internal void Save()
+    {
+        Directory.CreateDirectory(folder);
+        foreach (var (name, value) in data) File.WriteAllBytes(Path.Combine(folder, name), value);
+    }
 }
 
 public partial class ServerMain
@@ -67,6 +82,8 @@ public partial class ServerMain
         api.ChatCommands = (IChatCommandApi) (object) Facade.Create<IChatCommandApi, ChatCommandApi>();
         CommandArgumentParsers parsers = api.ChatCommands.Parsers;
         api.ChatCommands.Create("entity").BeginSubCommand("spawn").WithArgs(parsers.OptionalWord("type"), parsers.OptionalInt("amount", 1)).HandleWith(SpawnEntities).EndSubCommand();
+        api.ChatCommands.Create("time").BeginSubCommand("set").WithArgs(parsers.OptionalWord("time")).HandleWith(SetTime).EndSubCommand();
+        api.ChatCommands.Create("autosavenow").HandleWith(_ => { SaveData.Save(); return TextCommandResult.Success("World saved"); });
         api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
         api.Event.logger = logger;
@@ -77,9 +94,12 @@ public partial class ServerMain
         world.Calendar = GameWorld.CalendarFor(api.Event);
         world.BlockAccessor = BlockAccessor.For(world, MapChunksY * ClientChunk.Size, BlockId);
         ((BlockAccessor) (object) world.BlockAccessor).setBlockId = SetBlockId;
+        world.AddBlockTypes(api.Assets);
         api.World = (IWorldAccessor) (object) world;
         var manager = Facade.Create<IWorldManagerAPI, WorldManager>();
         manager.server = this;
+        ((SaveGame) manager.SaveGame).folder = Path.Combine(GamePaths.DataPath, "Saves", world.SavegameIdentifier);
+        ((SaveGame) manager.SaveGame).Load();
         api.WorldManager = manager;
         api.Network = GameNetwork.Create<IServerNetworkAPI, GameNetwork>();
         ((GameNetwork) api.Network).deliver = EnqueueMainThreadTask;
@@ -177,6 +197,22 @@ public partial class ServerMain
         return TextCommandResult.Success($"Spawned {amount} {code}");
     }
 
+    SaveGame SaveData => (SaveGame) ((WorldManager) api.WorldManager).SaveGame;
+
+    /// <summary>Day times by name, in hours.</summary>
+    static readonly Dictionary<string, float> DayTimes = new() { ["sunrise"] = 6, ["morning"] = 8, ["latemorning"] = 10, ["noon"] = 12, ["sunset"] = 18, ["midnight"] = 0 };
+
+    /// <summary>/time set &lt;hour or day time&gt;: the clock goes forward to that hour, on both sides, as the server tells its clients the time.</summary>
+    TextCommandResult SetTime(TextCommandCallingArgs args)
+    {
+        string word = args[0] as string ?? "";
+        if (!DayTimes.TryGetValue(word, out float hour) && !float.TryParse(word, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out hour))
+            return TextCommandResult.Error("time set: an hour or one of " + string.Join(", ", DayTimes.Keys));
+        ((Calendar) (object) api.World.Calendar).SetHour(hour);
+        client.EnqueueMainThreadTask(() => ((Calendar) (object) client.Calendar).SetHour(hour), "time");
+        return TextCommandResult.Success($"Time set to {hour:0.##} o'clock");
+    }
+
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
 
     /// <summary>One server turn: its queued tasks, then the tick listeners on its game time.</summary>
@@ -203,6 +239,7 @@ public partial class ServerMain
         api.Event.TriggerPlayer((IServerPlayer) (object) player, false);
         api.Event.TriggerRunPhase("Shutdown");
         mods.Dispose((ICoreAPI) (object) api);
+        SaveData.Save();
         Stopping = true;
         api.Logger.Notification("Server stopped");
     }
