@@ -83,9 +83,11 @@ public class Issue15Tests
     public void ParticleAndTextureChangesRunAtTheWorldStart()
     {
         string output = PlainRun.Value.Output;
-        Assert.Contains("[vspt] Torch particles: 0 torch blocks.", output);
-        Assert.Contains("[vspt] Particle light:", output);
-        Assert.Contains("[vspt] Plaques:", output);
+        Assert.Contains("[vspt] Torch particles: 1 torch blocks.", output);
+        Assert.Contains("[vspt] Particle light: 1 blocks with a listed light of their own", output);
+        Assert.Contains("[vspt] Chandelier flames: 1 chandeliers' flames glow", output);
+        Assert.Contains("[vspt] Plaques: 1 of 13 metals have a face of their own", output);
+        Assert.DoesNotContain("[vspt] Fire particles:", output);
     }
 
     [Fact]
