@@ -159,7 +159,7 @@ public class Issue11Tests
     [Fact]
     public void AssetPrefetchReadsTheEnabledModsAssetsUnlessSwitchedOff()
     {
-        Assert.Contains("[vspt] Asset prefetch: 1 files", MenuRun.Value.Menu);
+        Assert.Contains("[vspt] Asset prefetch: 18 files", MenuRun.Value.Menu);
         Assert.DoesNotContain("Asset prefetch", KeepRun.Value.Menu);
     }
 }

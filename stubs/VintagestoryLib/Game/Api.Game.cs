@@ -302,7 +302,9 @@ public class GameAssets : Facade
 
     static IEnumerable<Block> BlockType(string domain, System.Text.Json.JsonElement type)
     {
-        var variants = new List<(string Code, Dictionary<string, string> Variant)> { (Get(type, "code")?.GetString(), new()) };
+        // A type without a code is no block type.
+        if (Get(type, "code")?.GetString() is not { } stem) yield break;
+        var variants = new List<(string Code, Dictionary<string, string> Variant)> { (stem, new()) };
         foreach (var group in Get(type, "variantgroups")?.EnumerateArray().ToArray() ?? [])
             variants = [.. variants.SelectMany(v => Get(group, "states").Value.EnumerateArray().Select(state =>
                 (v.Code + "-" + state.GetString(), new Dictionary<string, string>(v.Variant) { [Get(group, "code").Value.GetString()] = state.GetString() })))];
