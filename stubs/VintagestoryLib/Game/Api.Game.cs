@@ -488,7 +488,7 @@ public class GameWorld : Facade
     public GamePlayer Player;
     public IPlayer[] AllOnlinePlayers => Player == null ? [] : [(IPlayer) (object) Player];
     public IDictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
-    /// <summary>Air and the rock the world is generated from, by their ids in the chunks.</summary>
+    /// <summary>Air and the rock the world is generated from, then the assets' block types, by their ids in the chunks.</summary>
     public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
     /// <summary>The block entities of the placed blocks that name a class, and the decors on faces; the server's.</summary>
     internal Dictionary<BlockPos, BlockEntity> BlockEntities = new();
