@@ -174,10 +174,41 @@ public partial class EntityBehaviorContainer(Entity entity) : EntityBehavior(ent
     public InventoryBase Inventory = new();
 }
 
-/// <summary>Physics run as a list of modules.</summary>
+/// <summary>Physics run as a list of modules: a player's holds the player's liquid module.</summary>
 public partial class EntityBehaviorControlledPhysics(Entity entity) : EntityBehavior(entity)
 {
-    protected List<PModule> physicsModules = new();
+    protected List<PModule> physicsModules = [entity is EntityPlayer player ? new PModulePlayerInLiquid(player) : new PModuleInLiquid(entity)];
+    /// <summary>The stand-in's player takes no movement input, so its controls stay idle.</summary>
+    readonly EntityControls controls = new();
+
+    /// <summary>A tick in steps of at most 1/30 s, so a slow frame does not carry the body through a block.</summary>
+    public override void OnGameTick(float deltaTime)
+    {
+        for (float left = deltaTime; left > 0; left -= 1 / 30f) Step(Math.Min(left, 1 / 30f));
+    }
+
+    /// <summary>
+    /// One step: what the feet and the swimming height are in, gravity off the ground, the modules that apply, air drag,
+    /// then the move (motion is in blocks per 1/33 s), which stops on top of a solid block below.
+    /// </summary>
+    void Step(float dt)
+    {
+        EntityPos pos = entity.Pos;
+        IBlockAccessor blocks = entity.World.BlockAccessor;
+        int x = (int) Math.Floor(pos.X), z = (int) Math.Floor(pos.Z);
+        entity.FeetInLiquid = blocks.GetBlock(new BlockPos(x, (int) Math.Floor(pos.Y), z, pos.Dimension)).IsLiquid();
+        entity.Swimming = blocks.GetBlock(new BlockPos(x, (int) Math.Floor(pos.Y + entity.SwimmingOffsetY), z, pos.Dimension)).IsLiquid();
+        if (!entity.OnGround) pos.Motion.Y -= GlobalConstants.GravityPerSecond * dt;
+        foreach (PModule module in physicsModules)
+            if (module.Applicable(entity, pos, controls)) module.DoApply(dt, entity, pos, controls);
+        pos.Motion.Scale(Math.Pow(GlobalConstants.AirDragAlways, dt * 33));
+        double y = pos.Y + pos.Motion.Y * dt * 33;
+        var under = new BlockPos(x, (int) Math.Floor(y - 0.001), z, pos.Dimension);
+        Block block = blocks.GetBlock(under);
+        entity.OnGround = pos.Motion.Y <= 0 && block.Id != 0 && !block.IsLiquid();
+        if (entity.OnGround) (y, pos.Motion.Y) = (under.Y + 1, 0);
+        pos.SetPos(pos.X + pos.Motion.X * dt * 33, y, pos.Z + pos.Motion.Z * dt * 33);
+    }
 }
 
 /// <summary>A block that falls, as an entity until it lands.</summary>
@@ -203,6 +234,8 @@ public partial class PModuleInLiquid : PModule
     public override void DoApply(float dt, Entity entity, EntityPos pos, EntityControls controls)
     {
         if (entity.Swimming && entity.Alive) HandleSwimming(dt, entity, pos, controls);
+        // The water bears a swimmer up, a quarter more than gravity pulls, so a body floats at its top.
+        if (entity.Swimming) pos.Motion.Y += GlobalConstants.GravityPerSecond * 1.25 * dt;
         pos.Motion.Scale(Math.Pow(GlobalConstants.WaterDrag, dt * 33));
     }
     /// <summary>Swims along the controls' fly vector, pushed by the current.</summary>

@@ -50,7 +50,11 @@ namespace Vintagestory.API.Common.Entities
         public long EntityId;
         public EntityPos Pos = new();
         public bool IsRendered, Alive = true;
-        public virtual void OnGameTick(float dt) { }
+        /// <summary>A tick of the entity: its behaviours tick in turn.</summary>
+        public virtual void OnGameTick(float dt)
+        {
+            foreach (EntityBehavior behavior in SidedProperties?.Behaviors ?? []) behavior.OnGameTick(dt);
+        }
     }
 }
 

@@ -101,11 +101,13 @@ public partial class TesselatedChunk
 public partial class ChunkTesselator
 {
     public const int Lods = 4;
+    /// <summary>The render pass of a block id, from the world's blocks; set when a world starts.</summary>
+    internal Func<int, EnumChunkRenderPass> passOf = _ => EnumChunkRenderPass.Opaque;
 
     /// <summary>Meshes the chunk, returning its vertex count.</summary>
     public int NowProcessChunk(ClientChunk chunk, bool skipChunkCenter, out TesselatedChunkPart[] center, out TesselatedChunkPart[] edge)
     {
-        List<float> centerQuads = new(), edgeQuads = new();
+        List<float>[] centerQuads = [.. Enum.GetValues<EnumChunkRenderPass>().Select(_ => new List<float>())], edgeQuads = [.. centerQuads.Select(_ => new List<float>())];
         const int n = ClientChunk.Size;
         for (int i = 0; i < chunk.Blocks.Length; i++)
         {
@@ -113,7 +115,7 @@ public partial class ChunkTesselator
             int x = i % n, z = i / n % n, y = i / (n * n);
             bool atEdge = x == 0 || y == 0 || z == 0 || x == n - 1 || y == n - 1 || z == n - 1;
             if (!atEdge && skipChunkCenter) continue;
-            (atEdge ? edgeQuads : centerQuads).AddRange([x, y + 1, z, x + 1, y + 1, z, x + 1, y + 1, z + 1, x, y + 1, z + 1]);
+            (atEdge ? edgeQuads : centerQuads)[(int) passOf(chunk.Blocks[i])].AddRange([x, y + 1, z, x + 1, y + 1, z, x + 1, y + 1, z + 1, x, y + 1, z + 1]);
         }
         MeshData[][][] centerMeshes = NewMeshes(centerQuads), edgeMeshes = NewMeshes(edgeQuads);
         center = null;
@@ -121,16 +123,19 @@ public partial class ChunkTesselator
         return populateTesselatedChunkPart(centerMeshes, ref center) + populateTesselatedChunkPart(edgeMeshes, ref edge);
     }
 
-    /// <summary>One atlas; the top faces go to the opaque pass at the first level of detail.</summary>
-    static MeshData[][][] NewMeshes(List<float> quads)
+    /// <summary>One atlas; each pass's top faces at the first level of detail.</summary>
+    static MeshData[][][] NewMeshes(List<float>[] quads)
     {
         MeshData[][] passes = [.. Enum.GetValues<EnumChunkRenderPass>().Select(_ => Enumerable.Range(0, Lods).Select(_ => new MeshData()).ToArray())];
         // Each quad as two triangles, with texture coordinates and flags (no normal) as the game's meshes have them.
-        var top = passes[(int) EnumChunkRenderPass.Opaque][0];
-        for (int q = 0; q < quads.Count; q += 12)
+        for (int pass = 0; pass < passes.Length; pass++)
         {
-            for (int v = 0; v < 4; v++) top.AddVertexWithFlagsSkipColor(quads[q + v * 3], quads[q + v * 3 + 1], quads[q + v * 3 + 2], 0, 0, 0);
-            foreach (int i in (int[]) [0, 1, 2, 0, 2, 3]) top.AddIndex(top.VerticesCount - 4 + i);
+            var top = passes[pass][0];
+            for (int q = 0; q < quads[pass].Count; q += 12)
+            {
+                for (int v = 0; v < 4; v++) top.AddVertexWithFlagsSkipColor(quads[pass][q + v * 3], quads[pass][q + v * 3 + 1], quads[pass][q + v * 3 + 2], 0, 0, 0);
+                foreach (int i in (int[]) [0, 1, 2, 0, 2, 3]) top.AddIndex(top.VerticesCount - 4 + i);
+            }
         }
         return [passes];
     }

@@ -9,6 +9,7 @@
  */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <math.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -24,6 +25,7 @@
 #define PIPELINES 4
 #define SLOTS 8        /* aux atlas slots: 0 entity, 1 item, 2 decal, 3 far */
 #define LARGE (1u << 20)
+#define LIQUID 4       /* EnumChunkRenderPass.Liquid */
 
 /* ---- structs as the add-on lays them out ---- */
 typedef struct { uint32_t abi, flags; void *parent; void (*log)(int, const char *, void *); void *user;
@@ -48,8 +50,10 @@ typedef struct { uint32_t chunks, pending, dropped, vertices, indices, samples; 
     uint32_t swayingChunks, swayingVertices; } Stats;
 /* Frame: the leading fields only; the rest of the add-on's Frame is not read. */
 typedef struct { double x, y, z; float yaw, pitch, fov, sunX, sunY, sunZ, exposure; int width, height, visible,
-    diffuseOnly, dlss, dlssMode, maxBounces; } Frame;
-typedef struct { uint32_t size; int32_t before[23]; int32_t pathsPerPixel; } QualityHead;
+    diffuseOnly, dlss, dlssMode, maxBounces; float bias; int forceSdr; float peak, paperWhite, uiWhite; int debugView;
+    float moonX, moonY, moonZ; int windEnabled; float windSpeed; } Frame;
+typedef struct { uint32_t size; int32_t before[23]; int32_t pathsPerPixel, regirCell, particleLayer; float glassNormal;
+    int32_t solidGlass; float waterWaveScale; int32_t oceanWaves; float oceanWind; } QualityHead;
 typedef struct { uint32_t size, textureCount, bufferCount; uint64_t framebuffers, shadowMaps, atlases, textures, buffers,
     renderbuffers, window; } GlMemory;
 typedef struct { uint32_t size, flags; uint64_t geometry, atlases, renderer, view, oursOther, dlss, frameGeneration, driver,
@@ -70,7 +74,8 @@ typedef struct { int width, height, logicalWidth, logicalHeight; float bx, by, b
     float peak, paperWhite, uiWhite, exposure; } MenuFrame;
 
 /* ---- what it holds ---- */
-typedef struct { int ox, oy, oz, dim, edge, committed; int64_t ticket; uint32_t vertices, indices, swaying; float *xyz; } Chunk;
+typedef struct { int ox, oy, oz, dim, edge, committed; int64_t ticket; uint32_t vertices, indices, swaying; float *xyz;
+    uint32_t waterVertices; float *water; } Chunk;
 typedef struct { int64_t id; uint32_t meshes, vertices; float *xyz; } Entity;
 typedef struct { int w, h, n; uint8_t **rgba, **normal; uint32_t materials; } PageSet;
 typedef struct { uint32_t gen; int w, h, image, reading; intptr_t fd[3]; } Gui;
@@ -234,7 +239,7 @@ void *vsrtx_live_create(LiveDesc *desc)
     return l;
 }
 
-static void dropChunk(Chunk *c) { give(c->xyz); }
+static void dropChunk(Chunk *c) { give(c->xyz); give(c->water); }
 
 static void clearScene(Live *l)
 {
@@ -308,8 +313,15 @@ static Chunk *addChunk(Live *l, int ox, int oy, int oz, int dim, int edge, Mesh 
     Chunk *c = &l->chunks[l->nChunks++];
     memset(c, 0, sizeof *c);
     c->ox = ox; c->oy = oy; c->oz = oz; c->dim = dim; c->edge = edge;
-    for (int m = 0; m < n; m++) { c->vertices += meshes[m].vertices; c->indices += meshes[m].indices; }
+    for (int m = 0; m < n; m++) {
+        c->vertices += meshes[m].vertices; c->indices += meshes[m].indices;
+        if (meshes[m].pass == LIQUID) c->waterVertices += meshes[m].vertices;
+    }
     c->xyz = c->vertices ? take((size_t)c->vertices * 12, S_CHUNKS) : NULL;
+    /* The liquid faces apart, for where the sea is. */
+    c->water = c->waterVertices ? take((size_t)c->waterVertices * 12, S_CHUNKS) : NULL;
+    for (int m = 0, at = 0; m < n && c->water; m++)
+        if (meshes[m].pass == LIQUID && meshes[m].xyz) { memcpy(c->water + (size_t)at * 3, meshes[m].xyz, (size_t)meshes[m].vertices * 12); at += meshes[m].vertices; }
     for (int m = 0, at = 0; m < n; at += meshes[m].vertices, m++) {
         if (c->xyz && meshes[m].xyz) memcpy(c->xyz + (size_t)at * 3, meshes[m].xyz, (size_t)meshes[m].vertices * 12);
         for (int v = 0; meshes[m].flags && v < meshes[m].vertices; v++)
@@ -876,18 +888,56 @@ int vsrtx_live_room(void *live, Room *r)
     return 1;
 }
 
-/* No ocean simulation, meter, depth probe, boats or GPU timers here: nothing to read. */
-int vsrtx_live_ocean_surface(void *live, double x, double z, double *y) { return 0; }
-/* The sea under the camera: no waves are simulated here, so once the sea level is known the reading
-   is "no sea" (the surface at sea level, no water top known); before that, nothing. */
+/* ---- the sea: a plain swell on the sea level, over the water tops there; no ocean simulation ---- */
+/* Whether a liquid face (a quad of four vertices) of a committed chunk tops the column of x, z at the sea level. */
+static int seaTop(Live *l, double x, double z)
+{
+    for (int i = 0; i < l->nChunks; i++) {
+        Chunk *c = &l->chunks[i];
+        if (!c->committed || c->dim != 0 || !c->water) continue;
+        for (uint32_t v = 0; v + 3 < c->waterVertices; v += 4) {
+            float *q = c->water + (size_t)v * 3;
+            double cx = c->ox + (q[0] + q[3] + q[6] + q[9]) / 4, cz = c->oz + (q[2] + q[5] + q[8] + q[11]) / 4;
+            if (fabs(c->oy + q[1] - l->sea[2]) < 0.01 && floor(cx) == floor(x) && floor(cz) == floor(z)) return 1;
+        }
+    }
+    return 0;
+}
+
+/* The sea's height at x, z: the sea level with one swell along +x, a quarter block high per unit of the wave wind (the
+   override when one is set, else the weather's wind), 16 blocks long and as fast as deep water carries such a wave. */
+static double seaSurface(Live *l, double x)
+{
+    QualityHead *q = (QualityHead *)l->quality;
+    float wind = q->size >= sizeof *q && q->oceanWind >= 0 ? q->oceanWind : l->frame.windSpeed;
+    double k = 2 * M_PI / 16;
+    return l->sea[2] + 0.25 * wind * sin(k * x - sqrt(9.81 * k) * elapsedMs(l) / 1000.0);
+}
+
+int vsrtx_live_ocean_surface(void *live, double x, double z, double *y)
+{
+    Live *l = live;
+    LOCK;
+    int sea = l->seaSet && seaTop(l, x, z);
+    if (sea) *y = seaSurface(l, x);
+    UNLOCK;
+    return sea;
+}
+
+/* The sea under the camera: over a water top at the sea level, an open sea (oceanity 1, no shore calm, the waves rising
+   in full) and its surface; elsewhere, once the sea level is known, "no sea" (the surface at sea level, no water top). */
 int vsrtx_live_ocean_probe(void *live, float *values, int count)
 {
     Live *l = live;
     if (!l->seaSet || count < 6) return 0;
-    float reading[6] = { 0, l->sea[2], -1, 0, 0, 0 };
+    LOCK;
+    int sea = seaTop(l, l->frame.x, l->frame.z);
+    float reading[6] = { sea, sea ? seaSurface(l, l->frame.x) : l->sea[2], sea ? 1 : -1, sea, 0, sea };
+    UNLOCK;
     memcpy(values, reading, sizeof reading);
     return 6;
 }
+/* No meter, depth probe, boats or GPU timers here: nothing to read. */
 int vsrtx_live_exposure(void *live, float *values, int count) { return 0; }
 int vsrtx_live_probe(void *live, float *u, float *v, float *depth) { return 0; }
 int vsrtx_live_sea_spray(void *live, void *out, int cap) { return 0; }

@@ -68,6 +68,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public Entity entity;
         public EntityBehavior(Entity entity) => this.entity = entity;
+        public virtual void OnGameTick(float deltaTime) { }
     }
 
     /// <summary>Why an entity went.</summary>

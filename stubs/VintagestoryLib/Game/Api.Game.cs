@@ -383,8 +383,12 @@ public class GameWorld : Facade
     public GamePlayer Player;
     public IPlayer[] AllOnlinePlayers => Player == null ? [] : [(IPlayer) (object) Player];
     public IDictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
-    /// <summary>Air and the rock the world is generated from, by their ids in the chunks.</summary>
-    public IList<Block> Blocks = new List<Block> { new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") } };
+    /// <summary>Air, the rock the world is generated from and the still water of the pool by the spawn, by their ids in the chunks.</summary>
+    public IList<Block> Blocks = new List<Block>
+    {
+        new() { Id = 0, Code = new AssetLocation("game:air") }, new() { Id = 1, Code = new AssetLocation("game:rock-granite") },
+        new() { Id = 2, Code = new AssetLocation("game:water-still-7"), LiquidCode = "water", LiquidLevel = 7, RenderPass = EnumChunkRenderPass.Liquid }
+    };
     public IBlockAccessor BlockAccessor;
     /// <summary>Where the player joins; set by the server.</summary>
     public EntityPos DefaultSpawnPosition;

@@ -438,6 +438,12 @@ namespace Vintagestory.Client
             capi.Render.ShaderUniforms.SeaLevel = world.SeaLevel;
             game.player = new ClientPlayer { Entity = world.Player.Entity };
             game.AddEntity(world.Player.Entity, "EntityPlayerShapeRenderer");
+            // The player moves by the content's controlled physics (found by name, as the class registry would), in the client's world.
+            API.Common.EntityPlayer self = world.Player.Entity;
+            self.World = game;
+            self.SidedProperties = new() { Behaviors = { (API.Common.Entities.EntityBehavior) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent.EntityBehaviorControlledPhysics, VSEssentials", true), self) } };
+            // Each block's faces go to its own render pass: the water's to the liquid pass.
+            game.TerrainChunkTesselator.passOf = id => world.GetBlock(id)?.RenderPass ?? EnumChunkRenderPass.Opaque;
             // In a world the client is the world mods are handed, serving the rest from the game's.
             game.World = (IClientWorldAccessor) capi.World;
             capi.World = game;

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game engine's integrated server at run time, the game stand-in's part: it runs
  * in the client's process with its own mod loader and API, generates a small world around the
- * spawn on its chunk thread, sends the chunks to the client, takes the player's chat and commands,
- * and stops when the player leaves.
+ * spawn on its chunk thread with a pool of water beside it, sends the chunks to the client, takes
+ * the player's chat and commands, and stops when the player leaves.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -95,9 +95,23 @@ public partial class ServerMain
             ProcessMainThreadTasks();
             Thread.Sleep(1);
         }
+        DigPool();
         api.Event.TriggerSaveGameLoaded();
         foreach (string phase in new[] { "GameReady", "WorldReady", "RunGame" }) api.Event.TriggerRunPhase(phase);
         logger.Notification("World of {0} columns generated", LoadedColumns.Count);
+    }
+
+    /// <summary>
+    /// The world's one water, to swim in: a pool 12 blocks square beside the spawn's column on its +X side, where the rock ends three
+    /// blocks below the sea level, still water fills it up to the sea level and air is above.
+    /// </summary>
+    void DigPool()
+    {
+        const int spawn = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
+        int seaLevel = api.World.SeaLevel, water = api.World.GetBlock(new API.Common.AssetLocation("game:water-still-7")).Id;
+        for (int x = spawn + 1; x < spawn + 13; x++)
+            for (int z = spawn - 6; z < spawn + 6; z++)
+                for (int y = seaLevel - 3; y < MapChunksY / 2 * ClientChunk.Size; y++) SetBlockId(new API.MathTools.BlockPos(x, y, z, 0), y < seaLevel ? water : 0);
     }
 
     /// <summary>The player joins from the client in this process: both sides' views of it, and the network between them.</summary>
