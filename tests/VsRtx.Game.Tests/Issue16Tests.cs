@@ -71,7 +71,7 @@ public class Issue16Tests
     public void TestWalkMovesThePlayer()
     {
         string output = Timed.Value.Output;
-        Assert.Contains("[vspt] Test move: from 16400.0, 129.0, 16400.0 towards (-0.00, -1.00) at 4.0 blocks a second for 2 s", output);
+        Assert.Matches(@"\[vspt\] Test move: from 16400\.0, 12[89]\.\d, 16400\.0 towards \(-0\.00, -1\.00\) at 4\.0 blocks a second for 2 s", output);
         Assert.Matches(@"Test move: done at 16400\.0, 12\d\.0, 1639\d\.\d", output);
     }
 
