@@ -904,7 +904,7 @@ static int seaTop(Live *l, double x, double z)
     return 0;
 }
 
-/* The sea's height at x, z: the sea level with one swell along +x, a quarter block high per unit of the wave wind (the
+/* The sea's height along x: the sea level with one swell running along +x, a quarter block high per unit of the wave wind (the
    override when one is set, else the weather's wind), 16 blocks long and as fast as deep water carries such a wave. */
 static double seaSurface(Live *l, double x)
 {
