@@ -1,7 +1,7 @@
 /*
- * Swimming on waves, run from the game stand-in's start: the test walk, once the traced view has the screen, takes the player
- * from the spawn into the pool beside it, a wind drives the waves, the probe reads the sea there and a capture where the
- * player's eyes are.
+ * Swimming on waves, run from the game stand-in's start: the test walk on a circle of 6 blocks puts the player into the pool
+ * beside the spawn (its first step is on the circle, 6 blocks along +X) and moves it less than a block round, a wind drives
+ * the waves, the probe reads the sea there and a capture where the player's eyes are.
  */
 using System.Globalization;
 using System.Reflection;
@@ -16,9 +16,10 @@ public class Issue23Tests
     public void PlayerInThePoolFloatsAtTheWavesSurfaceAndTheProbeReportsTheSea()
     {
         string data = Directory.CreateTempSubdirectory("issue23-").FullName;
-        string output = GameStandIn.Run(["--dataPath", data], "world\nframes 100\n.vspt waves 1\nframes 1100\n.vspt probe\n.vspt capture float\nframes 400\nquit\n",
-            [("VS_RTX_LIVE_TEST_MOVE", "4"), ("VS_RTX_LIVE_TEST_MOVE_AFTER", "12"), ("VS_RTX_LIVE_TEST_MOVE_SECONDS", "2.5"), ("VS_RTX_LIVE_TEST_MOVE_HEADING", "90")]);
-        var probe = Regex.Match(output, @"\[Chat\] At x 164\d\d, z 16400: the game's oceanity 1\.00, .* the surface at y (\d+\.\d\d)\.");
+        string output = GameStandIn.Run(["--dataPath", data], "world\nframes 100\n.vspt waves 1\nframes 500\n.vspt probe\n.vspt capture float\nframes 400\nquit\n",
+            [("VS_RTX_LIVE_TEST_MOVE", "1"), ("VS_RTX_LIVE_TEST_MOVE_AFTER", "1"), ("VS_RTX_LIVE_TEST_MOVE_SECONDS", "1"), ("VS_RTX_LIVE_TEST_MOVE_HEADING", "90"),
+             ("VS_RTX_LIVE_TEST_MOVE_CIRCLE", "6")]);
+        var probe = Regex.Match(output, @"\[Chat\] At x 1640\d, z 1640[01]: the game's oceanity 1\.00, .* the surface at y (\d+\.\d\d)\.");
         Assert.True(probe.Success, output);
         var scene = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(GameStandIn.Built("Game"))!, "Mods", "vspt", "VsRtx.Scene.dll"));
         string file = Path.Combine(data, "vspt", "captures", "float.vsrtxcap");
