@@ -283,7 +283,7 @@ public class GameAssets : Facade
     /// <summary>
     /// The block types of every origin's domains, from their blocktypes/*.json, one type a file: its variant groups make one block a
     /// variant (code-state-state...). Read are only the parts the add-on and the stand-in use: the code, variant groups, creative tabs,
-    /// liquid code, light, block entity class, particles (model and vertex flags) and textures.
+    /// liquid code and level, render pass, light, block entity class, particles (model and vertex flags) and textures.
     /// </summary>
     internal IEnumerable<Block> BlockTypes()
     {
@@ -313,7 +313,8 @@ public class GameAssets : Facade
             {
                 Code = new AssetLocation(domain, code), Variant = variant,
                 CreativeInventoryTabs = Get(type, "creativeinventory")?.EnumerateObject().Select(tab => tab.Name).ToArray(),
-                LiquidCode = Get(type, "liquidCode")?.GetString(),
+                LiquidCode = Get(type, "liquidCode")?.GetString(), LiquidLevel = Get(type, "liquidLevel")?.GetInt32() ?? 0,
+                RenderPass = Enum.Parse<EnumChunkRenderPass>(Get(type, "renderPass")?.GetString() ?? "Opaque", true),
                 EntityClass = Get(type, "entityClass")?.GetString(),
                 LightHsv = Get(type, "lightHsv")?.EnumerateArray().Select(v => v.GetByte()).ToArray(),
                 ParticleProperties = Get(type, "particleProperties")?.EnumerateArray().Select(p => new AdvancedParticleProperties
