@@ -39,7 +39,9 @@ public partial class ClientMain
     public Vec3d CameraPos = new();
     public bool ShouldTesselateTerrain = true, extendedDebugInfo, disposed;
     public long ElapsedMilliseconds;
-    public double MouseDeltaX, MouseDeltaY, mouseYaw, mousePitch, DropShadowIntensity = 1;
+    public double MouseDeltaX, MouseDeltaY, mouseYaw, DropShadowIntensity = 1;
+    /// <summary>The camera's pitch: π looks level, as the game's camera (and the mods that set it) has it.</summary>
+    public double mousePitch = Math.PI;
 
     internal readonly object dirtyChunksLock = new(), dirtyChunksPriorityLock = new(), mainThreadTasksLock = new();
     internal Queue<long> dirtyChunks = new(), dirtyChunksPriority = new();
@@ -116,12 +118,13 @@ public partial class ClientMain
 
     public void TriggerRenderStage(EnumRenderStage stage, float dt) => eventManager.TriggerRenderStage(stage, dt);
 
-    /// <summary>The GUI stages, drawn into the window's framebuffer.</summary>
+    /// <summary>The GUI stages, drawn into the window's framebuffer, then the Done stage that closes the frame.</summary>
     public void RenderToDefaultFramebuffer(float dt)
     {
         Platform.CurrentFrameBuffer = null;
         TriggerRenderStage(EnumRenderStage.Ortho, dt);
         TriggerRenderStage(EnumRenderStage.AfterFinalComposition, dt);
+        TriggerRenderStage(EnumRenderStage.Done, dt);
     }
 
     /// <summary>Places the active stack's block at the selection, if it holds a block.</summary>
@@ -143,7 +146,7 @@ public partial class ClientMain
         return false;
     }
 
-    /// <summary>Breaks the selected block unless it is air.</summary>
+    /// <summary>Breaks the selected block unless it is air, telling the mods which block it was.</summary>
     public void OnPlayerTryDestroyBlock(BlockSelection blockSel)
     {
         BlockPos pos = blockSel.Position;
@@ -154,6 +157,7 @@ public partial class ClientMain
         {
             WorldMap.SetBlockId(pos, 0);
             WorldMap.MarkBlockDirty(pos, null);
+            ((ClientApi) (object) api).Event.TriggerBlockChanged(pos, GetBlock(oldBlockId));
         }
         Logger.Debug("Break {0} at {1},{2},{3}: {4}", oldBlockId, pos.X, pos.Y, pos.Z, ok);
     }
@@ -163,7 +167,7 @@ public partial class ClientMain
     {
         double fac = ClientSettings.MouseSensivity / 100.0;
         mouseYaw -= fac * MouseDeltaX * 0.01;
-        mousePitch -= fac * MouseDeltaY * 0.01;
+        mousePitch += fac * MouseDeltaY * 0.01;
         MouseDeltaX = 0;
         MouseDeltaY = 0;
     }

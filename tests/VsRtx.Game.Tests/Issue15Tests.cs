@@ -64,8 +64,8 @@ public class Issue15Tests
     public void SlabRoomIsBuiltAtTheJoiningPlayerAndTheCameraTurnsToTheTorch()
     {
         string first = FarRun.Value.First;
-        Assert.Contains("[vspt] Showcase slabs at 16400, 129, 16400, looking along +Z", first);
-        Assert.Contains("[vspt] Showcase slabs: looking at the torch from 16400, 129, 16400", first);
+        Assert.Contains("[vspt] Showcase slabs at 16400, 128, 16400, looking along +Z", first);
+        Assert.Contains("[vspt] Showcase slabs: looking at the torch from 16400, 128, 16400", first);
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public class Issue16Tests
     {
         string output = Timed.Value.Output;
         Assert.Contains("[vspt] Test highlight: 1 blocks highlighted.", output);
-        Assert.Matches(@"\[vspt\] VS_RTX_SHOWCASE_DECALS: put a stage 6 decal on \d+, \d+, \d+ \(try 1\)\.", output);
+        Assert.Matches(@"\[vspt\] VS_RTX_SHOWCASE_DECALS: put a stage 6 decal on 16400, 127, 16400 \(try 1\)\.", output);
         Assert.Contains("[vspt] Cracks: 1 block being broken handed to the tracer.", output);
     }
 
@@ -71,7 +71,7 @@ public class Issue16Tests
     public void TestWalkMovesThePlayer()
     {
         string output = Timed.Value.Output;
-        Assert.Contains("[vspt] Test move: from 16400.0, 129.0, 16400.0 towards (-0.00, -1.00) at 4.0 blocks a second for 2 s", output);
+        Assert.Contains("[vspt] Test move: from 16400.0, 128.0, 16400.0 towards (-0.00, -1.00) at 4.0 blocks a second for 2 s", output);
         Assert.Matches(@"Test move: done at 16400\.0, 12\d\.0, 1639\d\.\d", output);
     }
 

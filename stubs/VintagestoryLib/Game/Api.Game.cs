@@ -115,6 +115,7 @@ public class GameEvents : Facade
     internal void TriggerChat(int groupId, string message, EnumChatType type, string data) => Each(ChatMessage, groupId, message, type, data);
     internal void TriggerPlayer(IServerPlayer player, bool joined) => Each(joined ? PlayerNowPlaying : PlayerDisconnect, player);
     internal void TriggerEntitySpawn(Entity entity) => Each(OnEntitySpawn, entity);
+    internal void TriggerBlockChanged(BlockPos pos, Block oldBlock) => Each(BlockChanged, pos, oldBlock);
 
     /// <summary>Each handler in turn; one that throws is logged, and the rest still run.</summary>
     void Each(Delegate handlers, params object[] args)

@@ -188,6 +188,7 @@ namespace Vintagestory.Client
             api.EntityTextureAtlas = TextureAtlas.For(capi);
             var input = Create<IInputAPI, GameInput>();
             input.platform = screens.GamePlatform;
+            input.game = game;
             api.Input = (IInputAPI) (object) input;
             var gui = Create<IGuiAPI, GameGui>();
             gui.capi = capi;
@@ -205,7 +206,10 @@ namespace Vintagestory.Client
     public class GameInput : Facade
     {
         internal ClientPlatformAbstract platform;
-        public float MouseYaw, MousePitch;
+        internal ClientMain game;
+        /// <summary>The camera's yaw and pitch in a world, which the mouse turns; at the menu there is no camera to turn.</summary>
+        public float MouseYaw { get => (float) (game?.mouseYaw ?? 0); set { if (game != null) game.mouseYaw = value; } }
+        public float MousePitch { get => (float) (game?.mousePitch ?? Math.PI); set { if (game != null) game.mousePitch = value; } }
         public bool MouseGrabbed => platform.MouseGrabbed;
         public int MouseX => (int) ((platform as ClientPlatformWindows)?.window.MousePosition.X ?? 0);
         public int MouseY => (int) ((platform as ClientPlatformWindows)?.window.MousePosition.Y ?? 0);

@@ -23,9 +23,13 @@ public partial class SystemMouseInWorldInteractions : ClientSystem
 
     public override string Name => "miw";
 
+    /// <summary>Each frame the block under the mouse is the one the player aims at, as the game keeps it for what reads the selection.</summary>
+    public override void OnBeforeFrame(float dt)
+        => game.BlockSelection = game.Platform is ClientPlatformWindows platform ? Pick((int) platform.window.MousePosition.X, (int) platform.window.MousePosition.Y) : null;
+
     /// <summary>
     /// The first block on the ray from the camera through a window point, within reach: the mouse is
-    /// free in the stand-in, so it aims where it clicks. Yaw 0 and pitch 0 look along +Z.
+    /// free in the stand-in, so it aims where it clicks. Yaw 0 and pitch π (level) look along +Z; the ray starts at the eyes.
     /// </summary>
     BlockSelection Pick(int x, int y)
     {
@@ -33,11 +37,11 @@ public partial class SystemMouseInWorldInteractions : ClientSystem
         double width = Math.Max(1, size.Width), height = Math.Max(1, size.Height), tan = Math.Tan(ClientSettings.FieldOfView * GameMath.DEG2RAD / 2);
         // The point at distance 1 on the view axis, right and up of it.
         double right = (2 * x / width - 1) * tan * width / height, up = (1 - 2 * y / height) * tan;
-        double yaw = game.mouseYaw, pitch = game.mousePitch;
+        double yaw = game.mouseYaw, pitch = Math.PI - game.mousePitch;
         double forward = Math.Cos(pitch) - up * Math.Sin(pitch), dy = Math.Sin(pitch) + up * Math.Cos(pitch);
         double dx = forward * Math.Sin(yaw) + right * Math.Cos(yaw), dz = forward * Math.Cos(yaw) - right * Math.Sin(yaw);
         double scale = PickingRange / Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        Vec3d from = game.CameraPos;
+        Vec3d from = game.CameraPos.Clone().Add(game.player?.Entity?.LocalEyePos ?? new Vec3d());
         BlockSelection selection = null;
         EntitySelection entity = null;
         game.RayTraceForSelection(from, new Vec3d(from.X + dx * scale, from.Y + dy * scale, from.Z + dz * scale), ref selection, ref entity);

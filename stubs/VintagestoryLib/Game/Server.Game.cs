@@ -67,6 +67,7 @@ public partial class ServerMain
         api.ChatCommands = (IChatCommandApi) (object) Facade.Create<IChatCommandApi, ChatCommandApi>();
         CommandArgumentParsers parsers = api.ChatCommands.Parsers;
         api.ChatCommands.Create("entity").BeginSubCommand("spawn").WithArgs(parsers.OptionalWord("type"), parsers.OptionalInt("amount", 1)).HandleWith(SpawnEntities).EndSubCommand();
+        api.ChatCommands.Create("tp").WithArgs(parsers.OptionalAll("position")).HandleWith(Teleport);
         api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
         api.Event.logger = logger;
@@ -107,8 +108,9 @@ public partial class ServerMain
         // The player stands on the generated ground, in the middle of the spawn column.
         var entity = new API.Common.EntityPlayer();
         entity.Pos.X = entity.Pos.Z = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
-        entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size + 1;
+        entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size;
         entity.Properties ??= new API.Common.Entities.EntityProperties { EyeHeight = 1.7 };
+        entity.LocalEyePos.Y = entity.Properties.EyeHeight;
         ((GameWorld) (object) api.World).DefaultSpawnPosition = entity.Pos.Copy();
         var data = Facade.Create<IWorldPlayerData, PlayerData>();
         player = Facade.Create<IServerPlayer, GamePlayer>();
@@ -175,6 +177,17 @@ public partial class ServerMain
             client.EnqueueMainThreadTask(() => client.AddEntity(entity, "EntityShapeRenderer", true), "entityspawn");
         }
         return TextCommandResult.Success($"Spawned {amount} {code}");
+    }
+
+    /// <summary>/tp &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player to that point of the world, its numbers read as the invariant culture writes them.</summary>
+    TextCommandResult Teleport(TextCommandCallingArgs args)
+    {
+        string[] words = (args[0] as string ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        double[] at = new double[3];
+        if (words.Length != 3 || !words.Select((w, i) => double.TryParse(w, System.Globalization.CultureInfo.InvariantCulture, out at[i])).All(ok => ok))
+            return TextCommandResult.Error("tp: where to? Give x y z.");
+        player.Entity.TeleportTo(new API.MathTools.Vec3d(at[0], at[1], at[2]));
+        return TextCommandResult.Success($"Teleported to {at[0]}, {at[1]}, {at[2]}");
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
