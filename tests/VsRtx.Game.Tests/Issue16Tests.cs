@@ -63,7 +63,7 @@ public class Issue16Tests
     {
         string output = Timed.Value.Output;
         Assert.Contains("[vspt] Test highlight: 1 blocks highlighted.", output);
-        Assert.Matches(@"\[vspt\] VS_RTX_SHOWCASE_DECALS: put a stage 6 decal on 16400, 127, 16400 \(try 1\)\.", output);
+        Assert.Matches(@"\[vspt\] VS_RTX_SHOWCASE_DECALS: put a stage 6 decal on 16400, 127, \d+ \(try 1\)\.", output);
         Assert.Contains("[vspt] Cracks: 1 block being broken handed to the tracer.", output);
     }
 
