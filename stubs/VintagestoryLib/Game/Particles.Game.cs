@@ -1,5 +1,6 @@
 /*
- * Stand-in for the game engine's in-world mouse and its simple particles, the game stand-in's part: a
+ * Stand-in for the game engine's in-world mouse and its simple particles, the game stand-in's part: the
+ * block under the mouse is the player's selection each frame, a
  * left click in a world breaks the block picked under the clicked point (at once, as in creative mode),
  * and the break's particles go through the world's SpawnParticles into the particle pools, whose
  * patched steps hand their buffers on.
