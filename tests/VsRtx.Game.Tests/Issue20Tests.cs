@@ -16,8 +16,11 @@ public class Issue20Tests
         return (data, GameStandIn.Run(["--dataPath", data], input, environment.Select(e => ("VS_RTX_" + e.Name, e.Value))));
     }
 
-    /// <summary>A click that breaks the block ahead, the view held turned to +X, and ten seconds for the decal showcase.</summary>
-    static readonly Lazy<(string Data, string Output)> Aimed = new(() => Run("world\nframes 10\nmouse 640 700\nframes 600\nquit\n",
+    /// <summary>
+    /// The view held turned to +X from the world's first second, then a click that breaks the block ahead and leaves the mouse
+    /// there, and ten seconds for the decal showcase (which waits for an aimed block; none lies up the screen's corner before).
+    /// </summary>
+    static readonly Lazy<(string Data, string Output)> Aimed = new(() => Run("world\nframes 120\nmouse 640 700\nframes 600\nquit\n",
         ("TRACE_CHANGES", "1"), ("SHOWCASE_DECALS", "1"), ("FAR_TERRAIN_VIEW", "0,90")));
 
     [Fact]
@@ -36,12 +39,12 @@ public class Issue20Tests
         => Assert.Matches(@"\[vspt\] VS_RTX_SHOWCASE_DECALS: put a stage 6 decal on \d+, 127, \d+ \(try 1\)\.", Aimed.Value.Output);
 
     /// <summary>
-    /// The viewpoint's yaw of 90 degrees turns the camera from +Z to +X: the block under the mouse lies two blocks along +X from
-    /// the player at x 16400, or three when the camera had turned before the click, which then broke the second.
+    /// The viewpoint's yaw of 90 degrees turns the camera from +Z to +X: the click broke the block two along +X from the player at
+    /// x 16400, and the mouse then aims at the next one.
     /// </summary>
     [Fact]
     public void FarTerrainViewTurnsTheCamera()
-        => Assert.Matches(@"decal on 1640[23], 127, ", Aimed.Value.Output);
+        => Assert.Contains("decal on 16403, 127, ", Aimed.Value.Output);
 
     [Fact]
     public void TestWalkTeleportsFirst()
