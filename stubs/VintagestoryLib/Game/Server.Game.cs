@@ -85,6 +85,7 @@ public partial class ServerMain
         api.ChatCommands.Create("entity").BeginSubCommand("spawn").WithArgs(parsers.OptionalWord("type"), parsers.OptionalInt("amount", 1)).HandleWith(SpawnEntities).EndSubCommand();
         api.ChatCommands.Create("time").BeginSubCommand("set").WithArgs(parsers.OptionalWord("time")).HandleWith(SetTime).EndSubCommand();
         api.ChatCommands.Create("autosavenow").HandleWith(_ => { SaveData.Save(); return TextCommandResult.Success("World saved"); });
+        api.ChatCommands.Create("tp").WithArgs(parsers.OptionalAll("position")).HandleWith(Teleport);
         api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
         api.Event.logger = logger;
@@ -123,14 +124,15 @@ public partial class ServerMain
     }
 
     /// <summary>
-    /// The world's one water, to swim in: a pool 12 blocks square beside the spawn's column on its +X side, where the rock ends three
+    /// The world's one water, to swim in: a pool 12 blocks square at the east edge of the column west of the spawn's (x 16372 to 16383,
+    /// z 16394 to 16405), clear of the blocks around the spawn that the player aims at and walks on, where the rock ends three
     /// blocks below the sea level, still water fills it up to the sea level and air is above.
     /// </summary>
     void DigPool()
     {
         const int spawn = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
         int seaLevel = api.World.SeaLevel, water = api.World.GetBlock(new API.Common.AssetLocation("game:water-still-7")).Id;
-        for (int x = spawn + 1; x < spawn + 13; x++)
+        for (int x = spawn - 28; x < spawn - 16; x++)
             for (int z = spawn - 6; z < spawn + 6; z++)
                 for (int y = seaLevel - 3; y < MapChunksY / 2 * ClientChunk.Size; y++) SetBlockId(new API.MathTools.BlockPos(x, y, z, 0), y < seaLevel ? water : 0);
     }
@@ -142,8 +144,9 @@ public partial class ServerMain
         // The player stands on the generated ground, in the middle of the spawn column.
         var entity = new API.Common.EntityPlayer();
         entity.Pos.X = entity.Pos.Z = SpawnChunk * ClientChunk.Size + ClientChunk.Size / 2;
-        entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size + 1;
+        entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size;
         entity.Properties ??= new API.Common.Entities.EntityProperties { EyeHeight = 1.7 };
+        entity.LocalEyePos.Y = entity.Properties.EyeHeight;
         ((GameWorld) (object) api.World).DefaultSpawnPosition = entity.Pos.Copy();
         var data = Facade.Create<IWorldPlayerData, PlayerData>();
         player = Facade.Create<IServerPlayer, GamePlayer>();
@@ -226,6 +229,17 @@ public partial class ServerMain
         ((Calendar) (object) api.World.Calendar).SetHour(hour);
         client.EnqueueMainThreadTask(() => ((Calendar) (object) client.Calendar).SetHour(hour), "time");
         return TextCommandResult.Success($"Time set to {hour:0.##} o'clock");
+    }
+
+    /// <summary>/tp &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player to that point of the world, its numbers read as the invariant culture writes them.</summary>
+    TextCommandResult Teleport(TextCommandCallingArgs args)
+    {
+        string[] words = (args[0] as string ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        double[] at = new double[3];
+        if (words.Length != 3 || !words.Select((w, i) => double.TryParse(w, System.Globalization.CultureInfo.InvariantCulture, out at[i])).All(ok => ok))
+            return TextCommandResult.Error("tp: where to? Give x y z.");
+        player.Entity.TeleportTo(new API.MathTools.Vec3d(at[0], at[1], at[2]));
+        return TextCommandResult.Success($"Teleported to {at[0]}, {at[1]}, {at[2]}");
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);
