@@ -56,7 +56,7 @@ public class Issue21Tests
         string built = Path.GetDirectoryName(GameStandIn.Built("Game"))!, root = Directory.CreateTempSubdirectory("issue21-").FullName;
         string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
         foreach (string file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(game, Path.GetFileName(file)));
-        foreach (string dir in new[] { "Mods", "runtimes" }) Directory.CreateSymbolicLink(Path.Combine(game, dir), Path.Combine(built, dir));
+        foreach (string dir in Directory.GetDirectories(built)) Directory.CreateSymbolicLink(Path.Combine(game, Path.GetFileName(dir)), dir);
         File.Copy(Path.Combine(built.Replace("/stubs/Game/bin/", "/stubs/VintagestoryLib/bin/"), "VintagestoryLib.dll"), Path.Combine(game, "VintagestoryLib.dll"), true);
         var start = new ProcessStartInfo("dotnet", [Path.Combine(game, "Vintagestory.dll"), "--dataPath", Path.Combine(root, "data")]) { RedirectStandardInput = true, RedirectStandardOutput = true };
         start.Environment["VSPT_MOD_DB"] = "http://127.0.0.1:1/";
