@@ -34,4 +34,28 @@ static class GameStandIn
         Assert.True(process.ExitCode == 0, output.Result);
         return output.Result;
     }
+
+    /// <summary>
+    /// Types the lines one by one, a line "~text" running frames until the output holds that text (the game's timers count wall
+    /// time); waits for the game to exit with 0 and returns what it printed.
+    /// </summary>
+    public static string Typed(IEnumerable<string> arguments, string input, IEnumerable<(string Name, string Value)> environment)
+    {
+        using var process = Start(arguments, environment);
+        var output = new System.Text.StringBuilder();
+        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
+        process.BeginOutputReadLine();
+        string Seen() { lock (output) return output.ToString(); }
+        foreach (string line in input.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (!line.StartsWith('~')) { process.StandardInput.WriteLine(line); continue; }
+            var waited = Stopwatch.StartNew();
+            while (!Seen().Contains(line[1..]) && waited.Elapsed.TotalSeconds < 60) { process.StandardInput.WriteLine("frames 10"); Thread.Sleep(200); }
+        }
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(180_000), "the game stand-in did not exit");
+        process.WaitForExit(); // the last output lines arrive only after this
+        Assert.True(process.ExitCode == 0, Seen());
+        return Seen();
+    }
 }

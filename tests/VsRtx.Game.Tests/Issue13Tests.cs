@@ -4,7 +4,6 @@
  * the .vspt subcommands and the frame graphs. One long world run shows most of them; each job keeps
  * its own assertion.
  */
-using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
 using Xunit;
@@ -15,26 +14,11 @@ public class Issue13Tests
 {
     static string Built(string key) => GameStandIn.Built(key);
 
-    /// <summary>Types the lines one by one; a line "~text" runs frames until the output holds that text (the game's timers count wall time).</summary>
+    /// <summary>Types the lines one by one, as GameStandIn.Typed does, in a new data folder.</summary>
     static (string Data, string Output) Run(string input, params (string Name, string Value)[] environment)
     {
         string data = Directory.CreateTempSubdirectory("issue13-").FullName;
-        using var process = GameStandIn.Start(["--dataPath", data], environment);
-        var output = new System.Text.StringBuilder();
-        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        string Seen() { lock (output) return output.ToString(); }
-        foreach (string line in input.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (!line.StartsWith('~')) { process.StandardInput.WriteLine(line); continue; }
-            var waited = Stopwatch.StartNew();
-            while (!Seen().Contains(line[1..]) && waited.Elapsed.TotalSeconds < 60) { process.StandardInput.WriteLine("frames 10"); Thread.Sleep(200); }
-        }
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(180_000), "the game stand-in did not exit");
-        process.WaitForExit(); // the last output lines arrive only after this
-        Assert.True(process.ExitCode == 0, Seen());
-        return (data, Seen());
+        return (data, GameStandIn.Typed(["--dataPath", data], input, environment));
     }
 
     /// <summary>A world with the core started late and only the player's column needed, so the shaders still compile when the scene is in.</summary>

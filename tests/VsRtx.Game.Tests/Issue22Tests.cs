@@ -4,33 +4,17 @@
  * same world, and the slab room in a world with a mod in the game's layout whose material maps,
  * rule files and problems the materials report lists.
  */
-using System.Diagnostics;
 using Xunit;
 
 namespace VsRtx.Game.Tests;
 
 public class Issue22Tests
 {
-    /// <summary>Types the lines one by one; a line "~text" runs frames until the output holds that text.</summary>
+    /// <summary>Types the lines one by one, as GameStandIn.Typed does, in a new data folder, with the mods of a folder added.</summary>
     static (string Data, string Output) Run(string input, string? mods, params (string Name, string Value)[] environment)
     {
         string data = Directory.CreateTempSubdirectory("issue22-").FullName;
-        using var process = GameStandIn.Start(["--dataPath", data, .. mods is null ? Array.Empty<string>() : ["--addModPath", mods]], environment);
-        var output = new System.Text.StringBuilder();
-        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        string Seen() { lock (output) return output.ToString(); }
-        foreach (string line in input.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (!line.StartsWith('~')) { process.StandardInput.WriteLine(line); continue; }
-            var waited = Stopwatch.StartNew();
-            while (!Seen().Contains(line[1..]) && waited.Elapsed.TotalSeconds < 60) { process.StandardInput.WriteLine("frames 10"); Thread.Sleep(200); }
-        }
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(180_000), "the game stand-in did not exit");
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, Seen());
-        return (data, Seen());
+        return (data, GameStandIn.Typed(["--dataPath", data, .. mods is null ? Array.Empty<string>() : ["--addModPath", mods]], input, environment));
     }
 
     [Fact]
