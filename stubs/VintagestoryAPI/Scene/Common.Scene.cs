@@ -13,6 +13,10 @@ public partial class AdvancedParticleProperties : IParticlePropertiesProvider
     float IParticlePropertiesProvider.Quantity => Quantity.nextFloat();
     float IParticlePropertiesProvider.Size => Size.nextFloat();
     float IParticlePropertiesProvider.LifeLength => LifeLength.nextFloat();
+    /// <summary>The base position moved by a draw of each offset.</summary>
+    Vec3d IParticlePropertiesProvider.Pos => new(basePos.X + PosOffset[0].nextFloat(), basePos.Y + PosOffset[1].nextFloat(), basePos.Z + PosOffset[2].nextFloat());
+    float IParticlePropertiesProvider.GravityEffect => GravityEffect.nextFloat();
+    EnumParticleModel IParticlePropertiesProvider.ParticleModel => ParticleModel;
 }
 /// <summary>Draws an animated block mesh at a position.</summary>
 public partial class AnimatableRenderer : IRenderer
@@ -40,12 +44,17 @@ public partial class GameOrigin : PathOrigin
 {
     public GameOrigin(string assetsPath) : base("game", assetsPath) { }
 }
-/// <summary>What a particle spawner asks of a particle kind, each spawn.</summary>
+/// <summary>What a particle spawner asks of a particle kind, each spawn: its colour first, which a kind may draw the rest by.</summary>
 public partial interface IParticlePropertiesProvider
 {
     float Quantity { get; }
     float Size { get; }
     float LifeLength { get; }
+    Vec3d Pos { get; }
+    float GravityEffect { get; }
+    EnumParticleModel ParticleModel { get; }
+    int GetRgbaColor(ICoreClientAPI capi);
+    Vec3f GetVelocity(Vec3d pos);
 }
 /// <summary>A mod's system: the loader runs its lifecycle on each side it loads on.</summary>
 public abstract partial class ModSystem
@@ -86,4 +95,11 @@ public partial class SimpleParticleProperties : IParticlePropertiesProvider
     float IParticlePropertiesProvider.Quantity => MinQuantity + AddQuantity * Random.Shared.NextSingle();
     float IParticlePropertiesProvider.Size => MinSize + (MaxSize - MinSize) * Random.Shared.NextSingle();
     float IParticlePropertiesProvider.LifeLength => LifeLength;
+    Vec3d IParticlePropertiesProvider.Pos
+        => new(MinPos.X + AddPos.X * Random.Shared.NextDouble(), MinPos.Y + AddPos.Y * Random.Shared.NextDouble(), MinPos.Z + AddPos.Z * Random.Shared.NextDouble());
+    float IParticlePropertiesProvider.GravityEffect => GravityEffect;
+    EnumParticleModel IParticlePropertiesProvider.ParticleModel => ParticleModel;
+    int IParticlePropertiesProvider.GetRgbaColor(ICoreClientAPI capi) => Color;
+    Vec3f IParticlePropertiesProvider.GetVelocity(Vec3d pos)
+        => new(MinVelocity.X + AddVelocity.X * Random.Shared.NextSingle(), MinVelocity.Y + AddVelocity.Y * Random.Shared.NextSingle(), MinVelocity.Z + AddVelocity.Z * Random.Shared.NextSingle());
 }

@@ -587,6 +587,12 @@ public class GamePlayer : Facade
     public void BroadcastPlayerData(bool sendInventory = false) { }
 }
 
+/// <summary>An entity's animations: its animator.</summary>
+public class AnimationManager : Facade
+{
+    public IAnimator Animator;
+}
+
 /// <summary>The player's game mode and movement flags.</summary>
 public class PlayerData : Facade
 {

@@ -464,6 +464,13 @@ namespace Vintagestory.Client
             API.Common.EntityPlayer self = world.Player.Entity;
             self.World = game;
             self.SidedProperties = new() { Behaviors = { (API.Common.Entities.EntityBehavior) Activator.CreateInstance(Type.GetType("Vintagestory.GameContent.EntityBehaviorControlledPhysics, VSEssentials", true), self) } };
+            // Its animator: the plain shape names no attachment points and plays no animation, so each hand is at the body's side, half
+            // way up, unposed.
+            var animations = Facade.Create<IAnimationManager, AnimationManager>();
+            animations.Animator = new AnimatorBase { AttachmentPointByCode = {
+                ["RightHand"] = new() { AttachPoint = new() { Code = "RightHand", PosX = 12, PosY = 11, PosZ = 8 } },
+                ["LeftHand"] = new() { AttachPoint = new() { Code = "LeftHand", PosX = 4, PosY = 11, PosZ = 8 } } } };
+            self.AnimManager = (IAnimationManager) (object) animations;
             // Each block's faces go to its own render pass: the water's to the liquid pass.
             game.TerrainChunkTesselator.passOf = id => world.GetBlock(id)?.RenderPass ?? EnumChunkRenderPass.Opaque;
             // In a world the client is the world mods are handed, serving the rest from the game's.

@@ -1,9 +1,9 @@
 /*
- * Stand-in for the game engine's in-world mouse and its simple particles, the game stand-in's part: the
+ * Stand-in for the game engine's in-world mouse and its particles, the game stand-in's part: the
  * block under the mouse is the player's selection each frame, a
  * left click in a world breaks the block picked under the clicked point (at once, as in creative mode),
- * and the break's particles go through the world's SpawnParticles into the particle pools, whose
- * patched steps hand their buffers on.
+ * and the break's particles, like every kind the world's SpawnParticles is given, go into the particle
+ * pools, whose patched steps hand their buffers on.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -64,16 +64,19 @@ public partial class SystemMouseInWorldInteractions : ClientSystem
 
 public partial class SystemRenderParticles
 {
-    /// <summary>Spawns as many particles as the kind draws into the opaque pass's pool of its model.</summary>
-    public void Spawn(SimpleParticleProperties kind)
+    /// <summary>
+    /// Spawns as many particles as the kind draws into the opaque pass's pool of its model; a fraction is the chance of one more, so
+    /// a kind of 0.3 a spawn gives one about every third spawn.
+    /// </summary>
+    public void Spawn(IParticlePropertiesProvider kind)
     {
-        IParticlePropertiesProvider draws = kind;
         ParticlePoolQuads pool = (kind.ParticleModel == EnumParticleModel.Cube ? cubePools : quadPools)[0];
-        for (int i = (int) draws.Quantity; i > 0; i--) pool.Spawn(new ParticleSimple(kind, draws.Size, draws.LifeLength));
+        float quantity = kind.Quantity;
+        for (int i = (int) quantity + (Random.Shared.NextSingle() < quantity % 1 ? 1 : 0); i > 0; i--) pool.Spawn(new ParticleSimple(kind, game.api));
     }
 }
 
-/// <summary>One particle of a simple kind: it flies, falls by its share of gravity and writes itself as one instance.</summary>
+/// <summary>One particle, its values drawn from its kind: it flies, falls by its share of gravity and writes itself as one instance.</summary>
 public partial class ParticleSimple : ParticleBase
 {
     /// <summary>Full gravity, in blocks per second squared.</summary>
@@ -82,13 +85,13 @@ public partial class ParticleSimple : ParticleBase
     readonly float gravityEffect, size;
     readonly int color;
 
-    public ParticleSimple(SimpleParticleProperties kind, float size, float lifeLength)
+    /// <summary>The colour is drawn first, as a kind may draw the rest by it.</summary>
+    public ParticleSimple(IParticlePropertiesProvider kind, ICoreClientAPI capi)
     {
-        Random random = Random.Shared;
-        Position.Set(kind.MinPos.X + kind.AddPos.X * random.NextDouble(), kind.MinPos.Y + kind.AddPos.Y * random.NextDouble(), kind.MinPos.Z + kind.AddPos.Z * random.NextDouble());
-        velocity = new Vec3f(kind.MinVelocity.X + kind.AddVelocity.X * random.NextSingle(), kind.MinVelocity.Y + kind.AddVelocity.Y * random.NextSingle(),
-            kind.MinVelocity.Z + kind.AddVelocity.Z * random.NextSingle());
-        (gravityEffect, this.size, color, LifeLength) = (kind.GravityEffect, size, kind.Color, lifeLength);
+        color = kind.GetRgbaColor(capi);
+        Position.Set(kind.Pos);
+        velocity = kind.GetVelocity(Position);
+        (gravityEffect, size, LifeLength) = (kind.GravityEffect, kind.Size, kind.LifeLength);
     }
 
     public override void TickFixedStep(float dt, IWorldAccessor world)

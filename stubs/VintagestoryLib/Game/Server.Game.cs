@@ -86,6 +86,7 @@ public partial class ServerMain
         api.ChatCommands.Create("time").BeginSubCommand("set").WithArgs(parsers.OptionalWord("time")).HandleWith(SetTime).EndSubCommand();
         api.ChatCommands.Create("autosavenow").HandleWith(_ => { SaveData.Save(); return TextCommandResult.Success("World saved"); });
         api.ChatCommands.Create("tp").WithArgs(parsers.OptionalAll("position")).HandleWith(Teleport);
+        api.ChatCommands.Create("giveblock").WithArgs(parsers.OptionalWord("code"), parsers.OptionalInt("quantity", 1)).HandleWith(GiveBlock);
         api.Assets = GameAssets.For(verifiedMods.Where(m => m.Enabled));
         api.Event = Facade.Create<IServerEventAPI, GameEvents>();
         api.Event.logger = logger;
@@ -147,6 +148,8 @@ public partial class ServerMain
         entity.Pos.Y = MapChunksY / 2 * ClientChunk.Size;
         entity.Properties ??= new API.Common.Entities.EntityProperties { EyeHeight = 1.7 };
         entity.LocalEyePos.Y = entity.Properties.EyeHeight;
+        // Its hands: the right holds the active hotbar slot, the left the off-hand slot.
+        (entity.RightHandItemSlot, entity.LeftHandItemSlot) = (new ItemSlot(), new ItemSlot());
         ((GameWorld) (object) api.World).DefaultSpawnPosition = entity.Pos.Copy();
         var data = Facade.Create<IWorldPlayerData, PlayerData>();
         player = Facade.Create<IServerPlayer, GamePlayer>();
@@ -240,6 +243,19 @@ public partial class ServerMain
             return TextCommandResult.Error("tp: where to? Give x y z.");
         player.Entity.TeleportTo(new API.MathTools.Vec3d(at[0], at[1], at[2]));
         return TextCommandResult.Success($"Teleported to {at[0]}, {at[1]}, {at[2]}");
+    }
+
+    /// <summary>
+    /// /giveblock &lt;code&gt; [quantity]: a stack of the block into the player's active hotbar slot, its right hand. The client holds it as
+    /// the server sends a player's inventory, resolved against the client's own block types.
+    /// </summary>
+    TextCommandResult GiveBlock(TextCommandCallingArgs args)
+    {
+        if (args[0] is not string code || api.World.GetBlock(new API.Common.AssetLocation(code)) is not { Id: > 0 } block)
+            return TextCommandResult.Error($"giveblock: no such block: {args[0]}");
+        int quantity = (int) args[1], id = block.Id;
+        client.EnqueueMainThreadTask(() => player.Entity.RightHandItemSlot.Itemstack = new ItemStack(client.GetBlock(id), quantity), "giveblock");
+        return TextCommandResult.Success($"Gave {quantity} {block.Code} into the hand");
     }
 
     internal void NowPlaying() => api.Event.TriggerPlayer((IServerPlayer) (object) player, true);

@@ -41,12 +41,9 @@ public partial class ClientMain : IClientWorldAccessor
     public Block GetBlock(int blockId) => World.GetBlock(blockId);
     public Item GetItem(AssetLocation itemCode) => World.GetItem(itemCode);
     public IPlayer PlayerByUid(string playerUid) => World.PlayerByUid(playerUid);
-    /// <summary>A simple kind goes into the client's own particle pools; other kinds go to the world.</summary>
+    /// <summary>Every kind goes into the client's own particle pools.</summary>
     public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
-    {
-        if (particlePropertiesProvider is SimpleParticleProperties simple) clientSystems.OfType<SystemRenderParticles>().First().Spawn(simple);
-        else World.SpawnParticles(particlePropertiesProvider, dualCallByPlayer);
-    }
+        => clientSystems.OfType<SystemRenderParticles>().First().Spawn(particlePropertiesProvider);
     public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1f)
         => clientSystems.OfType<SystemHighlightBlocks>().First().Highlight(slotId, [.. blocks], []);
     public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => World.RegisterCallback(onDelayedCallback, millisecondDelay);

@@ -21,8 +21,8 @@ public partial class RenderAPIBase
     public bool CameraStuck { get; set; }
     public FrameBufferRef CurrentFrameBuffer => platform.CurrentFrameBuffer;
     public List<FrameBufferRef> FrameBuffers { get; } = new();
-    /// <summary>Items draw with their default mesh and no transform of their own here.</summary>
-    public ItemRenderInfo GetItemStackRenderInfo(ItemSlot inSlot, EnumItemRenderTarget ground, float dt) => new() { dt = dt };
+    /// <summary>Items draw with their default mesh, placed by the plain transform: no move, turn or scale of their own here.</summary>
+    public ItemRenderInfo GetItemStackRenderInfo(ItemSlot inSlot, EnumItemRenderTarget ground, float dt) => new() { dt = dt, Transform = new() };
     public void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
         => Render2DTexture(textureid, posX, posY, width, height, z, color);
     public void RenderMesh(MeshRef meshRef) => platform.RenderMesh(meshRef);
