@@ -444,6 +444,19 @@ public class BlockAccessor : Facade
             if (blockId(new BlockPos(posX, y, posZ, 0)) != 0) return y;
         return 0;
     }
+
+    /// <summary>
+    /// How many blocks sideways the nearest column is whose rain falls to within the vertical width above the position, out to the
+    /// horizontal width; one more than that width when none is.
+    /// </summary>
+    public int GetDistanceToRainFall(BlockPos pos, int horziontalSearchWidth, int verticalSearchWidth)
+    {
+        for (int d = 0; d <= horziontalSearchWidth; d++)
+            for (int dx = -d; dx <= d; dx++)
+                for (int dz = -d; dz <= d; dz++)
+                    if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == d && GetRainMapHeightAt(pos.X + dx, pos.Z + dz) < pos.Y + verticalSearchWidth) return d;
+        return horziontalSearchWidth + 1;
+    }
 }
 
 /// <summary>The world's clock: it starts at noon and runs with the side's game time; the sun rises in the east at 6 and sets in the west at 18.</summary>

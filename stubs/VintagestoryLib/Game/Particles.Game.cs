@@ -3,7 +3,7 @@
  * block under the mouse is the player's selection each frame, a
  * left click in a world breaks the block picked under the clicked point (at once, as in creative mode),
  * and the break's particles, like every kind the world's SpawnParticles is given, go into the particle
- * pools, whose patched steps hand their buffers on.
+ * pools (the first of each kind logged), whose patched steps hand their buffers on.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -72,8 +72,16 @@ public partial class SystemRenderParticles
     {
         ParticlePoolQuads pool = (kind.ParticleModel == EnumParticleModel.Cube ? cubePools : quadPools)[0];
         float quantity = kind.Quantity;
-        for (int i = (int) quantity + (Random.Shared.NextSingle() < quantity % 1 ? 1 : 0); i > 0; i--) pool.Spawn(new ParticleSimple(kind, game.api));
+        for (int i = (int) quantity + (Random.Shared.NextSingle() < quantity % 1 ? 1 : 0); i > 0; i--)
+        {
+            var particle = new ParticleSimple(kind, game.api);
+            pool.Spawn(particle);
+            if (kindsSpawned.Add(kind.GetType())) game.Logger.Debug("First particle of kind {0} spawned at {1}", kind.GetType().Name, particle.Position);
+        }
     }
+
+    /// <summary>The classes of kind spawned so far: the first particle of each is logged, so the log tells what reached the pools, and where.</summary>
+    readonly HashSet<Type> kindsSpawned = [];
 }
 
 /// <summary>One particle, its values drawn from its kind: it flies, falls by its share of gravity and writes itself as one instance.</summary>
