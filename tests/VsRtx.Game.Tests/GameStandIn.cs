@@ -41,21 +41,51 @@ static class GameStandIn
     /// </summary>
     public static string Typed(IEnumerable<string> arguments, string input, IEnumerable<(string Name, string Value)> environment)
     {
-        using var process = Start(arguments, environment);
-        var output = new System.Text.StringBuilder();
-        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        string Seen() { lock (output) return output.ToString(); }
+        using var game = new Session(arguments, environment);
         foreach (string line in input.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            if (line.StartsWith('~')) game.Until(seen => seen.Contains(line[1..]));
+            else game.Type(line + "\n");
+        return game.Finish(180);
+    }
+
+    /// <summary>A running game whose output is gathered as it comes, typed to while it runs.</summary>
+    public sealed class Session : IDisposable
+    {
+        readonly Process process;
+        readonly System.Text.StringBuilder output = new();
+
+        public Session(IEnumerable<string> arguments, IEnumerable<(string Name, string Value)> environment)
         {
-            if (!line.StartsWith('~')) { process.StandardInput.WriteLine(line); continue; }
-            var waited = Stopwatch.StartNew();
-            while (!Seen().Contains(line[1..]) && waited.Elapsed.TotalSeconds < 60) { process.StandardInput.WriteLine("frames 10"); Thread.Sleep(200); }
+            process = Start(arguments, environment);
+            process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
+            process.BeginOutputReadLine();
         }
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(180_000), "the game stand-in did not exit");
-        process.WaitForExit(); // the last output lines arrive only after this
-        Assert.True(process.ExitCode == 0, Seen());
-        return Seen();
+
+        /// <summary>What the game has printed so far.</summary>
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Type(string input)
+        {
+            process.StandardInput.Write(input);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Types <paramref name="frames"/> every <paramref name="pauseMs"/> ms until the output passes the check or the seconds are up: the game's timers count wall time.</summary>
+        public void Until(Func<string, bool> seen, int seconds = 60, string frames = "frames 10\n", int pauseMs = 200)
+        {
+            for (var waited = Stopwatch.StartNew(); !seen(Output) && waited.Elapsed.TotalSeconds < seconds; Thread.Sleep(pauseMs)) Type(frames);
+        }
+
+        /// <summary>Ends the input, waits that many seconds for the game to exit with 0 and returns what it printed.</summary>
+        public string Finish(int seconds)
+        {
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(seconds * 1000), "the game stand-in did not exit");
+            process.WaitForExit(); // the last output lines arrive only after this
+            Assert.True(process.ExitCode == 0, Output);
+            return Output;
+        }
+
+        public void Dispose() => process.Dispose();
     }
 }

@@ -6,7 +6,6 @@
  * its own assertion.
  */
 using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -19,22 +18,13 @@ public class Issue14Tests
     static readonly Lazy<(string Data, string Output)> PhotoRun = new(() =>
     {
         string data = Directory.CreateTempSubdirectory("issue14-").FullName;
-        using var process = GameStandIn.Start(["--dataPath", data], []);
-        var output = new StringBuilder();
-        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        string Said() { lock (output) return output.ToString(); }
-        void Type(string input) { process.StandardInput.Write(input); process.StandardInput.Flush(); }
-        Type("world\nframes 30\nkey Shift+F12\nkey F12\nlist\nkey Tab\nlist\nkey Tab\nmouse 100 700\nlist\n"
+        using var game = new GameStandIn.Session(["--dataPath", data], []);
+        game.Type("world\nframes 30\nkey Shift+F12\nkey F12\nlist\nkey Tab\nlist\nkey Tab\nmouse 100 700\nlist\n"
             + "set paths 8\nset settle 2\nset compare on\nkey Enter\nframes 3\nlist\n");
-        for (var clock = Stopwatch.StartNew(); !Said().Contains("-compare.jpg.") && clock.Elapsed.TotalSeconds < 240; Thread.Sleep(100)) Type("frames 20\n");
-        Assert.True(Said().Contains("-compare.jpg."), Said());
-        Type("key Escape\nkey Escape\nleave\nkey F12\nquit\n");
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(60_000), "the game stand-in did not exit");
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, Said());
-        return (data, Said());
+        game.Until(said => said.Contains("-compare.jpg."), 240, "frames 20\n", 100);
+        Assert.True(game.Output.Contains("-compare.jpg."), game.Output);
+        game.Type("key Escape\nkey Escape\nleave\nkey F12\nquit\n");
+        return (data, game.Finish(60));
     });
 
     static string Out => PhotoRun.Value.Output;

@@ -6,7 +6,6 @@
  * frames are typed until the output says so; a chat line marks each press's end.
  */
 using System.Diagnostics;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -18,31 +17,21 @@ public class Issue20bTests
     static readonly Lazy<(string Data, string Output)> World = new(() =>
     {
         string data = Directory.CreateTempSubdirectory("issue20b-").FullName;
-        using var process = GameStandIn.Start(["--dataPath", data], [("VS_RTX_GL_INVENTORY", "1")]);
-        var output = new StringBuilder();
-        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        string Said() { lock (output) return output.ToString(); }
-        void Type(string input) { process.StandardInput.Write(input); process.StandardInput.Flush(); }
-        void Until(Func<bool> seen) { for (var clock = Stopwatch.StartNew(); !seen() && clock.Elapsed.TotalSeconds < 120; Thread.Sleep(200)) Type("frames 10\n"); }
-        Type("world\n");
-        Until(() => Said().Contains("[vspt] Handover: the traced view has the screen"));
+        using var game = new GameStandIn.Session(["--dataPath", data], [("VS_RTX_GL_INVENTORY", "1")]);
+        game.Type("world\n");
+        game.Until(said => said.Contains("[vspt] Handover: the traced view has the screen"), 120);
         // A chat line before each press, then two sweeps, so the last sweep before the next line saw what the press showed.
         foreach (string shown in new[] { "alone", "charts" })
         {
-            Type($"say {shown}\nkey Alt+F3\n");
-            Until(() => Said().IndexOf("[Chat] Player: " + shown) is >= 0 and var at && Regex.Count(Said()[at..], @"OpenGL inventory: \d+ textures") >= 2);
+            game.Type($"say {shown}\nkey Alt+F3\n");
+            game.Until(said => said.IndexOf("[Chat] Player: " + shown) is >= 0 and var at && Regex.Count(said[at..], @"OpenGL inventory: \d+ textures") >= 2, 120);
         }
-        Type("say done\n");
+        game.Type("say done\n");
         // The panel sits at the window's right; its Leave button is at 1200,482 in the 1280x720 window.
-        Type("frames 30\nkey F12\nmouse 1200 482\nframes 3\nkey F12\nlist\nkey Escape\nkey Escape\n.vspt capture c1\n");
-        Until(() => Said().Contains("[Chat] Wrote"));
-        Type("quit\n");
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(60_000), "the game stand-in did not exit");
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, Said());
-        return (data, Said());
+        game.Type("frames 30\nkey F12\nmouse 1200 482\nframes 3\nkey F12\nlist\nkey Escape\nkey Escape\n.vspt capture c1\n");
+        game.Until(said => said.Contains("[Chat] Wrote"), 120);
+        game.Type("quit\n");
+        return (data, game.Finish(60));
     });
 
     [Fact]

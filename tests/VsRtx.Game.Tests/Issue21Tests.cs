@@ -6,7 +6,6 @@
  * Each job keeps its own assertion.
  */
 using System.Diagnostics;
-using System.Text;
 using Xunit;
 
 namespace VsRtx.Game.Tests;
@@ -21,32 +20,19 @@ public class Issue21Tests
     static readonly Lazy<(string Output, string? CsvOpen)> World = new(() =>
     {
         string data = Directory.CreateTempSubdirectory("issue21-").FullName;
-        using var process = GameStandIn.Start(["--dataPath", data],
+        using var game = new GameStandIn.Session(["--dataPath", data],
             [("VS_RTX_LIVE_TEST_COLD_COMPILE", "30"), ("VS_RTX_LIVE_TEST_SPAWN", "game:sheep,2,1"), ("VS_RTX_TRACE_CHANGES", "1")]);
-        var output = new StringBuilder();
-        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        string Seen() { lock (output) return output.ToString(); }
-        // The game's timers count wall time, so frames run until the output holds the text.
-        void Until(string text)
-        {
-            var waited = Stopwatch.StartNew();
-            while (!Seen().Contains(text) && waited.Elapsed.TotalSeconds < 60) { process.StandardInput.WriteLine("frames 10"); Thread.Sleep(200); }
-        }
-        process.StandardInput.WriteLine("world");
-        Until("the world resumed");
-        Until("2 of 2 arrived");
-        process.StandardInput.WriteLine("leave");
-        Until("Left the world");
+        game.Type("world\n");
+        game.Until(seen => seen.Contains("the world resumed"));
+        game.Until(seen => seen.Contains("2 of 2 arrived"));
+        game.Type("leave\n");
+        game.Until(seen => seen.Contains("Left the world"));
         // A writer still open holds the file, so it cannot be opened alone.
         string? csvOpen = null;
         try { using (File.Open(Directory.GetFiles(Path.Combine(data, "Logs"), "vsrtx-changes-*.csv").Single(), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
         catch (IOException e) { csvOpen = e.Message; }
-        process.StandardInput.WriteLine("quit");
-        Assert.True(process.WaitForExit(120_000), "the game stand-in did not exit");
-        process.WaitForExit(); // the last output lines arrive only after this
-        Assert.True(process.ExitCode == 0, Seen());
-        return (Seen(), csvOpen);
+        game.Type("quit\n");
+        return (game.Finish(120), csvOpen);
     });
 
     [Fact]
