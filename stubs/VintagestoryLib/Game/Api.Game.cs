@@ -549,7 +549,8 @@ public class GameWorld : Facade
         return (IGameCalendar) (object) calendar;
     }
 
-    public Block GetBlock(int blockId) => Blocks.FirstOrDefault(b => b.Id == blockId);
+    /// <summary>A block by its id, which is its place in the list (air 0, the rock 1, then the assets' types as AddBlockTypes numbers them).</summary>
+    public Block GetBlock(int blockId) => blockId >= 0 && blockId < Blocks.Count ? Blocks[blockId] : null;
     public Block GetBlock(AssetLocation blockCode) => Blocks.FirstOrDefault(b => b.Code.Equals(blockCode));
     public Entity GetEntityById(long entityId) => LoadedEntities.TryGetValue(entityId, out Entity entity) ? entity : null;
     public bool ForceLiquidSelectable;
