@@ -263,7 +263,8 @@ public partial class BlockEntityGroundStorage : BlockEntityDisplay
 {
     /// <summary>Ground storage holds its four slots from the start, for what is put down on it.</summary>
     public BlockEntityGroundStorage() => Inventory.Slots.AddRange([new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot()]);
-    public void DetermineStorageProperties(ItemSlot sourceSlot) { if (Inventory.Count == 0) Inventory.Slots.AddRange([new DummySlot(), new DummySlot(), new DummySlot(), new DummySlot()]); }
+    /// <summary>The stand-in's storage has one layout, the four slots it holds from the start, so there is nothing to work out.</summary>
+    public void DetermineStorageProperties(ItemSlot sourceSlot) { }
     public void MarkDirty(bool redrawOnClient = false) { }
 }
 
