@@ -50,6 +50,9 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
             File.WriteAllText(Path.Combine(data, "ModConfig", "vspt.json"), "{ broken");
             File.WriteAllText(Path.Combine(data, "clientsettings.json"), """{"viewDistance": 256}""");
+            // An earlier session's long log, which the report reads line by line, so the first report is still being made when the second is asked for.
+            Directory.CreateDirectory(Path.Combine(data, "Logs", "Archive", "2026-01-01_00-00-00"));
+            File.WriteAllLines(Path.Combine(data, "Logs", "Archive", "2026-01-01_00-00-00", "client-main.log"), Enumerable.Range(0, 200_000).Select(i => $"1.1.2026 00:00:00 [Notification] line {i}"));
             Directory.CreateDirectory(Path.Combine(data, "Mods", "nomousesmoothing"));
             File.WriteAllText(Path.Combine(data, "Mods", "nomousesmoothing", "modinfo.json"), """{"modid":"nomousesmoothing","version":"1.0.0"}""");
             return (Run(Game, data, home, """
