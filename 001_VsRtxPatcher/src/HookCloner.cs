@@ -48,12 +48,14 @@ internal sealed class HookCloner
         foreach (var type in cloned)
         {
             // The check runs inside the loop, so it throws on the first source type whose full
-            // name the target already has.
-            if (this.target.GetType(type.FullName) is not null)
+            // name the target already has, other than the compiler's data holder, renamed below.
+            if (type.Name != "<PrivateImplementationDetails>" && this.target.GetType(type.FullName) is not null)
                 throw new PatchException("The engine already has a type " + type.FullName + ": is this DLL patched already?");
             // Top-level shells only are added to target.Types; nested shells are attached to their
             // parent inside Shell.
             var shell = Shell(type, null);
+            if (type.Name == "<PrivateImplementationDetails>")
+                shell.Name += "{" + this.source.Mvid.ToString().ToUpperInvariant() + "}";
             this.target.Types.Add(shell);
         }
         // By now the map holds every top-level and nested shell, so every copied type receives its
@@ -115,6 +117,9 @@ internal sealed class HookCloner
         // The clone is the generic context, so a base such as Base<T> binds T to the clone's own
         // parameter.
         to.BaseType = from.BaseType is null ? null : Type(from.BaseType, to);
+        for (var i = 0; i < from.GenericParameters.Count; i++)
+            foreach (var c in from.GenericParameters[i].Constraints)
+                to.GenericParameters[i].Constraints.Add(new GenericParameterConstraint(Type(c.ConstraintType, to)));
         foreach (var i in from.Interfaces)
             to.Interfaces.Add(new InterfaceImplementation(Type(i.InterfaceType, to)));
 
@@ -147,6 +152,9 @@ internal sealed class HookCloner
                 clone.GenericParameters.Add(new GenericParameter(p.Name, clone) { Attributes = p.Attributes });
             // Add the method before reading its signature, so generic parameters have an owner.
             to.Methods.Add(clone);
+            for (var i = 0; i < method.GenericParameters.Count; i++)
+                foreach (var c in method.GenericParameters[i].Constraints)
+                    clone.GenericParameters[i].Constraints.Add(new GenericParameterConstraint(Type(c.ConstraintType, clone)));
             clone.ReturnType = Type(method.ReturnType, clone);
             foreach (var p in method.Parameters)
             {
@@ -312,10 +320,10 @@ internal sealed class HookCloner
                     instance.GenericArguments.Add(this.Type(argument, context));
                 return instance;
             default:
-                // A hook type always has a shell in the map, because CloneAll created shells for
-                // every source type before any translation.
+                // A hook type has a shell in the map, because CloneAll created shells for every
+                // source type it kept before any translation; a skipped compiler type uses the engine's.
                 if (this.IsHook(type))
-                    return this.types[type.Resolve()];
+                    return this.types.TryGetValue(type.Resolve(), out var hook) ? hook : this.EngineType(type);
                 if (this.IsEngine(type))
                     return this.EngineType(type);
                 // A type from another assembly the hooks reference: import a reference to it.
@@ -425,6 +433,10 @@ internal sealed class HookCloner
                 return new ByReferenceType(this.ImportSignatureType(reference.ElementType, owner, context));
             case PointerType pointer:
                 return new PointerType(this.ImportSignatureType(pointer.ElementType, owner, context));
+            case RequiredModifierType required:
+                return new RequiredModifierType(this.ImportSignatureType(required.ModifierType, owner, context), this.ImportSignatureType(required.ElementType, owner, context));
+            case OptionalModifierType optional:
+                return new OptionalModifierType(this.ImportSignatureType(optional.ModifierType, owner, context), this.ImportSignatureType(optional.ElementType, owner, context));
             case GenericInstanceType generic:
                 return this.Instance(generic, owner, context);
             default:
@@ -490,6 +502,7 @@ internal sealed class HookCloner
                 : element.Fields.FirstOrDefault(f => f.Name == field.Name) ?? throw new PatchException("The hooks use the field " + field.FullName + ", which this engine does not have.");
             return declaring is GenericInstanceType ? new FieldReference(found.Name, found.FieldType, declaring) : found;
         }
-        return new FieldReference(field.Name, this.Type(field.FieldType, context), declaring);
+        var owner = new MethodReference(field.Name, this.target.TypeSystem.Void, declaring);
+        return new FieldReference(field.Name, this.ImportSignatureType(field.FieldType, owner, context), declaring);
     }
 }
