@@ -242,9 +242,14 @@ internal sealed class ModulePatcher(ModuleDefinition module)
         // The old first instruction is captured before AtEntry moves it, so brfalse continues into
         // the original body; existing jumps back to it now repeat the check.
         var first = method.Body.Instructions[0];
-        AtEntry(method, Instruction.Create(OpCodes.Ldsfld, flag),
+        var check = Instruction.Create(OpCodes.Ldsfld, flag);
+        AtEntry(method, check,
                         Instruction.Create(OpCodes.Brfalse, first),
                         Instruction.Create(OpCodes.Ret));
+        // The ret may not sit inside a protected region, so a try that began at the old first
+        // instruction keeps beginning there.
+        foreach (var handler in method.Body.ExceptionHandlers)
+            if (ReferenceEquals(handler.TryStart, check)) handler.TryStart = first;
     }
 
     /// <summary>
