@@ -28,10 +28,10 @@ public static class LightKinds
     /// Regions returns these same array instances on every call.
     /// </summary>
     private static readonly LightKindRegion[] CandleRegions =
-        [ new(LightKind.Lantern, 1, 1, 1, 1) ];
+        [ new(LightKind.Candle, 1, 1, 1, 1) ];
 
     private static readonly LightKindRegion[] FireRegions =
-        [ new(LightKind.OilLamp, 28, 28, 4, 4) ];
+        [ new(LightKind.Fire, 28, 28, 4, 4) ];
 
     public static LightKind Of(string domain, string path)
     {
