@@ -72,6 +72,13 @@ public class Issue20bTests
         File.WriteAllBytes(Path.Combine(maps, "granite1.height.png"), Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAAAAABX3VL4AAAADElEQVR4nGNg+A+EAAYAAf+T0eSJAAAAAElFTkSuQmCC"));
         Pack("build", "granite", "granite-mod");
-        Assert.Contains("\"WithNormalMap\": 1", Pack("bake", capture, "side.bin", "granite-mod"));
+        // A rule file that is JSON but no object, and a colour with a word in it, are reported; the bake goes on.
+        string rules = Directory.CreateDirectory(Path.Combine(root, "granite-mod", "assets", "game", "materials")).FullName;
+        File.WriteAllText(Path.Combine(rules, "list.json"), "[]");
+        File.WriteAllText(Path.Combine(rules, "colour.json"), """{ "materials": { "block/stone/rock/granite1": { "emissiveColor": [1, "red", 0] } } }""");
+        string baked = Pack("bake", capture, "side.bin", "granite-mod");
+        Assert.Contains("\"WithNormalMap\": 1", baked);
+        Assert.Contains("list.json: ", baked);
+        Assert.Contains("game:block/stone/rock/granite1: emissiveColor wants three numbers; it is not used", baked);
     }
 }

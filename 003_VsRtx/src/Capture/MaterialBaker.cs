@@ -382,10 +382,10 @@ public static class MaterialBaker
                         property.Value.Clone(), source.Domain, source.Layer));
                 }
             }
-            catch (JsonException e)
+            catch (Exception e) when (e is JsonException or InvalidOperationException)
             {
-                // Only JsonException is caught, so the rules already added from earlier files are
-                // kept.
+                // Only bad JSON or an unexpected value kind is caught, so the rules already added
+                // from earlier files are kept.
                 report.Problems.Add($"{source.Name}: {e.Message}");
             }
         }
@@ -421,22 +421,22 @@ public static class MaterialBaker
             // Roughness and metalness are clamped to 0..1 and only remembered, and a later match
             // replaces an earlier value. Example: roughness 1.4 becomes 1, which is later written
             // as byte 255.
-            if (scalars.TryGetProperty("roughness", out JsonElement r) && r.TryGetSingle(out float roughnessValue))
+            if (scalars.TryGetProperty("roughness", out JsonElement r) && r.ValueKind == JsonValueKind.Number && r.TryGetSingle(out float roughnessValue))
             {
                 roughness = Math.Clamp(roughnessValue, 0f, 1f);
             }
-            if (scalars.TryGetProperty("metalness", out JsonElement m) && m.TryGetSingle(out float metalnessValue))
+            if (scalars.TryGetProperty("metalness", out JsonElement m) && m.ValueKind == JsonValueKind.Number && m.TryGetSingle(out float metalnessValue))
             {
                 metalness = Math.Clamp(metalnessValue, 0f, 1f);
             }
             // Nits are copied without a range check. Any value above zero later makes the caller
             // count the material as an emitter.
-            if (scalars.TryGetProperty("emissiveNits", out JsonElement e) && e.TryGetSingle(out float nits))
+            if (scalars.TryGetProperty("emissiveNits", out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetSingle(out float nits))
             {
                 material.EmissiveNits = nits;
             }
             // Checked against the optics' band: a value outside it is reported and the default is kept.
-            if (scalars.TryGetProperty("ior", out JsonElement ior) && ior.TryGetSingle(out float iorValue))
+            if (scalars.TryGetProperty("ior", out JsonElement ior) && ior.ValueKind == JsonValueKind.Number && ior.TryGetSingle(out float iorValue))
             {
                 if (iorValue is >= MinIor and <= MaxIor)
                 {
@@ -496,15 +496,15 @@ public static class MaterialBaker
             if (scalars.TryGetProperty("emissiveFlicker", out JsonElement flicker)
                 && flicker.ValueKind == JsonValueKind.Object
                 && flicker.TryGetProperty("amplitude", out JsonElement amplitudeJson)
-                && amplitudeJson.TryGetSingle(out float amplitude)
-                && flicker.TryGetProperty("hz", out JsonElement hzJson) && hzJson.TryGetSingle(out float hz))
+                && amplitudeJson.ValueKind == JsonValueKind.Number && amplitudeJson.TryGetSingle(out float amplitude)
+                && flicker.TryGetProperty("hz", out JsonElement hzJson) && hzJson.ValueKind == JsonValueKind.Number && hzJson.TryGetSingle(out float hz))
             {
                 // Flicker applies only when both amplitude and hz are numbers. Example: hz 45 is
                 // clamped to MaxFlickerHz, 30.
                 material.FlickerAmplitude = Math.Clamp(amplitude, 0f, 1f);
                 material.FlickerHz = Math.Clamp(hz, 0f, MaxFlickerHz);
             }
-            if (scalars.TryGetProperty("emissiveKelvin", out JsonElement kelvin) && kelvin.TryGetDouble(out double temperature))
+            if (scalars.TryGetProperty("emissiveKelvin", out JsonElement kelvin) && kelvin.ValueKind == JsonValueKind.Number && kelvin.TryGetDouble(out double temperature))
             {
                 // When the same rule also has emissiveColor, that colour is applied after this one
                 // and replaces it.
@@ -521,6 +521,11 @@ public static class MaterialBaker
             if (scalars.TryGetProperty("emissiveColor", out JsonElement emissive)
                 && emissive.ValueKind == JsonValueKind.Array && emissive.GetArrayLength() == 3)
             {
+                if (!emissive.EnumerateArray().All(c => c.ValueKind == JsonValueKind.Number && c.TryGetSingle(out _)))
+                {
+                    problem($"{domain}:{path}: emissiveColor wants three numbers; it is not used");
+                    continue;
+                }
                 float r0 = emissive[0].GetSingle();
                 float g0 = emissive[1].GetSingle();
                 float b0 = emissive[2].GetSingle();
