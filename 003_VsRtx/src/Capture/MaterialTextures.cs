@@ -97,7 +97,7 @@ public sealed class FolderMaterialTextures : IMaterialTextures
 
     // A game folder of its own, besides the expansions the rules' own domains name.
     public static string[] GameFolders(string domain) =>
-        domain == "game" ? ["game", "survival", "creative"] : [domain];
+        domain == "game" ? ["game", "survival", "creative"] : [domain, "game"];
 
     /// <summary>A mod is recognised by its modinfo.json at its root; a plain folder of art is a
     /// dependency. (The mod's art takes precedence, the dependency's fills the gaps.)</summary>
@@ -317,6 +317,7 @@ public static class ModMaterialCheck
         var glows = rules.Any(r => string.Equals(r.Domain, domain, StringComparison.OrdinalIgnoreCase)
             && r.Match.IsMatch(path)
             && r.Material.TryGetProperty("emissiveNits", out var value)
+            && value.ValueKind == JsonValueKind.Number
             && value.TryGetSingle(out var nits) && nits > 0);
 
         // An explicit emissiveNits of 0 does not count as glowing, so a masked map under such a
