@@ -212,6 +212,9 @@ internal sealed class BlockRenderers : IPoseSource
         // Size estimate of 40 bytes per vertex and 4 per index: 1000 vertices and 3000 indices
         // count as 52,000 bytes.
         long bytes = data.VerticesCount * 40L + data.IndicesCount * 4L;
+        // Before refusing, the total is recounted from the copies still held, so replaced or
+        // collected copies no longer count.
+        if (captured + bytes > CaptureBudgetBytes) captured = CapturedBytes();
         if (captured + bytes > CaptureBudgetBytes)
         {
             if (!loggedBudget)
@@ -236,6 +239,16 @@ internal sealed class BlockRenderers : IPoseSource
         {
             data.CustomFloats = floats;
         }
+    }
+
+    private long CapturedBytes()
+    {
+        long total = 0;
+        foreach (KeyValuePair<CustomMeshDataPartFloat, MeshData> pair in instanced)
+        {
+            total += pair.Value.VerticesCount * 40L + pair.Value.IndicesCount * 4L;
+        }
+        return total;
     }
 
     private void Firepit(IPoseSink sink, Vec3d camera, FirepitContentsRenderer firepit)
