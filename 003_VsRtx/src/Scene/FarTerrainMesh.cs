@@ -707,8 +707,8 @@ public static class FarTerrainMesh
             var pointB = bz * side + bx;
             float runX = (bx - ax) * step;
             // The horizontal normal comes from the edge direction: an edge running along +X gives
-            // (0, 0, run), and one running along +Z gives (-run, 0, 0).
-            var normal = OctahedralNormal.Pack(-(float)((bz - az) * step), 0f, runX);
+            // (0, 0, -run), and one running along +Z gives (run, 0, 0).
+            var normal = OctahedralNormal.Pack((float)((bz - az) * step), 0f, -runX);
             var heightA = columns.Heights[columns.At(ax, az)];
             var heightB = columns.Heights[columns.At(bx, bz)];
             var topA = Add(ax * step, heightA, az * step, pointA, normal);
@@ -717,8 +717,8 @@ public static class FarTerrainMesh
             // slope of the top edge.
             var bottomA = Add(ax * step, heightA - depth, az * step, pointA, normal);
             var bottomB = Add(bx * step, heightB - depth, bz * step, pointB, normal);
-            Triangle(topA, bottomA, topB);
-            Triangle(topB, bottomA, bottomB);
+            Triangle(topA, topB, bottomA);
+            Triangle(topB, bottomB, bottomA);
         }
 
         // A tree crown as a closed hexagonal solid: an apex, a shoulder ring, a widest ring, a
