@@ -235,7 +235,7 @@ internal sealed class FireParticle : AdvancedParticleProperties, IParticleProper
         this.sites = sites;
         this.perSpawn = perSpawn;
 
-        Quantity         = NatFloat.createUniform(0, 0);
+        Quantity         = NatFloat.createUniform(1, 0);
         GravityEffect    = NatFloat.createUniform(0, 0);
     }
 
