@@ -546,8 +546,9 @@ internal sealed class HeldItemClamp
 
     private static float[] Bounds(MeshData mesh)
     {
-        // Starts inverted so the first vertex sets both min and max; a mesh with no vertices keeps
-        // these starting values.
+        // Starts inverted so the first vertex sets both min and max; a mesh with no vertices gets
+        // an empty box at its origin instead.
+        if (mesh.VerticesCount <= 0) return new float[6];
         var box = new[] { float.MaxValue, float.MaxValue, float.MaxValue, float.MinValue, float.MinValue, float.MinValue };
         for (var i = 0; i < mesh.VerticesCount; i++)
         for (var j = 0; j < 3; j++)
