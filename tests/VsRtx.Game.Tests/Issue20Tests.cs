@@ -50,8 +50,9 @@ public class Issue20Tests
     public void TestWalkTeleportsFirst()
     {
         string output = Run("world\nframes 200\nquit\n", ("LIVE_TEST_MOVE", "4"), ("LIVE_TEST_MOVE_AFTER", "1"), ("LIVE_TEST_MOVE_SECONDS", "1"),
-            ("LIVE_TEST_MOVE_TP", "16410 128 16395")).Output;
+            ("LIVE_TEST_MOVE_TP", "16410 128 16395"), ("LIVE_TEST_MOVE_HEADING", "90")).Output;
         Assert.Contains("[Chat] Teleported to 16410, 128, 16395", output);
-        Assert.Contains("[vspt] Test move: from 16410.0, 128.0, 16395.0", output);
+        // Heading 90 is west, -X.
+        Assert.Contains("[vspt] Test move: from 16410.0, 128.0, 16395.0 towards (-1.00, 0.00)", output);
     }
 }

@@ -161,9 +161,9 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
             {
                 // The compass heading: 0 south, 90 west, 180 north, 270 east
                 var radians = heading * Math.PI / 180;
-                // Heading 0 gives (0, -1), 90 gives (1, 0), 180 gives (0, 1).
-                dirX = Math.Sin(radians);
-                dirZ = -Math.Cos(radians);
+                // Heading 0 gives (0, 1), 90 gives (-1, 0), 180 gives (0, -1).
+                dirX = -Math.Sin(radians);
+                dirZ = Math.Cos(radians);
             }
             else
             {
