@@ -43,8 +43,8 @@ internal static class UpdateCheck
     {
         string? folder = Path.GetDirectoryName(typeof(UpdateCheck).Assembly.Location);
         if (folder is null || LivePaths.IsDevelopment(folder)) return;
-        // A declined plan is queued for display again, and no new query is made.
-        if (pending is not null)
+        // A declined plan is queued for display again while update checks are on, and no new query is made.
+        if (pending is not null && MenuSettings.Current.UpdateChecks)
         {
             UpdatePlan again = pending;
             api.Event.EnqueueMainThreadTask(() => Offer(api, folder, again), "vspt-update-offer");
