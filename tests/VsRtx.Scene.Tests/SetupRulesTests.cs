@@ -35,6 +35,8 @@ public sealed class SetupRulesTests
         Assert.Equal(SetupAction.Dialog, Decide(EngineKind.Vanilla, declined: true, requested: true).Action);
         Assert.Equal(new[] { Pack }, SetupPlan.Missing([new("pack", "garbage")], [Pack]));
         Assert.True(SetupPlan.AtLeast("3", "2.9"));
+        // A short version is the same as one with its missing parts 0.
+        Assert.True(SetupPlan.AtLeast("0.2", "0.2.0"));
     }
 
     [Fact]

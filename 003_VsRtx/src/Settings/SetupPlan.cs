@@ -177,7 +177,7 @@ public sealed record SetupPlan(
         {
             return false;
         }
-        version = parsed;
+        version = new Version(parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0), Math.Max(parsed.Revision, 0));
         return true;
     }
 }
