@@ -130,6 +130,9 @@ internal static class Setup
 
     private sealed record ModSpec(string Id, string MinVersion);
 
+    // Unset components count as 0, so a mod that says 1.2 meets a minimum of 1.2.0.
+    private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+
     private static List<ModSpec> Parse(string list) => list.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Select(item =>
         {
@@ -325,7 +328,7 @@ internal static class Setup
             // Only the part before '-' or '+' is compared against MinVersion, as RemoveOlder reads it:
             // with a minimum of 1.2.0, "1.2.0-pre.1" and "1.2.0+build" pass as 1.2.0, and "1.1.9" or a
             // missing version ("0.0.0") fails.
-            if (!(Version.TryParse(version.Split('-', '+')[0], out var parsed) && parsed >= Version.Parse(spec.MinVersion)))
+            if (!(Version.TryParse(version.Split('-', '+')[0], out var parsed) && Full(parsed) >= Full(Version.Parse(spec.MinVersion))))
                 throw new InvalidDataException($"it is version {version}, and VSPT needs {spec.MinVersion} or later. Try again once the Mod DB has it");
             return version;
         }
