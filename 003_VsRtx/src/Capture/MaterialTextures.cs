@@ -347,7 +347,8 @@ public static class ModMaterialCheck
                     AllowTrailingCommas = true,
                 });
 
-                if (!document.RootElement.TryGetProperty("materials", out var materials)
+                if (document.RootElement.ValueKind != JsonValueKind.Object
+                    || !document.RootElement.TryGetProperty("materials", out var materials)
                     || materials.ValueKind != JsonValueKind.Object) continue;
 
                 foreach (var rule in materials.EnumerateObject())
