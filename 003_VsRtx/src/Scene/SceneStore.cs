@@ -129,13 +129,13 @@ internal sealed class SceneStore
 		Plaques?.Forget();
 	}
 
-	public (long Regions, long Vertices, long Triangles) Totals()
+	public (long Meshes, long Vertices, long Triangles) Totals()
 	{
-		long regionCount = 0, vertices = 0, triangles = 0;
+		long meshCount = 0, vertices = 0, triangles = 0;
 		foreach (CaptureRegion region in regions.Values)
 		foreach (CaptureMesh mesh in region.Meshes)
-		{ regionCount++; vertices += mesh.VertexCount; triangles += mesh.Indices.Length / 3; }
-		return (regionCount, vertices, triangles);
+		{ meshCount++; vertices += mesh.VertexCount; triangles += mesh.Indices.Length / 3; }
+		return (meshCount, vertices, triangles);
 	}
 
 	private void Add(CaptureRegion region, RtxChunkPart part, MeshData? mesh, LodBucket lod)
