@@ -12,8 +12,8 @@ using System.Text;
 namespace VsRtx.Capture;
 
 /// <summary>One material, flattened: the rule set, the preset, and the original rule file all collapse
-/// into this one record before the sidecar is written, so no cross-reference survives to dangle
-/// (design/drafts/P91.md, D2). A rule is addressed by its index here, not by its name, and a rule
+/// into this one record before the sidecar is written, so no cross-reference survives to dangle.
+/// A rule is addressed by its index here, not by its name, and a rule
 /// resolves to a material by <see cref="Location"/>, never by the rule's own string.</summary>
 public sealed class SidecarMaterial
 {
@@ -50,7 +50,7 @@ public sealed class SidecarMaterial
     /// material by kind. Distinct from <see cref="BlendedLayer"/>, which is about transmission.</summary>
     public bool? Solid { get; set; }
 
-    /// <summary>This material's own brightness waveform (P183, D2), and its consequence.</summary>
+    /// <summary>This material's own brightness waveform, and its consequence.</summary>
     public float FlickerAmplitude { get; set; }
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class SidecarMaterial
     /// </summary>
     public float FlickerHz { get; set; }
 
-    /// <summary>This material's own absorption colour and distance (B4, P192): what its matter takes
+    /// <summary>This material's own absorption colour and distance: what its matter takes
     /// out of light travelling through it. Distinct from <see cref="BlendedLayer"/> and
     /// <see cref="Solid"/>, which are about the surface, not the volume.</summary>
     public float AbsorptionR { get; set; }
@@ -91,7 +91,7 @@ public sealed class SidecarMaterial
         | (((uint)LightKind & 7u) << 24);
 
     /// <summary>How much of the light reaching this material's body, behind the surface, passes through
-    /// it rather than stopping, from 0 to 1 (P151).</summary>
+    /// it rather than stopping, from 0 to 1.</summary>
     public float BodyTransmission { get; set; }
 
     /// <summary>An independent copy: a rule cancels a shader's floor by copying a preset and adjusting
@@ -101,7 +101,7 @@ public sealed class SidecarMaterial
 
 /// <summary>One repaint of the shared atlas's base picture: a region of one page's fallback colour image
 /// (the game's own 2D colour atlas) copied into the sidecar so the companion .vox can use it, so a
-/// material may carry its own colour alongside its brightness (designing-inside-vs.md #4.1, P92).</summary>
+/// material may carry its own colour alongside its brightness.</summary>
 public sealed class SidecarBasePatch
 {
     /// <summary>
@@ -119,10 +119,10 @@ public sealed class SidecarBasePatch
     public byte[] Rgba { get; set; } = [];
 }
 
-/// <summary>The non-colour half of an export (P90): the two maps per page, the material list, and
+/// <summary>The non-colour half of an export: the two maps per page, the material list, and
 /// the map from each voxel's id to its row.
 /// <para>This runs ahead of the `.vox` it belongs to. A `.vox` holds at most 256 voxel ids, and the
-/// full game does not fit (designing-inside-vs.md #3.3(d)), so the voxel data that pairs with this is a
+/// full game does not fit, so the voxel data that pairs with this is a
 /// variant per mod, on top of the one unconfigured export kept otherwise. The sidecar itself is the
 /// same for all of them: the packed atlas is one world and the id map indexes it.</para></summary>
 public sealed class MaterialSidecar
@@ -150,8 +150,8 @@ public sealed class MaterialSidecar
     public List<ushort[]> IdPages { get; } = [];
 
     /// <summary>Each repaint the exporter applied, in order: a rule's colour argument, or the game's own
-    /// colour for a mutation-coloured cell (P92). These are copied and re-painted onto the export's 2D
-    /// colour atlas so the companion .vox can use them (designing-inside-vs.md #4.1).</summary>
+    /// colour for a mutation-coloured cell. These are copied and re-painted onto the export's 2D
+    /// colour atlas so the companion .vox can use them.</summary>
     public List<SidecarBasePatch> BasePatches { get; } = [];
 
     /// <summary>
@@ -161,10 +161,10 @@ public sealed class MaterialSidecar
     public List<SidecarMaterial> Materials { get; } = [];
 }
 
-/// <summary>The sidecar's file format (P90). Little-endian throughout.</summary>
+/// <summary>The sidecar's file format. Little-endian throughout.</summary>
 public static class MaterialSidecarFormat
 {
-    /// <summary>The current layout (P146 added <see cref="BodyTransmissionShift"/>; earlier versions
+    /// <summary>The current layout (with <see cref="BodyTransmissionShift"/>; earlier versions
     /// remain readable).</summary>
     public const uint Version = 3;
 
@@ -175,7 +175,7 @@ public static class MaterialSidecarFormat
     public const uint FlagBlendedLayer = 1 << 0;
     public const uint FlagSolid = 1 << 1;
 
-    /// <summary>The rule said the surface is thin (P183/F2): a decal or glaze too flat to buy a volume
+    /// <summary>The rule said the surface is thin: a decal or glaze too flat to buy a volume
     /// of its own, drawn as a fading sheet its holder hides rather than as water. Neither solid nor thin
     /// set leaves the choice to the renderer's own classifier, as <see cref="SidecarMaterial.Solid"/> does.</summary>
     public const uint FlagThin = 1 << 2;
@@ -343,14 +343,14 @@ public static class MaterialSidecarFormat
                 (float)((flags >> BodyTransmissionShift) & 0xFF) / 255f;
             material.LightKind = (LightKind)((flags >> 24) & 7u);
 
-            // Version 3 added the refraction index (P168), the flicker (P183) and the absorption
-            // (P192); an older file predates them all and leaves them unset.
+            // Version 3 added the refraction index, the flicker and the absorption;
+            // an older file predates them all and leaves them unset.
             if (version >= 3)
             {
                 // A version 2 file has flags but none of these seven floats, so they stay 0.
                 material.Ior = reader.ReadSingle();
-                material.FlickerAmplitude = reader.ReadSingle();   // P183
-                material.FlickerHz = reader.ReadSingle();          // P183
+                material.FlickerAmplitude = reader.ReadSingle();
+                material.FlickerHz = reader.ReadSingle();
                 material.AbsorptionR = reader.ReadSingle();
                 material.AbsorptionG = reader.ReadSingle();
                 material.AbsorptionB = reader.ReadSingle();

@@ -16,8 +16,8 @@ namespace VsRtx.Capture;
 /// owned by its mod).</summary>
 public sealed record MaterialRuleFile(string Domain, string Name, string Json, int Layer = 0);
 
-/// <summary>Turns the names a material refers to into pixels, packed first and the game second (D7/P92:
-/// a mod's own art wins, and the mod's mere presence must not change vanilla art).</summary>
+/// <summary>Turns the names a material refers to into pixels, packed first and the game second
+/// (a mod's own art wins, and the mod's mere presence must not change vanilla art).</summary>
 public interface IMaterialTextures
 {
     /// <summary>The material rule files found in the roots, each in its own domain's folder.</summary>
@@ -41,7 +41,7 @@ public interface IMaterialTextures
 }
 
 /// <summary>Reads every file from the roots the caller chose, later roots winning (the one pack
-/// overrides, D7), and falls back to the game's own extracted assets.</summary>
+/// overrides), and falls back to the game's own extracted assets.</summary>
 public sealed class FolderMaterialTextures : IMaterialTextures
 {
     /// <summary>
@@ -105,8 +105,8 @@ public sealed class FolderMaterialTextures : IMaterialTextures
         File.Exists(Path.Combine(root, "modinfo.json"));
 
     /// <summary>Opens a texture directory: one (a modpack or a unpack that repeats the game's folders,
-    /// as the music directory is opened the same way, P96) or a chain with the game's assets loose at the
-    /// bottom. A mod (modinfo.json at its root) adds one layer above the game (D7 of the P100 design):
+    /// as the music directory is opened the same way) or a chain with the game's assets loose at the
+    /// bottom. A mod (modinfo.json at its root) adds one layer above the game:
     /// the picture its own rules name by position, falling back within the layer to the picture the
     /// game's rules name there.</summary>
     public static IMaterialTextures Open(IReadOnlyList<string> roots, string? gameAssets,
@@ -180,7 +180,7 @@ public sealed class FolderMaterialTextures : IMaterialTextures
 /// <summary>The registration check a modder runs before loading: every map is the size of the texture
 /// it maps, normals actually tilt the surface, surface maps use only 0 and 255 for their metallic
 /// channel, and no authored surface map is orphaned - a rule gives it no emissive, so it glows only
-/// where a face's glow level drowns the channel (round-9 surface review).</summary>
+/// where a face's glow level drowns the channel.</summary>
 public static class ModMaterialCheck
 {
     /// <summary>The fraction of a map's texels that may fail a check before it is reported.</summary>
@@ -270,7 +270,7 @@ public static class ModMaterialCheck
 
         // A tangent-space normal map is everywhere blue-dominant: flat is (128,128,255) and real
         // ripples keep it near 240. A height map or a colour picture in the _n slot is not relief
-        // but an arbitrary tangent field (round-9 normal review).
+        // but an arbitrary tangent field.
         if (blue < 180L * texels)
         {
             // An empty map has texels 0; Max avoids a division by zero, and neither test can fire
@@ -305,15 +305,15 @@ public static class ModMaterialCheck
             if (map.Pixels[i + 2] > 0) lit++;
         }
 
-        // designing-inside-vs.md #5.2: the material authoring check - the metal mask is effectively
+        // the material authoring check - the metal mask is effectively
         // binary (0 or 255) within a compression tolerance, so an anti-aliased or grey value in the
-        // metallic channel is flagged rather than retuned (D7).
+        // metallic channel is flagged rather than retuned.
         if (partial > Share * texels)
             problems.Add(string.Create(CultureInfo.InvariantCulture,
                 $"{where}: {partial} of {texels} texels are part metal (green between 0 and 255). A texel is metal or it is not: use 0 or 255."));
 
         // A map whose material gives no emissive dies in its own glow levels: the fragment folds the
-        // channel up to full at the top (P59 lesson 4), so it reads at every key and at night only.
+        // channel up to full at the top, so it reads at every key and at night only.
         var glows = rules.Any(r => string.Equals(r.Domain, domain, StringComparison.OrdinalIgnoreCase)
             && r.Match.IsMatch(path)
             && r.Material.TryGetProperty("emissiveNits", out var value)

@@ -1,7 +1,7 @@
 /*
  * VS_RTX_LIVE_TEST_MOUSE=<degrees a second>[,<swing degrees>]: during the walk test, turns the
  * player's view at that rate, or swings it to and fro over that many degrees when a swing is
- * given, so the walk sweeps new geometry into view the way a player looking around does (#219).
+ * given, so the walk sweeps new geometry into view the way a player looking around does.
  */
 using System.Globalization;
 using Vintagestory.API.Client;

@@ -25,7 +25,7 @@ namespace VsRtx.Scene;
 /// player in a straight line at a fixed heading and fixed height, so that the
 /// chunks coming into view stream through the pipeline while the frames keep
 /// coming. A straight line makes each frame's change as small as walking
-/// gets, which is what a same-process game needs (#243).
+/// gets, which is what a same-process game needs.
 ///
 /// Enabled with VS_RTX_LIVE_TEST_MOVE=<blocks per second>, for
 /// VS_RTX_LIVE_TEST_MOVE_SECONDS seconds (default 60) after
@@ -39,7 +39,7 @@ namespace VsRtx.Scene;
 /// VS_RTX_LIVE_TEST_MOVE_CIRCLE=<radius in blocks> turns the straight line
 /// into a circle around the start instead, looking at the centre all the way,
 /// so the view keeps sweeping over geometry while the player stays near the
-/// start (#219, #252).
+/// start.
 /// </summary>
 internal sealed class LiveTestMove : IRenderer, IDisposable
 {
@@ -101,8 +101,7 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
     /// <summary>
     /// The mover, when VS_RTX_LIVE_TEST_MOVE holds a speed in blocks a second,
     /// or when only the one-shot confirmation of a new world's character
-    /// dialog was asked for with VS_RTX_LIVE_TEST_CONFIRM_CHARACTER alone
-    /// (#262).
+    /// dialog was asked for with VS_RTX_LIVE_TEST_CONFIRM_CHARACTER alone.
     /// </summary>
     public static LiveTestMove IfWanted(ICoreClientAPI api)
     {
@@ -142,7 +141,7 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
         {
             // A logged /tp lands during the wait, like an operator's own, so
             // that an automated run can carry the test to a spot it could not
-            // walk to from the save (#255). The teleport comes 15 s early so the
+            // walk to from the save. The teleport comes 15 s early so the
             // new surroundings stream in before the walk begins.
             if (!teleported && !string.IsNullOrWhiteSpace(teleportTo)
                 && now - readyMs >= Math.Max(0, afterSeconds - 15) * 1000)
@@ -177,14 +176,14 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
             x = self.Pos.X; z = self.Pos.Z;
             startY = self.Pos.Y;
             startedMs = now;
-            // The optional mouse movement runs along with the walk (#219).
+            // The optional mouse movement runs along with the walk.
             mouse = LiveTestMouse.StartIfWanted(api);
             if (double.TryParse(Environment.GetEnvironmentVariable("VS_RTX_LIVE_TEST_MOVE_CIRCLE"),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out var circle) && circle > 0)
             {
                 // A circle instead of the line: same start, same speed round the
                 // circumference, looking at the centre all the way, so the view
-                // sweeps over geometry without the player going anywhere (#252)
+                // sweeps over geometry without the player going anywhere
                 circleRadius = circle; centreX = x; centreZ = z;
                 // The captured spot becomes the centre and the angle follows the heading, so with
                 // heading (1, 0) and radius 20 the angle is 0 and the walk starts 20 blocks along
@@ -201,13 +200,13 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
         if (now - startedMs > forSeconds * 1000)
         {
             finished = true;
-            // Stop the mouse movement the walk started (#219)
+            // Stop the mouse movement the walk started
             mouse?.Dispose();
             mouse = null;
             // Max(1, steps) keeps the percentage at 0 rather than dividing by zero when no step
             // was taken.
             api.Logger.Notification(string.Create(CultureInfo.InvariantCulture, $"{LogPrefix}Test move: done at {x:0.0}, {self.Pos.Y:0.0}, {z:0.0}, clock {Stopwatch.GetTimestamp()}; {100.0 * overWater / Math.Max(1, steps):0} % of it over water"));
-            // The teleport is sent once more at the end (#255).
+            // The teleport is sent once more at the end.
             if (!string.IsNullOrWhiteSpace(teleportTo))
             {
                 api.SendChatMessage(teleportTo.Trim().StartsWith('/')
@@ -243,7 +242,7 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
         {
             // Look at the ground at the centre rather than at its altitude, so
             // that rising or falling ground does not change the pitch while the
-            // view is supposed to only turn (#252)
+            // view is supposed to only turn
             var centreGround = api.World.BlockAccessor.GetRainMapHeightAt(
                 (int)Math.Floor(centreX), (int)Math.Floor(centreZ));
             // The eye is taken 1.6 above the feet; the target is 2 above the centre's ground, or
@@ -258,7 +257,7 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
 
     /// <summary>Turns the player to look at the point that is dx, dy, dz away,
     /// by setting the two angles on the entity the view is built from and on
-    /// the world's mouse state the controls also read (#252).</summary>
+    /// the world's mouse state the controls also read.</summary>
     void LookAt(EntityPlayer self, double dx, double dy, double dz)
     {
         var length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
@@ -266,7 +265,7 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
         if (length < 1e-6) return;
         dx /= length; dy /= length; dz /= length;
         // Every combination of the angles' quadrants is tried, and the one
-        // whose view faces the point most closely is kept (#252).
+        // whose view faces the point most closely is kept.
         var pitch0 = (float)Math.Asin(Math.Clamp(dy, -1, 1));
         // Pitch is built around π, so level ground gives π, and each quadrant tries π plus or
         // minus pitch0 with yaw0 or yaw0 plus π. The angles on the entity are changed while
@@ -300,9 +299,9 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
 
     /// <summary>
     /// Accepts a new character dialog once it has been open for a moment,
-    /// when VS_RTX_LIVE_TEST_CONFIRM_CHARACTER=1 (#262). Up to five
+    /// when VS_RTX_LIVE_TEST_CONFIRM_CHARACTER=1. Up to five
     /// confirmations a second apart, so a dialog that comes back once while the
-    /// first is still closing is not missed (#262).
+    /// first is still closing is not missed.
     /// </summary>
     void ConfirmCharacterIfWanted()
     {
@@ -316,17 +315,17 @@ internal sealed class LiveTestMove : IRenderer, IDisposable
             // Matched by type name, so no reference to the dialog's type is needed.
             if (gui.GetType().Name != "GuiDialogCreateCharacter") continue;
             // Give the dialog a moment to finish waking up, so that its own
-            // OnConfirm path, the one its button takes, is the one run (#264).
+            // OnConfirm path, the one its button takes, is the one run.
             if (characterSeenMs == 0) characterSeenMs = now;
             // Returns rather than continuing, so only the first matching dialog is timed; the 1.5
             // s count restarts after each confirmation.
             if (now - characterSeenMs < 1500) return;
             // Its own OnConfirm, the same one the button calls, so that what
-            // it does with the look the player made is the usual thing
-            // (#262). Not a synthesised click: the dialog's hit-testing works
+            // it does with the look the player made is the usual thing.
+            // Not a synthesised click: the dialog's hit-testing works
             // from the window mouse position rather than the one it was given,
             // so such a click goes to the element in that spot rather than to
-            // the confirm button under it (#262).
+            // the confirm button under it.
             var confirm = gui.GetType().GetMethod("OnConfirm", BindingFlags.Instance | BindingFlags.NonPublic);
             // Counters move before the call, so a missing method still uses up one of the five
             // attempts and the one-second spacing.
