@@ -10,14 +10,14 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue13Tests
+public class InWorldTests
 {
     static string Built(string key) => GameStandIn.Built(key);
 
     /// <summary>Types the lines one by one, as GameStandIn.Typed does, in a new data folder.</summary>
     static (string Data, string Output) Run(string input, params (string Name, string Value)[] environment)
     {
-        string data = Directory.CreateTempSubdirectory("issue13-").FullName;
+        string data = Directory.CreateTempSubdirectory("inworld-").FullName;
         return (data, GameStandIn.Typed(["--dataPath", data], input, environment));
     }
 

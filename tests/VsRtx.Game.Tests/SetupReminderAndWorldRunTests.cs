@@ -1,5 +1,5 @@
 /*
- * The add-on's slips of issue 21, run from the game stand-in with typed input: the setup reminder's
+ * The add-on's slips, run from the game stand-in with typed input: the setup reminder's
  * command on the game's own (unpatched) engine, in a copy of the game with the stand-in engine as
  * built before the patch; and one world run with the simulated cold compile, a spawn code given with
  * its domain and the change trace on, whose CSV is tried while the game still runs after leaving.
@@ -10,7 +10,7 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue21Tests
+public class SetupReminderAndWorldRunTests
 {
     /// <summary>What the GL stand-in names as the device: a supported card and driver, so the setup plan gets past the machine check.</summary>
     static readonly (string, string)[] Rtx = [("VS_STANDIN_GL_VENDOR", "NVIDIA Corporation"),
@@ -19,7 +19,7 @@ public class Issue21Tests
     /// <summary>The world run: its output, and what opening the change CSV alone said after leaving, while the game still ran.</summary>
     static readonly Lazy<(string Output, string? CsvOpen)> World = new(() =>
     {
-        string data = Directory.CreateTempSubdirectory("issue21-").FullName;
+        string data = Directory.CreateTempSubdirectory("reminder-").FullName;
         using var game = new GameStandIn.Session(["--dataPath", data],
             [("VS_RTX_LIVE_TEST_COLD_COMPILE", "30"), ("VS_RTX_LIVE_TEST_SPAWN", "game:sheep,2,1"), ("VS_RTX_TRACE_CHANGES", "1")]);
         game.Type("world\n");
@@ -39,7 +39,7 @@ public class Issue21Tests
     public void SetupReminderCommandRunsSetupOnTheGamesOwnEngine()
     {
         // A copy of the game whose engine is the stand-in as built, before the patch; the big folders are linked.
-        string built = Path.GetDirectoryName(GameStandIn.Built("Game"))!, root = Directory.CreateTempSubdirectory("issue21-").FullName;
+        string built = Path.GetDirectoryName(GameStandIn.Built("Game"))!, root = Directory.CreateTempSubdirectory("reminder-").FullName;
         string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
         foreach (string file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(game, Path.GetFileName(file)));
         foreach (string dir in Directory.GetDirectories(built)) Directory.CreateSymbolicLink(Path.Combine(game, Path.GetFileName(dir)), dir);

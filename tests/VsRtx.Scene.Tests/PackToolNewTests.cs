@@ -1,12 +1,12 @@
 /*
- * The material-pack tool's `new` with a modid the game does not take (issue 21), run the way its
+ * The material-pack tool's `new` with a modid the game does not take, run the way its
  * users run it: refused before anything is written, so the same folder takes a good modid after.
  */
 using Xunit;
 
 namespace VsRtx.Scene.Tests;
 
-public sealed class Issue21Tests
+public sealed class PackToolNewTests
 {
     [Fact]
     public void NewRefusesABadModIdBeforeWritingAnything()

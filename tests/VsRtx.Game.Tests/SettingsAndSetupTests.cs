@@ -13,7 +13,7 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.Runs>
+public class SettingsAndSetupTests(SettingsAndSetupTests.Runs runs) : IClassFixture<SettingsAndSetupTests.Runs>
 {
     public sealed class Runs
     {
@@ -46,7 +46,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
 
         static (string, string) RunSettings()
         {
-            string home = Directory.CreateTempSubdirectory("issue12-").FullName, data = Path.Combine(home, "d");
+            string home = Directory.CreateTempSubdirectory("setup-").FullName, data = Path.Combine(home, "d");
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
             File.WriteAllText(Path.Combine(data, "ModConfig", "vspt.json"), "{ broken");
             File.WriteAllText(Path.Combine(data, "clientsettings.json"), """{"viewDistance": 256}""");
@@ -98,7 +98,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
         /// <summary>A copy of the game whose engine is recorded as patched from the stand-in original, as `patch` records it, without the materials companion.</summary>
         static (string, string, string, string) RunSetup()
         {
-            string root = Directory.CreateTempSubdirectory("issue12-").FullName, copy = Path.Combine(root, "game");
+            string root = Directory.CreateTempSubdirectory("setup-").FullName, copy = Path.Combine(root, "game");
             string built = Path.GetDirectoryName(Game)!;
             foreach (string dir in Directory.GetDirectories(built, "*", SearchOption.AllDirectories).Where(d => !d.Contains("/runtimes")))
                 Directory.CreateDirectory(dir.Replace(built, copy));
@@ -125,7 +125,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
         /// </summary>
         static (string, string) RunOffer()
         {
-            string home = Directory.CreateTempSubdirectory("issue12-").FullName, data = Path.Combine(home, "d");
+            string home = Directory.CreateTempSubdirectory("setup-").FullName, data = Path.Combine(home, "d");
             string mods = Directory.CreateDirectory(Path.Combine(home, "m")).FullName, source = Directory.CreateDirectory(Path.Combine(home, "s")).FullName;
             foreach (string id in new[] { "vspt", "vsptruntimelinux" })
                 Directory.CreateSymbolicLink(Path.Combine(mods, id), Path.Combine(Path.GetDirectoryName(Game)!, "Mods", id));
@@ -251,7 +251,7 @@ public class Issue12Tests(Issue12Tests.Runs runs) : IClassFixture<Issue12Tests.R
         Assert.Contains("\"SetupDeclined\": false", File.ReadAllText(Path.Combine(data, "ModConfig", "vspt.json")));
     }
 
-    /// <summary>Issue 11 job 3 on a supported card: with a companion missing the main menu asks to fix it.</summary>
+    /// <summary>The main menu's companion notice on a supported card: with a companion missing the main menu asks to fix it.</summary>
     [Fact]
     public void MissingCompanionOnASupportedCardAsksAtTheMainMenu()
     {

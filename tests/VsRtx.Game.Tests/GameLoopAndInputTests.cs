@@ -8,11 +8,11 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue20Tests
+public class GameLoopAndInputTests
 {
     static (string Data, string Output) Run(string input, params (string Name, string Value)[] environment)
     {
-        string data = Directory.CreateTempSubdirectory("issue20-").FullName;
+        string data = Directory.CreateTempSubdirectory("gameloop-").FullName;
         return (data, GameStandIn.Run(["--dataPath", data], input, environment.Select(e => ("VS_RTX_" + e.Name, e.Value))));
     }
 

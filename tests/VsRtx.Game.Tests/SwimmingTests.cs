@@ -9,12 +9,12 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue23Tests
+public class SwimmingTests
 {
     [Fact]
     public void PlayerInThePoolFloatsAtTheWavesSurfaceAndTheProbeReportsTheSea()
     {
-        string data = Directory.CreateTempSubdirectory("issue23-").FullName;
+        string data = Directory.CreateTempSubdirectory("swimming-").FullName;
         string output = GameStandIn.Run(["--dataPath", data], "world\nframes 100\n/tp 16378 110 16400\n.vspt waves 1\nframes 500\n.vspt probe\n.vspt capture float\nframes 400\nquit\n", []);
         var probe = Regex.Match(output, @"\[Chat\] At x 1637\d, z 1640[01]: the game's oceanity 1\.00, .* the surface at y (\d+\.\d\d)\.");
         Assert.True(probe.Success, output);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue15Tests
+public class FarTerrainAndWorldStartTests
 {
     static string Built(string key) => GameStandIn.Built(key);
 
@@ -20,7 +20,7 @@ public class Issue15Tests
     /// <summary>The sampler's world with far terrain on and the slab room, then the same save again.</summary>
     static readonly Lazy<(string Data, string First, string Again, int LedgersBefore)> FarRun = new(() =>
     {
-        string data = Directory.CreateTempSubdirectory("issue15-").FullName;
+        string data = Directory.CreateTempSubdirectory("farterrain-").FullName;
         string mods = Directory.CreateDirectory(Path.Combine(data, "extra")).FullName;
         Directory.CreateSymbolicLink(Path.Combine(mods, "sampler"), Built("Sampler"));
         Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
@@ -33,7 +33,7 @@ public class Issue15Tests
     /// <summary>A world without the sampler, over seven older ledgers.</summary>
     static readonly Lazy<(string Data, string Output)> PlainRun = new(() =>
     {
-        string data = Directory.CreateTempSubdirectory("issue15-").FullName;
+        string data = Directory.CreateTempSubdirectory("farterrain-").FullName;
         Directory.CreateDirectory(Path.Combine(data, "Logs"));
         for (int i = 0; i < 7; i++) File.WriteAllText(Path.Combine(data, "Logs", $"vspt-ram-2020-01-0{i + 1}_00-00-00.csv"), "");
         return (data, Run(data, "world\nframes 200\nquit\n"));

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue11Tests
+public class MainMenuTests
 {
     static string Built(string key) => GameStandIn.Built(key);
     static readonly string GameMods = Path.Combine(Path.GetDirectoryName(Built("Game"))!, "Mods");
@@ -21,7 +21,7 @@ public class Issue11Tests
     /// <summary>A data folder, with the incompatible mod (one asset) in its Mods/, or loading only the named mods of the build.</summary>
     static string Data(bool incompatible = false, params string[] only)
     {
-        string data = Directory.CreateTempSubdirectory("issue11-").FullName;
+        string data = Directory.CreateTempSubdirectory("mainmenu-").FullName;
         if (incompatible)
         {
             string mod = Directory.CreateDirectory(Path.Combine(data, "Mods", "ff", "assets", "game", "blocktypes")).FullName;
@@ -98,7 +98,7 @@ public class Issue11Tests
     [Fact]
     public void UpdateCheckOffersANewerReleaseAndUpdateRunsTheSetup()
     {
-        string releases = Directory.CreateTempSubdirectory("issue11-releases-").FullName;
+        string releases = Directory.CreateTempSubdirectory("mainmenu-releases-").FullName;
         static void Release(string folder, string version)
         {
             using var zip = ZipFile.Open(Path.Combine(folder, $"vspt_{version}.zip"), ZipArchiveMode.Create);

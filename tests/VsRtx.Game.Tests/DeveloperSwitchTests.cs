@@ -7,13 +7,13 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue16Tests
+public class DeveloperSwitchTests
 {
     static string Built(string key) => GameStandIn.Built(key);
 
     static (string Data, string Output) Run(string input, Action<string>? prepare, params (string Name, string Value)[] environment)
     {
-        string data = Directory.CreateTempSubdirectory("issue16-").FullName;
+        string data = Directory.CreateTempSubdirectory("devswitch-").FullName;
         Directory.CreateDirectory(Path.Combine(data, "extra"));
         prepare?.Invoke(data);
         return (data, GameStandIn.Run(["--dataPath", data, "--addModPath", Path.Combine(data, "extra")], input,
@@ -138,7 +138,7 @@ public class Issue16Tests
     [Fact]
     public void MenuAutomationPressesYesAndTakesTheGivenAnswer()
     {
-        string answer = Path.Combine(Directory.CreateTempSubdirectory("issue16-").FullName, "answer.json");
+        string answer = Path.Combine(Directory.CreateTempSubdirectory("devswitch-").FullName, "answer.json");
         File.WriteAllText(answer, """{ "data": { "vspt@0.1.0": { "fileUrl": "http://127.0.0.1:1/v.zip", "fileName": "v.zip" } } }""");
         var (data, output) = Run("frames 250\nquit\n", data =>
         {
@@ -160,7 +160,7 @@ public class Issue16Tests
         Assert.Contains("[vspt] Far terrain viewpoint: Player lifted to 200, free move on, clock wound to 6.0.", output);
     }
 
-    static readonly string Shot = Path.Combine(Directory.CreateTempSubdirectory("issue16-").FullName, "shot.png");
+    static readonly string Shot = Path.Combine(Directory.CreateTempSubdirectory("devswitch-").FullName, "shot.png");
 
     /// <summary>Twenty-five seconds of a world whose traced frames the game shows (VS_RTX_LIVE=game), then the same save again.</summary>
     static readonly Lazy<(string Data, string Output)> Presented = new(() => Run("world\nframes 1500\nquit\n", null,

@@ -8,12 +8,12 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue22Tests
+public class ShowcaseTests
 {
     /// <summary>Types the lines one by one, as GameStandIn.Typed does, in a new data folder, with the mods of a folder added.</summary>
     static (string Data, string Output) Run(string input, string? mods, params (string Name, string Value)[] environment)
     {
-        string data = Directory.CreateTempSubdirectory("issue22-").FullName;
+        string data = Directory.CreateTempSubdirectory("showcase-").FullName;
         return (data, GameStandIn.Typed(["--dataPath", data, .. mods is null ? Array.Empty<string>() : ["--addModPath", mods]], input, environment));
     }
 
@@ -48,7 +48,7 @@ public class Issue22Tests
     [Fact]
     public void SlabRoomStandsBuiltAndTheMaterialsReportReadsAModInTheGameLayout()
     {
-        string mods = Directory.CreateTempSubdirectory("issue22-mods-").FullName;
+        string mods = Directory.CreateTempSubdirectory("showcase-mods-").FullName;
         string assets = Directory.CreateDirectory(Path.Combine(mods, "paint", "assets", "paint")).FullName;
         File.WriteAllText(Path.Combine(mods, "paint", "modinfo.json"), """{ "type": "content", "modid": "paint", "version": "1.0.0" }""");
         Directory.CreateDirectory(Path.Combine(assets, "textures", "block"));

@@ -1,5 +1,5 @@
 /*
- * The held-item particles of the world-start changes (issue 22, item 5), run from the game stand-in's
+ * The held-item particles of the world-start changes, run from the game stand-in's
  * start with typed input: a lit torch given into the player's hand by /giveblock spawns its flame at
  * the hand, which the engine's particle pools log the first time a kind reaches them.
  */
@@ -7,12 +7,12 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue22HeldTests
+public class HeldParticleTests
 {
     [Fact]
     public void TorchInTheHandSpawnsItsFlameAtTheHand()
     {
-        string data = Directory.CreateTempSubdirectory("issue22held-").FullName;
+        string data = Directory.CreateTempSubdirectory("held-").FullName;
         string output = GameStandIn.Run(["--dataPath", data], "world\n/giveblock game:torch-basic-lit-up\nframes 30\nquit\n", []);
         Assert.Contains("[Chat] Gave 1 game:torch-basic-lit-up into the hand", output);
         // The player stands at 16400, 128, 16400; its right hand is at its side, half way up.

@@ -1,5 +1,5 @@
 /*
- * What a running game does that the stand-in left out (issue 20, items 8 to 10), run from the game
+ * What a running game does that the stand-in left out, run from the game
  * stand-in's start: one world in which Alt+F3 is pressed twice with the OpenGL inventory logging its
  * sweeps, the photo panel's Leave button is clicked, then a scene capture is taken, which the
  * material-pack tool bakes as its users run it. The sweeps and the capture come in wall time, so
@@ -11,12 +11,12 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue20bTests
+public class GraphsPanelAndBakeTests
 {
     /// <summary>The data folder and what the game printed.</summary>
     static readonly Lazy<(string Data, string Output)> World = new(() =>
     {
-        string data = Directory.CreateTempSubdirectory("issue20b-").FullName;
+        string data = Directory.CreateTempSubdirectory("graphs-").FullName;
         using var game = new GameStandIn.Session(["--dataPath", data], [("VS_RTX_GL_INVENTORY", "1")]);
         game.Type("world\n");
         game.Until(said => said.Contains("[vspt] Handover: the traced view has the screen"), 120);
@@ -56,7 +56,7 @@ public class Issue20bTests
     [Fact]
     public void ThePackToolBakesACaptureFromTheGameFindingItsEntriesByName()
     {
-        string capture = Path.Combine(World.Value.Data, "vspt", "captures", "c1.vsrtxcap"), root = Directory.CreateTempSubdirectory("issue20b-pack-").FullName;
+        string capture = Path.Combine(World.Value.Data, "vspt", "captures", "c1.vsrtxcap"), root = Directory.CreateTempSubdirectory("graphs-pack-").FullName;
         string tool = GameStandIn.Built("Game").Replace("/stubs/Game/bin/", "/003_VsRtx/tool/bin/").Replace("Vintagestory.dll", "vspt-pack.dll");
         string Pack(params string[] arguments)
         {

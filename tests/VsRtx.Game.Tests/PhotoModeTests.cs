@@ -1,5 +1,5 @@
 /*
- * Photo mode run from the game stand-in's start (issue 14): one world in which F12 enters photo
+ * Photo mode run from the game stand-in's start: one world in which F12 enters photo
  * mode, the panel is driven, a click focuses, a photo is taken with the vanilla comparison on and
  * Esc leaves. The comparison waits for the world to be meshed again in wall time, so a few frames
  * at a time are typed until the chat says it is written, and no backlog is left. Each job keeps
@@ -12,12 +12,12 @@ using Xunit;
 
 namespace VsRtx.Game.Tests;
 
-public class Issue14Tests
+public class PhotoModeTests
 {
     /// <summary>The data folder and what the game printed.</summary>
     static readonly Lazy<(string Data, string Output)> PhotoRun = new(() =>
     {
-        string data = Directory.CreateTempSubdirectory("issue14-").FullName;
+        string data = Directory.CreateTempSubdirectory("photo-").FullName;
         using var game = new GameStandIn.Session(["--dataPath", data], []);
         game.Type("world\nframes 30\nkey Shift+F12\nkey F12\nlist\nkey Tab\nlist\nkey Tab\nmouse 100 700\nlist\n"
             + "set paths 8\nset settle 2\nset compare on\nkey Enter\nframes 3\nlist\n");
