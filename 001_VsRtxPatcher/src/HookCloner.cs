@@ -223,8 +223,7 @@ internal sealed class HookCloner
                 if (type.Resolve() is { } definition && IsEmbeddedCompilerType(definition))
                     continue;
             }
-            var clone = new CustomAttribute(this.Method(attribute.Constructor, context), attribute.GetBlob());
-            to.CustomAttributes.Add(clone);
+            to.CustomAttributes.Add(new CustomAttribute(this.Method(attribute.Constructor, context), attribute.GetBlob()));
         }
     }
 
