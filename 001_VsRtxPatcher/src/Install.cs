@@ -20,7 +20,7 @@ internal static partial class Install
     };
 
     // Only while a setup runs.
-    private static Mutex? only;
+    private static Mutex? setupLock;
 
     // Let go of the one-setup-at-a-time lock before the console is left open on
     // purpose: a window that waits for Enter holds the lock otherwise, and the
@@ -28,14 +28,14 @@ internal static partial class Install
     // second release on the way out is a no-op on a null mutex.
     internal static void ReleaseLock()
     {
-        if (only is null)
+        if (setupLock is null)
         {
             return;
         }
 
-        only.ReleaseMutex();
-        only.Dispose();
-        only = null;
+        setupLock.ReleaseMutex();
+        setupLock.Dispose();
+        setupLock = null;
     }
 
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
@@ -79,7 +79,7 @@ internal static partial class Install
             return Refused(command, options);
         }
 
-        only = mutex;
+        setupLock = mutex;
         try
         {
             return RunOwned(command, options);
@@ -458,8 +458,7 @@ internal static partial class Install
     // in the given file.
     private static void Relaunch(Paths paths, Dictionary<string, string> options, string argumentsFile, Action<string> say)
     {
-        var json = File.ReadAllText(argumentsFile);
-        var arguments = JsonSerializer.Deserialize<string[]>(json) ?? [];
+        var arguments = JsonSerializer.Deserialize<string[]>(File.ReadAllText(argumentsFile)) ?? [];
         var binary = options.TryGetValue("relaunch-exe", out var recorded) && File.Exists(recorded)
             ? Path.GetFullPath(recorded)
             : Path.Combine(paths.Game, OperatingSystem.IsWindows() ? "Vintagestory.exe" : "Vintagestory");
