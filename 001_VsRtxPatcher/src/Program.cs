@@ -67,8 +67,7 @@ internal static class Program
         var resolver = new DefaultAssemblyResolver();
         // The assembly's own folder is searched first. `Distinct` drops only exact duplicate
         // strings, so the same folder spelled two ways is searched twice.
-        IEnumerable<string> allDirectories = searchDirectories.Prepend(Path.GetDirectoryName(Path.GetFullPath(path))!).Distinct();
-        foreach (string directory in allDirectories)
+        foreach (string directory in searchDirectories.Prepend(Path.GetDirectoryName(Path.GetFullPath(path))!).Distinct())
         {
             resolver.AddSearchDirectory(directory);
             // The game's dependencies live in its Lib folder.
@@ -259,8 +258,8 @@ internal static class Program
                 FieldReference fieldReference => fieldReference.Resolve() is { Module: var m } f && m == module && !cloned.Contains(Top(f.DeclaringType).FullName) && f.IsPrivate
                     ? f.FullName
                     : null,
-                MethodReference methodReference => methodReference.Resolve() is { Module: var m } ma && m == module && !cloned.Contains(Top(ma.DeclaringType).FullName) && ma.IsPrivate
-                    ? ma.FullName
+                MethodReference methodReference => methodReference.Resolve() is { Module: var m } resolved && m == module && !cloned.Contains(Top(resolved.DeclaringType).FullName) && resolved.IsPrivate
+                    ? resolved.FullName
                     : null,
                 TypeReference typeReference => typeReference.Resolve() is { Module: var m, IsNestedPrivate: true } t && m == module && !cloned.Contains(Top(t).FullName)
                     ? t.FullName
