@@ -41,13 +41,13 @@ internal static class Setup
     internal sealed record Result(string Time, bool Ok, string Message,
         IReadOnlyList<string> Fetched, bool Patched);
 
-    /// <summary>Reads what the VSPT launcher wrote: the game folder, what to patch, and where to get it.</summary>
+    /// <summary>Reads what the VSPT launcher wrote: the data folder, what to patch, and where to get it.</summary>
     public static int Run(Dictionary<string, string> options, Action<string> say, Func<string, int> patch)
     {
         // The data option is required; without it the lookup throws here, before the try below, so
         // no result file is written.
-        var game = Path.GetFullPath(options["data"]);
-        var mods = options.TryGetValue("mods", out var folder) ? folder : Path.Combine(game, "Mods");
+        var dataPath = Path.GetFullPath(options["data"]);
+        var mods = options.TryGetValue("mods", out var folder) ? folder : Path.Combine(dataPath, "Mods");
         var version = options.TryGetValue("game-version", out var v) ? v : "1.22.7";
         // An absent fetch option means no mods are fetched and only patching happens. Parse runs
         // before the try, so a malformed list throws to the caller.
@@ -90,8 +90,8 @@ internal static class Setup
 
         // Reached on success and on a caught failure alike, so the launcher always finds a fresh
         // result after these steps.
-        Directory.CreateDirectory(Path.Combine(game, "vspt"));
-        File.WriteAllText(Path.Combine(game, "vspt", "setup-result.json"),
+        Directory.CreateDirectory(Path.Combine(dataPath, "vspt"));
+        File.WriteAllText(Path.Combine(dataPath, "vspt", "setup-result.json"),
             JsonSerializer.Serialize(result, Indented));
         // The pause happens only on failure, only when asked for, and never when the launcher
         // itself restarts the game.
@@ -104,9 +104,9 @@ internal static class Setup
     internal static void WriteResult(string dataFolder, bool ok, string message)
     {
         // Same folder, file and layout as Run, with an empty Fetched list and Patched false.
-        var game = Path.GetFullPath(dataFolder);
-        Directory.CreateDirectory(Path.Combine(game, "vspt"));
-        File.WriteAllText(Path.Combine(game, "vspt", "setup-result.json"),
+        var dataPath = Path.GetFullPath(dataFolder);
+        Directory.CreateDirectory(Path.Combine(dataPath, "vspt"));
+        File.WriteAllText(Path.Combine(dataPath, "vspt", "setup-result.json"),
             JsonSerializer.Serialize(new Result(Now(), ok, message, Array.Empty<string>(), false), Indented));
     }
 
