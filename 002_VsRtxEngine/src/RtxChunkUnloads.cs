@@ -265,9 +265,9 @@ public static class RtxChunkUnloads
     static void Replay(List<long> chunks)
     {
         if (chunks.Count == 0 || system is null) return;
-        int[] x0 = new int[chunks.Count];
-        int[] y0 = new int[chunks.Count];
-        int[] z0 = new int[chunks.Count];
+        int[] xs = new int[chunks.Count];
+        int[] ys = new int[chunks.Count];
+        int[] zs = new int[chunks.Count];
         sentAgainIndices.Clear();
         sentAgainMapChunks.Clear();
         for (int i = 0; i < chunks.Count; i++)
@@ -275,20 +275,20 @@ public static class RtxChunkUnloads
             long key = chunks[i];
             // Unpacking mirrors Key: Key(3, 100, 7) is 3<<42 | 100<<21 | 7, which gives x 3, y 100
             // and z 7 back.
-            x0[i] = (int)(key >> 42);
-            y0[i] = (int)((key >> CoordinateBits) & CoordinateMask);
-            z0[i] = (int)(key & CoordinateMask);
-            long column = ColumnKey(x0[i], z0[i]);
+            xs[i] = (int)(key >> 42);
+            ys[i] = (int)((key >> CoordinateBits) & CoordinateMask);
+            zs[i] = (int)(key & CoordinateMask);
+            long column = ColumnKey(xs[i], zs[i]);
             // Only entries that Defer counted have a column entry, matching its Y test there.
-            if (y0[i] < 1024 && columnWaiting.TryGetValue(column, out int queued))
+            if (ys[i] < 1024 && columnWaiting.TryGetValue(column, out int queued))
             {
-                var present = MapChunkAt(x0[i], z0[i]);
+                var present = MapChunkAt(xs[i], zs[i]);
                 // A column counts as sent again only when a map chunk is present now and either
                 // that chunk or its height map differs by reference from the snapshot.
                 if (present is not null && (!ReferenceEquals(present, columnMapChunks[column])
                     || !ReferenceEquals(present.RainHeightMap, columnHeights[column])))
                 {
-                    sentAgainIndices.Add(system.game.WorldMap.MapChunkIndex2D(x0[i], z0[i]));
+                    sentAgainIndices.Add(system.game.WorldMap.MapChunkIndex2D(xs[i], zs[i]));
                     sentAgainMapChunks.Add(present);
                 }
                 // The last held entry of a column removes its snapshot, so a later hold takes a
@@ -303,9 +303,9 @@ public static class RtxChunkUnloads
             }
         }
         var sendToClient = new Packet_UnloadServerChunk();
-        sendToClient.SetX(x0);
-        sendToClient.SetY(y0);
-        sendToClient.SetZ(z0);
+        sendToClient.SetX(xs);
+        sendToClient.SetY(ys);
+        sendToClient.SetZ(zs);
         // The flag is set only while the handler runs and is cleared even if it throws, so Defer
         // lets this packet through and goes back to deferring afterwards.
         replaying = true;
