@@ -185,20 +185,20 @@ static class Patch
         Finish(merge);
         edits++;
 
-        var dispose_tesselated = il.Method("Vintagestory.Client.NoObf.TesselatedChunk", "UnusedDispose");
+        var unusedDispose = il.Method("Vintagestory.Client.NoObf.TesselatedChunk", "UnusedDispose");
         // Only the first ret gets the two drops. Both tickets go by address to DropStaged, as in
         // MergeIfEqual.
-        var return_ = Find(dispose_tesselated, i => i.OpCode == Ret, description: "return") [0];
+        var firstReturn = Find(unusedDispose, i => i.OpCode == Ret, description: "return") [0];
         Before(
-            dispose_tesselated,
-            return_,
+            unusedDispose,
+            firstReturn,
             Create(Ldarg_0),
             Create(Ldflda, il.Field("Vintagestory.Client.NoObf.TesselatedChunk", "rtxCenterTicket")),
             Create(Call, drop),
             Create(Ldarg_0),
             Create(Ldflda, il.Field("Vintagestory.Client.NoObf.TesselatedChunk", "rtxEdgeTicket")),
             Create(Call, drop));
-        Finish(dispose_tesselated);
+        Finish(unusedDispose);
         edits++;
 
         // Both methods return straight away while Skip is set. Their float parameter is the frame
@@ -216,8 +216,8 @@ static class Patch
         // ChunkRenderer.RenderOpaque call, so the setup before the lighting call still runs when
         // Skip is set.
         var lighting = Find(opaque, Calls("OnBeforeRenderOpaque")) [0];
-        var sortable = Find(opaque, Calls("RenderOpaque", "ChunkRenderer")) [0];
-        SkipWhen(opaque, skip, StatementStart(lighting), sortable);
+        var renderOpaque = Find(opaque, Calls("RenderOpaque", "ChunkRenderer")) [0];
+        SkipWhen(opaque, skip, StatementStart(lighting), renderOpaque);
         Finish(opaque);
         edits++;
 
@@ -269,15 +269,15 @@ static class Patch
         edits += 2;
 
         var add = il.Method("Vintagestory.Client.NoObf.ChunkRenderer", "AddTesselatedChunk", "TesselatedChunk", "ClientChunk");
-        var stage = Find(add, Calls("AddCenterToPools", "TesselatedChunk")) [0];
-        var recycle = Find(add, Calls("AddEdgeToPools", "TesselatedChunk")) [0];
-        var generation = StatementStart(stage);
+        var centerUpload = Find(add, Calls("AddCenterToPools", "TesselatedChunk")) [0];
+        var edgeUpload = Find(add, Calls("AddEdgeToPools", "TesselatedChunk")) [0];
+        var centerUploadStart = StatementStart(centerUpload);
         // Two instructions after the AddEdgeToPools call. ChunkUploaded is stamped in front of it,
         // so both the vanilla path and the recycle path run into that call.
-        var accepted = recycle.Next.Next ?? throw new PatchException("Nothing after the uploads in AddTesselatedChunk.");
+        var afterUploads = edgeUpload.Next.Next ?? throw new PatchException("Nothing after the uploads in AddTesselatedChunk.");
 
         var stamp = Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "ChunkUploaded"));
-        Before(add, accepted, stamp);
+        Before(add, afterUploads, stamp);
         // Before the centre upload, OfferChunk always gets the tesselated chunk, locals 0 and 1
         // and the client chunk. If SkipChunkUploads and Skip are both set, RecycleChunk(renderer,
         // tesselated, chunk) runs and control jumps to the stamp, bypassing both pool uploads.
@@ -285,16 +285,16 @@ static class Patch
         // true leads to RecycleChunk, then ChunkUploaded.
         Before(
             add,
-            generation,
+            centerUploadStart,
             Create(Ldarg_1),
             Create(Ldloc, add.Body.Variables[0]),
             Create(Ldloc, add.Body.Variables[1]),
             Create(Ldarg_2),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "OfferChunk")),
             Create(Ldsfld, uploads),
-            Create(Brfalse, generation),
+            Create(Brfalse, centerUploadStart),
             Create(Ldsfld, skip),
-            Create(Brfalse, generation),
+            Create(Brfalse, centerUploadStart),
             Create(Ldarg_0),
             Create(Ldarg_1),
             Create(Ldarg_2),
@@ -304,33 +304,33 @@ static class Patch
         edits += 2;
 
         var task = il.Method("Vintagestory.Client.NoObf.ChunkTesselatorManager", "TesselateChunk", "int", "int", "int", "bool", "bool", "bool&");
-        // The local loaded two instructions before the VerticesCount store holds the object being
-        // counted. The same offset gives the chunk whose queuedForUpload is stored. Each cast
+        // The local loaded two instructions before the VerticesCount store holds the tesselated
+        // chunk. The same offset gives the chunk whose queuedForUpload is stored. Each cast
         // fails if the instruction at that offset has another kind of operand.
-        var counted = Find(task, Stores("VerticesCount")) [0];
-        var stored = (VariableDefinition) counted.Previous.Previous.Operand;
-        var upload = (VariableDefinition) Find(task, Stores("queuedForUpload")) [0].Previous.Previous.Operand;
+        var verticesCountStore = Find(task, Stores("VerticesCount")) [0];
+        var tessChunkLocal = (VariableDefinition) verticesCountStore.Previous.Previous.Operand;
+        var clientChunkLocal = (VariableDefinition) Find(task, Stores("queuedForUpload")) [0].Previous.Previous.Operand;
         // Single throws unless the method has exactly one catch handler. Its try start marks where
         // tesselation begins.
-        var columns = task.Body.ExceptionHandlers.Single(h => h.HandlerType == ExceptionHandlerType.Catch);
+        var catchHandler = task.Body.ExceptionHandlers.Single(h => h.HandlerType == ExceptionHandlerType.Catch);
 
-        var center = new VariableDefinition(il.Module.TypeSystem.Int64);
+        var tesselateStart = new VariableDefinition(il.Module.TypeSystem.Int64);
         var drawn = new VariableDefinition(il.Module.TypeSystem.Int32);
         var share = new VariableDefinition(il.Module.TypeSystem.Boolean);
-        task.Body.Variables.Add(center);
+        task.Body.Variables.Add(tesselateStart);
         task.Body.Variables.Add(drawn);
         task.Body.Variables.Add(share);
         // The local that the TerrainChunkTesselator load is stored into. Its rtxShareMeshes field
         // gets this task's sharing choice.
-        var targeted = (VariableDefinition) Find(task, Loads("TerrainChunkTesselator")) [0].Next.Operand;
-        var animated = Find(task, Loads("packUnpackLock")) [0];
+        var tesselatorLocal = (VariableDefinition) Find(task, Loads("TerrainChunkTesselator")) [0].Next.Operand;
+        var packUnpackLoad = Find(task, Loads("packUnpackLock")) [0];
         // Resets drawn to zero ahead of the instruction before the first packUnpackLock load. If
         // the second quantityDrawn increment never runs, the count recorded for the chunk stays 0.
-        Before(task, animated.Previous, Create(Ldc_I4_0), Create(Stloc, drawn));
+        Before(task, packUnpackLoad.Previous, Create(Ldc_I4_0), Create(Stloc, drawn));
         // Only the second of the two increments refreshes drawn, reading quantityDrawn back from
         // the chunk after the store.
-        var drawn_ = Find(task, Stores("quantityDrawn"), count: 2, description: "the two increments of quantityDrawn") [1];
-        After(task, drawn_, Create(Ldloc, upload), Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ClientChunk", "quantityDrawn")), Create(Stloc, drawn));
+        var secondDrawnIncrement = Find(task, Stores("quantityDrawn"), count: 2, description: "the two increments of quantityDrawn") [1];
+        After(task, secondDrawnIncrement, Create(Ldloc, clientChunkLocal), Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ClientChunk", "quantityDrawn")), Create(Stloc, drawn));
 
         var tesselated = Find(
             task,
@@ -351,23 +351,23 @@ static class Patch
         // tesselator's field.
         After(
             task,
-            columns.TryStart.Previous,
+            catchHandler.TryStart.Previous,
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "TesselateStart")),
-            Create(Stloc, center),
-            Create(Ldloc, targeted),
+            Create(Stloc, tesselateStart),
+            Create(Ldloc, tesselatorLocal),
             Create(Call, il.Hook("VsRtx.Engine.RtxSeams", "get_CanShareChunkMeshes")),
             Create(Dup),
             Create(Stloc, share),
             Create(Stfld, il.Field("Vintagestory.Client.NoObf.ChunkTesselator", "rtxShareMeshes")));
 
-        // Once VerticesCount is stored, StageChunk receives the counted object, the chunk, the
-        // ticket from TesselateStart, the draw count and the sharing flag.
+        // Once VerticesCount is stored, StageChunk receives the tesselated chunk, the chunk, the
+        // timestamp from TesselateStart, the draw count and the sharing flag.
         After(
             task,
-            counted,
-            Create(Ldloc, stored),
-            Create(Ldloc, upload),
-            Create(Ldloc, center),
+            verticesCountStore,
+            Create(Ldloc, tessChunkLocal),
+            Create(Ldloc, clientChunkLocal),
+            Create(Ldloc, tesselateStart),
             Create(Ldloc, drawn),
             Create(Ldloc, share),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "StageChunk")));
@@ -386,17 +386,17 @@ static class Patch
         var stepped = Find(step, Calls("UpdateBuffers", "ParticleBase")) [0];
         // The local pushed three instructions before the UpdateBuffers call. The statement start
         // of that call must be a load of a local, which becomes the third RecordStep argument.
-        var moved = (VariableDefinition) stepped.Previous.Previous.Previous.Operand;
-        var frame = StatementStart(stepped);
-        // RecordStep receives the pool's rtxMoved array, the moved local and the local that starts
-        // the UpdateBuffers statement, before that statement runs.
+        var posPosition = (VariableDefinition) stepped.Previous.Previous.Previous.Operand;
+        var updateBuffersStart = StatementStart(stepped);
+        // RecordStep receives the pool's rtxMoved array, the posPosition local and the local that
+        // starts the UpdateBuffers statement, before that statement runs.
         Before(
             step,
-            frame,
+            updateBuffersStart,
             Create(Ldarg_0),
             Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ParticlePoolQuads", "rtxMoved")),
-            Create(Ldloc, moved),
-            Create(Ldloc, (VariableDefinition) frame.Operand),
+            Create(Ldloc, posPosition),
+            Create(Ldloc, (VariableDefinition) updateBuffersStart.Operand),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "RecordStep")));
 
         var update = Find(step, Calls("UpdateMesh", "ClientPlatformAbstract")) [0];
@@ -419,24 +419,24 @@ static class Patch
         var buffer = (VariableDefinition) applied.Previous.Operand;
         // The fixed offsets below depend on this exact shape: a Ldfld four instructions back, an
         // Ldelem_Ref and then the Stloc into the buffer local.
-        var loaded = Find(
+        var bufferStore = Find(
             offThread,
             i => i.OpCode == Stloc && ReferenceEquals(i.Operand, buffer) && i.Previous.OpCode == Ldelem_Ref && i.Previous.Previous.Previous.Previous.OpCode == Ldfld,
             description: "buffer = updateBuffers[readPosition]") [0];
 
-        // updateTime is the local six instructions before the buffer store, and count is the one
-        // six after it. A different layout gives a wrong local or a failed cast.
-        var updateTime = (VariableDefinition) loaded.Previous.Previous.Previous.Previous.Previous.Previous.Operand;
-        var count = (VariableDefinition) loaded.Next.Next.Next.Next.Next.Next.Operand;
+        // updateTime is the local six instructions before the buffer store, and velocities is the
+        // one six after it. A different layout gives a wrong local or a failed cast.
+        var updateTime = (VariableDefinition) bufferStore.Previous.Previous.Previous.Previous.Previous.Previous.Operand;
+        var velocities = (VariableDefinition) bufferStore.Next.Next.Next.Next.Next.Next.Operand;
         // After the off-thread mesh update, TapOffThread receives the pool, the buffer just
-        // applied, the Vec3d argument, the count and the update time.
+        // applied, the Vec3d argument, the velocities and the update time.
         After(
             offThread,
             applied,
             Create(Ldarg_0),
             Create(Ldloc, buffer),
             Create(Ldarg_2),
-            Create(Ldloc, count),
+            Create(Ldloc, velocities),
             Create(Ldloc, updateTime),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "TapOffThread")));
         Finish(offThread);
@@ -463,20 +463,20 @@ static class Patch
         Finish(request);
         edits++;
 
-        var update_ = il.Method("Vintagestory.Client.NoObf.ClientWorldPlayerData", "UpdateFromPacket", "ClientMain", "Packet_PlayerMode");
+        var updateFromPacket = il.Method("Vintagestory.Client.NoObf.ClientWorldPlayerData", "UpdateFromPacket", "ClientMain", "Packet_PlayerMode");
         var approved = il.Hook("VsRtx.Engine.RtxViewDistance", "Approved");
         // All three reads of the server packet's ViewDistance pass through Approved. Its result
         // replaces each read value for the code that follows.
         foreach (var read in Find(
-                     update_,
+                     updateFromPacket,
                      i => i.OpCode == Ldfld && i.Operand is FieldReference { Name: "ViewDistance", DeclaringType.Name: "Packet_PlayerMode" },
                      count: 3,
                      description: "the server's view distance"))
         {
-            After(update_, read, Create(Call, approved));
+            After(updateFromPacket, read, Create(Call, approved));
         }
 
-        Finish(update_);
+        Finish(updateFromPacket);
         edits++;
 
         var unload = il.Method("Vintagestory.Client.NoObf.SystemUnloadChunks", "HandleChunkUnload", "Packet_Server");
@@ -499,24 +499,24 @@ static class Patch
         var closure = insert.Body.Variables[0];
         // The closure field that the packet is stored into. Its X, Y and Z are read back through
         // that field after the new chunk is stored.
-        var readOut = (FieldReference) Find(insert, Stores("p"), description: "the closure's packet") [0].Operand;
+        var packetField = (FieldReference) Find(insert, Stores("p"), description: "the closure's packet") [0].Operand;
         // Imports the named field of Packet_ServerChunk. Single throws if the type has no such
         // field, or more than one.
         FieldReference Coordinate(string name) => il.Module.ImportReference(packet.Fields.Single(f => f.Name == name));
 
-        var loaded_ = Find(insert, Stores("newchunk"), description: "the closure's new chunk") [0];
+        var newChunkStore = Find(insert, Stores("newchunk"), description: "the closure's new chunk") [0];
         // Flush receives the packet's X, Y and Z right after the closure's newchunk field is set.
         After(
             insert,
-            loaded_,
+            newChunkStore,
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("X")),
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("Y")),
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("Z")),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkUnloads", "Flush")));
         Finish(insert);
