@@ -580,15 +580,15 @@ static class Patch
         Before(mainLoop, StatementStart(renders), Create(Ldc_I4_0), Create(Stsfld, urgent));
         Finish(mainLoop);
 
-        var markWorld = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryPlace", "BlockSelection", "string&");
-        var dropped = Find(
-            markWorld,
+        var tryPlace = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryPlace", "BlockSelection", "string&");
+        var itemClassLoad = Find(
+            tryPlace,
             i => i.OpCode == Ldfld && i.Operand is FieldReference { Name: "Class", DeclaringType.Name: "ItemStack" },
             description: "itemstack.Class") [0];
         // Sets the flag two instructions after itemstack.Class is read, so only placements that
         // get past that point are marked urgent.
-        Before(markWorld, dropped.Next.Next, Create(Ldc_I4_1), Create(Stsfld, urgent));
-        Finish(markWorld);
+        Before(tryPlace, itemClassLoad.Next.Next, Create(Ldc_I4_1), Create(Stsfld, urgent));
+        Finish(tryPlace);
 
         var markDigging = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryDestroyBlock", "BlockSelection");
         var okay = Find(
@@ -599,52 +599,52 @@ static class Patch
         Finish(markDigging);
         edits += 3;
 
-        var backdrop = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", "int", "int", "int", "bool", "bool", "Action", "bool", "bool");
-        var dirty = (VariableDefinition) Find(backdrop, Calls("Index3dL")) [0].Next.Operand;
-        var quantity = Find(backdrop, Loads("quantityDrawn"), count: 3, description: "quantityDrawn") [0];
+        var markChunkDirty = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", "int", "int", "int", "bool", "bool", "Action", "bool", "bool");
+        var chunkIndex = (VariableDefinition) Find(markChunkDirty, Calls("Index3dL")) [0].Next.Operand;
+        var quantity = Find(markChunkDirty, Loads("quantityDrawn"), count: 3, description: "quantityDrawn") [0];
         // After the instruction that follows the first quantityDrawn load, EnqueueUrgent receives
         // the game, the chunk index stored after Index3dL and the method's last bool parameter.
         After(
-            backdrop,
+            markChunkDirty,
             quantity.Next,
             Create(Ldarg_0),
             Create(Ldfld, mapGame),
-            Create(Ldloc, dirty),
-            Create(Ldarg, backdrop.Parameters[7]),
+            Create(Ldloc, chunkIndex),
+            Create(Ldarg, markChunkDirty.Parameters[7]),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "EnqueueUrgent")));
 
         // Placed after the first of the two TriggerChunkDirty calls. RequeuePriority receives the
         // game, the chunk index, the first and third int parameters, the first bool parameter and
         // the last bool parameter.
-        var retrack = Find(backdrop, Calls("TriggerChunkDirty"), count: 2, description: "the two dirty events") [0];
+        var firstDirtyEvent = Find(markChunkDirty, Calls("TriggerChunkDirty"), count: 2, description: "the two dirty events") [0];
         Before(
-            backdrop,
-            retrack.Next,
+            markChunkDirty,
+            firstDirtyEvent.Next,
             Create(Ldarg_0),
             Create(Ldfld, mapGame),
-            Create(Ldloc, dirty),
+            Create(Ldloc, chunkIndex),
             Create(Ldarg_1),
             Create(Ldarg_3),
-            Create(Ldarg, backdrop.Parameters[3]),
-            Create(Ldarg, backdrop.Parameters[7]),
+            Create(Ldarg, markChunkDirty.Parameters[3]),
+            Create(Ldarg, markChunkDirty.Parameters[7]),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "RequeuePriority")));
-        Finish(backdrop);
+        Finish(markChunkDirty);
 
         var mark = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockDirty", "BlockPos", "Action");
-        var moving = new VariableDefinition(il.Module.TypeSystem.Boolean);
-        mark.Body.Variables.Add(moving);
+        var savedUrgent = new VariableDefinition(il.Module.TypeSystem.Boolean);
+        mark.Body.Variables.Add(savedUrgent);
         // The previous value of UrgentChange is saved in a new local and the flag is forced on.
         // Every MarkChunkDirty reached from this call therefore sees it set.
         AtEntry(
             mark,
             Create(Ldsfld, urgent),
-            Create(Stloc, moving),
+            Create(Stloc, savedUrgent),
             Create(Ldc_I4_1),
             Create(Stsfld, urgent));
 
         // The saved value goes back before the first return, so an outer caller's flag survives
         // the nested mark.
-        Before(mark, Find(mark, i => i.OpCode == Ret) [0], Create(Ldloc, moving), Create(Stsfld, urgent));
+        Before(mark, Find(mark, i => i.OpCode == Ret) [0], Create(Ldloc, savedUrgent), Create(Stsfld, urgent));
         Finish(mark);
         edits += 2;
 
@@ -699,10 +699,10 @@ static class Patch
         var gate = il.Method("Vintagestory.Client.NoObf.ChunkTesselatorManager", "OnSeperateThreadGameTick", "float");
         // The branch target that follows the first ShouldTesselateTerrain load.
         // TesselateUrgent(this, this.chunkPos) runs before it.
-        var yields = (Instruction) Find(gate, Loads("ShouldTesselateTerrain"), count: 4, description: "ShouldTesselateTerrain") [0].Next.Operand;
+        var afterShouldTesselate = (Instruction) Find(gate, Loads("ShouldTesselateTerrain"), count: 4, description: "ShouldTesselateTerrain") [0].Next.Operand;
         Before(
             gate,
-            yields,
+            afterShouldTesselate,
             Create(Ldarg_0),
             Create(Ldarg_0),
             Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ChunkTesselatorManager", "chunkPos")),
@@ -712,13 +712,13 @@ static class Patch
 
         var tess = il.Method("Vintagestory.Client.NoObf.ChunkTesselator", "populateTesselatedChunkPart", "MeshData[][][]", "TesselatedChunkPart[]&");
         var share = il.Field("Vintagestory.Client.NoObf.ChunkTesselator", "rtxShareMeshes");
-        foreach (var made in Find(tess, Calls("CloneUsingRecycler"), count: 4, description: "the four clones"))
+        foreach (var cloneCall in Find(tess, Calls("CloneUsingRecycler"), count: 4, description: "the four clones"))
         {
             // begins is the load of the mesh just before CloneUsingRecycler, and join is the
             // target of the branch right after the call.
-            var begins = made.Previous;
-            var join = (Instruction) made.Next.Operand;
-            var unseen = Create(Ldloc, (VariableDefinition) begins.Operand);
+            var begins = cloneCall.Previous;
+            var join = (Instruction) cloneCall.Next.Operand;
+            var sharedLoad = Create(Ldloc, (VariableDefinition) begins.Operand);
 
             // With rtxShareMeshes set, control jumps to a fresh load of the same local and then to
             // join. The part then gets the original mesh instead of a clone.
@@ -727,14 +727,14 @@ static class Patch
                 begins,
                 Create(Ldarg_0),
                 Create(Ldfld, share),
-                Create(Brtrue, unseen));
+                Create(Brtrue, sharedLoad));
 
             // Placed after the existing branch, so this code is reached only through the Brtrue
             // above. Example: sharing off runs the clone, as before.
             After(
                 tess,
-                made.Next,
-                unseen,
+                cloneCall.Next,
+                sharedLoad,
                 Create(Br, join));
         }
 
