@@ -1014,42 +1014,42 @@ static class Patch
         Finish(setup);
         edits += 2;
 
-        var mode = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "GlToggleBlend", "bool", "EnumBlendMode");
+        var toggleBlend = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "GlToggleBlend", "bool", "EnumBlendMode");
         // The BlendFunc call whose second following instruction loads RenderSSAO.
         // GuiLayerBlendFunc runs right after that call.
-        var first = Find(mode, i => Calls("BlendFunc", "GL")(i) && Loads("RenderSSAO")(i.Next.Next), description: "BlendFunc before the RenderSSAO test") [0];
-        After(mode, first, Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "GuiLayerBlendFunc")));
-        Finish(mode);
+        var first = Find(toggleBlend, i => Calls("BlendFunc", "GL")(i) && Loads("RenderSSAO")(i.Next.Next), description: "BlendFunc before the RenderSSAO test") [0];
+        After(toggleBlend, first, Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "GuiLayerBlendFunc")));
+        Finish(toggleBlend);
         edits++;
 
         var upload = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "LoadIntoTexture", "IBitmap", "int", "int", "int", "bool");
         // The instruction after BuildMipMaps. The texture event is raised just before it.
-        var skipped = Find(upload, Calls("BuildMipMaps"), description: "BuildMipMaps") [0].Next ?? throw new PatchException($"{upload.FullName}: nothing after the mipmaps.");
+        var afterMipmaps = Find(upload, Calls("BuildMipMaps"), description: "BuildMipMaps") [0].Next ?? throw new PatchException($"{upload.FullName}: nothing after the mipmaps.");
 
         // The width and height getters are copied from the method's own first calls, so the
         // inserted callvirts use the same references.
-        var width_ = (MethodReference) Find(upload, Calls("get_Width", "IBitmap"), count: 2, description: "bitmap width") [0].Operand;
-        var height_ = (MethodReference) Find(upload, Calls("get_Height", "IBitmap"), count: 2, description: "bitmap height") [0].Operand;
+        var widthGetter = (MethodReference) Find(upload, Calls("get_Width", "IBitmap"), count: 2, description: "bitmap width") [0].Operand;
+        var heightGetter = (MethodReference) Find(upload, Calls("get_Height", "IBitmap"), count: 2, description: "bitmap height") [0].Operand;
         // Raises the event with the three int parameters, then the bitmap's width and height read
         // again from argument 0.
         Before(
             upload,
-            skipped,
+            afterMipmaps,
             Create(Ldarg, upload.Parameters[1]),
             Create(Ldarg, upload.Parameters[2]),
             Create(Ldarg, upload.Parameters[3]),
             Create(Ldarg, upload.Parameters[0]),
-            Create(Callvirt, width_),
+            Create(Callvirt, widthGetter),
             Create(Ldarg, upload.Parameters[0]),
-            Create(Callvirt, height_),
+            Create(Callvirt, heightGetter),
             Create(Call, il.Hook("VsRtx.Engine.RtxSeams", "RaiseTextureWritten")));
         Finish(upload);
         edits++;
 
         var entities = il.Method("Vintagestory.Client.NoObf.SystemRenderEntities", "OnBeforeRender", "float");
         var culled = Find(entities, Calls("SphereInFrustum"), description: "SphereInFrustum") [0];
-        var advanced = StatementStart(culled);
-        var referred = Find(
+        var frustumTestStart = StatementStart(culled);
+        var markRenderedStart = Find(
             entities,
             i => i.OpCode == Stfld && i.Operand is FieldReference { Name: "IsRendered" } && IsInt(i.Previous, 1),
             description: "IsRendered = true") [0].Previous.Previous;
@@ -1058,9 +1058,9 @@ static class Patch
         var after = culled.Next.Operand as Instruction ?? throw new PatchException($"{entities.FullName}: SphereInFrustum is not followed by a branch.");
         var position = entities.Body.Variables[1];
         var entityIndex = entities.Body.Variables[2];
-        // referred must be the Ldloc that starts the IsRendered = true statement. Locals 1 and 2
-        // must be the Vec3d position and the int index.
-        if (referred.OpCode != Ldloc || position.VariableType.Name != "Vec3d" || entityIndex.VariableType.Name != "Int32")
+        // markRenderedStart must be the Ldloc that starts the IsRendered = true statement. Locals 1
+        // and 2 must be the Vec3d position and the int index.
+        if (markRenderedStart.OpCode != Ldloc || position.VariableType.Name != "Vec3d" || entityIndex.VariableType.Name != "Int32")
             throw new PatchException($"{entities.FullName}: the locals are not where expected.");
 
         // EntityLive true jumps to IsRendered = true, so the entity is drawn even outside the
@@ -1068,12 +1068,12 @@ static class Patch
         // neither, the frustum test runs as before.
         Before(
             entities,
-            advanced,
-            Create(Ldloc, (VariableDefinition) referred.Operand),
+            frustumTestStart,
+            Create(Ldloc, (VariableDefinition) markRenderedStart.Operand),
             Create(Ldloc, position),
             Create(Ldloc, entityIndex),
             Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "EntityLive")),
-            Create(Brtrue, referred),
+            Create(Brtrue, markRenderedStart),
             Create(Ldsfld, skip),
             Create(Brtrue, after));
         Finish(entities);
@@ -1135,15 +1135,15 @@ static class Patch
 
         var renderFrame = Find(start, Calls("add_RenderFrame"), description: "add_RenderFrame") [0];
         var prior = renderFrame.Previous;
-        // held must be the Ldfld of the window field, three instructions before the RenderFrame
-        // delegate's creation.
-        var held = prior.Previous.Previous.Previous;
-        if (prior.OpCode != Newobj || held.OpCode != Ldfld)
+        // windowLoad must be the Ldfld of the window field, three instructions before the
+        // RenderFrame delegate's creation.
+        var windowLoad = prior.Previous.Previous.Previous;
+        if (prior.OpCode != Newobj || windowLoad.OpCode != Ldfld)
             throw new PatchException($"{start.FullName}: add_RenderFrame is not subscribed as expected.");
 
         // add_UpdateFrame is looked up on the base type of the window field's type, not on the
         // field's type itself.
-        var baseWindow = ((FieldReference) held.Operand).FieldType.Resolve().BaseType.Resolve();
+        var baseWindow = ((FieldReference) windowLoad.Operand).FieldType.Resolve().BaseType.Resolve();
         var addUpdateFrame = il.Module.ImportReference(baseWindow.Methods.Single(m => m.Name == "add_UpdateFrame"));
         // Subscribes the static OnEventsPolled to UpdateFrame with the same delegate constructor
         // as RenderFrame. The hook therefore has to match that delegate's signature.
@@ -1151,7 +1151,7 @@ static class Patch
             start,
             renderFrame,
             Create(Ldarg_0),
-            Create(Ldfld, (FieldReference) held.Operand),
+            Create(Ldfld, (FieldReference) windowLoad.Operand),
             Create(Ldnull),
             Create(Ldftn, il.Hook("VsRtx.Engine.RtxPlatformSites", "OnEventsPolled")),
             Create(Newobj, (MethodReference) prior.Operand),
