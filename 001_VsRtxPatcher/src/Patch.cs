@@ -1245,13 +1245,13 @@ static class Patch
 
         var tasks = il.Method("Vintagestory.Client.NoObf.ClientMain", "ExecuteMainThreadTasks", "float");
         // gate is the branch after the extendedDebugInfo load, and resume is the instruction after
-        // it, which loads a static profiler field. size is the branch's original target.
+        // it, which loads a static profiler field. skipProfiling is the branch's original target.
         var gate = Find(tasks, Loads("extendedDebugInfo")) [0].Next;
         var resume = gate.Next;
-        var size = (Instruction) gate.Operand;
+        var skipProfiling = (Instruction) gate.Operand;
         // The branch now jumps to resume when extendedDebugInfo is true. If it is false, the
-        // profiler's Enabled is read and size is taken only when that is false as well. Example:
-        // debug off and profiler on runs the block at resume.
+        // profiler's Enabled is read and skipProfiling is taken only when that is false as well.
+        // Example: debug off and profiler on runs the block at resume.
         gate.OpCode = Brtrue;
         gate.Operand = resume;
         After(
@@ -1259,12 +1259,12 @@ static class Patch
             gate,
             Create(Ldsfld, (FieldReference) resume.Operand),
             ProfilerEnabled(il, resume),
-            Create(Brfalse, size));
+            Create(Brfalse, skipProfiling));
 
-        var thrown = Find(tasks, Loads("Code")) [0];
+        var codeLoad = Find(tasks, Loads("Code")) [0];
         // A null Code is replaced by the string "mtt", so the code that follows never sees null
         // there. A non-null value goes on unchanged.
-        After(tasks, thrown, Create(Dup), Create(Brtrue, thrown.Next), Create(Pop), Create(Ldstr, "mtt"));
+        After(tasks, codeLoad, Create(Dup), Create(Brtrue, codeLoad.Next), Create(Pop), Create(Ldstr, "mtt"));
         Finish(tasks);
         edits++;
 
@@ -1405,11 +1405,11 @@ static class Patch
     /// <summary>Adds borderless fullscreen as a fourth window mode</summary>
     static int WindowModeSites(ModulePatcher il)
     {
-        var mode = il.Method(SettingsType, "OnGraphicsOptions", "bool");
+        var graphicsOptions = il.Method(SettingsType, "OnGraphicsOptions", "bool");
         // values is the "3" stored last into the mode value array. names is walked forward to the
         // Stelem_Ref of the fullscreen-ontop entry.
-        var values = Find(mode, i => i.OpCode == Ldstr && i.Operand is "3" && i.Next.OpCode == Stelem_Ref, description: "the window mode values") [0];
-        var names = Find(mode, i => i.OpCode == Ldstr && i.Operand is "windowmode-fullscreen-ontop", description: "the window mode names") [0];
+        var values = Find(graphicsOptions, i => i.OpCode == Ldstr && i.Operand is "3" && i.Next.OpCode == Stelem_Ref, description: "the window mode values") [0];
+        var names = Find(graphicsOptions, i => i.OpCode == Ldstr && i.Operand is "windowmode-fullscreen-ontop", description: "the window mode names") [0];
         while (names.OpCode != Stelem_Ref) names = names.Next;
 
         foreach (var (before, text) in new[] { (values.Next, "4"), (names, "Borderless fullscreen") })
@@ -1419,14 +1419,14 @@ static class Patch
             var array = before;
             while (array.OpCode != Newarr) array = array.Previous;
             if (!IsInt(array.Previous, 4) || before.OpCode != Stelem_Ref)
-                throw new PatchException($"{mode.FullName}: the window mode array is not four elements, ending where expected.");
+                throw new PatchException($"{graphicsOptions.FullName}: the window mode array is not four elements, ending where expected.");
 
             // The array is grown to five. The new element 4 is stored after the old last one, with
             // Dup keeping the array on the stack. Example: the value array gains "4" and the names
             // gain "Borderless fullscreen".
             array.Previous.Operand = 5;
             After(
-                mode,
+                graphicsOptions,
                 before,
                 Create(Dup),
                 Int(4),
@@ -1434,7 +1434,7 @@ static class Patch
                 Create(Stelem_Ref));
         }
 
-        Finish(mode);
+        Finish(graphicsOptions);
 
         var assign = il.Method(SettingsType, "SetWindowMode", "int");
         var branch = Find(assign, i => i.OpCode == Switch, description: "the window mode switch") [0];
@@ -1443,38 +1443,38 @@ static class Patch
         if (arms.Length != 3)
             throw new PatchException($"{assign.FullName}: the window mode switch has {arms.Length} cases, expected 3.");
 
-        var selected = branch.Next;
+        var afterSwitch = branch.Next;
         var borderless = Create(Call, il.Hook(ScreenHooks, "EnterBorderless"));
         // The borderless call and a return are placed after the instruction that follows the
         // switch. They become the target of the new fourth case, so switch value 3 calls
         // EnterBorderless and returns.
-        After(assign, selected, borderless, Create(Ret));
+        After(assign, afterSwitch, borderless, Create(Ret));
 
         branch.Operand = new[] { arms[0], arms[1], arms[2], borderless };
         Finish(assign);
 
         var start = il.Method("Vintagestory.Client.ClientProgram", "Start", "ClientProgramArgs", "string[]");
         // The window local is read from the Ldloc that feeds the platform's window field.
-        var publish = Find(
+        var windowLoad = Find(
             start,
             i => Stores("window")(i) && ((FieldReference) i.Operand).DeclaringType.Name == "ClientPlatformWindows",
             description: "platform.window = gamewindow") [0].Previous;
-        if (publish.OpCode != Ldloc)
+        if (windowLoad.OpCode != Ldloc)
             throw new PatchException($"{start.FullName}: the window is not stored from a local.");
 
         // Uses the second GameWindowMode read, and inserts before the statement that starts the
         // screen manager.
         var getter = (MethodReference) Find(start, Calls("get_GameWindowMode"), count: 2, description: "GameWindowMode reads") [1].Operand;
-        var done = StatementStart(Find(start, Calls("Start", "ScreenManager"), description: "ScreenManager.Start") [0]);
+        var screenManagerStart = StatementStart(Find(start, Calls("Start", "ScreenManager"), description: "ScreenManager.Start") [0]);
         // With mode 4, the window goes to EnterBorderlessFullscreen and its result is popped. Any
         // other mode goes straight to the screen manager's start.
         Before(
             start,
-            done,
+            screenManagerStart,
             Create(Call, getter),
             Int(4),
-            Create(Bne_Un, done),
-            Create(Ldloc, (VariableDefinition) publish.Operand),
+            Create(Bne_Un, screenManagerStart),
+            Create(Ldloc, (VariableDefinition) windowLoad.Operand),
             Create(Call, il.Hook("VsRtx.Engine.RtxWindow", "EnterBorderlessFullscreen")),
             Create(Pop));
         Finish(start);
@@ -1704,14 +1704,14 @@ static class Patch
 
         // The call after the "developer" key is the toggle lookup. Seven instructions later come
         // the value read and then SetValue, both checked below.
-        var state = Find(
+        var toggleLookup = Find(
             header,
             i => i.OpCode == Ldstr && i.Operand is "developer" && i.Next.OpCode == Call && i.Next.Next.OpCode == Dup,
             description: "the developer toggle state") [0].Next;
-        var element = state;
-        for (var step = 0; step < 7; step++) element = element.Next;
-        var setValue = element.Next;
-        if (element.OpCode != Call || setValue.OpCode != Call || ((MethodReference) setValue.Operand).Name != "SetValue")
+        var valueRead = toggleLookup;
+        for (var step = 0; step < 7; step++) valueRead = valueRead.Next;
+        var setValue = valueRead.Next;
+        if (valueRead.OpCode != Call || setValue.OpCode != Call || ((MethodReference) setValue.Operand).Name != "SetValue")
             throw new PatchException($"{header.FullName}: the developer toggle state is not shaped as expected.");
 
         var end = Find(header, i => i.OpCode == Ret, description: "return") [0].Previous;
@@ -1725,14 +1725,14 @@ static class Patch
             end,
             Create(Ldloc, composer),
             Create(Ldstr, "vspt"),
-            Create(Call, (MethodReference) state.Operand),
+            Create(Call, (MethodReference) toggleLookup.Operand),
             Create(Dup),
             Create(Brtrue, found),
             Create(Pop),
             Create(Br, end),
             found,
             Create(Ldstr, "vspt"),
-            Create(Call, (MethodReference) element.Operand),
+            Create(Call, (MethodReference) valueRead.Operand),
             Create(Call, (MethodReference) setValue.Operand));
         edits++;
 
