@@ -1086,10 +1086,9 @@ static class Patch
         if (reset != opaque.Body.Instructions[1])
             throw new PatchException($"{opaque.FullName}: renderedEntities = 0 is not the method's first statement.");
 
-        var rest = reset.Next;
         // The counter reset still runs before the early return, so renderedEntities reads 0 for a
         // skipped frame.
-        After(opaque, reset, Create(Ldsfld, skip), Create(Brfalse, rest), Create(Ret));
+        After(opaque, reset, Create(Ldsfld, skip), Create(Brfalse, reset.Next), Create(Ret));
         Finish(opaque);
         edits++;
 
@@ -1856,8 +1855,7 @@ static class Patch
     static FieldReference TextureId(ModulePatcher il, ParameterDefinition texture)
     {
         // Single throws unless the parameter's type has exactly one TextureId field.
-        var field = texture.ParameterType.Resolve().Fields.Single(f => f.Name == "TextureId");
-        return il.Module.ImportReference(field);
+        return il.Module.ImportReference(texture.ParameterType.Resolve().Fields.Single(f => f.Name == "TextureId"));
     }
 
     /// <summary>Reads whether the profiler <paramref name="profilerLoad"/> loads is enabled, as a field or a property</summary>
