@@ -185,20 +185,20 @@ static class Patch
         Finish(merge);
         edits++;
 
-        var dispose_tesselated = il.Method("Vintagestory.Client.NoObf.TesselatedChunk", "UnusedDispose");
+        var unusedDispose = il.Method("Vintagestory.Client.NoObf.TesselatedChunk", "UnusedDispose");
         // Only the first ret gets the two drops. Both tickets go by address to DropStaged, as in
         // MergeIfEqual.
-        var return_ = Find(dispose_tesselated, i => i.OpCode == Ret, description: "return") [0];
+        var firstReturn = Find(unusedDispose, i => i.OpCode == Ret, description: "return") [0];
         Before(
-            dispose_tesselated,
-            return_,
+            unusedDispose,
+            firstReturn,
             Create(Ldarg_0),
             Create(Ldflda, il.Field("Vintagestory.Client.NoObf.TesselatedChunk", "rtxCenterTicket")),
             Create(Call, drop),
             Create(Ldarg_0),
             Create(Ldflda, il.Field("Vintagestory.Client.NoObf.TesselatedChunk", "rtxEdgeTicket")),
             Create(Call, drop));
-        Finish(dispose_tesselated);
+        Finish(unusedDispose);
         edits++;
 
         // Both methods return straight away while Skip is set. Their float parameter is the frame
@@ -216,8 +216,8 @@ static class Patch
         // ChunkRenderer.RenderOpaque call, so the setup before the lighting call still runs when
         // Skip is set.
         var lighting = Find(opaque, Calls("OnBeforeRenderOpaque")) [0];
-        var sortable = Find(opaque, Calls("RenderOpaque", "ChunkRenderer")) [0];
-        SkipWhen(opaque, skip, StatementStart(lighting), sortable);
+        var renderOpaque = Find(opaque, Calls("RenderOpaque", "ChunkRenderer")) [0];
+        SkipWhen(opaque, skip, StatementStart(lighting), renderOpaque);
         Finish(opaque);
         edits++;
 
@@ -269,15 +269,15 @@ static class Patch
         edits += 2;
 
         var add = il.Method("Vintagestory.Client.NoObf.ChunkRenderer", "AddTesselatedChunk", "TesselatedChunk", "ClientChunk");
-        var stage = Find(add, Calls("AddCenterToPools", "TesselatedChunk")) [0];
-        var recycle = Find(add, Calls("AddEdgeToPools", "TesselatedChunk")) [0];
-        var generation = StatementStart(stage);
+        var centerUpload = Find(add, Calls("AddCenterToPools", "TesselatedChunk")) [0];
+        var edgeUpload = Find(add, Calls("AddEdgeToPools", "TesselatedChunk")) [0];
+        var centerUploadStart = StatementStart(centerUpload);
         // Two instructions after the AddEdgeToPools call. ChunkUploaded is stamped in front of it,
         // so both the vanilla path and the recycle path run into that call.
-        var accepted = recycle.Next.Next ?? throw new PatchException("Nothing after the uploads in AddTesselatedChunk.");
+        var afterUploads = edgeUpload.Next.Next ?? throw new PatchException("Nothing after the uploads in AddTesselatedChunk.");
 
         var stamp = Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "ChunkUploaded"));
-        Before(add, accepted, stamp);
+        Before(add, afterUploads, stamp);
         // Before the centre upload, OfferChunk always gets the tesselated chunk, locals 0 and 1
         // and the client chunk. If SkipChunkUploads and Skip are both set, RecycleChunk(renderer,
         // tesselated, chunk) runs and control jumps to the stamp, bypassing both pool uploads.
@@ -285,16 +285,16 @@ static class Patch
         // true leads to RecycleChunk, then ChunkUploaded.
         Before(
             add,
-            generation,
+            centerUploadStart,
             Create(Ldarg_1),
             Create(Ldloc, add.Body.Variables[0]),
             Create(Ldloc, add.Body.Variables[1]),
             Create(Ldarg_2),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "OfferChunk")),
             Create(Ldsfld, uploads),
-            Create(Brfalse, generation),
+            Create(Brfalse, centerUploadStart),
             Create(Ldsfld, skip),
-            Create(Brfalse, generation),
+            Create(Brfalse, centerUploadStart),
             Create(Ldarg_0),
             Create(Ldarg_1),
             Create(Ldarg_2),
@@ -304,33 +304,33 @@ static class Patch
         edits += 2;
 
         var task = il.Method("Vintagestory.Client.NoObf.ChunkTesselatorManager", "TesselateChunk", "int", "int", "int", "bool", "bool", "bool&");
-        // The local loaded two instructions before the VerticesCount store holds the object being
-        // counted. The same offset gives the chunk whose queuedForUpload is stored. Each cast
+        // The local loaded two instructions before the VerticesCount store holds the tesselated
+        // chunk. The same offset gives the chunk whose queuedForUpload is stored. Each cast
         // fails if the instruction at that offset has another kind of operand.
-        var counted = Find(task, Stores("VerticesCount")) [0];
-        var stored = (VariableDefinition) counted.Previous.Previous.Operand;
-        var upload = (VariableDefinition) Find(task, Stores("queuedForUpload")) [0].Previous.Previous.Operand;
+        var verticesCountStore = Find(task, Stores("VerticesCount")) [0];
+        var tessChunkLocal = (VariableDefinition) verticesCountStore.Previous.Previous.Operand;
+        var clientChunkLocal = (VariableDefinition) Find(task, Stores("queuedForUpload")) [0].Previous.Previous.Operand;
         // Single throws unless the method has exactly one catch handler. Its try start marks where
         // tesselation begins.
-        var columns = task.Body.ExceptionHandlers.Single(h => h.HandlerType == ExceptionHandlerType.Catch);
+        var catchHandler = task.Body.ExceptionHandlers.Single(h => h.HandlerType == ExceptionHandlerType.Catch);
 
-        var center = new VariableDefinition(il.Module.TypeSystem.Int64);
+        var tesselateStart = new VariableDefinition(il.Module.TypeSystem.Int64);
         var drawn = new VariableDefinition(il.Module.TypeSystem.Int32);
         var share = new VariableDefinition(il.Module.TypeSystem.Boolean);
-        task.Body.Variables.Add(center);
+        task.Body.Variables.Add(tesselateStart);
         task.Body.Variables.Add(drawn);
         task.Body.Variables.Add(share);
         // The local that the TerrainChunkTesselator load is stored into. Its rtxShareMeshes field
         // gets this task's sharing choice.
-        var targeted = (VariableDefinition) Find(task, Loads("TerrainChunkTesselator")) [0].Next.Operand;
-        var animated = Find(task, Loads("packUnpackLock")) [0];
+        var tesselatorLocal = (VariableDefinition) Find(task, Loads("TerrainChunkTesselator")) [0].Next.Operand;
+        var packUnpackLoad = Find(task, Loads("packUnpackLock")) [0];
         // Resets drawn to zero ahead of the instruction before the first packUnpackLock load. If
         // the second quantityDrawn increment never runs, the count recorded for the chunk stays 0.
-        Before(task, animated.Previous, Create(Ldc_I4_0), Create(Stloc, drawn));
+        Before(task, packUnpackLoad.Previous, Create(Ldc_I4_0), Create(Stloc, drawn));
         // Only the second of the two increments refreshes drawn, reading quantityDrawn back from
         // the chunk after the store.
-        var drawn_ = Find(task, Stores("quantityDrawn"), count: 2, description: "the two increments of quantityDrawn") [1];
-        After(task, drawn_, Create(Ldloc, upload), Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ClientChunk", "quantityDrawn")), Create(Stloc, drawn));
+        var secondDrawnIncrement = Find(task, Stores("quantityDrawn"), count: 2, description: "the two increments of quantityDrawn") [1];
+        After(task, secondDrawnIncrement, Create(Ldloc, clientChunkLocal), Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ClientChunk", "quantityDrawn")), Create(Stloc, drawn));
 
         var tesselated = Find(
             task,
@@ -351,23 +351,23 @@ static class Patch
         // tesselator's field.
         After(
             task,
-            columns.TryStart.Previous,
+            catchHandler.TryStart.Previous,
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "TesselateStart")),
-            Create(Stloc, center),
-            Create(Ldloc, targeted),
+            Create(Stloc, tesselateStart),
+            Create(Ldloc, tesselatorLocal),
             Create(Call, il.Hook("VsRtx.Engine.RtxSeams", "get_CanShareChunkMeshes")),
             Create(Dup),
             Create(Stloc, share),
             Create(Stfld, il.Field("Vintagestory.Client.NoObf.ChunkTesselator", "rtxShareMeshes")));
 
-        // Once VerticesCount is stored, StageChunk receives the counted object, the chunk, the
-        // ticket from TesselateStart, the draw count and the sharing flag.
+        // Once VerticesCount is stored, StageChunk receives the tesselated chunk, the chunk, the
+        // timestamp from TesselateStart, the draw count and the sharing flag.
         After(
             task,
-            counted,
-            Create(Ldloc, stored),
-            Create(Ldloc, upload),
-            Create(Ldloc, center),
+            verticesCountStore,
+            Create(Ldloc, tessChunkLocal),
+            Create(Ldloc, clientChunkLocal),
+            Create(Ldloc, tesselateStart),
             Create(Ldloc, drawn),
             Create(Ldloc, share),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "StageChunk")));
@@ -386,17 +386,17 @@ static class Patch
         var stepped = Find(step, Calls("UpdateBuffers", "ParticleBase")) [0];
         // The local pushed three instructions before the UpdateBuffers call. The statement start
         // of that call must be a load of a local, which becomes the third RecordStep argument.
-        var moved = (VariableDefinition) stepped.Previous.Previous.Previous.Operand;
-        var frame = StatementStart(stepped);
-        // RecordStep receives the pool's rtxMoved array, the moved local and the local that starts
-        // the UpdateBuffers statement, before that statement runs.
+        var posPosition = (VariableDefinition) stepped.Previous.Previous.Previous.Operand;
+        var updateBuffersStart = StatementStart(stepped);
+        // RecordStep receives the pool's rtxMoved array, the posPosition local and the local that
+        // starts the UpdateBuffers statement, before that statement runs.
         Before(
             step,
-            frame,
+            updateBuffersStart,
             Create(Ldarg_0),
             Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ParticlePoolQuads", "rtxMoved")),
-            Create(Ldloc, moved),
-            Create(Ldloc, (VariableDefinition) frame.Operand),
+            Create(Ldloc, posPosition),
+            Create(Ldloc, (VariableDefinition) updateBuffersStart.Operand),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "RecordStep")));
 
         var update = Find(step, Calls("UpdateMesh", "ClientPlatformAbstract")) [0];
@@ -419,24 +419,24 @@ static class Patch
         var buffer = (VariableDefinition) applied.Previous.Operand;
         // The fixed offsets below depend on this exact shape: a Ldfld four instructions back, an
         // Ldelem_Ref and then the Stloc into the buffer local.
-        var loaded = Find(
+        var bufferStore = Find(
             offThread,
             i => i.OpCode == Stloc && ReferenceEquals(i.Operand, buffer) && i.Previous.OpCode == Ldelem_Ref && i.Previous.Previous.Previous.Previous.OpCode == Ldfld,
             description: "buffer = updateBuffers[readPosition]") [0];
 
-        // updateTime is the local six instructions before the buffer store, and count is the one
-        // six after it. A different layout gives a wrong local or a failed cast.
-        var updateTime = (VariableDefinition) loaded.Previous.Previous.Previous.Previous.Previous.Previous.Operand;
-        var count = (VariableDefinition) loaded.Next.Next.Next.Next.Next.Next.Operand;
+        // updateTime is the local six instructions before the buffer store, and velocities is the
+        // one six after it. A different layout gives a wrong local or a failed cast.
+        var updateTime = (VariableDefinition) bufferStore.Previous.Previous.Previous.Previous.Previous.Previous.Operand;
+        var velocities = (VariableDefinition) bufferStore.Next.Next.Next.Next.Next.Next.Operand;
         // After the off-thread mesh update, TapOffThread receives the pool, the buffer just
-        // applied, the Vec3d argument, the count and the update time.
+        // applied, the Vec3d argument, the velocities and the update time.
         After(
             offThread,
             applied,
             Create(Ldarg_0),
             Create(Ldloc, buffer),
             Create(Ldarg_2),
-            Create(Ldloc, count),
+            Create(Ldloc, velocities),
             Create(Ldloc, updateTime),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "TapOffThread")));
         Finish(offThread);
@@ -463,20 +463,20 @@ static class Patch
         Finish(request);
         edits++;
 
-        var update_ = il.Method("Vintagestory.Client.NoObf.ClientWorldPlayerData", "UpdateFromPacket", "ClientMain", "Packet_PlayerMode");
+        var updateFromPacket = il.Method("Vintagestory.Client.NoObf.ClientWorldPlayerData", "UpdateFromPacket", "ClientMain", "Packet_PlayerMode");
         var approved = il.Hook("VsRtx.Engine.RtxViewDistance", "Approved");
         // All three reads of the server packet's ViewDistance pass through Approved. Its result
         // replaces each read value for the code that follows.
         foreach (var read in Find(
-                     update_,
+                     updateFromPacket,
                      i => i.OpCode == Ldfld && i.Operand is FieldReference { Name: "ViewDistance", DeclaringType.Name: "Packet_PlayerMode" },
                      count: 3,
                      description: "the server's view distance"))
         {
-            After(update_, read, Create(Call, approved));
+            After(updateFromPacket, read, Create(Call, approved));
         }
 
-        Finish(update_);
+        Finish(updateFromPacket);
         edits++;
 
         var unload = il.Method("Vintagestory.Client.NoObf.SystemUnloadChunks", "HandleChunkUnload", "Packet_Server");
@@ -499,24 +499,24 @@ static class Patch
         var closure = insert.Body.Variables[0];
         // The closure field that the packet is stored into. Its X, Y and Z are read back through
         // that field after the new chunk is stored.
-        var readOut = (FieldReference) Find(insert, Stores("p"), description: "the closure's packet") [0].Operand;
+        var packetField = (FieldReference) Find(insert, Stores("p"), description: "the closure's packet") [0].Operand;
         // Imports the named field of Packet_ServerChunk. Single throws if the type has no such
         // field, or more than one.
         FieldReference Coordinate(string name) => il.Module.ImportReference(packet.Fields.Single(f => f.Name == name));
 
-        var loaded_ = Find(insert, Stores("newchunk"), description: "the closure's new chunk") [0];
+        var newChunkStore = Find(insert, Stores("newchunk"), description: "the closure's new chunk") [0];
         // Flush receives the packet's X, Y and Z right after the closure's newchunk field is set.
         After(
             insert,
-            loaded_,
+            newChunkStore,
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("X")),
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("Y")),
             Create(Ldloc, closure),
-            Create(Ldfld, readOut),
+            Create(Ldfld, packetField),
             Create(Ldfld, Coordinate("Z")),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkUnloads", "Flush")));
         Finish(insert);
@@ -580,15 +580,15 @@ static class Patch
         Before(mainLoop, StatementStart(renders), Create(Ldc_I4_0), Create(Stsfld, urgent));
         Finish(mainLoop);
 
-        var markWorld = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryPlace", "BlockSelection", "string&");
-        var dropped = Find(
-            markWorld,
+        var tryPlace = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryPlace", "BlockSelection", "string&");
+        var itemClassLoad = Find(
+            tryPlace,
             i => i.OpCode == Ldfld && i.Operand is FieldReference { Name: "Class", DeclaringType.Name: "ItemStack" },
             description: "itemstack.Class") [0];
         // Sets the flag two instructions after itemstack.Class is read, so only placements that
         // get past that point are marked urgent.
-        Before(markWorld, dropped.Next.Next, Create(Ldc_I4_1), Create(Stsfld, urgent));
-        Finish(markWorld);
+        Before(tryPlace, itemClassLoad.Next.Next, Create(Ldc_I4_1), Create(Stsfld, urgent));
+        Finish(tryPlace);
 
         var markDigging = il.Method("Vintagestory.Client.NoObf.ClientMain", "OnPlayerTryDestroyBlock", "BlockSelection");
         var okay = Find(
@@ -599,52 +599,52 @@ static class Patch
         Finish(markDigging);
         edits += 3;
 
-        var backdrop = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", "int", "int", "int", "bool", "bool", "Action", "bool", "bool");
-        var dirty = (VariableDefinition) Find(backdrop, Calls("Index3dL")) [0].Next.Operand;
-        var quantity = Find(backdrop, Loads("quantityDrawn"), count: 3, description: "quantityDrawn") [0];
+        var markChunkDirty = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", "int", "int", "int", "bool", "bool", "Action", "bool", "bool");
+        var chunkIndex = (VariableDefinition) Find(markChunkDirty, Calls("Index3dL")) [0].Next.Operand;
+        var quantity = Find(markChunkDirty, Loads("quantityDrawn"), count: 3, description: "quantityDrawn") [0];
         // After the instruction that follows the first quantityDrawn load, EnqueueUrgent receives
         // the game, the chunk index stored after Index3dL and the method's last bool parameter.
         After(
-            backdrop,
+            markChunkDirty,
             quantity.Next,
             Create(Ldarg_0),
             Create(Ldfld, mapGame),
-            Create(Ldloc, dirty),
-            Create(Ldarg, backdrop.Parameters[7]),
+            Create(Ldloc, chunkIndex),
+            Create(Ldarg, markChunkDirty.Parameters[7]),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "EnqueueUrgent")));
 
         // Placed after the first of the two TriggerChunkDirty calls. RequeuePriority receives the
         // game, the chunk index, the first and third int parameters, the first bool parameter and
         // the last bool parameter.
-        var retrack = Find(backdrop, Calls("TriggerChunkDirty"), count: 2, description: "the two dirty events") [0];
+        var firstDirtyEvent = Find(markChunkDirty, Calls("TriggerChunkDirty"), count: 2, description: "the two dirty events") [0];
         Before(
-            backdrop,
-            retrack.Next,
+            markChunkDirty,
+            firstDirtyEvent.Next,
             Create(Ldarg_0),
             Create(Ldfld, mapGame),
-            Create(Ldloc, dirty),
+            Create(Ldloc, chunkIndex),
             Create(Ldarg_1),
             Create(Ldarg_3),
-            Create(Ldarg, backdrop.Parameters[3]),
-            Create(Ldarg, backdrop.Parameters[7]),
+            Create(Ldarg, markChunkDirty.Parameters[3]),
+            Create(Ldarg, markChunkDirty.Parameters[7]),
             Create(Call, il.Hook("VsRtx.Engine.RtxChunkSites", "RequeuePriority")));
-        Finish(backdrop);
+        Finish(markChunkDirty);
 
         var mark = il.Method("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockDirty", "BlockPos", "Action");
-        var moving = new VariableDefinition(il.Module.TypeSystem.Boolean);
-        mark.Body.Variables.Add(moving);
+        var savedUrgent = new VariableDefinition(il.Module.TypeSystem.Boolean);
+        mark.Body.Variables.Add(savedUrgent);
         // The previous value of UrgentChange is saved in a new local and the flag is forced on.
         // Every MarkChunkDirty reached from this call therefore sees it set.
         AtEntry(
             mark,
             Create(Ldsfld, urgent),
-            Create(Stloc, moving),
+            Create(Stloc, savedUrgent),
             Create(Ldc_I4_1),
             Create(Stsfld, urgent));
 
         // The saved value goes back before the first return, so an outer caller's flag survives
         // the nested mark.
-        Before(mark, Find(mark, i => i.OpCode == Ret) [0], Create(Ldloc, moving), Create(Stsfld, urgent));
+        Before(mark, Find(mark, i => i.OpCode == Ret) [0], Create(Ldloc, savedUrgent), Create(Stsfld, urgent));
         Finish(mark);
         edits += 2;
 
@@ -699,10 +699,10 @@ static class Patch
         var gate = il.Method("Vintagestory.Client.NoObf.ChunkTesselatorManager", "OnSeperateThreadGameTick", "float");
         // The branch target that follows the first ShouldTesselateTerrain load.
         // TesselateUrgent(this, this.chunkPos) runs before it.
-        var yields = (Instruction) Find(gate, Loads("ShouldTesselateTerrain"), count: 4, description: "ShouldTesselateTerrain") [0].Next.Operand;
+        var afterShouldTesselate = (Instruction) Find(gate, Loads("ShouldTesselateTerrain"), count: 4, description: "ShouldTesselateTerrain") [0].Next.Operand;
         Before(
             gate,
-            yields,
+            afterShouldTesselate,
             Create(Ldarg_0),
             Create(Ldarg_0),
             Create(Ldfld, il.Field("Vintagestory.Client.NoObf.ChunkTesselatorManager", "chunkPos")),
@@ -712,13 +712,13 @@ static class Patch
 
         var tess = il.Method("Vintagestory.Client.NoObf.ChunkTesselator", "populateTesselatedChunkPart", "MeshData[][][]", "TesselatedChunkPart[]&");
         var share = il.Field("Vintagestory.Client.NoObf.ChunkTesselator", "rtxShareMeshes");
-        foreach (var made in Find(tess, Calls("CloneUsingRecycler"), count: 4, description: "the four clones"))
+        foreach (var cloneCall in Find(tess, Calls("CloneUsingRecycler"), count: 4, description: "the four clones"))
         {
             // begins is the load of the mesh just before CloneUsingRecycler, and join is the
             // target of the branch right after the call.
-            var begins = made.Previous;
-            var join = (Instruction) made.Next.Operand;
-            var unseen = Create(Ldloc, (VariableDefinition) begins.Operand);
+            var begins = cloneCall.Previous;
+            var join = (Instruction) cloneCall.Next.Operand;
+            var sharedLoad = Create(Ldloc, (VariableDefinition) begins.Operand);
 
             // With rtxShareMeshes set, control jumps to a fresh load of the same local and then to
             // join. The part then gets the original mesh instead of a clone.
@@ -727,14 +727,14 @@ static class Patch
                 begins,
                 Create(Ldarg_0),
                 Create(Ldfld, share),
-                Create(Brtrue, unseen));
+                Create(Brtrue, sharedLoad));
 
             // Placed after the existing branch, so this code is reached only through the Brtrue
             // above. Example: sharing off runs the clone, as before.
             After(
                 tess,
-                made.Next,
-                unseen,
+                cloneCall.Next,
+                sharedLoad,
                 Create(Br, join));
         }
 
@@ -1014,42 +1014,42 @@ static class Patch
         Finish(setup);
         edits += 2;
 
-        var mode = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "GlToggleBlend", "bool", "EnumBlendMode");
+        var toggleBlend = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "GlToggleBlend", "bool", "EnumBlendMode");
         // The BlendFunc call whose second following instruction loads RenderSSAO.
         // GuiLayerBlendFunc runs right after that call.
-        var first = Find(mode, i => Calls("BlendFunc", "GL")(i) && Loads("RenderSSAO")(i.Next.Next), description: "BlendFunc before the RenderSSAO test") [0];
-        After(mode, first, Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "GuiLayerBlendFunc")));
-        Finish(mode);
+        var first = Find(toggleBlend, i => Calls("BlendFunc", "GL")(i) && Loads("RenderSSAO")(i.Next.Next), description: "BlendFunc before the RenderSSAO test") [0];
+        After(toggleBlend, first, Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "GuiLayerBlendFunc")));
+        Finish(toggleBlend);
         edits++;
 
         var upload = il.Method("Vintagestory.Client.NoObf.ClientPlatformWindows", "LoadIntoTexture", "IBitmap", "int", "int", "int", "bool");
         // The instruction after BuildMipMaps. The texture event is raised just before it.
-        var skipped = Find(upload, Calls("BuildMipMaps"), description: "BuildMipMaps") [0].Next ?? throw new PatchException($"{upload.FullName}: nothing after the mipmaps.");
+        var afterMipmaps = Find(upload, Calls("BuildMipMaps"), description: "BuildMipMaps") [0].Next ?? throw new PatchException($"{upload.FullName}: nothing after the mipmaps.");
 
         // The width and height getters are copied from the method's own first calls, so the
         // inserted callvirts use the same references.
-        var width_ = (MethodReference) Find(upload, Calls("get_Width", "IBitmap"), count: 2, description: "bitmap width") [0].Operand;
-        var height_ = (MethodReference) Find(upload, Calls("get_Height", "IBitmap"), count: 2, description: "bitmap height") [0].Operand;
+        var widthGetter = (MethodReference) Find(upload, Calls("get_Width", "IBitmap"), count: 2, description: "bitmap width") [0].Operand;
+        var heightGetter = (MethodReference) Find(upload, Calls("get_Height", "IBitmap"), count: 2, description: "bitmap height") [0].Operand;
         // Raises the event with the three int parameters, then the bitmap's width and height read
         // again from argument 0.
         Before(
             upload,
-            skipped,
+            afterMipmaps,
             Create(Ldarg, upload.Parameters[1]),
             Create(Ldarg, upload.Parameters[2]),
             Create(Ldarg, upload.Parameters[3]),
             Create(Ldarg, upload.Parameters[0]),
-            Create(Callvirt, width_),
+            Create(Callvirt, widthGetter),
             Create(Ldarg, upload.Parameters[0]),
-            Create(Callvirt, height_),
+            Create(Callvirt, heightGetter),
             Create(Call, il.Hook("VsRtx.Engine.RtxSeams", "RaiseTextureWritten")));
         Finish(upload);
         edits++;
 
         var entities = il.Method("Vintagestory.Client.NoObf.SystemRenderEntities", "OnBeforeRender", "float");
         var culled = Find(entities, Calls("SphereInFrustum"), description: "SphereInFrustum") [0];
-        var advanced = StatementStart(culled);
-        var referred = Find(
+        var frustumTestStart = StatementStart(culled);
+        var markRenderedStart = Find(
             entities,
             i => i.OpCode == Stfld && i.Operand is FieldReference { Name: "IsRendered" } && IsInt(i.Previous, 1),
             description: "IsRendered = true") [0].Previous.Previous;
@@ -1058,9 +1058,9 @@ static class Patch
         var after = culled.Next.Operand as Instruction ?? throw new PatchException($"{entities.FullName}: SphereInFrustum is not followed by a branch.");
         var position = entities.Body.Variables[1];
         var entityIndex = entities.Body.Variables[2];
-        // referred must be the Ldloc that starts the IsRendered = true statement. Locals 1 and 2
-        // must be the Vec3d position and the int index.
-        if (referred.OpCode != Ldloc || position.VariableType.Name != "Vec3d" || entityIndex.VariableType.Name != "Int32")
+        // markRenderedStart must be the Ldloc that starts the IsRendered = true statement. Locals 1
+        // and 2 must be the Vec3d position and the int index.
+        if (markRenderedStart.OpCode != Ldloc || position.VariableType.Name != "Vec3d" || entityIndex.VariableType.Name != "Int32")
             throw new PatchException($"{entities.FullName}: the locals are not where expected.");
 
         // EntityLive true jumps to IsRendered = true, so the entity is drawn even outside the
@@ -1068,12 +1068,12 @@ static class Patch
         // neither, the frustum test runs as before.
         Before(
             entities,
-            advanced,
-            Create(Ldloc, (VariableDefinition) referred.Operand),
+            frustumTestStart,
+            Create(Ldloc, (VariableDefinition) markRenderedStart.Operand),
             Create(Ldloc, position),
             Create(Ldloc, entityIndex),
             Create(Call, il.Hook("VsRtx.Engine.RtxPlatformSites", "EntityLive")),
-            Create(Brtrue, referred),
+            Create(Brtrue, markRenderedStart),
             Create(Ldsfld, skip),
             Create(Brtrue, after));
         Finish(entities);
@@ -1086,10 +1086,9 @@ static class Patch
         if (reset != opaque.Body.Instructions[1])
             throw new PatchException($"{opaque.FullName}: renderedEntities = 0 is not the method's first statement.");
 
-        var rest = reset.Next;
         // The counter reset still runs before the early return, so renderedEntities reads 0 for a
         // skipped frame.
-        After(opaque, reset, Create(Ldsfld, skip), Create(Brfalse, rest), Create(Ret));
+        After(opaque, reset, Create(Ldsfld, skip), Create(Brfalse, reset.Next), Create(Ret));
         Finish(opaque);
         edits++;
 
@@ -1135,15 +1134,15 @@ static class Patch
 
         var renderFrame = Find(start, Calls("add_RenderFrame"), description: "add_RenderFrame") [0];
         var prior = renderFrame.Previous;
-        // held must be the Ldfld of the window field, three instructions before the RenderFrame
-        // delegate's creation.
-        var held = prior.Previous.Previous.Previous;
-        if (prior.OpCode != Newobj || held.OpCode != Ldfld)
+        // windowLoad must be the Ldfld of the window field, three instructions before the
+        // RenderFrame delegate's creation.
+        var windowLoad = prior.Previous.Previous.Previous;
+        if (prior.OpCode != Newobj || windowLoad.OpCode != Ldfld)
             throw new PatchException($"{start.FullName}: add_RenderFrame is not subscribed as expected.");
 
         // add_UpdateFrame is looked up on the base type of the window field's type, not on the
         // field's type itself.
-        var baseWindow = ((FieldReference) held.Operand).FieldType.Resolve().BaseType.Resolve();
+        var baseWindow = ((FieldReference) windowLoad.Operand).FieldType.Resolve().BaseType.Resolve();
         var addUpdateFrame = il.Module.ImportReference(baseWindow.Methods.Single(m => m.Name == "add_UpdateFrame"));
         // Subscribes the static OnEventsPolled to UpdateFrame with the same delegate constructor
         // as RenderFrame. The hook therefore has to match that delegate's signature.
@@ -1151,7 +1150,7 @@ static class Patch
             start,
             renderFrame,
             Create(Ldarg_0),
-            Create(Ldfld, (FieldReference) held.Operand),
+            Create(Ldfld, (FieldReference) windowLoad.Operand),
             Create(Ldnull),
             Create(Ldftn, il.Hook("VsRtx.Engine.RtxPlatformSites", "OnEventsPolled")),
             Create(Newobj, (MethodReference) prior.Operand),
@@ -1245,13 +1244,13 @@ static class Patch
 
         var tasks = il.Method("Vintagestory.Client.NoObf.ClientMain", "ExecuteMainThreadTasks", "float");
         // gate is the branch after the extendedDebugInfo load, and resume is the instruction after
-        // it, which loads a static profiler field. size is the branch's original target.
+        // it, which loads a static profiler field. skipProfiling is the branch's original target.
         var gate = Find(tasks, Loads("extendedDebugInfo")) [0].Next;
         var resume = gate.Next;
-        var size = (Instruction) gate.Operand;
+        var skipProfiling = (Instruction) gate.Operand;
         // The branch now jumps to resume when extendedDebugInfo is true. If it is false, the
-        // profiler's Enabled is read and size is taken only when that is false as well. Example:
-        // debug off and profiler on runs the block at resume.
+        // profiler's Enabled is read and skipProfiling is taken only when that is false as well.
+        // Example: debug off and profiler on runs the block at resume.
         gate.OpCode = Brtrue;
         gate.Operand = resume;
         After(
@@ -1259,12 +1258,12 @@ static class Patch
             gate,
             Create(Ldsfld, (FieldReference) resume.Operand),
             ProfilerEnabled(il, resume),
-            Create(Brfalse, size));
+            Create(Brfalse, skipProfiling));
 
-        var thrown = Find(tasks, Loads("Code")) [0];
+        var codeLoad = Find(tasks, Loads("Code")) [0];
         // A null Code is replaced by the string "mtt", so the code that follows never sees null
         // there. A non-null value goes on unchanged.
-        After(tasks, thrown, Create(Dup), Create(Brtrue, thrown.Next), Create(Pop), Create(Ldstr, "mtt"));
+        After(tasks, codeLoad, Create(Dup), Create(Brtrue, codeLoad.Next), Create(Pop), Create(Ldstr, "mtt"));
         Finish(tasks);
         edits++;
 
@@ -1405,11 +1404,11 @@ static class Patch
     /// <summary>Adds borderless fullscreen as a fourth window mode</summary>
     static int WindowModeSites(ModulePatcher il)
     {
-        var mode = il.Method(SettingsType, "OnGraphicsOptions", "bool");
+        var graphicsOptions = il.Method(SettingsType, "OnGraphicsOptions", "bool");
         // values is the "3" stored last into the mode value array. names is walked forward to the
         // Stelem_Ref of the fullscreen-ontop entry.
-        var values = Find(mode, i => i.OpCode == Ldstr && i.Operand is "3" && i.Next.OpCode == Stelem_Ref, description: "the window mode values") [0];
-        var names = Find(mode, i => i.OpCode == Ldstr && i.Operand is "windowmode-fullscreen-ontop", description: "the window mode names") [0];
+        var values = Find(graphicsOptions, i => i.OpCode == Ldstr && i.Operand is "3" && i.Next.OpCode == Stelem_Ref, description: "the window mode values") [0];
+        var names = Find(graphicsOptions, i => i.OpCode == Ldstr && i.Operand is "windowmode-fullscreen-ontop", description: "the window mode names") [0];
         while (names.OpCode != Stelem_Ref) names = names.Next;
 
         foreach (var (before, text) in new[] { (values.Next, "4"), (names, "Borderless fullscreen") })
@@ -1419,14 +1418,14 @@ static class Patch
             var array = before;
             while (array.OpCode != Newarr) array = array.Previous;
             if (!IsInt(array.Previous, 4) || before.OpCode != Stelem_Ref)
-                throw new PatchException($"{mode.FullName}: the window mode array is not four elements, ending where expected.");
+                throw new PatchException($"{graphicsOptions.FullName}: the window mode array is not four elements, ending where expected.");
 
             // The array is grown to five. The new element 4 is stored after the old last one, with
             // Dup keeping the array on the stack. Example: the value array gains "4" and the names
             // gain "Borderless fullscreen".
             array.Previous.Operand = 5;
             After(
-                mode,
+                graphicsOptions,
                 before,
                 Create(Dup),
                 Int(4),
@@ -1434,7 +1433,7 @@ static class Patch
                 Create(Stelem_Ref));
         }
 
-        Finish(mode);
+        Finish(graphicsOptions);
 
         var assign = il.Method(SettingsType, "SetWindowMode", "int");
         var branch = Find(assign, i => i.OpCode == Switch, description: "the window mode switch") [0];
@@ -1443,38 +1442,38 @@ static class Patch
         if (arms.Length != 3)
             throw new PatchException($"{assign.FullName}: the window mode switch has {arms.Length} cases, expected 3.");
 
-        var selected = branch.Next;
+        var afterSwitch = branch.Next;
         var borderless = Create(Call, il.Hook(ScreenHooks, "EnterBorderless"));
         // The borderless call and a return are placed after the instruction that follows the
         // switch. They become the target of the new fourth case, so switch value 3 calls
         // EnterBorderless and returns.
-        After(assign, selected, borderless, Create(Ret));
+        After(assign, afterSwitch, borderless, Create(Ret));
 
         branch.Operand = new[] { arms[0], arms[1], arms[2], borderless };
         Finish(assign);
 
         var start = il.Method("Vintagestory.Client.ClientProgram", "Start", "ClientProgramArgs", "string[]");
         // The window local is read from the Ldloc that feeds the platform's window field.
-        var publish = Find(
+        var windowLoad = Find(
             start,
             i => Stores("window")(i) && ((FieldReference) i.Operand).DeclaringType.Name == "ClientPlatformWindows",
             description: "platform.window = gamewindow") [0].Previous;
-        if (publish.OpCode != Ldloc)
+        if (windowLoad.OpCode != Ldloc)
             throw new PatchException($"{start.FullName}: the window is not stored from a local.");
 
         // Uses the second GameWindowMode read, and inserts before the statement that starts the
         // screen manager.
         var getter = (MethodReference) Find(start, Calls("get_GameWindowMode"), count: 2, description: "GameWindowMode reads") [1].Operand;
-        var done = StatementStart(Find(start, Calls("Start", "ScreenManager"), description: "ScreenManager.Start") [0]);
+        var screenManagerStart = StatementStart(Find(start, Calls("Start", "ScreenManager"), description: "ScreenManager.Start") [0]);
         // With mode 4, the window goes to EnterBorderlessFullscreen and its result is popped. Any
         // other mode goes straight to the screen manager's start.
         Before(
             start,
-            done,
+            screenManagerStart,
             Create(Call, getter),
             Int(4),
-            Create(Bne_Un, done),
-            Create(Ldloc, (VariableDefinition) publish.Operand),
+            Create(Bne_Un, screenManagerStart),
+            Create(Ldloc, (VariableDefinition) windowLoad.Operand),
             Create(Call, il.Hook("VsRtx.Engine.RtxWindow", "EnterBorderlessFullscreen")),
             Create(Pop));
         Finish(start);
@@ -1704,14 +1703,14 @@ static class Patch
 
         // The call after the "developer" key is the toggle lookup. Seven instructions later come
         // the value read and then SetValue, both checked below.
-        var state = Find(
+        var toggleLookup = Find(
             header,
             i => i.OpCode == Ldstr && i.Operand is "developer" && i.Next.OpCode == Call && i.Next.Next.OpCode == Dup,
             description: "the developer toggle state") [0].Next;
-        var element = state;
-        for (var step = 0; step < 7; step++) element = element.Next;
-        var setValue = element.Next;
-        if (element.OpCode != Call || setValue.OpCode != Call || ((MethodReference) setValue.Operand).Name != "SetValue")
+        var valueRead = toggleLookup;
+        for (var step = 0; step < 7; step++) valueRead = valueRead.Next;
+        var setValue = valueRead.Next;
+        if (valueRead.OpCode != Call || setValue.OpCode != Call || ((MethodReference) setValue.Operand).Name != "SetValue")
             throw new PatchException($"{header.FullName}: the developer toggle state is not shaped as expected.");
 
         var end = Find(header, i => i.OpCode == Ret, description: "return") [0].Previous;
@@ -1725,14 +1724,14 @@ static class Patch
             end,
             Create(Ldloc, composer),
             Create(Ldstr, "vspt"),
-            Create(Call, (MethodReference) state.Operand),
+            Create(Call, (MethodReference) toggleLookup.Operand),
             Create(Dup),
             Create(Brtrue, found),
             Create(Pop),
             Create(Br, end),
             found,
             Create(Ldstr, "vspt"),
-            Create(Call, (MethodReference) element.Operand),
+            Create(Call, (MethodReference) valueRead.Operand),
             Create(Call, (MethodReference) setValue.Operand));
         edits++;
 
@@ -1856,8 +1855,7 @@ static class Patch
     static FieldReference TextureId(ModulePatcher il, ParameterDefinition texture)
     {
         // Single throws unless the parameter's type has exactly one TextureId field.
-        var field = texture.ParameterType.Resolve().Fields.Single(f => f.Name == "TextureId");
-        return il.Module.ImportReference(field);
+        return il.Module.ImportReference(texture.ParameterType.Resolve().Fields.Single(f => f.Name == "TextureId"));
     }
 
     /// <summary>Reads whether the profiler <paramref name="profilerLoad"/> loads is enabled, as a field or a property</summary>
