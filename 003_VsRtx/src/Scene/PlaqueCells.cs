@@ -68,7 +68,7 @@ internal sealed class PlaqueCells
         {
             ITextureAtlasAPI textures = api.BlockTextureAtlas;
             Dictionary<string, PlaqueFinish.Move> known = [];
-            List<(PlaqueFinish.Move sheet, int atlas)> finished = [];
+            List<(PlaqueFinish.Move move, int sheetPage)> finished = [];
             foreach (string metal in Metals)
             {
                 // A metal whose sheet is missing from the atlas gets no copy.
@@ -87,7 +87,7 @@ internal sealed class PlaqueCells
                     copy.x1, copy.y1, copy.x2 - copy.x1, copy.y2 - copy.y1, copy.atlasNumber);
                 // The sheet's own page is kept beside the move because OnAnySheet matches meshes
                 // by the page their uv point into.
-                finished.Add((known[metal], (int)sheet.atlasNumber));
+                finished.Add((known[metal], sheet.atlasNumber));
             }
             sheets = [.. finished];
             moves = known;
@@ -129,11 +129,10 @@ internal sealed class PlaqueCells
     {
         // Only moves whose sheet lies on the given page reach the per-face test, so a mesh on
         // another page costs one comparison per metal.
-        System.ValueTuple<PlaqueFinish.Move, int>[] moves = sheets;
-        if (moves == null) return false;
-        System.ReadOnlySpan<System.ValueTuple<PlaqueFinish.Move, int>> spans = moves;
-        foreach ((PlaqueFinish.Move move, int sheet) in spans)
-            if (sheet == page && PlaqueFinish.AnyFaceOnSheet(uv, indices, vertexCount, indexCount, move))
+        System.ValueTuple<PlaqueFinish.Move, int>[] onSheets = sheets;
+        if (onSheets == null) return false;
+        foreach ((PlaqueFinish.Move move, int sheetPage) in onSheets)
+            if (sheetPage == page && PlaqueFinish.AnyFaceOnSheet(uv, indices, vertexCount, indexCount, move))
                 return true;
         return false;
     }
