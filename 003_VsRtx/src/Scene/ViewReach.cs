@@ -193,7 +193,7 @@ internal sealed class ViewReach
             if (now - fullSince < FullFor || now - lastVideoChange < BetweenCuts) return;
             // Rounded down to whole steps: a fit reach of 300.5 gives 288, kept no lower than the
             // floor.
-            var cut = Math.Max(floor, Down((double)video.FitReach));
+            var cut = Math.Max(floor, Down(video.FitReach));
             // Only a cut below the present video cap, or below the setting when there is none,
             // goes ahead.
             if (cut >= (videoCap == 0 ? setting : videoCap)) return;
@@ -252,11 +252,11 @@ internal sealed class ViewReach
 
         // Example: 16 GB in all with a collection due at 12 GB puts the near mark at 11.68 GB and
         // the raise mark at 11.2 GB.
-        var quota = memory.ThresholdBytes - (long)(memory.TotalBytes * MemoryNearShare);
+        var near = memory.ThresholdBytes - (long)(memory.TotalBytes * MemoryNearShare);
         var wide = memory.ThresholdBytes - (long)(memory.TotalBytes * MemoryWideShare);
         // The low mark is kept up to date on every reading, whether near or not.
         lowSinceCut = Math.Min(lowSinceCut, memory.LoadBytes);
-        if (memory.LoadBytes >= quota)
+        if (memory.LoadBytes >= near)
         {
             // Being near breaks any run below the raise mark.
             wideSince = double.NaN;
@@ -266,21 +266,21 @@ internal sealed class ViewReach
             // Beyond the point where a collection is due, the waits are shorter.
             var past = memory.LoadBytes >= memory.ThresholdBytes;
             // One percent of all memory is the step that counts as a fall or a rise.
-            var fell = (long)(memory.TotalBytes * MemoryFallingShare);
-            var best = double.IsNegativeInfinity(lastCut);
+            var memoryStep = (long)(memory.TotalBytes * MemoryFallingShare);
+            var noCutYet = double.IsNegativeInfinity(lastCut);
             // A cut is judged to have helped when the load dropped at least that step below its
             // level at the cut.
-            var falling = lowSinceCut <= loadAtCut - fell;
-            var risen = memory.LoadBytes >= lowSinceCut + fell;
+            var falling = lowSinceCut <= loadAtCut - memoryStep;
+            var risen = memory.LoadBytes >= lowSinceCut + memoryStep;
             var waited = now - lastCut >= (past ? IneffectivePastWait : IneffectiveWait);
             // The first cut ever goes ahead; after that, a cut that helped allows another only
             // once the load has climbed back a step above its low, and a cut that did not help
             // allows another only after the long wait; a load that fell and stayed down holds the
             // view.
-            var proceed = best || falling && risen || !falling && waited;
+            var proceed = noCutYet || falling && risen || !falling && waited;
             // The held note is set once per cut, only when the last cut freed nothing, the wait is
             // not over and the usual spacing has passed.
-            if (!best && !falling && !waited && !heldLogged && now - lastCut >= (past ? BetweenPastCuts : BetweenMemoryCuts))
+            if (!noCutYet && !falling && !waited && !heldLogged && now - lastCut >= (past ? BetweenPastCuts : BetweenMemoryCuts))
             {
                 heldLogged = true;
                 note = string.Create(System.Globalization.CultureInfo.InvariantCulture,
