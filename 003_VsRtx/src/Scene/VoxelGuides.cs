@@ -113,7 +113,7 @@ internal sealed class VoxelGuides
     {
         // Stops when the field is missing, holds no position, or the block is beyond 24 blocks.
         if (fields!.KnapPos?.GetValue(renderer) is not BlockPos pos || !Near(pos, camera)) return;
-        if (((IWorldAccessor)api.World).BlockAccessor.GetBlockEntity(pos) is not BlockEntityKnappingSurface surface
+        if (api.World.BlockAccessor.GetBlockEntity(pos) is not BlockEntityKnappingSurface surface
             || surface.SelectedRecipe?.Voxels is not { } wanted) return;
 
         var there = surface.Voxels;
@@ -133,7 +133,7 @@ internal sealed class VoxelGuides
     private void ClayForming(List<Line> into, Vec3d camera, ClayFormRenderer renderer, float width, ref int cells)
     {
         if (fields!.ClayPos?.GetValue(renderer) is not BlockPos pos || !Near(pos, camera)) return;
-        if (((IWorldAccessor)api.World).BlockAccessor.GetBlockEntity(pos) is not BlockEntityClayForm form
+        if (api.World.BlockAccessor.GetBlockEntity(pos) is not BlockEntityClayForm form
             || form.SelectedRecipe?.Voxels is not { } wanted) return;
 
         // The form's own rule for which layer is shown; a layer that getter cannot name cannot be
