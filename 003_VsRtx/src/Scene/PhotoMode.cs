@@ -242,10 +242,9 @@ namespace VsRtx.Scene
             }
             holdIn = HoldAfterFrames;
             // The game's overlays come off while photo mode is open, and go back on when it shuts.
-            ClientMain game = (ClientMain)api.World;
             // Remembered here and put back last in Leave, after ShowPanel has forced the overlays
             // on.
-            overlaysBefore = game.ShouldRender2DOverlays;
+            overlaysBefore = ((ClientMain)api.World).ShouldRender2DOverlays;
             // Pause single player (if not already) so the world is still
             if (api.IsSinglePlayer && !api.IsGamePaused)
             {
