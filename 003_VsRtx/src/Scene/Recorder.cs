@@ -631,8 +631,7 @@ internal sealed class Recorder(ICoreClientAPI api, FrameSnapshot snapshot, bool 
     {
         var state = State(program);
         // Without a 16-float modelViewMatrix the mesh is not recorded at all.
-        if (!state.Uniforms.TryGetValue("modelViewMatrix", out var modelViewArray) || modelViewArray.Length < 16) return;
-        var modelView = modelViewArray;
+        if (!state.Uniforms.TryGetValue("modelViewMatrix", out var modelView) || modelView.Length < 16) return;
 
         // The inverse of the camera's rotation-and-translation: the transposed
         // rotation, and the translation back through it.
@@ -1160,9 +1159,9 @@ internal sealed class Recorder(ICoreClientAPI api, FrameSnapshot snapshot, bool 
         // Rows are sorted by draws, most first, with counts averaged over the window's frames.
         foreach (var ((rowStage, renderer, program), tally) in window.OrderByDescending(entry => entry.Value.Draws))
         {
-            double perFrame = frames;
+            double frameCount = frames;
             summary.Append(CultureInfo.InvariantCulture,
-                $" | {rowStage} {renderer} {program}: {tally.Draws / perFrame:0.##} ({tally.Instances / perFrame:0.##}), {Share(tally.MeshKnown, tally.Draws)}, {Share(tally.WithMatrix, tally.Draws)}, {Share(tally.InAtlas, tally.Draws)}/{Share(tally.OtherTexture, tally.Draws)}/{Share(tally.NoTexture, tally.Draws)}, {Share(tally.Joints, tally.Draws)}, {Share(tally.Offscreen, tally.Draws)}");
+                $" | {rowStage} {renderer} {program}: {tally.Draws / frameCount:0.##} ({tally.Instances / frameCount:0.##}), {Share(tally.MeshKnown, tally.Draws)}, {Share(tally.WithMatrix, tally.Draws)}, {Share(tally.InAtlas, tally.Draws)}/{Share(tally.OtherTexture, tally.Draws)}/{Share(tally.NoTexture, tally.Draws)}, {Share(tally.Joints, tally.Draws)}, {Share(tally.Offscreen, tally.Draws)}");
         }
         api.Logger.Notification(summary.ToString());
 
