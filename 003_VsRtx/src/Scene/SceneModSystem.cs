@@ -397,8 +397,7 @@ namespace VsRtx.Scene
             // below and handed StormFigures' flags.
             if (recorderMode != "0")
             {
-                var snapshot = live.Snapshot;
-                recorder = new Recorder(capi, snapshot, recorderMode != "count");
+                recorder = new Recorder(capi, live.Snapshot, recorderMode != "count");
                 recorder.Install();
             }
             if (Environment.GetEnvironmentVariable("VS_RTX_LIVE_ENTITIES") != "0")
@@ -409,9 +408,8 @@ namespace VsRtx.Scene
                 // StormFigures, then the recorder last when there is one; the recorder's FlagsFor
                 // reuses StormFigures' own.
                 link.Entities = entities;
-                StormFigures? stormFigures = null;
                 foreach (var source in PoseSources(capi, () => link.Handle)) entities.AddSource(source);
-                stormFigures = new StormFigures(capi);
+                var stormFigures = new StormFigures(capi);
                 entities.AddSource(stormFigures);
                 if (recorder is not null)
                 {
@@ -755,11 +753,10 @@ namespace VsRtx.Scene
             capture.SeaLevel = uniforms.SeaLevel;
 
             var atlas = capi.BlockTextureAtlas;
-            const float baseTextureSize = 32f;
             // Atlas positions are UV fractions, so one 32-pixel texture spans 32 divided by the
             // atlas size: 32/4096 = 0.0078125 on a 4096-wide atlas.
-            capture.BlockTextureSizeX = baseTextureSize / atlas.Size.Width;
-            capture.BlockTextureSizeY = baseTextureSize / atlas.Size.Height;
+            capture.BlockTextureSizeX = BaseTextureSize / atlas.Size.Width;
+            capture.BlockTextureSizeY = BaseTextureSize / atlas.Size.Height;
             foreach (var pair in ((Vintagestory.Client.NoObf.ClientMain)capi.World).ColorMaps)
             {
                 var map = pair.Value;
