@@ -226,7 +226,7 @@ internal static class ShowcaseBuildersLayout
 					[Of("venetianplaster").Concat(Of("lacquer")).ToList(), Of("smalti")]));
 
 			// The total width of this row also sets the width of the studio backdrop behind it.
-			int row4 = Row(-172, null,
+			int metalRowWidth = Row(-172, null,
 				(x, z) => Boxed(x, z, 2,
 					"Gold, rose gold and brass in six finishes: mirror, polished, brushed, hammered, satin, cast",
 					[Metal("gold"), Metal("rosegold"), Metal("brass")]),
@@ -241,7 +241,7 @@ internal static class ShowcaseBuildersLayout
 					[Of("metalpattern"), Of("metalscreen")]));
 
 			// --- The studio rig: surfaces, spaces, materials -------------
-			Studio(-172, row4);
+			Studio(-172, metalRowWidth);
 
 			(int, int, int, string, Action<int, int, int>)[] lights =
 			[
@@ -259,15 +259,15 @@ internal static class ShowcaseBuildersLayout
 			];
 
 			// East end of the corridor. It starts at x = -112, and each light room takes its width
-			// plus two for shells. With the widths listed: 197 + 14 = 211, so specN = 99.
-			int specN = -112 + lights.Sum(r => r.Item1 + 2);
+			// plus two for shells. With the widths listed: 197 + 14 = 211, so corridorEndX = 99.
+			int corridorEndX = -112 + lights.Sum(r => r.Item1 + 2);
 			// Corridor shell from y = -1 to 4 and z = 39 to 43, then air inside it. Its walls at z
 			// = 39 and 43 are also the shells of the rooms on either side.
-			Fill(Frame, -111, -1, 39, specN, 4, 43);
-			Fill(Air, -111, 0, Corridor, specN, 3, 42);
+			Fill(Frame, -111, -1, 39, corridorEndX, 4, 43);
+			Fill(Air, -111, 0, Corridor, corridorEndX, 3, 42);
 
 			// Ceiling lights every Gap blocks in the roof layer y = 4, starting at x = -106.
-			for (int x = -106; x < specN; x += Gap)
+			for (int x = -106; x < corridorEndX; x += Gap)
 				Set("lightwhite-2700k-glow", x, 4, 41);
 
 			int x0 = -110;
@@ -304,8 +304,8 @@ internal static class ShowcaseBuildersLayout
 			// not pass through Row, so it keeps these coordinates.
 			if (rest.Count > 0)
 			{
-				var rows2 = rest.Chunk(16).Select(c => c.ToList()).ToList();
-				Boxed(-8, 10, 1, "Not in a bay yet", rows2);
+				var leftoverRows = rest.Chunk(16).Select(c => c.ToList()).ToList();
+				Boxed(-8, 10, 1, "Not in a bay yet", leftoverRows);
 			}
 
 			// rest doubles as the Unplaced list, so codes shown only on the leftover board are
@@ -390,11 +390,11 @@ internal static class ShowcaseBuildersLayout
 			for (int layer = 0; layer < 16; layer++)
 				Fill(layer / 2 % 2 == 0 ? Frame : Dark, a, layer, z - 15, b, layer, z - 15);
 			Fill(Frame, a, 0, z - 15 - 1, b, 15, z - 15 - 1);
-			for (int col = 1; col < 15; col++)
+			for (int row = 1; row < 15; row++)
 			{
 				// Floor rows 1-2 are Dark, 3-4 Frame, and so on, overwriting the ground layer at y
 				// = -1.
-				Fill((col - 1) / 2 % 2 == 0 ? Dark : Frame, a, -1, z - col, b, -1, z - col);
+				Fill((row - 1) / 2 % 2 == 0 ? Dark : Frame, a, -1, z - row, b, -1, z - row);
 			}
 		}
 
@@ -449,7 +449,7 @@ internal static class ShowcaseBuildersLayout
 			int n = NextBay();
 			// The third item is the first z of the strip: z - 4 to z - 1 for the coat, z + 1 to z
 			// + 4 for the film.
-			foreach (var (causing, support, y) in new[]{
+			foreach (var (causing, support, stripZ) in new[]{
 				(Unsided(Of("clearcoat")[0]), CoatOn, z - 4),
 				(Unsided(Of("wetfilm")[0]), WetOn, z + 1)})
 				for (int a = 0; a < support.Length; a++)
@@ -457,12 +457,12 @@ internal static class ShowcaseBuildersLayout
 					// Patches are 4 by 4 at a five-block pitch, so three of them span x to x + 13,
 					// which is the 14 returned.
 					int wx = x + 5 * a;
-					Fill(Use(support[a]), wx, -1, y, wx + 3, -1, y + 3);
+					Fill(Use(support[a]), wx, -1, stripZ, wx + 3, -1, stripZ + 3);
 					// u < 2 covers only the two west columns of each patch, leaving the two east
 					// columns bare.
 					for (int u = 0; u < 2; u++)
 						for (int v = 0; v < 4; v++)
-							Decor(causing, wx + u, -1, y + v, 'u');
+							Decor(causing, wx + u, -1, stripZ + v, 'u');
 				}
 			LookAt(Key(n), "Clear coat (back row) and wet film (front) on floors, over the left half",
 				x + 7, 3.5, z + 10, x + 7, 0, z + 0.5);
@@ -531,9 +531,9 @@ internal static class ShowcaseBuildersLayout
 			for (int i = 0; i < front.Count; i++)
 				Set(front[i], x + first + step * i, 1, z + 1);
 			// x + 4.5 is the counter's centre line and serves as both camera and target x.
-			double width = x + 4.5;
-			LookAt(Key(n), name, width, 2.9, z + 6.5, width, 1.2, z + 0.5);
-			LookAt(Key(n) + "b", name + ", from behind", width, 2.9, z - 5.5, width, 1.2, z + 0.5);
+			double centreX = x + 4.5;
+			LookAt(Key(n), name, centreX, 2.9, z + 6.5, centreX, 1.2, z + 0.5);
+			LookAt(Key(n) + "b", name + ", from behind", centreX, 2.9, z - 5.5, centreX, 1.2, z + 0.5);
 			return 9;
 		}
 
@@ -561,11 +561,11 @@ internal static class ShowcaseBuildersLayout
 			for (int i = 0; i < steams.Count; i++)
 				Set(steams[i], x + 18 + 3 * i, 0, z);
 			// Fit(23, 5) sizes both cameras for the whole 23-wide bay.
-			double width = Fit(23, 5);
+			double back = Fit(23, 5);
 			LookAt(Key(n), "Mist at the surface, under one block of water and two; a bubble column; steam vents",
-				x + 11.5, 3.5, z + 0.5 + width, x + 11.5, 0.5, z + 0.5);
+				x + 11.5, 3.5, z + 0.5 + back, x + 11.5, 0.5, z + 0.5);
 			LookAt(Key(n) + "b", "Mist, bubbles and steam, from behind",
-				x + 11.5, 3.5, z + 0.5 - width, x + 11.5, 0.5, z + 0.5);
+				x + 11.5, 3.5, z + 0.5 - back, x + 11.5, 0.5, z + 0.5);
 			return 23;
 		}
 
@@ -581,9 +581,9 @@ internal static class ShowcaseBuildersLayout
 			Fill(motes[0], x, -1, z - 1, x + 2, -1, z + 1);
 			Fill(motes[1], x + 6, -2, z - 1, x + 8, -2, z + 1);
 			Fill("game:planks-oak-ud", x + 6, -1, z - 1, x + 8, -1, z + 1);
-			double width = Fit(9, 5);
+			double back = Fit(9, 5);
 			LookAt(Key(n), "Dust motes, from a floor of their own and from under planks",
-				x + 4.5, 2.5, z + 0.5 + width, x + 4.5, 1.5, z - 1);
+				x + 4.5, 2.5, z + 0.5 + back, x + 4.5, 1.5, z - 1);
 			return 9;
 		}
 
@@ -603,8 +603,8 @@ internal static class ShowcaseBuildersLayout
 			Fill(Air, dx, 0, dz, dx, 1, dz);
 			// A 3 by 3 screen of shell stands inside the door, with one air row between it and the
 			// doorway wall.
-			int sx = doorSouth ? z0 + d - 2 : z0 + 1;
-			Fill(shell, dx - 1, 0, sx, dx + 1, 2, sx);
+			int screenZ = doorSouth ? z0 + d - 2 : z0 + 1;
+			Fill(shell, dx - 1, 0, screenZ, dx + 1, 2, screenZ);
 		}
 
 		/// <summary>
@@ -777,11 +777,10 @@ internal static class ShowcaseBuildersLayout
 			hung.AddRange(Of("gaslight", c => Part(c, 1) == "standing"));
 			hung.AddRange(Of("uplighter"));
 			hung.AddRange(Of("louvredspotlight"));
-			var pitch = hung;
 			// Upright lamps stand one row off the wall, three apart from x0 + 26 westwards; hung
 			// lamps stand five rows further out, starting at x0 + 25.
 			PlinthRow(upright, x0 + 28 - 2, 3, wz - 1);
-			PlinthRow(pitch, x0 + 28 - 3, 3, wz - 6);
+			PlinthRow(hung, x0 + 28 - 3, 3, wz - 6);
 			SouthView("Lamps and lanterns", x0 + 14.5, 3.8, wz, 17, 1.6);
 		}
 
@@ -833,7 +832,7 @@ internal static class ShowcaseBuildersLayout
 		private void Cornell(int x0, int z0, int d)
 		{
 			int wz = z0 + d - 1;
-			var idxLights = Of("cornelllight");
+			var cornellLights = Of("cornelllight");
 			// Marks every cornellwall sample shown; the list itself is not needed because the
 			// three colours are named below.
 			Of("cornellwall");
@@ -844,14 +843,14 @@ internal static class ShowcaseBuildersLayout
 			string small = Use("glasssphere-large");
 			// The overview takes one bay number and each box gets a sub-key from it: with four
 			// lights, keys n.1 to n.4.
-			int one = NextBay();
-			LookAt(Key(one), "Four Cornell boxes: the light at glow, soft, bright and flood",
+			int overview = NextBay();
+			LookAt(Key(overview), "Four Cornell boxes: the light at glow, soft, bright and flood",
 				x0 + 19, 3.5, wz - 20, x0 + 19, 3.5, wz + 1);
-			for (int i = 0; i < idxLights.Count; i++)
+			for (int i = 0; i < cornellLights.Count; i++)
 			{
 				// Boxes run east to west, nine apart and seven wide: with four lights, i = 0
 				// starts at x0 + 29 and i = 3 at x0 + 2.
-				int x = x0 + 2 + 9 * (idxLights.Count - 1 - i);
+				int x = x0 + 2 + 9 * (cornellLights.Count - 1 - i);
 				Fill(white, x, 0, wz - 5, x + 6, 0, wz);
 				Fill(white, x, 6, wz - 5, x + 6, 6, wz);
 				Fill(white, x, 0, wz, x + 6, 6, wz);
@@ -859,10 +858,10 @@ internal static class ShowcaseBuildersLayout
 				// and back so they overwrite the shared edge blocks.
 				Fill(red, x + 6, 0, wz - 5, x + 6, 6, wz);
 				Fill(green, x, 0, wz - 5, x, 6, wz);
-				Set(idxLights[i], x + 3, 6, wz - 3);
+				Set(cornellLights[i], x + 3, 6, wz - 3);
 				Set(tall, x + 4, 1, wz - 2);
 				Set(small, x + 2, 1, wz - 4);
-				LookAt(Key(one) + "." + Key(i + 1), "Cornell box, light '" + Part(idxLights[i], 1) + "'",
+				LookAt(Key(overview) + "." + Key(i + 1), "Cornell box, light '" + Part(cornellLights[i], 1) + "'",
 					x + 3.5, 3.5, wz - 11.5, x + 3.5, 3.5, wz);
 			}
 		}
@@ -880,9 +879,8 @@ internal static class ShowcaseBuildersLayout
 			floor.AddRange(Of("sparkfountain"));
 			floor.AddRange(Of("incenseburner"));
 			floor.AddRange(Of("temporalmotes"));
-			var reach = floor;
-			for (int i = 0; i < reach.Count; i++)
-				Set(reach[i], x0 + 26 - 5 - 5 * i, 0, wz - 7);
+			for (int i = 0; i < floor.Count; i++)
+				Set(floor[i], x0 + 26 - 5 - 5 * i, 0, wz - 7);
 			SouthView("Fire: braziers, ember bed, spark fountain, incense, temporal motes",
 				x0 + 13.5, 3.8, wz, 16, 1.5);
 		}
