@@ -157,24 +157,24 @@ internal sealed class SceneStore
 		{
 			if (part.Pass == EnumChunkRenderPass.Transparent)
 				LanternGlass.Apply(xyz, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify);
-			else if (Lanterns!.CandleTexel() is var candle && candle is { } c && c.atlasNumber == part.AtlasNumber)
-				LanternGlass.ApplyFlame(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify, c.u, c.v, c.width, c.height, 3.5f);
+			else if (Lanterns!.CandleTexel() is { } candle && candle.atlasNumber == part.AtlasNumber)
+				LanternGlass.ApplyFlame(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, classify, candle.u, candle.v, candle.width, candle.height, 3.5f);
 		}
 		// The oil lamps' flames, where their fire texel is on this part's atlas.
-		if (OilLamps?.Fire() is var oilFire && oilFire is { } of && of.Page == part.AtlasNumber)
+		if (OilLamps?.Fire() is { } oilTexel && oilTexel.Page == part.AtlasNumber)
 		{
 			Func<int, int, int, bool>? oilLamp = OilLamps.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
-			if (oilLamp is not null) OilLampFlame.Apply(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, oilLamp, of.X, of.Y, of.W, of.H);
+			if (oilLamp is not null) OilLampFlame.Apply(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, oilLamp, oilTexel.X, oilTexel.Y, oilTexel.W, oilTexel.H);
 		}
 		// And the firepits: a fire mesh of their own, on the custom translucent pass.
-		if (part.Pass == EnumChunkRenderPass.OpaqueNoCull && Firepits?.Fire() is var pitFire && pitFire is { } pf && pf.Page == part.AtlasNumber)
+		if (part.Pass == EnumChunkRenderPass.OpaqueNoCull && Firepits?.Fire() is { } pitTexel && pitTexel.Page == part.AtlasNumber)
 		{
 			Func<int, int, int, bool>? pit = Firepits.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
 			// The flame becomes a separate mesh on the TranslucentCustom pass, whatever the part's
 			// own pass, with an all-zero colour stream of four bytes per vertex. The part's own
 			// mesh is still added at the end.
 			if (pit is not null)
-				if (FirepitFlame.Build(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, pit, pf.X, pf.Y, pf.W, pf.H) is { } flame)
+				if (FirepitFlame.Build(xyz, uv, flags, mesh.Indices, vertexCount, mesh.IndicesCount, pit, pitTexel.X, pitTexel.Y, pitTexel.W, pitTexel.H) is { } flame)
 					region.Meshes.Add(new CaptureMesh
 					{
 						RenderPass = (int)RenderPass.TranslucentCustom,
@@ -196,7 +196,7 @@ internal sealed class SceneStore
 		// The lamps: lit in place where their host texture is on this part's atlas, otherwise
 		// taken out as a mesh of their own on the host's atlas.
 		if (part.Pass is not (EnumChunkRenderPass.Transparent or EnumChunkRenderPass.Liquid)
-			&& JonasLamps?.Host() is var bulb && bulb is { } host)
+			&& JonasLamps?.Host() is { } host)
 		{
 			Func<int, int, int, JonasLampKind>? bulbs = JonasLamps.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension);
 			if (bulbs is not null)
@@ -231,18 +231,18 @@ internal sealed class SceneStore
 			&& Plaques?.For(region.OriginX, region.OriginY, region.OriginZ, region.Dimension) is { } plaque)
 		{
 			PlaqueFinish.Apply(xyz, uv, indices, vertexCount, indices.Length, plaque, part.AtlasNumber);
-			foreach (int sheet in PlaqueCells.Pages())
+			foreach (int page in PlaqueCells.Pages())
 			{
 				// The page that matches this part's atlas was already handled in place. For
 				// example, with pages 0, 1 and 2 and a part on atlas 1, extracts go only to pages
 				// 0 and 2.
-				if (sheet == part.AtlasNumber) continue;
-				if (PlaqueFinish.Extract(xyz, uv, flags, indices, vertexCount, indices.Length, new VertexStreams(mesh.CustomInts?.Values, mesh.CustomInts?.Count ?? 0, mesh.CustomShorts?.Values, mesh.CustomShorts?.Count ?? 0, mesh.CustomFloats?.Values, mesh.CustomFloats?.Count ?? 0, mesh.Rgba), plaque, sheet) is { } extracted)
+				if (page == part.AtlasNumber) continue;
+				if (PlaqueFinish.Extract(xyz, uv, flags, indices, vertexCount, indices.Length, new VertexStreams(mesh.CustomInts?.Values, mesh.CustomInts?.Count ?? 0, mesh.CustomShorts?.Values, mesh.CustomShorts?.Count ?? 0, mesh.CustomFloats?.Values, mesh.CustomFloats?.Count ?? 0, mesh.Rgba), plaque, page) is { } extracted)
 				{
 					region.Meshes.Add(new CaptureMesh
 					{
 						RenderPass = (int)part.Pass,
-						AtlasNumber = sheet,
+						AtlasNumber = page,
 						Lod = lod,
 						VertexCount = extracted.VertexCount,
 						Xyz = extracted.Xyz,
