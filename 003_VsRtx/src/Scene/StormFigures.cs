@@ -44,7 +44,7 @@ internal sealed class StormFigures(ICoreClientAPI api) : IPoseSource
     public int FlagsFor(object renderer) => enabled
         && Gears() is { } gears
         && TripodField?.GetValue(gears) is AnimationUtil { renderer: { } ours } && ReferenceEquals(renderer, ours)
-            ? 2 | EntityNative.FarFigure(1f - (Math.Clamp(ours.renderColor.A, 0f, 1f) * (1f - Math.Clamp(ours.FogAffectedness, 0f, 1f))))
+            ? EntityNative.CameraOnly | EntityNative.FarFigure(1f - (Math.Clamp(ours.renderColor.A, 0f, 1f) * (1f - Math.Clamp(ours.FogAffectedness, 0f, 1f))))
             : 0;
 
     /// <inheritdoc/>
@@ -57,7 +57,7 @@ internal sealed class StormFigures(ICoreClientAPI api) : IPoseSource
         // coming up.
         var rise = gears is null ? 0f : (float)(RiseField?.GetValue(gears) ?? 0f);
         if (gears is null || rise < 0.01f || GearsField?.GetValue(gears) is not List<MachineGear> drawn || drawn.Count == 0
-            || api.World.Player?.Entity is not { } eye || !EnsureMesh(sink)) return;
+            || api.World.Player?.Entity is not { } entity || !EnsureMesh(sink)) return;
         var counter = (float)(CounterField?.GetValue(gears) ?? 0f);
 
         // Only the first GearCount gears are posed, matching the mesh slots that EnsureMesh sends.
@@ -65,9 +65,9 @@ internal sealed class StormFigures(ICoreClientAPI api) : IPoseSource
         {
             var gear = drawn[index];
             matrix.Identity();
-            // Height is taken relative to the eye's Y and lowered by 1.5 gear sizes times the
-            // unrisen fraction; at rise 0.5, a size-2 gear sits 1.5 below its position.
-            matrix.Translate((float)gear.Position.X, (float)(gear.Position.Y - eye.Pos.Y - ((1 - rise) * gear.Size * 1.5f)), (float)gear.Position.Z);
+            // Height is taken relative to the player entity's Y and lowered by 1.5 gear sizes times
+            // the unrisen fraction; at rise 0.5, a size-2 gear sits 1.5 below its position.
+            matrix.Translate((float)gear.Position.X, (float)(gear.Position.Y - entity.Pos.Y - ((1 - rise) * gear.Size * 1.5f)), (float)gear.Position.Z);
             matrix.RotateY((float)gear.Rot.Y);
             matrix.RotateX((float)gear.Rot.Z + MathF.PI / 2);
             matrix.Scale(gear.Size, gear.Size, gear.Size);
@@ -76,7 +76,7 @@ internal sealed class StormFigures(ICoreClientAPI api) : IPoseSource
             matrix.Translate(0.5f, 0.5f, 0.5f);
             matrix.RotateY(counter * gear.Velocity);
             matrix.Translate(-0.5f, -0.5f, -0.5f);
-            sink.Pose(IdBase - index, matrix.Values, null, 0, 2 | EntityNative.FarFigure(GearFogCeiling) | 8, 0f, 0f);
+            sink.Pose(IdBase - index, matrix.Values, null, 0, EntityNative.CameraOnly | EntityNative.FarFigure(GearFogCeiling) | EntityNative.Silhouette, 0f, 0f);
         }
     }
 
