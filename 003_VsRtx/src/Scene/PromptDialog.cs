@@ -57,7 +57,7 @@ internal sealed class PromptDialog : GuiDialog
         ElementBounds bounds = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
         bounds.BothSizing = ElementSizing.FitToChildren;
         CairoFont font = CairoFont.WhiteSmallishText();
-        TextDrawUtil lineHeight = new();
+        TextDrawUtil measure = new();
 
         GuiComposer composer = capi.Gui.CreateCompo("vspt-prompt", dialog)
             .AddShadedDialogBG(bounds)
@@ -69,7 +69,7 @@ internal sealed class PromptDialog : GuiDialog
         {
             // Each paragraph's measured height is divided by the GUI scale, padded by 4 and
             // followed by a 10 gap.
-            double height = lineHeight.GetMultilineTextHeight(font, paragraph, Width, EnumLinebreakBehavior.Default) / RuntimeEnv.GUIScale + 4;
+            double height = measure.GetMultilineTextHeight(font, paragraph, Width, EnumLinebreakBehavior.Default) / RuntimeEnv.GUIScale + 4;
             composer.AddStaticText(paragraph, font, ElementBounds.Fixed(0, y, Width, height));
             y += height + 10;
         }
