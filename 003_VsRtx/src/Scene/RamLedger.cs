@@ -246,7 +246,7 @@ internal sealed partial class RamLedger : IDisposable
         // bytes are decoded.
         int nul = Array.IndexOf(bytes, (byte)0, 0, Math.Min(Math.Max(total, 1), bytes.Length));
         int length = nul < 0 ? Math.Min(total, bytes.Length) : nul + 1;
-        var site = new StringBuilder();
+        var siteLines = new StringBuilder();
         var threads = new StringBuilder();
         int named = 0;
         foreach (var line in Encoding.UTF8.GetString(bytes, 0, length - 1).Split('\n', StringSplitOptions.RemoveEmptyEntries))
@@ -254,14 +254,14 @@ internal sealed partial class RamLedger : IDisposable
             // Lines are tab-separated. A "thread" line contributes its second and third fields,
             // and a "site" line its second through fourth fields. Either needs at least four
             // fields, and other lines are ignored.
-            var part = line.Split('\t');
-            if (part[0] == "thread" && part.Length >= 4)
-                threads.Append(threads.Length == 0 ? "" : ", ").Append(part[1]).Append(' ').Append(Mib(part[2]));
-            else if (part[0] == "site" && part.Length >= 4)
-                site.Append(string.Create(CultureInfo.InvariantCulture,
-                    $"System memory, the native core's large allocation site {++named}: {Mib(part[1])} in {part[2]}, {part[3]}\n"));
+            var fields = line.Split('\t');
+            if (fields[0] == "thread" && fields.Length >= 4)
+                threads.Append(threads.Length == 0 ? "" : ", ").Append(fields[1]).Append(' ').Append(Mib(fields[2]));
+            else if (fields[0] == "site" && fields.Length >= 4)
+                siteLines.Append(string.Create(CultureInfo.InvariantCulture,
+                    $"System memory, the native core's large allocation site {++named}: {Mib(fields[1])} in {fields[2]}, {fields[3]}\n"));
         }
-        return "System memory, the native core's own by thread: " + threads + "\n" + site;
+        return "System memory, the native core's own by thread: " + threads + "\n" + siteLines;
     }
 
     /// <summary>
