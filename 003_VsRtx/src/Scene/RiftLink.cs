@@ -89,9 +89,9 @@ internal sealed class RiftLink
         {
             unsafe
             {
-                fixed (RiftsNative.Rift* span = sending)
+                fixed (RiftsNative.Rift* first = sending)
                 {
-                    RiftsNative.SetRifts(live, span, toSend, counter, close);
+                    RiftsNative.SetRifts(live, first, toSend, counter, close);
                 }
             }
 
@@ -131,9 +131,9 @@ internal sealed class RiftLink
         rifts ??= api.ModLoader.GetModSystem<ModSystemRifts>();
 
         var list = rifts?.riftsById;
-        var player = api.World.Player?.Entity?.CameraPos;
+        var camera = api.World.Player?.Entity?.CameraPos;
 
-        if (list is null || list.Count == 0 || player is null)
+        if (list is null || list.Count == 0 || camera is null)
             return 0;
 
         nearest.Clear();
@@ -144,7 +144,7 @@ internal sealed class RiftLink
             // Size filters here, and GetNowSize below is checked again, so a rift can be sorted
             // and still be skipped.
             if (pos is not null && rift.Size > 0)
-                nearest.Add((pos.SquareDistanceTo(player), rift));
+                nearest.Add((pos.SquareDistanceTo(camera), rift));
         }
 
         nearest.Sort(static (a, b) => a.distance.CompareTo(b.distance));
