@@ -252,19 +252,19 @@ internal sealed class RopeLink : IPoseSource
 
         // Slots are numbered by posed sections, not by row, so a section out of reach takes no
         // slot and the next one gets that id.
-        for (int offset = 0; offset < counted && Posed < MaxSections; offset++)
+        for (int row = 0; row < counted && Posed < MaxSections; row++)
         {
-            int o = offset * SectionFloats + MatrixOffset;
+            int offset = row * SectionFloats + MatrixOffset;
             // Stops if the counted rows would run past the end of the floats array.
-            if (o + 16 > floats.Length)
+            if (offset + 16 > floats.Length)
                 break;
 
             // Elements 12 to 14 of the matrix are the translation. The sum is also tested for
             // being finite, because a NaN makes the reach comparison false and would otherwise
             // pass.
-            float x = floats[o + 12];
-            float y = floats[o + 13];
-            float z = floats[o + 14];
+            float x = floats[offset + 12];
+            float y = floats[offset + 13];
+            float z = floats[offset + 14];
 
             // The matrices are camera-relative, so the reach is checked on the translation.
             if (x * x + y * y + z * z > limit || !float.IsFinite(x + y + z))
@@ -295,7 +295,7 @@ internal sealed class RopeLink : IPoseSource
             }
 
             // The row's own copy, since the buffer is laid out again next frame.
-            Array.Copy(floats, o, model, 0, 16);
+            Array.Copy(floats, offset, model, 0, 16);
 
             sink.Pose(id, model, null);
 
