@@ -189,14 +189,14 @@ internal static class SettingsTest
 		string? wanted = System.Environment.GetEnvironmentVariable("VS_RTX_TEST_SETTINGS")?.Trim().ToLowerInvariant();
 		// An unset or blank variable means a normal run, and no handler is attached.
 		if (string.IsNullOrEmpty(wanted)) return;
-		float environment;
+		float parsedHour;
 		// Parsed with the invariant culture, so "18.5" means half past six in the evening whatever
 		// the system locale. An unset or unparsable value leaves the hour null and the clock
 		// unpinned.
 		float? hour = float.TryParse(
 			System.Environment.GetEnvironmentVariable("VS_RTX_TEST_TIME"),
 			System.Globalization.NumberStyles.Float,
-			System.Globalization.CultureInfo.InvariantCulture, out environment) ? environment : null;
+			System.Globalization.CultureInfo.InvariantCulture, out parsedHour) ? parsedHour : null;
 		api.Event.LevelFinalize += () =>
 		{
 			api.World.RegisterCallback(_ =>
@@ -224,9 +224,9 @@ internal static class SettingsTest
 		{
 			// The escape menu is found by its type name among the loaded dialogs. If it is missing
 			// or refuses to open, the test logs and stops.
-			GuiDialog? hud = api.Gui.LoadedGuis.FirstOrDefault(static d => d.GetType().Name == "GuiDialogEscapeMenu");
-			if (hud is null || !hud.TryOpen()) { api.Logger.Warning("[vspt] settings test: the escape menu would not open."); return; }
-			object? dialog = hud.GetType().GetField("gameSettingsMenu", Instance)?.GetValue(hud);
+			GuiDialog? escapeMenu = api.Gui.LoadedGuis.FirstOrDefault(static d => d.GetType().Name == "GuiDialogEscapeMenu");
+			if (escapeMenu is null || !escapeMenu.TryOpen()) { api.Logger.Warning("[vspt] settings test: the escape menu would not open."); return; }
+			object? dialog = escapeMenu.GetType().GetField("gameSettingsMenu", Instance)?.GetValue(escapeMenu);
 			if (dialog is null) { api.Logger.Warning("[vspt] settings test: no settings dialog in the escape menu."); return; }
 			// The name was lower-cased, so any casing of graphics in the variable matches here.
 			if (wanted == "graphics")
