@@ -152,10 +152,10 @@ public sealed class ShowcaseSlabs : ModSystem
     private static void LookAtTorch(ICoreClientAPI api)
     {
         // Returns without aiming while the client has no player entity.
-        var eye = api.World.Player?.Entity;
-        if (eye is null) return;
-        var position = eye.Pos.AsBlockPos;
-        var origin = eye.Pos.XYZ.Add(eye.LocalEyePos);
+        var entity = api.World.Player?.Entity;
+        if (entity is null) return;
+        var position = entity.Pos.AsBlockPos;
+        var origin = entity.Pos.XYZ.Add(entity.LocalEyePos);
         // Direction from the eye to the aim point, normalized below. For an eye at the block
         // centre, 1.6 above the floor, this gives (0, -0.8, 3); the length is about 3.105, and the
         // unit vector is about (0, -0.258, 0.966).
@@ -178,12 +178,12 @@ public sealed class ShowcaseSlabs : ModSystem
             // the yaw is turned by π. Each candidate is scored by the dot product of
             // EntityPos.GetViewVector with the target direction, and ties keep the earlier
             // variant.
-            var candidate = (variant & 1) == 0 ? MathF.PI + towardPitch : MathF.PI - towardPitch;
+            var candidatePitch = (variant & 1) == 0 ? MathF.PI + towardPitch : MathF.PI - towardPitch;
             var candidateYaw = (variant & 2) == 0 ? towardYaw : towardYaw + MathF.PI;
-            var view = EntityPos.GetViewVector(candidate, candidateYaw);
+            var view = EntityPos.GetViewVector(candidatePitch, candidateYaw);
             var score = (view.X * x) + (view.Y * y) + (view.Z * z);
             if (score <= best) continue;
-            (best, yaw, pitch) = (score, candidateYaw, candidate);
+            (best, yaw, pitch) = (score, candidateYaw, candidatePitch);
         }
 
         // The yaw is wrapped into [0, 2π) and the pitch held within fixed bounds before both are
