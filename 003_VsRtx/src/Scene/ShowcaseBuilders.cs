@@ -236,9 +236,9 @@ public sealed class ShowcaseBuilders : ModSystem
 
         // After the commit every chunk the site touches is sent to the clients whole.
         accessor.Commit();
-        // Same chunk ranges as the load, extended along Y; extra counts the chunks broadcast, for
-        // the log.
-        int extra = 0;
+        // Same chunk ranges as the load, extended along Y; chunksSent counts the chunks
+        // broadcast, for the log.
+        int chunksSent = 0;
         for (int cx = (origin.X + plan.Steps.Min(s => s.X)) / GlobalConstants.ChunkSize; cx <= (origin.X + plan.Steps.Max(s => s.X2)) / GlobalConstants.ChunkSize; cx++)
         {
             for (int cz = (origin.Z + plan.Steps.Min(s => s.Z)) / GlobalConstants.ChunkSize; cz <= (origin.Z + plan.Steps.Max(s => s.Z2)) / GlobalConstants.ChunkSize; cz++)
@@ -246,7 +246,7 @@ public sealed class ShowcaseBuilders : ModSystem
                 for (int cy = (origin.Y + plan.Steps.Min(s => s.Y)) / GlobalConstants.ChunkSize; cy <= (origin.Y + plan.Steps.Max(s => s.Y2)) / GlobalConstants.ChunkSize; cy++)
                 {
                     api.WorldManager.BroadcastChunk(cx, cy, cz, true);
-                    extra++;
+                    chunksSent++;
                 }
             }
         }
@@ -268,7 +268,7 @@ public sealed class ShowcaseBuilders : ModSystem
         int bays = spots.Select(s => s.Key.TrimEnd('b').Split('.')[0]).Distinct(StringComparer.Ordinal).Count();
         api.Logger.Notification(
             LogPrefix + string.Create(CultureInfo.InvariantCulture,
-                $"Showcase builders built at {origin}: {creativeCount} creative blocks in {bays} bays, {spots.Count} camera spots; {placed} blocks and {decors} decors set, {extra} chunks sent whole."));
+                $"Showcase builders built at {origin}: {creativeCount} creative blocks in {bays} bays, {spots.Count} camera spots; {placed} blocks and {decors} decors set, {chunksSent} chunks sent whole."));
 
         if (plan.Unplaced.Count > 0)
         {
