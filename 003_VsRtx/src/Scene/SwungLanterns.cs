@@ -34,41 +34,41 @@ internal static class SwungLanterns
         if (faces == 0 || vertexCount % VerticesPerFace != 0 || indexCount != faces * IndicesPerFace
             || xyz.Length < vertexCount * 3 || uv.Length < vertexCount * 2 || flags.Length < vertexCount || indices.Length < indexCount) return null;
 
-        var spent = new bool[faces];
-        var torn = new List<int>();
-        var whole = new List<int>();
+        var glassFaces = new bool[faces];
+        var glassIndices = new List<int>();
+        var otherIndices = new List<int>();
         for (var face = 0; face < faces; ++face)
         {
-            spent[face] = allGlass || (glass is { } atlas && OnTexture(uv, face, atlas));
-            var indices_ = spent[face] ? torn : whole;
+            glassFaces[face] = allGlass || (glass is { } glassRect && OnTexture(uv, face, glassRect));
+            var target = glassFaces[face] ? glassIndices : otherIndices;
             // Indices keep their original values, so both lists still address the full vertex
             // arrays, which pass through unchanged.
-            for (var index = 0; index < IndicesPerFace; ++index) indices_.Add(indices[face * IndicesPerFace + index]);
+            for (var index = 0; index < IndicesPerFace; ++index) target.Add(indices[face * IndicesPerFace + index]);
         }
 
-        var passed = torn.ToArray();
+        var glassArray = glassIndices.ToArray();
         // The glass pass runs even when no face is glass, receiving an empty index list.
-        LanternGlass.Apply(xyz, flags, passed, vertexCount, passed.Length, (_, _, _) => true);
-        if (candle is { } atlasTiles && whole.Count > 0)
+        LanternGlass.Apply(xyz, flags, glassArray, vertexCount, glassArray.Length, (_, _, _) => true);
+        if (candle is { } candleRect && otherIndices.Count > 0)
         {
-            var copies = whole.ToArray();
+            var otherArray = otherIndices.ToArray();
             // flameVertices stays 0 unless this flame pass runs, and then holds its return value.
-            flameVertices = LanternGlass.ApplyFlame(xyz, uv, flags, copies, vertexCount, copies.Length, (_, _, _) => true, atlasTiles.U1, atlasTiles.V1, atlasTiles.U2, atlasTiles.V2, 3.5f);
+            flameVertices = LanternGlass.ApplyFlame(xyz, uv, flags, otherArray, vertexCount, otherArray.Length, (_, _, _) => true, candleRect.U1, candleRect.V1, candleRect.U2, candleRect.V2, 3.5f);
         }
-        return spent;
+        return glassFaces;
     }
 
     private static bool OnTexture(float[] uv, int face, (float U1, float V1, float U2, float V2) texture)
     {
         // The tolerance is one thousandth of the rectangle's width and height on each side; a
         // single vertex outside it rejects the face.
-        var u1 = (texture.U2 - texture.U1) * 1e-3f;
-        var v1 = (texture.V2 - texture.V1) * 1e-3f;
+        var uSlack = (texture.U2 - texture.U1) * 1e-3f;
+        var vSlack = (texture.V2 - texture.V1) * 1e-3f;
         for (var vertex = face * VerticesPerFace; vertex < (face + 1) * VerticesPerFace; ++vertex)
         {
             var u = uv[vertex * 2];
             var v = uv[vertex * 2 + 1];
-            if (u < texture.U1 - u1 || u > texture.U2 + u1 || v < texture.V1 - v1 || v > texture.V2 + v1) return false;
+            if (u < texture.U1 - uSlack || u > texture.U2 + uSlack || v < texture.V1 - vSlack || v > texture.V2 + vSlack) return false;
         }
         return true;
     }
