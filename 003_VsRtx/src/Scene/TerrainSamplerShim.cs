@@ -103,10 +103,10 @@ internal sealed class TerrainSamplerShim
         PropertyInfo? height = Property("Height", result);
         PropertyInfo? climate = Property("ClimateColor", result);
         PropertyInfo? rain = Property("Rainfall", result);
-        PropertyInfo? temp = Property("Temperature", result);
+        PropertyInfo? temperature = Property("Temperature", result);
         PropertyInfo? forest = Property("ForestDensity", result);
         PropertyInfo? shrub = Property("ShrubDensity", result);
-        if (height is null || climate is null || rain is null || temp is null || forest is null || shrub is null)
+        if (height is null || climate is null || rain is null || temperature is null || forest is null || shrub is null)
         {
             reason = "Algernon's Terrain Sampler's column sample is not the shape we know.";
             return null;
@@ -123,7 +123,7 @@ internal sealed class TerrainSamplerShim
 
         // An empty reason goes with a non-null shim on success.
         reason = "";
-        return new TerrainSamplerShim(instance, sample, column, height, climate, rain, temp, forest, shrub);
+        return new TerrainSamplerShim(instance, sample, column, height, climate, rain, temperature, forest, shrub);
     }
 
     private static Type? FindType()
