@@ -42,9 +42,9 @@ internal static class TorchParticles
                 continue;
             }
 
-            var isCore = code.Path.StartsWith("torch-", StringComparison.Ordinal);
-            var isPartsHolder = code.Path.StartsWith("torchholder-", StringComparison.Ordinal);
-            if (!isCore && !isPartsHolder)
+            var isTorch = code.Path.StartsWith("torch-", StringComparison.Ordinal);
+            var isTorchHolder = code.Path.StartsWith("torchholder-", StringComparison.Ordinal);
+            if (!isTorch && !isTorchHolder)
             {
                 continue;
             }
