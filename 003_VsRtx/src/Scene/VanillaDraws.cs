@@ -155,42 +155,42 @@ internal sealed class VanillaDraws
             ? name[(stage.ToString().Length + 1)..]
             : name;
         string typeName = type.FullName ?? type.Name;
-        RtxRendererMode decided;
+        RtxRendererMode mode;
         string what;
         // The checks run in order: this assembly, then the environment list, then the mode. In
         // silent mode KeptNames and KeptTypes are never consulted, so those renderers run silent
         // rather than draw.
         if (type.Assembly == ours)
         {
-            decided = RtxRendererMode.Draws;
+            mode = RtxRendererMode.Draws;
             what = "ours";
         }
         else if (extraKept.Contains(registered) || extraKept.Contains(type.Name))
         {
-            decided = RtxRendererMode.Draws;
+            mode = RtxRendererMode.Draws;
             what = "kept, drawing (VS_RTX_LIVE_KEEP_DRAWS)";
         }
         else if (!silent)
         {
             bool keep = KeptNames.Contains(registered) || Array.Exists(KeptTypes, fragment => typeName.Contains(fragment, StringComparison.Ordinal));
-            decided = keep ? RtxRendererMode.Draws : RtxRendererMode.LeftOut;
+            mode = keep ? RtxRendererMode.Draws : RtxRendererMode.LeftOut;
             what = keep ? "kept" : "left out";
         }
         else if (SkippedNames.Contains(registered) || Array.Exists(SkippedTypes, fragment => typeName.Contains(fragment, StringComparison.Ordinal)))
         {
-            decided = RtxRendererMode.LeftOut;
+            mode = RtxRendererMode.LeftOut;
             what = "left out, a draw and nothing else";
         }
         else
         {
-            decided = RtxRendererMode.Silent;
+            mode = RtxRendererMode.Silent;
             what = "silent";
         }
 
         // Stored under the full event name, not the stripped one, to match the lookup in Mode.
-        this.decided[(type, name)] = decided;
+        decided[(type, name)] = mode;
         logger.Notification(FormattableString.Invariant(
             $"{LogPrefix}Vanilla renderer '{name}' ({typeName}) at {stage}, order {renderer.RenderOrder}: {what}"));
-        return decided;
+        return mode;
     }
 }
