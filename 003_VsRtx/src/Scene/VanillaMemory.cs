@@ -217,7 +217,7 @@ internal sealed class VanillaMemory
         var game = (ClientMain)api.World;
 
         // The first of vanilla's framebuffers, the primary one.
-        var atlas = game.Platform.FrameBuffers.Count > 0 ? game.Platform.FrameBuffers[0] : null;
+        var primary = game.Platform.FrameBuffers.Count > 0 ? game.Platform.FrameBuffers[0] : null;
 
         string pools = "unknown";
         // Reflection reads the game's private chunk renderer to count its model data pools and
@@ -229,7 +229,7 @@ internal sealed class VanillaMemory
         }
 
         return FormattableString.Invariant(
-            $"the process {Mib(ProcessBytes())} MiB of video memory; vanilla's primary framebuffer {atlas?.Width ?? 0}x{atlas?.Height ?? 0}; terrain pools {pools}");
+            $"the process {Mib(ProcessBytes())} MiB of video memory; vanilla's primary framebuffer {primary?.Width ?? 0}x{primary?.Height ?? 0}; terrain pools {pools}");
     }
 
     static unsafe ulong ProcessBytes()
