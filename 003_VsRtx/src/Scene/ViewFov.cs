@@ -54,10 +54,10 @@ internal sealed class ViewFov : IRenderer, IDisposable
         degrees = 2 * MathF.Atan(1 / scale) * 180 / MathF.PI;
 
         // the camera's own field, in degrees
-        float world = api.World is ClientMain main ? main.MainCamera.Fov * 180 / MathF.PI : 0;
+        float cameraDegrees = api.World is ClientMain main ? main.MainCamera.Fov * 180 / MathF.PI : 0;
         // With a 1% margin and a 70° camera, zoom starts below 69.3°. A world that is not a
         // ClientMain gives 0 and never counts as zoomed.
-        zoomed = world > 0 && degrees < 0.99f * world;
+        zoomed = cameraDegrees > 0 && degrees < 0.99f * cameraDegrees;
     }
 
     public void Dispose()
