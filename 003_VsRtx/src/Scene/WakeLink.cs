@@ -127,22 +127,22 @@ internal sealed class WakeLink
 
             mark.Seen = true;
 
-            var dCurrent = Math.Sqrt(((x - mark.X) * (x - mark.X)) + ((z - mark.Z) * (z - mark.Z)));
+            var moved = Math.Sqrt(((x - mark.X) * (x - mark.X)) + ((z - mark.Z) * (z - mark.Z)));
             var dTime = now - mark.Time;
             // A boat's spacing grows to the distance it covers in 0.15 s: 1.2 m in 0.2 s (6 m/s)
             // needs 0.9 m, while at 1 m/s it stays 0.3 m. Other entities always use 0.3 m.
-            var needed = isBoat && dTime > 0 ? Math.Max(Spacing, BoatSpacingSeconds * dCurrent / dTime) : Spacing;
+            var needed = isBoat && dTime > 0 ? Math.Max(Spacing, BoatSpacingSeconds * moved / dTime) : Spacing;
             // Too close: a boat always waits, while others wait only until 1.2 s have passed and
             // then leave an idle mark in place.
-            if (dCurrent < needed && (isBoat || dTime < IdleSeconds))
+            if (moved < needed && (isBoat || dTime < IdleSeconds))
             {
                 continue;
             }
 
             // Strength is speed over 4 m/s, clamped to 0.15..1: 0.5 m in 0.25 s is 2 m/s, which
             // gives 0.5. A mark reached by time alone gets 0.15.
-            var strength = dCurrent >= needed && dTime > 0
-                ? (float)Math.Clamp(dCurrent / dTime / FullSpeed, IdleStrength, 1.0)
+            var strength = moved >= needed && dTime > 0
+                ? (float)Math.Clamp(moved / dTime / FullSpeed, IdleStrength, 1.0)
                 : IdleStrength;
             points.Add(new Point(x, z, surfaceY, now, strength));
             mark.X = x;
