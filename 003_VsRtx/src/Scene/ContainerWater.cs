@@ -96,7 +96,7 @@ internal sealed class ContainerWater
                 continue;
             }
 
-            var contents = ((IWorldAccessor)api.World).GetBlock(spilled.Code);
+            var contents = api.World.GetBlock(spilled.Code);
             // The spilled block must exist, be liquid, and not have the liquid code "lava".
             if (contents is null || !contents.IsLiquid() || contents.LiquidCode == "lava")
             {
