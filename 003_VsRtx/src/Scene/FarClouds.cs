@@ -296,7 +296,7 @@ internal sealed class FarClouds
 
         // The noise per weather pattern is made once, when a pattern is first read, and
         // shared by every sim that runs that pattern.
-        int tilesPerRegion = (int)Math.Ceiling((float)regionSize / (float)tileSize) + 2 * WeatherPattern.NoisePadding;
+        int tilesPerRegion = (int)Math.Ceiling((float)regionSize / tileSize) + 2 * WeatherPattern.NoisePadding;
         // One slot per weather config, filled lazily by NoiseField and indexed by the pattern's
         // state index.
         var noise = new double[weather.WeatherConfigs.Length][];
@@ -387,11 +387,11 @@ internal sealed class FarClouds
                 double thickness = Blend(BlendedTile(in r00, tileX, tileZ), BlendedTile(in r01, tileX, tileZ), BlendedTile(in r10, tileX, tileZ), BlendedTile(in r11, tileX, tileZ));
                 // Rain 0 keeps the blended thickness and rain 1 gives the overlay's base; example:
                 // 0.4 and 0.8 at rain 0.5 give 0.6.
-                values[tile] = (float)GameMath.Clamp(GameMath.Lerp(thickness, (double)nowPattern.nowbaseThickness, rain), 0, 1);
-                values[tile + 1] = (float)GameMath.Clamp(GameMath.Lerp(Blend(r00.Opaqueness, r01.Opaqueness, r10.Opaqueness, r11.Opaqueness), (double)nowPattern.nowbaseOpaqueness, rain), 0, 1);
+                values[tile] = (float)GameMath.Clamp(GameMath.Lerp(thickness, nowPattern.nowbaseThickness, rain), 0, 1);
+                values[tile + 1] = (float)GameMath.Clamp(GameMath.Lerp(Blend(r00.Opaqueness, r01.Opaqueness, r10.Opaqueness, r11.Opaqueness), nowPattern.nowbaseOpaqueness, rain), 0, 1);
                 values[tile + 2] = (float)GameMath.Clamp(Blend(r00.Thin, r01.Thin, r10.Thin, r11.Thin), 0, 1);
                 values[tile + 3] = (float)GameMath.Clamp(Blend(r00.Undulating, r01.Undulating, r10.Undulating, r11.Undulating), 0, 1);
-                double kept = GameMath.Lerp(Blend(r00.Brightness, r01.Brightness, r10.Brightness, r11.Brightness), (double)nowPattern.nowCloudBrightness, rain);
+                double kept = GameMath.Lerp(Blend(r00.Brightness, r01.Brightness, r10.Brightness, r11.Brightness), nowPattern.nowCloudBrightness, rain);
                 // TileRandom lies in 0 to 1, so brightness ranges from 85 to 100 percent of the
                 // blended value. The tile is shifted back by the wind, the same shift the noise
                 // uses.
@@ -542,7 +542,7 @@ internal sealed class FarClouds
         // A fixed integer hash of the tile, cut to its low 16 bits and scaled into 0 to 1; the
         // same tile always gives the same value.
         uint h = (uint)(x * 374761393 + z * 668265263);
-        h = (uint)(h ^ (h >> 13)) * 1274126177u;
+        h = (h ^ (h >> 13)) * 1274126177u;
         return ((h ^ (h >> 16)) & 0xffff) / (double)0xffff;
     }
 
