@@ -317,8 +317,8 @@ internal sealed class FarClouds
         // tile.
         var climatePosition = new BlockPos(0, job.SeaLevel, 0);
         // Stack buffers for the four-region climate blend, reused for every tile.
-        Span<int> noiseColumns = stackalloc int[4];
-        Span<double> noiseWeights = stackalloc double[4];
+        Span<int> climates = stackalloc int[4];
+        Span<double> climateWeights = stackalloc double[4];
         for (int lz = 0; lz < job.Across; lz++)
         {
             int tileZ = job.CornerZ + lz;
@@ -362,15 +362,15 @@ internal sealed class FarClouds
                 }
                 else
                 {
-                    noiseWeights[0] = (1.0 - lerpTopBot) * (1.0 - lerpLeftRight);
-                    noiseWeights[1] = (1.0 - lerpTopBot) * lerpLeftRight;
-                    noiseWeights[2] = lerpTopBot * (1.0 - lerpLeftRight);
-                    noiseWeights[3] = lerpTopBot * lerpLeftRight;
-                    noiseColumns[0] = r00.Climate;
-                    noiseColumns[1] = r01.Climate;
-                    noiseColumns[2] = r10.Climate;
-                    noiseColumns[3] = r11.Climate;
-                    int climate = CloudWeather.BlendClimate(noiseColumns, noiseWeights);
+                    climateWeights[0] = (1.0 - lerpTopBot) * (1.0 - lerpLeftRight);
+                    climateWeights[1] = (1.0 - lerpTopBot) * lerpLeftRight;
+                    climateWeights[2] = lerpTopBot * (1.0 - lerpLeftRight);
+                    climateWeights[3] = lerpTopBot * lerpLeftRight;
+                    climates[0] = r00.Climate;
+                    climates[1] = r01.Climate;
+                    climates[2] = r10.Climate;
+                    climates[3] = r11.Climate;
+                    int climate = CloudWeather.BlendClimate(climates, climateWeights);
                     climatePosition.X = (int)posX;
                     climatePosition.Z = (int)posZ;
                     // A blended climate of zero gives no condition, and rain, rainfall and
@@ -420,32 +420,32 @@ internal sealed class FarClouds
             // The state index is clamped into the array, so an out-of-range index shares the first
             // or last slot.
             int index = Math.Clamp(pattern.State.Index, 0, noise.Length - 1);
-            var shape = noise[index];
-            if (shape != null)
+            var field = noise[index];
+            if (field != null)
             {
-                return shape;
+                return field;
             }
             // Only the first call per pattern fills the grid; a pattern with no generator keeps
             // this all-zero array.
-            shape = new double[noiseAcross * noiseAcross];
+            field = new double[noiseAcross * noiseAcross];
             var generator = pattern.LocationalCloudThicknessGen;
             if (generator != null)
             {
-                for (int raz = 0; raz < noiseAcross; raz++)
+                for (int row = 0; row < noiseAcross; row++)
                 {
-                    // Row raz covers tile z CornerZ - margin + raz. Noise coordinates are that
+                    // The row covers tile z CornerZ - margin + row. Noise coordinates are that
                     // tile shifted back by the wind and by half a sim's tile range, then divided
                     // by 20.
-                    double noiseZ = (job.CornerZ - margin + raz - job.WindZ - tilesPerRegion / 2) / 20.0;
-                    for (int rax = 0; rax < noiseAcross; rax++)
+                    double noiseZ = (job.CornerZ - margin + row - job.WindZ - tilesPerRegion / 2) / 20.0;
+                    for (int column = 0; column < noiseAcross; column++)
                     {
-                        double noiseX = (job.CornerX - margin + rax - job.WindX - tilesPerRegion / 2) / 20.0;
-                        shape[raz * noiseAcross + rax] = GameMath.Clamp(generator.Noise(noiseX, noiseZ, time), 0, 1);
+                        double noiseX = (job.CornerX - margin + column - job.WindX - tilesPerRegion / 2) / 20.0;
+                        field[row * noiseAcross + column] = GameMath.Clamp(generator.Noise(noiseX, noiseZ, time), 0, 1);
                     }
                 }
             }
-            noise[index] = shape;
-            return shape;
+            noise[index] = field;
+            return field;
         }
 
         // One pattern's cloud thickness at a tile; a held sim reads it clamped to its own
@@ -561,7 +561,7 @@ internal sealed class FarClouds
         // measured, and under 400 held tiles all are.
         int step = Math.Max(1, holds / 400), sampled = 0;
         // Running sums, divided by the sample count for the averages in the log.
-        double worstThickness = 0, worstOpaqueness = 0, worstReducers = 0;
+        double thicknessSum = 0, opaquenessSum = 0, reducersSum = 0;
         string worstPlace = "";
         double worstResult = -1;
         void Measure(int p)
@@ -582,9 +582,9 @@ internal sealed class FarClouds
             double thin = GameMath.Clamp(reader.GetBlendedThinCloudModeness(), 0, 1), undulating = GameMath.Clamp(reader.GetBlendedUndulatingCloudModeness(), 0, 1);
             int tile = p * Stride;
             double deltaThickness = Math.Abs(ring.Values[tile] - thickness), deltaOpaqueness = Math.Abs(ring.Values[tile + 1] - opaqueness);
-            worstThickness += deltaThickness;
-            worstOpaqueness += deltaOpaqueness;
-            worstReducers += Math.Abs(ring.Values[tile + 2] - thin) + Math.Abs(ring.Values[tile + 3] - undulating);
+            thicknessSum += deltaThickness;
+            opaquenessSum += deltaOpaqueness;
+            reducersSum += Math.Abs(ring.Values[tile + 2] - thin) + Math.Abs(ring.Values[tile + 3] - undulating);
             sampled++;
             // The worst tile is the one whose larger difference, in thickness or opaqueness, is
             // greatest.
@@ -609,7 +609,7 @@ internal sealed class FarClouds
         // With no held tile measured nothing is logged, which also avoids dividing by zero.
         if (sampled > 0)
             {
-                api.Logger.Notification(LogPrefix + "Clouds: the far tiles' formula against the game's weather reader, on " + sampled + " held tiles: thickness off by " + (worstThickness / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + " on average, opaqueness by " + (worstOpaqueness / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ", the two modes by " + (worstReducers / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + "; the worst, " + worstPlace + ".");
+                api.Logger.Notification(LogPrefix + "Clouds: the far tiles' formula against the game's weather reader, on " + sampled + " held tiles: thickness off by " + (thicknessSum / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + " on average, opaqueness by " + (opaquenessSum / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ", the two modes by " + (reducersSum / sampled).ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + "; the worst, " + worstPlace + ".");
             }
     }
 
