@@ -95,7 +95,7 @@ namespace VsRtx.Scene
         /// <summary>
         /// A stride of 9 matches the row width of packed.
         /// </summary>
-        readonly CloudTileBlend blend = new(9);
+        readonly CloudTileBlend blend = new(FarClouds.Stride);
         /// <summary>
         /// gaveUp stops all reading for the rest of the object's life; waitingForCommit limits the
         /// between-grids note to one log line per wait.
@@ -214,12 +214,12 @@ namespace VsRtx.Scene
 
             // game and settled are reallocated only when the deck's tile count changes, and packed
             // only when the requested field size changes.
-            if (game.Length != all.Length * 9)
+            if (game.Length != all.Length * FarClouds.Stride)
             {
-                game = new float[all.Length * 9];
+                game = new float[all.Length * FarClouds.Stride];
                 settled = new bool[all.Length];
             }
-            if (packed.Length != tilesAcross * tilesAcross * 9) packed = new float[tilesAcross * tilesAcross * 9];
+            if (packed.Length != tilesAcross * tilesAcross * FarClouds.Stride) packed = new float[tilesAcross * tilesAcross * FarClouds.Stride];
 
             try
             {
@@ -243,7 +243,7 @@ namespace VsRtx.Scene
                     var tileZ = gridZ!(item) + side / 2;
                     if (tileX >= 0 && tileZ >= 0 && tileX < side && tileZ < side)
                     {
-                        var i = (tileZ * side + tileX) * 9;
+                        var i = (tileZ * side + tileX) * FarClouds.Stride;
                         // Each short is divided by short.MaxValue, so 32767 becomes 1 and 16384
                         // about 0.5.
                         game[i] = thickness!(item) / (float)short.MaxValue;
@@ -330,7 +330,7 @@ namespace VsRtx.Scene
                     if (inWindow && (ring is null || (!far_ && settled[i])))
                     {
                         data = game;
-                        at = i * 9;
+                        at = i * FarClouds.Stride;
                     }
                     else if (ring is not null)
                     {
@@ -343,14 +343,14 @@ namespace VsRtx.Scene
                         if (cornerX >= 0 && cornerZ >= 0 && cornerX < ring.Across && cornerZ < ring.Across)
                         {
                             data = ring.Values;
-                            at = (cornerZ * ring.Across + cornerX) * 9;
+                            at = (cornerZ * ring.Across + cornerX) * FarClouds.Stride;
                         }
                     }
 
                     if (data is not null)
                     {
                         // CloudTileBlend treats both marks as having a value; only 0 means none.
-                        packedFrom[zz * across + xx] = (byte)(data == game ? 1 : 2);
+                        packedFrom[zz * across + xx] = data == game ? CloudJumpProbe.FromGame : CloudJumpProbe.FromFar;
                         // Where the deck is used and the ring also covers the tile, both readings
                         // of thickness and opaqueness go to the probe.
                         if (data == game && ring is not null)
@@ -359,17 +359,17 @@ namespace VsRtx.Scene
                             var cornerZ = centreZ + zz - across / 2 - (windZ - ring.WindZ) - ring.CornerZ;
                             if (cornerX >= 0 && cornerZ >= 0 && cornerX < ring.Across && cornerZ < ring.Across)
                             {
-                                var farAt = (cornerZ * ring.Across + cornerX) * 9;
+                                var farAt = (cornerZ * ring.Across + cornerX) * FarClouds.Stride;
                                 j.GameAgainstFar(game[at], game[at + 1], ring.Values[farAt], ring.Values[farAt + 1]);
                             }
                         }
-                        var o = (zz * across + xx) * 9;
+                        var o = (zz * across + xx) * FarClouds.Stride;
                         packed[o] = data[at]; packed[o + 1] = data[at + 1]; packed[o + 2] = data[at + 2];
                         packed[o + 3] = data[at + 3]; packed[o + 4] = data[at + 4];
                         // Reached only for deck tiles that are not yet settled, because unreplaced
                         // settled tiles took the deck branch above.
                         if (inWindow && !far_ && data != game)
-                            packed[o + 4] = game[i * 9 + 4]; // the deck's own brightness, where the far tile stands in for an unsettled one
+                            packed[o + 4] = game[i * FarClouds.Stride + 4]; // the deck's own brightness, where the far tile stands in for an unsettled one
 
                         if (level is not null)
                         {
@@ -377,11 +377,11 @@ namespace VsRtx.Scene
                             var cornerZ = centreZ + zz - across / 2 - (windZ - level.WindZ) - level.CornerZ;
                             if (cornerX >= 0 && cornerZ >= 0 && cornerX < level.Across && cornerZ < level.Across)
                             {
-                                // The +5 selects the far field's own columns 5 to 8 for the same
+                                // Adding Weather selects the far field's own columns 5 to 8 for the same
                                 // tile, which are copied into the same columns here.
-                                var farAt = (cornerZ * level.Across + cornerX) * 9 + 5;
-                                packed[o + 5] = level.Values[farAt]; packed[o + 5 + 1] = level.Values[farAt + 1];
-                                packed[o + 5 + 2] = level.Values[farAt + 2]; packed[o + 5 + 3] = level.Values[farAt + 3];
+                                var farAt = (cornerZ * level.Across + cornerX) * FarClouds.Stride + FarClouds.Weather;
+                                packed[o + FarClouds.Weather] = level.Values[farAt]; packed[o + FarClouds.Weather + 1] = level.Values[farAt + 1];
+                                packed[o + FarClouds.Weather + 2] = level.Values[farAt + 2]; packed[o + FarClouds.Weather + 3] = level.Values[farAt + 3];
                             }
                         }
                         // Each tile's fade is the larger of the overall fade and fadeAt for that
@@ -395,10 +395,10 @@ namespace VsRtx.Scene
             // eased.
             Blend(across, centreX, centreZ, windX, windZ);
             // The probe sees the blended values before the fade.
-            j.Sent(packed, packedFrom, 9, across, centreX, centreZ, windX, windZ);
+            j.Sent(packed, packedFrom, FarClouds.Stride, across, centreX, centreZ, windX, windZ);
             // Only opaqueness, column 1, is faded: a fade of 0.25 keeps 75 percent of it.
             for (var o = 0; o < across * across; o++)
-                packed[o * 9 + 1] *= 1f - goneOf[o];
+                packed[o * FarClouds.Stride + 1] *= 1f - goneOf[o];
         }
 
         /// <summary>
@@ -587,7 +587,7 @@ namespace VsRtx.Scene
             // precipitation type to Auto and the snow threshold to 4.
             facts = new CloudWeather.Facts(
                 driftX, driftZ, (float)data.GetWindSpeed(cloudLevelY),
-                (float)data.GetWindSpeed(((IWorldAccessor)api.World).SeaLevel),
+                (float)data.GetWindSpeed(api.World.SeaLevel),
                 density, climate.RainCloudOverlay, climate.Temperature, blended?.lightningMinTemp ?? 0f,
                 (int)(blended?.BlendedPrecType ?? EnumPrecipitationType.Auto),
                 blended?.snowThresholdTemp ?? 4f);
