@@ -142,12 +142,12 @@ namespace VsRtx.Scene
                 tileSize = (int)tileSizeProperty!.GetValue(renderer)!;
                 var committed = committedStateField!.GetValue(renderer!)!;
                 var centre = centreField!.GetValue(committed)!;
-                var gridCentre = (int)centre.GetType().GetField("X")!.GetValue(centre)!;
+                var gridCentreX = (int)centre.GetType().GetField("X")!.GetValue(centre)!;
                 var gridCentreZ = (int)centre.GetType().GetField("Z")!.GetValue(centre)!;
                 var windX = (double)windOffsetXField!.GetValue(renderer!)!;
                 var windZ = (double)windOffsetZField!.GetValue(renderer!)!;
                 // The deck's corner: its centre tile, less half the deck, plus the wind.
-                originX = ((gridCentre - tilesAcross / 2 - 0.5) * tileSize) + windX;
+                originX = ((gridCentreX - tilesAcross / 2 - 0.5) * tileSize) + windX;
                 // Worked through with 50 tiles, centre 10, tile size 32 and wind 5.0: (10 - 25 -
                 // 0.5) * 32 + 5 = -491. The halving is integer division, so a 51 tile deck also
                 // subtracts 25.
@@ -176,7 +176,7 @@ namespace VsRtx.Scene
                     originZ -= offset * (double)tileSize;
                     // Each placement read sends the far field the committed centre, the wind tile
                     // offsets, the tile size and the widened width.
-                    far.Request(gridCentre, gridCentreZ, (int)windTileXField!.GetValue(committed)!,
+                    far.Request(gridCentreX, gridCentreZ, (int)windTileXField!.GetValue(committed)!,
                         (int)windTileZField!.GetValue(committed)!, (int)tileSize, across);
                     tilesAcross = across;
                 }
@@ -264,13 +264,13 @@ namespace VsRtx.Scene
                 // The centre and wind offsets are read after the second check, so they describe
                 // the same grid the tiles were read for.
                 var centre = centreField!.GetValue(committed)!;
-                var gridCentre = (int)centre.GetType().GetField("X")!.GetValue(centre)!;
+                var gridCentreX = (int)centre.GetType().GetField("X")!.GetValue(centre)!;
                 var gridCentreZ = (int)centre.GetType().GetField("Z")!.GetValue(centre)!;
                 var windX = (int)windTileXField!.GetValue(committed)!;
                 var windZ = (int)windTileZField!.GetValue(committed)!;
 
                 var now = Stopwatch.GetTimestamp();
-                Pack(side, tilesAcross, gridCentre, gridCentreZ, windX, windZ, fade, fadeAt);
+                Pack(side, tilesAcross, gridCentreX, gridCentreZ, windX, windZ, fade, fadeAt);
 
                 // Logged once, for how long packing holds the main thread.
                 if (!loggedPack && far?.Ready is not null)
@@ -304,7 +304,7 @@ namespace VsRtx.Scene
             var ring = Reach > 0 ? far?.Ready : null;
             var level = far?.Ready;
             // The probe is created on the first pack and kept.
-            var j = probe ??= new CloudJumpProbe(api);
+            var jumpProbe = probe ??= new CloudJumpProbe(api);
             // packedFrom and goneOf are resized together with the field.
             if (packedFrom.Length != across * across) { packedFrom = new byte[across * across]; goneOf = new float[across * across]; }
             Array.Clear(packedFrom);
@@ -322,12 +322,12 @@ namespace VsRtx.Scene
                     var inWindow = gx >= 0 && gz >= 0 && gx < gameAcross && gz < gameAcross;
                     // The far field's replacement test uses the tile's grid position relative to
                     // the centre.
-                    var far_ = ring is not null && Replaces(ring, centreX + xx - across / 2, centreZ + zz - across / 2);
+                    var replacedByFar = ring is not null && Replaces(ring, centreX + xx - across / 2, centreZ + zz - across / 2);
                     var i = inWindow ? gz * gameAcross + gx : -1;
                     // With no ring, every in-window tile comes from the deck. With a ring, the
                     // deck is used only where its tile is settled and not replaced; any other tile
                     // comes from the ring if the ring covers it, or is left with no source.
-                    if (inWindow && (ring is null || (!far_ && settled[i])))
+                    if (inWindow && (ring is null || (!replacedByFar && settled[i])))
                     {
                         data = game;
                         at = i * FarClouds.Stride;
@@ -338,12 +338,12 @@ namespace VsRtx.Scene
                         // ring's wind offsets, then subtracts the ring's corner. With a deck
                         // offset of 3 and a ring offset of 1, each tile reads two ring columns
                         // lower.
-                        var cornerX = centreX + xx - across / 2 - (windX - ring.WindX) - ring.CornerX;
-                        var cornerZ = centreZ + zz - across / 2 - (windZ - ring.WindZ) - ring.CornerZ;
-                        if (cornerX >= 0 && cornerZ >= 0 && cornerX < ring.Across && cornerZ < ring.Across)
+                        var ringX = centreX + xx - across / 2 - (windX - ring.WindX) - ring.CornerX;
+                        var ringZ = centreZ + zz - across / 2 - (windZ - ring.WindZ) - ring.CornerZ;
+                        if (ringX >= 0 && ringZ >= 0 && ringX < ring.Across && ringZ < ring.Across)
                         {
                             data = ring.Values;
-                            at = (cornerZ * ring.Across + cornerX) * FarClouds.Stride;
+                            at = (ringZ * ring.Across + ringX) * FarClouds.Stride;
                         }
                     }
 
@@ -355,12 +355,12 @@ namespace VsRtx.Scene
                         // of thickness and opaqueness go to the probe.
                         if (data == game && ring is not null)
                         {
-                            var cornerX = centreX + xx - across / 2 - (windX - ring.WindX) - ring.CornerX;
-                            var cornerZ = centreZ + zz - across / 2 - (windZ - ring.WindZ) - ring.CornerZ;
-                            if (cornerX >= 0 && cornerZ >= 0 && cornerX < ring.Across && cornerZ < ring.Across)
+                            var ringX = centreX + xx - across / 2 - (windX - ring.WindX) - ring.CornerX;
+                            var ringZ = centreZ + zz - across / 2 - (windZ - ring.WindZ) - ring.CornerZ;
+                            if (ringX >= 0 && ringZ >= 0 && ringX < ring.Across && ringZ < ring.Across)
                             {
-                                var farAt = (cornerZ * ring.Across + cornerX) * FarClouds.Stride;
-                                j.GameAgainstFar(game[at], game[at + 1], ring.Values[farAt], ring.Values[farAt + 1]);
+                                var farAt = (ringZ * ring.Across + ringX) * FarClouds.Stride;
+                                jumpProbe.GameAgainstFar(game[at], game[at + 1], ring.Values[farAt], ring.Values[farAt + 1]);
                             }
                         }
                         var o = (zz * across + xx) * FarClouds.Stride;
@@ -368,18 +368,18 @@ namespace VsRtx.Scene
                         packed[o + 3] = data[at + 3]; packed[o + 4] = data[at + 4];
                         // Reached only for deck tiles that are not yet settled, because unreplaced
                         // settled tiles took the deck branch above.
-                        if (inWindow && !far_ && data != game)
+                        if (inWindow && !replacedByFar && data != game)
                             packed[o + 4] = game[i * FarClouds.Stride + 4]; // the deck's own brightness, where the far tile stands in for an unsettled one
 
                         if (level is not null)
                         {
-                            var cornerX = centreX + xx - across / 2 - (windX - level.WindX) - level.CornerX;
-                            var cornerZ = centreZ + zz - across / 2 - (windZ - level.WindZ) - level.CornerZ;
-                            if (cornerX >= 0 && cornerZ >= 0 && cornerX < level.Across && cornerZ < level.Across)
+                            var levelX = centreX + xx - across / 2 - (windX - level.WindX) - level.CornerX;
+                            var levelZ = centreZ + zz - across / 2 - (windZ - level.WindZ) - level.CornerZ;
+                            if (levelX >= 0 && levelZ >= 0 && levelX < level.Across && levelZ < level.Across)
                             {
                                 // Adding Weather selects the far field's own columns 5 to 8 for the same
                                 // tile, which are copied into the same columns here.
-                                var farAt = (cornerZ * level.Across + cornerX) * FarClouds.Stride + FarClouds.Weather;
+                                var farAt = (levelZ * level.Across + levelX) * FarClouds.Stride + FarClouds.Weather;
                                 packed[o + FarClouds.Weather] = level.Values[farAt]; packed[o + FarClouds.Weather + 1] = level.Values[farAt + 1];
                                 packed[o + FarClouds.Weather + 2] = level.Values[farAt + 2]; packed[o + FarClouds.Weather + 3] = level.Values[farAt + 3];
                             }
@@ -395,7 +395,7 @@ namespace VsRtx.Scene
             // eased.
             Blend(across, centreX, centreZ, windX, windZ);
             // The probe sees the blended values before the fade.
-            j.Sent(packed, packedFrom, FarClouds.Stride, across, centreX, centreZ, windX, windZ);
+            jumpProbe.Sent(packed, packedFrom, FarClouds.Stride, across, centreX, centreZ, windX, windZ);
             // Only opaqueness, column 1, is faded: a fade of 0.25 keeps 75 percent of it.
             for (var o = 0; o < across * across; o++)
                 packed[o * FarClouds.Stride + 1] *= 1f - goneOf[o];
