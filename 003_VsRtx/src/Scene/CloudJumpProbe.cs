@@ -72,9 +72,9 @@ internal sealed class CloudJumpProbe
     {
         // Example: thickness 0.3 against 0.5 and opaqueness 0.9 against 0.85 give max(0.2, 0.05) =
         // 0.2.
-        var using_ = MathF.Max(MathF.Abs(gameThickness - farThickness), MathF.Abs(gameOpaqueness - farOpaqueness));
-        gameVsFarSum += using_;
-        if (using_ > gameVsFarLargest) gameVsFarLargest = using_;
+        var difference = MathF.Max(MathF.Abs(gameThickness - farThickness), MathF.Abs(gameOpaqueness - farOpaqueness));
+        gameVsFarSum += difference;
+        if (difference > gameVsFarLargest) gameVsFarLargest = difference;
         gameVsFarCount++;
     }
 
@@ -124,11 +124,11 @@ internal sealed class CloudJumpProbe
 
                     // The current values are read at the sender's stride, the old ones at the
                     // stride of 2 used by previous.
-                    var ochu = packed[texel * stride];
-                    var ochv = packed[texel * stride + 1];
-                    var o2 = previous[oldTexel * 2];
-                    var t2 = previous[oldTexel * 2 + 1];
-                    var jump = MathF.Max(MathF.Abs(ochu - o2), MathF.Abs(ochv - t2));
+                    var thickness = packed[texel * stride];
+                    var opaqueness = packed[texel * stride + 1];
+                    var oldThickness = previous[oldTexel * 2];
+                    var oldOpaqueness = previous[oldTexel * 2 + 1];
+                    var jump = MathF.Max(MathF.Abs(thickness - oldThickness), MathF.Abs(opaqueness - oldOpaqueness));
                     // A change of source is counted even when its jump is small.
                     if (currentFrom != oldFrom)
                     {
@@ -176,9 +176,8 @@ internal sealed class CloudJumpProbe
             // are still cleared below.
             if (gameJumps + farJumps + switchJumps > 0)
             {
-                var inv = CultureInfo.InvariantCulture;
                 // Formatted with the invariant culture so the decimals use a point in the log.
-                api.Logger.Notification(string.Create(inv,
+                api.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
                     $"{LogPrefix}Clouds, the last 30 s: {sends} sends, the deck's frame moved {moves} times; tiles that changed by more than {Jump} between sends where their clouds are: {gameJumps} shown from the game both times (largest {gameLargest:F2}), {farJumps} from the far field both times (largest {farLargest:F2}), {switchJumps} of {switches} on changing between the two (largest {switchLargest:F2}); the game's settled tiles against the far field's: {(gameVsFarCount > 0 ? gameVsFarSum / gameVsFarCount : 0):F3} on average, {gameVsFarLargest:F2} at most."));
             }
 
