@@ -44,9 +44,8 @@ internal static class AtlasLimit
         // A manager that is absent, or already within 4096 on both sides, is left alone.
         if (manager is null || (manager.Size.Width <= MaxSide && manager.Size.Height <= MaxSide)) return;
 
-        var textures = manager.AtlasTextures;
         // Once pages exist, the size is left as it is and only reported.
-        if (textures is { Count: > 0 })
+        if (manager.AtlasTextures is { Count: > 0 })
         {
             api.Logger.Warning(
                 "[vspt] The {0} texture atlas already has pages of {1}x{2}; its limit was not changed.",
