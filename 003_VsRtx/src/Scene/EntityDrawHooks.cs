@@ -255,8 +255,7 @@ internal sealed class EntityDrawHooks : IRenderer, IDisposable
         if (info.Transpilers.Count > 0 || info.Finalizers.Count > 0)
             Log("rest:" + where, $"{LogPrefix}{where} also has {info.Transpilers.Count} transpiler(s) and {info.Finalizers.Count} finaliser(s), which change the draw itself and do not run under the view");
 
-        string runs = "run:" + where;
-        Log(runs, $"{LogPrefix}Under the view, mods' patches on {where} run without the draw: {(list.Count == 0 ? "none usable" : string.Join(", ", list.Select(h => h.Name)))}");
+        Log("run:" + where, $"{LogPrefix}Under the view, mods' patches on {where} run without the draw: {(list.Count == 0 ? "none usable" : string.Join(", ", list.Select(h => h.Name)))}");
 
         // The States array gets one entry per patch class that asked for __state. An empty list
         // gives the shared None.
