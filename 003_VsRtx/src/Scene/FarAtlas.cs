@@ -116,7 +116,6 @@ internal sealed class FarAtlas
             return;
         }
 
-        const int swatchTexels = SwatchTexels;
         byte[] strip = new byte[SlotTexels * SlotTexels * 4];
         for (int y = 0; y < SlotTexels; y++)
         {
@@ -125,7 +124,7 @@ internal sealed class FarAtlas
                 // The cell index is row * 16 + column, matching Swatch; for example, texel (40,
                 // 20) lies in cell 1 * 16 + 2 = 18. Cells beyond the colours given get a dark
                 // grey.
-                int index = y / swatchTexels * swatchTexels + x / swatchTexels;
+                int index = y / SwatchTexels * SwatchTexels + x / SwatchTexels;
                 FarRgb c = index < swatches.Length
                     ? swatches[index]
                     : new(0.2f, 0.2f, 0.2f);
@@ -430,7 +429,7 @@ internal sealed class FarAtlas
         uint flatNormal = System.Buffers.Binary.BinaryPrimitives
             .ReadUInt32LittleEndian(new byte[] { 128, 128, 255, 128 });
         uint flatSurface = System.Buffers.Binary.BinaryPrimitives
-            .ReadUInt32LittleEndian(new byte[] { 230, 0, 0, 255 });
+            .ReadUInt32LittleEndian(new byte[] { Roughness, 0, 0, 255 });
         for (int k = 0; k < pages; k++)
         {
             // Every byte is written by the fills below, so the zeroing the
@@ -441,10 +440,8 @@ internal sealed class FarAtlas
             idPages[k] = new ushort[texels];
             // Casting to uint fills four bytes per step. On a little-endian machine, reading the
             // pattern as little-endian puts its bytes back in the listed order.
-            Span<uint> n = MemoryMarshal.Cast<byte, uint>(normalPages[k].AsSpan());
-            n.Fill(flatNormal);
-            Span<uint> s = MemoryMarshal.Cast<byte, uint>(surfacePages[k].AsSpan());
-            s.Fill(flatSurface);
+            MemoryMarshal.Cast<byte, uint>(normalPages[k].AsSpan()).Fill(flatNormal);
+            MemoryMarshal.Cast<byte, uint>(surfacePages[k].AsSpan()).Fill(flatSurface);
         }
 
         LiveNative.Material[] table = [new() { Authored = 1u }];
