@@ -457,27 +457,27 @@ internal sealed class FarAtlas
 
         try
         {
-            byte*[] np = new byte*[pages], sp = new byte*[pages];
-            ushort*[] ip = new ushort*[pages];
+            byte*[] normals = new byte*[pages], surfaces = new byte*[pages];
+            ushort*[] ids = new ushort*[pages];
             for (int k = 0; k < pages; k++)
             {
-                np[k] = (byte*)Pin(normalPages[k]);
-                sp[k] = (byte*)Pin(surfacePages[k]);
-                ip[k] = (ushort*)Pin(idPages[k]);
+                normals[k] = (byte*)Pin(normalPages[k]);
+                surfaces[k] = (byte*)Pin(surfacePages[k]);
+                ids[k] = (ushort*)Pin(idPages[k]);
             }
 
             // The pointer arrays are fixed as well, giving the byte** and ushort** fields of
             // Materials.
             fixed (LiveNative.Material* tablePointer = table)
-            fixed (byte** np2 = np)
-            fixed (byte** sp2 = sp)
-            fixed (ushort** ip2 = ip)
+            fixed (byte** normalsP = normals)
+            fixed (byte** surfacesP = surfaces)
+            fixed (ushort** idsP = ids)
             {
                 LiveNative.Materials materials = new()
                 {
-                    NormalPages = np2,
-                    SurfacePages = sp2,
-                    IdPages = ip2,
+                    NormalPages = normalsP,
+                    SurfacePages = surfacesP,
+                    IdPages = idsP,
                     Table = tablePointer,
                     MaterialCount = 1u,
                 };
@@ -522,7 +522,7 @@ internal sealed class FarAtlas
     // theirs as they land. Runs on a worker.
     unsafe bool SendBlank(nint live)
     {
-        long filled = Stopwatch.GetTimestamp();
+        long started = Stopwatch.GetTimestamp();
         // Every byte 110.
         byte[][] blank = new byte[pages][];
         for (int k = 0; k < pages; k++)
@@ -550,7 +550,7 @@ internal sealed class FarAtlas
             // read lock.
             int result = FarNative.SetAtlas(live, width, height, pages, pointers);
             capi.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
-                $"{LogPrefix}Far terrain atlas: {pages} blank page(s) made on a worker in {Stopwatch.GetElapsedTime(filled, handedOver).TotalMilliseconds:0.0} ms and handed over in {Stopwatch.GetElapsedTime(handedOver).TotalMilliseconds:0.0}"));
+                $"{LogPrefix}Far terrain atlas: {pages} blank page(s) made on a worker in {Stopwatch.GetElapsedTime(started, handedOver).TotalMilliseconds:0.0} ms and handed over in {Stopwatch.GetElapsedTime(handedOver).TotalMilliseconds:0.0}"));
             if (result == 1)
             {
                 return true;
