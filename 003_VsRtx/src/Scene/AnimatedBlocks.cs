@@ -491,15 +491,15 @@ sealed class AnimatedBlocks
             // The renderer's own copy, not the animator's array: that one is the game's, is refilled on
             // the next frame, and one entry in the list is not guaranteed to have been taken into a
             // stream before the next entry is looked at.
-            var entry2 = new Entry(entry.Id, model, animator.Matrices, animator.MaxJointId);
+            var given = new Entry(entry.Id, model, animator.Matrices, animator.MaxJointId);
             // Model is a fresh array every frame, so nothing later in this method writes into an
             // entry already handed out.
-            into.Add(entry2);
+            into.Add(given);
             entry.Posed = true;
             Posed++;
             // Held for when the game stops drawing it: henceforth at the same place, so that when it no
             // longer is it goes on where it was instead of leaving a hole in the scene.
-            entry.Last = entry2 with { Joints = (float[])animator.Matrices?.Clone()! };
+            entry.Last = given with { Joints = (float[])animator.Matrices?.Clone()! };
             entry.LastCamera.Set(camera);
             // Floor rather than truncation keeps negative coordinates in the right block: -0.5
             // gives -1, not 0.
