@@ -101,8 +101,8 @@ internal sealed class BakeCache
             try
             {
                 long now = Stopwatch.GetTimestamp();
-                foreach ((ulong junkey, Entry junk) in entries)
-                    if (now - junk.Stamp >= LifeTicks) entries.TryRemove(junkey, out _);
+                foreach ((ulong entryKey, Entry entry) in entries)
+                    if (now - entry.Stamp >= LifeTicks) entries.TryRemove(entryKey, out _);
             }
             finally { Volatile.Write(ref sweeping, 0); }
         }
