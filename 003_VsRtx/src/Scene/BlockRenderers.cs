@@ -436,10 +436,10 @@ internal sealed class BlockRenderers : IPoseSource
     private void MechanicalNetwork(IPoseSink sink, Vec3d camera, MechNetworkRenderer network)
     {
         // Returns when the network's renderer collection cannot be read.
-        if (fields!.MechRenderers?.GetValue(network) is not System.Collections.IEnumerable each) return;
+        if (fields!.MechRenderers?.GetValue(network) is not System.Collections.IEnumerable renderers) return;
         // Counts poses across all devices of this network against MaxInstances.
         int shown = 0;
-        foreach (object? renderer in each)
+        foreach (object? renderer in renderers)
         {
             if (renderer is not MechBlockRenderer block || brokenMech.Contains(block.GetType())) continue;
             try
