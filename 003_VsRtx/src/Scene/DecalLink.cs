@@ -354,11 +354,11 @@ internal sealed partial class DecalLink : IPoseSource
             return;
         }
 
-        BlockPos? block = this.showcaseFeet
+        BlockPos? target = this.showcaseFeet
             ? this.api.World.Player?.Entity?.Pos?.AsBlockPos.DownCopy()
             : game.BlockSelection?.Position;
 
-        if (now < this.showcaseNextMs || game.decalSystem is not { } system || block is null)
+        if (now < this.showcaseNextMs || game.decalSystem is not { } system || target is null)
         {
             return;
         }
@@ -379,9 +379,9 @@ internal sealed partial class DecalLink : IPoseSource
         }
 
         // Called with the block position and the clamped stage, in that order.
-        method.Invoke(system, [block, this.showcaseStage]);
+        method.Invoke(system, [target, this.showcaseStage]);
         this.api.Logger.Notification(string.Create(
             CultureInfo.InvariantCulture,
-            $"{LogPrefix}VS_RTX_SHOWCASE_DECALS: put a stage {this.showcaseStage} decal on {block} (try {this.showcaseTries})."));
+            $"{LogPrefix}VS_RTX_SHOWCASE_DECALS: put a stage {this.showcaseStage} decal on {target} (try {this.showcaseTries})."));
     }
 }
