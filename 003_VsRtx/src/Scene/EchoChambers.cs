@@ -225,14 +225,14 @@ internal sealed class EchoChambers : IPoseSource
 		// Every part of a chamber that has unloaded is forgotten.
 		gone.Clear();
 		// Gathered into gone first, because removing from sent while enumerating it would throw.
-		foreach (var entity in sent)
-			if (!loaded.Contains(entity)) gone.Add(entity);
-		foreach (var entity in gone)
+		foreach (var entityId in sent)
+			if (!loaded.Contains(entityId)) gone.Add(entityId);
+		foreach (var entityId in gone)
 		{
-			sent.Remove(entity);
+			sent.Remove(entityId);
 			// Forget gets the same ids that SendMesh and Pose used, since Id depends only on
-			// entity and part.
-			for (var part = 0; part < Parts; part++) sink.Forget(Id(entity, part));
+			// entityId and part.
+			for (var part = 0; part < Parts; part++) sink.Forget(Id(entityId, part));
 		}
 	}
 
@@ -308,10 +308,10 @@ internal sealed class EchoChambers : IPoseSource
 		for (var slot = 0; slot < count; slot++)
 		{
 			var (x, y, z, half, h) = veils[slot];
-			float* q = into + slot * 8;
-			q[0] = (float)(x - camera.X); q[1] = (float)(y - camera.Y); q[2] = (float)(z - camera.Z);
-			q[3] = half; q[4] = h;
-			q[5] = veilWanted.Clear; q[6] = veilWanted.Density; q[7] = 0;
+			float* veil = into + slot * 8;
+			veil[0] = (float)(x - camera.X); veil[1] = (float)(y - camera.Y); veil[2] = (float)(z - camera.Z);
+			veil[3] = half; veil[4] = h;
+			veil[5] = veilWanted.Clear; veil[6] = veilWanted.Density; veil[7] = 0;
 		}
 
 		return count;
@@ -393,7 +393,7 @@ internal sealed class EchoChambers : IPoseSource
 	private MeshData[] Build()
 	{
 		var meshes = new MeshData[Parts];
-		var textures = new TextureAtlasPosition[Parts];
+		var partPositions = new TextureAtlasPosition[Parts];
 		var totalIn = 0;
 		var totalOut = 0;
 		var reach = 0f;
@@ -415,7 +415,7 @@ internal sealed class EchoChambers : IPoseSource
 				return null;
 			}
 
-			textures[part] = textureAtPath;
+			partPositions[part] = textureAtPath;
 			// No rotation, and every texture code maps through RepeatSpace, so the UVs come out in
 			// that fixed space rather than in the atlas.
 			var meta = new TesselationMetaData
@@ -460,7 +460,7 @@ internal sealed class EchoChambers : IPoseSource
 		}
 
 		// Assigned only once every part has succeeded, so Send never sees a partial array.
-		positions = textures;
+		positions = partPositions;
 		// The veil needs all three, and they were all found while the parts were being cut anyway:
 		// one pass over the parts instead of a second loop that would have to redo it.
 		meshReach = reach;
