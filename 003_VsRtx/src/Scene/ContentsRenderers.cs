@@ -585,14 +585,14 @@ internal sealed partial class ContentsRenderers : IPoseSource
     private MeshData KnappedMesh(string material, bool[,] voxels)
     {
         Block block = api.World.GetBlock(KnappingSurface);
-        if (block is null || Voxel(block, material) is not (MeshData one, TextureAtlasPosition sprite))
+        if (block is null || Voxel(block, material) is not (MeshData voxel, TextureAtlasPosition sprite))
         {
             return null;
         }
 
         MeshData mesh = new(24, 36, false, true, true, true);
         // Scratch copy that Place overwrites for every cell before appending it.
-        MeshData copy = one.Clone();
+        MeshData copy = voxel.Clone();
         float atlasWidth = api.BlockTextureAtlas.Size.Width, atlasHeight = api.BlockTextureAtlas.Size.Height;
 
         for (int x = 0; x < 16; x++)
@@ -603,7 +603,7 @@ internal sealed partial class ContentsRenderers : IPoseSource
                 {
                     // Each cell moves its UVs by 2 atlas pixels, so the 16 cells span 32; cell 8
                     // on a 1024-wide atlas moves by 16/1024.
-                    Place(mesh, one, copy, x / 16f, 0f, z / 16f, x / 16f * 32f / atlasWidth, z / 16f * 32f / atlasHeight);
+                    Place(mesh, voxel, copy, x / 16f, 0f, z / 16f, x / 16f * 32f / atlasWidth, z / 16f * 32f / atlasHeight);
                 }
             }
         }
@@ -615,13 +615,13 @@ internal sealed partial class ContentsRenderers : IPoseSource
     private MeshData ClayMesh(string material, bool[,,] voxels)
     {
         Block block = api.World.GetBlock(ClayForm);
-        if (block is null || Voxel(block, material) is not (MeshData one, TextureAtlasPosition sprite))
+        if (block is null || Voxel(block, material) is not (MeshData voxel, TextureAtlasPosition sprite))
         {
             return null;
         }
 
         MeshData mesh = new(24, 36, false, true, true, true);
-        MeshData copy = one.Clone();
+        MeshData copy = voxel.Clone();
         float atlasWidth = api.BlockTextureAtlas.Size.Width, atlasHeight = api.BlockTextureAtlas.Size.Height;
 
         // x and z across the cell, y the layer, each voxel drawn at its fixed one-sixteenth size and
@@ -636,7 +636,7 @@ internal sealed partial class ContentsRenderers : IPoseSource
                     {
                         // (x + y * 4) % 16 wraps the u offset so each layer starts four cells
                         // further along; x 14 on layer 1 gives 18 % 16 = 2.
-                        Place(mesh, one, copy, x / 16f, y / 16f, z / 16f,
+                        Place(mesh, voxel, copy, x / 16f, y / 16f, z / 16f,
                             (x + y * 4) % 16 / 16f * 32f / atlasWidth, z / 16f * 32f / atlasHeight);
                     }
                 }
@@ -686,26 +686,26 @@ internal sealed partial class ContentsRenderers : IPoseSource
     }
 
     /// <summary>
-    /// The cube parameter is the untouched template and one the scratch. Positions and UVs are
-    /// written into one, offset by the cell, and one is then appended; the same one is overwritten
-    /// for the next cell only after that append.
+    /// The cube parameter is the untouched template and scratch the copy written to. Positions and
+    /// UVs are written into scratch, offset by the cell, and scratch is then appended; the same
+    /// scratch is overwritten for the next cell only after that append.
     /// </summary>
-    private static void Place(MeshData into, MeshData cube, MeshData one, float x, float y, float z, float u, float v)
+    private static void Place(MeshData into, MeshData cube, MeshData scratch, float x, float y, float z, float u, float v)
     {
         for (int i = 0; i < cube.xyz.Length; i += 3)
         {
-            one.xyz[i] = x + cube.xyz[i];
-            one.xyz[i + 1] = y + cube.xyz[i + 1];
-            one.xyz[i + 2] = z + cube.xyz[i + 2];
+            scratch.xyz[i] = x + cube.xyz[i];
+            scratch.xyz[i + 1] = y + cube.xyz[i + 1];
+            scratch.xyz[i + 2] = z + cube.xyz[i + 2];
         }
 
         for (int i = 0; i < cube.Uv.Length; i += 2)
         {
-            one.Uv[i] = cube.Uv[i] + u;
-            one.Uv[i + 1] = cube.Uv[i + 1] + v;
+            scratch.Uv[i] = cube.Uv[i] + u;
+            scratch.Uv[i + 1] = cube.Uv[i + 1] + v;
         }
 
-        into.AddMeshData(one);
+        into.AddMeshData(scratch);
     }
 
     /// <summary>
@@ -899,19 +899,19 @@ internal sealed partial class ContentsRenderers : IPoseSource
     private void Forget(IPoseSink sink)
     {
         gone.Clear();
-        foreach ((Key id, Entry entry) in entries)
+        foreach ((Key key, Entry entry) in entries)
         {
             if (!entry.Seen)
             {
-                gone.Add(id);
+                gone.Add(key);
             }
         }
 
-        foreach (Key id in gone)
+        foreach (Key key in gone)
         {
             // An entry whose mesh was never sent has a null MeshStamp and is removed without
             // telling the sink, which never received its id.
-            if (entries.Remove(id, out Entry entry) && entry.MeshStamp is not null)
+            if (entries.Remove(key, out Entry entry) && entry.MeshStamp is not null)
             {
                 sink.Forget(entry.Id);
             }
