@@ -91,7 +91,7 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
     {
         // Bind is reached only for items that carry an animatable behaviour, which is what the
         // null-forgiving lookup in Bind relies on.
-        if (unavailable || slot.Itemstack?.Item is not { } item || AnimatableOf(item) is not { } behaviour || Bind(behaviour) is not { } b)
+        if (unavailable || slot.Itemstack?.Item is not { } item || AnimatableOf(item) is not { } behaviour || Bind(behaviour) is not { } binding)
         {
             return false;
         }
@@ -100,38 +100,38 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
         {
             // The boxed result must be exactly true to skip the item; a null or false result goes
             // on to the draw.
-            if (b.IsTongsRender.Invoke(null, [holder, right]) is true)
+            if (binding.IsTongsRender.Invoke(null, [holder, right]) is true)
             {
                 return false;
             }
             // The hand's attachment point override is set on the behaviour before BeforeRender, so
             // the preparation that follows works with this hand's point.
-            b.AttachmentPointOverride.SetValue(behaviour, b.AttachmentPointOverrideFor.Invoke(null, [holder, right]));
+            binding.AttachmentPointOverride.SetValue(behaviour, binding.AttachmentPointOverrideFor.Invoke(null, [holder, right]));
             // The third-person hand target is used because the pose is taken as others see the
             // holder.
-            b.BeforeRender.Invoke(behaviour, [api, slot.Itemstack, holder, EnumItemRenderTarget.HandTp, dt]);
+            binding.BeforeRender.Invoke(behaviour, [api, slot.Itemstack, holder, EnumItemRenderTarget.HandTp, dt]);
 
             // PrepareShape is handed itemMatrix, and the weapon's part later copies its values as
             // its model matrix.
-            if (b.CurrentAnimatableShape.GetValue(behaviour) is null
-                || b.PrepareShape.Invoke(behaviour, [api, itemMatrix, holderModel, slot, holder, right, dt]) is not ItemRenderInfo info)
+            if (binding.CurrentAnimatableShape.GetValue(behaviour) is null
+                || binding.PrepareShape.Invoke(behaviour, [api, itemMatrix, holderModel, slot, holder, right, dt]) is not ItemRenderInfo info)
             {
                 return false;
             }
 
-            if (b.GetCurrentShape.Invoke(behaviour, [slot.Itemstack]) is not { } shape
-                || b.GetAnimator.Invoke(shape, [holder.EntityId]) is not AnimatorBase animator)
+            if (binding.GetCurrentShape.Invoke(behaviour, [slot.Itemstack]) is not { } shape
+                || binding.GetAnimator.Invoke(shape, [holder.EntityId]) is not AnimatorBase animator)
             {
                 // True is returned here with no part added, so a caller can get true with an empty
                 // list.
                 return true;
             }
 
-            parts.Add(MakePart(b, holder.EntityId, right, 0, shape, itemMatrix.Values, animator));
+            parts.Add(MakePart(binding, holder.EntityId, right, 0, shape, itemMatrix.Values, animator));
 
-            if (b.Attachable is { } members && members.Type.IsInstanceOfType(behaviour))
+            if (binding.Attachable is { } members && members.Type.IsInstanceOfType(behaviour))
             {
-                AddAttachments(b, members, behaviour, holder.EntityId, right, shape, info, parts);
+                AddAttachments(binding, members, behaviour, holder.EntityId, right, shape, info, parts);
             }
             return true;
         }
@@ -190,28 +190,28 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
     /// What Combat Overhaul attaches to the weapon (a nocked arrow), in the order it draws it,
     /// each with the matrix it mounts it with and the joints of its own animator.
     /// </summary>
-    private void AddAttachments(Bound b, AttachableMembers a, CollectibleBehavior behaviour, long holder, bool right, object shape, ItemRenderInfo info, List<Part> parts)
+    private void AddAttachments(Bound binding, AttachableMembers attachable, CollectibleBehavior behaviour, long holder, bool right, object shape, ItemRenderInfo info, List<Part> parts)
     {
         // The third-person shape must have an animator for this holder; otherwise no attachment is
         // added.
-        if (b.ThirdPersonShape.GetValue(behaviour) is not { } thirdPerson || b.GetAnimator.Invoke(thirdPerson, [holder]) is null)
+        if (binding.ThirdPersonShape.GetValue(behaviour) is not { } thirdPerson || binding.GetAnimator.Invoke(thirdPerson, [holder]) is null)
         {
             return;
         }
         // Both dictionaries are keyed by the holder's entity id. The active one maps each point of
         // this hand to a bool, and the other maps the point to its attachment object.
-        if (a.Active.GetValue(behaviour) is not IDictionary attachments || !attachments.Contains(holder)
-            || a.Attachments.GetValue(behaviour) is not IDictionary all || !all.Contains(holder))
+        if (attachable.Active.GetValue(behaviour) is not IDictionary active || !active.Contains(holder)
+            || attachable.Attachments.GetValue(behaviour) is not IDictionary attachments || !attachments.Contains(holder))
         {
             return;
         }
-        if (attachments[holder] is not IDictionary onThisHand || all[holder] is not IDictionary accepted)
+        if (active[holder] is not IDictionary onThisHand || attachments[holder] is not IDictionary attachedHere)
         {
             return;
         }
         // Attachment point poses are read from the weapon shape's own animator, not the
         // third-person one.
-        if (b.GetAnimator.Invoke(shape, [holder]) is not AnimatorBase animator)
+        if (binding.GetAnimator.Invoke(shape, [holder]) is not AnimatorBase animator)
         {
             return;
         }
@@ -219,7 +219,7 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
         int drawn = 0;
         foreach (DictionaryEntry point in onThisHand)
         {
-            if (point.Value is not true || accepted[point.Key] is not { } attachment)
+            if (point.Value is not true || attachedHere[point.Key] is not { } attachment)
             {
                 continue;
             }
@@ -231,36 +231,36 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
                 break;
             }
 
-            if (a.PointCode.GetValue(attachment) is not string code || animator.GetAttachmentPointPose(code) is not { } pose)
+            if (attachable.PointCode.GetValue(attachment) is not string code || animator.GetAttachmentPointPose(code) is not { } pose)
             {
                 continue;
             }
-            if (a.RenderInfo.Invoke(attachment, [info.dt]) is not ItemRenderInfo renderInfo)
+            if (attachable.RenderInfo.Invoke(attachment, [info.dt]) is not ItemRenderInfo renderInfo)
             {
                 continue;
             }
 
             // CalculateMeshMatrix is given itemMatrix as PrepareShape left it. It writes its
             // result into the attachment's mesh matrix field, which is read on the next line.
-            a.Matrix.Invoke(attachment, [itemMatrix, info, renderInfo, pose, pose.AttachPoint]);
-            if (a.MeshMatrix.GetValue(attachment) is not Matrixf mount)
+            attachable.Matrix.Invoke(attachment, [itemMatrix, info, renderInfo, pose, pose.AttachPoint]);
+            if (attachable.MeshMatrix.GetValue(attachment) is not Matrixf mount)
             {
                 continue;
             }
-            if (a.ShapeOf.Invoke(attachment, null) is not { } attached)
+            if (attachable.ShapeOf.Invoke(attachment, null) is not { } attached)
             {
                 continue;
             }
-            if (b.GetAnimator.Invoke(attached, [holder]) is not AnimatorBase attachedAnimator)
+            if (binding.GetAnimator.Invoke(attached, [holder]) is not AnimatorBase attachedAnimator)
             {
                 continue;
             }
 
-            parts.Add(MakePart(b, holder, right, drawn, attached, mount.Values, attachedAnimator));
+            parts.Add(MakePart(binding, holder, right, drawn, attached, mount.Values, attachedAnimator));
         }
     }
 
-    private Part MakePart(Bound b, long holder, bool right, int slot, object shape, float[] model, AnimatorBase animator)
+    private Part MakePart(Bound binding, long holder, bool right, int slot, object shape, float[] model, AnimatorBase animator)
     {
         float[] joints = animator.TransformationMatrices ?? [];
         // The count is capped by both the animator's joint count and the array's length. For
@@ -292,17 +292,17 @@ internal sealed class CombatOverhaulItems(ICoreClientAPI api)
                 buffer.Joints[j * 16] = buffer.Joints[j * 16 + 5] = buffer.Joints[j * 16 + 10] = buffer.Joints[j * 16 + 15] = 1;
             }
         }
-        return new Part(slot, KeyOf(b, shape), shape, buffer.Model, buffer.Joints, count);
+        return new Part(slot, KeyOf(binding, shape), shape, buffer.Model, buffer.Joints, count);
     }
 
     /// <summary>
     /// One key for each cached shape of each item, under which its mesh is kept.
     /// </summary>
-    private long KeyOf(Bound b, object shape)
+    private long KeyOf(Bound binding, object shape)
     {
         // Shapes with the same cache prefix and item code share one key. A null prefix or item
         // leaves that side of the bar empty.
-        string name = $"{b.CachePrefix.GetValue(shape)}|{(b.ShapeItem.GetValue(shape) as Item)?.Code}";
+        string name = $"{binding.CachePrefix.GetValue(shape)}|{(binding.ShapeItem.GetValue(shape) as Item)?.Code}";
         if (!keys.TryGetValue(name, out long key))
         {
             // New names get 2^50 plus the number of names seen before, so the first is 2^50, the
