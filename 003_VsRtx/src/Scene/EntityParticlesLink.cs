@@ -249,16 +249,16 @@ internal sealed unsafe class EntityParticlesLink : IRenderer, IDisposable
         // The arrays only grow, and bytes always grows together with positionScale. For example,
         // 100 particles followed by 40 reuse the 400-float and 1200-byte arrays. Entries past
         // count keep whatever was there before.
-        if (positionScale.Length < count * 4)
+        if (positionScale.Length < count * SentFloats)
         {
-            positionScale = new float[count * 4];
+            positionScale = new float[count * SentFloats];
             bytes = new byte[count * SentBytes];
         }
 
         for (int i = 0; i < count; i++)
         {
             int from = i * GameFloats;
-            int to = i * 4;
+            int to = i * SentFloats;
             positionScale[to] = floats[from];
             positionScale[to + 1] = floats[from + 1];
             positionScale[to + 2] = floats[from + 2];
