@@ -142,7 +142,7 @@ internal sealed class EntityLights(ICoreClientAPI api)
     private byte[] LightOf(ItemStack stack) => stack?.Collectible?.GetLightHsv(api.World.BlockAccessor, null, stack);
 
     /// <summary>What a light at <paramref name="level"/> emits: growing with the square of the level, 24100 lumens at level 14.</summary>
-    private static float Lumens(byte level) => 24100f * level * level / 196f;
+    private static float Lumens(byte level) => EntityLink.TorchLumens * level * level / 196f;
 
     /// <summary>
     /// Row-major: each row weights linear r, g and b for one output channel.
