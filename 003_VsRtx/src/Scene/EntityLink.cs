@@ -367,10 +367,10 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
         int keep = from;
         for (int i = from; i < count; i++)
         {
-            if ((poses[i].Flags & 2) == 0)
+            if ((poses[i].Flags & EntityNative.CameraOnly) == 0)
             {
                 poses[keep] = poses[i];
-                poses[keep].Flags = (poses[i].Flags & ~16) | 1;
+                poses[keep].Flags = (poses[i].Flags & ~EntityNative.Hands) | EntityNative.SecondaryOnly;
                 keep++;
             }
         }
@@ -451,7 +451,7 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
         // temperature above zero.
         bool emits = Emits(stack) || celsius > 0f;
         long seenId = HeldSeenId(agent.EntityId, right);
-        bool drawn = emits && (flags & 16) != 0;
+        bool drawn = emits && (flags & EntityNative.Hands) != 0;
         // The clone is taken before the clamp runs, so whatever Apply does to heldModel does not
         // reach the seen copy.
         float[] seenModel = drawn ? (float[])heldModel.Clone() : null;
@@ -474,7 +474,7 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
         {
             // The seen copy gets flags 2|16 plus the caller's bit 32, along with the stack's
             // lumens and temperature. Without a seen copy, its id is queued for removal.
-            AddItemPose(seenId, seenModel, camera, 18 | (flags & 32), ref count);
+            AddItemPose(seenId, seenModel, camera, EntityNative.CameraOnly | EntityNative.Hands | (flags & EntityNative.Attached), ref count);
             poses[count - 1].LampLumens = LampLumens(stack);
             poses[count - 1].Temperature = celsius;
         }
@@ -487,7 +487,7 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
             // For an emitting item, the main pose's flags change. With a seen copy they become 1
             // plus the caller's bit 32; without one, bits 2 and 16 are cleared. For example, 48
             // with a seen copy becomes 33, and 3 without one becomes 1.
-            flags = drawn ? 1 | (flags & 32) : flags & ~18;
+            flags = drawn ? EntityNative.SecondaryOnly | (flags & EntityNative.Attached) : flags & ~(EntityNative.CameraOnly | EntityNative.Hands);
         }
         AddItemPose(id, heldModel, camera, flags, ref count);
         poses[count - 1].LampLumens = LampLumens(stack);
@@ -501,12 +501,12 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
         {
             float length = entity.CollisionBox is { } collision
                 ? 0.5f * Math.Max(collision.XSize, collision.ZSize) : 0.75f;
-            return 0x30000 | EntityNative.SeaSpan(length);
+            return EntityNative.RidesSea | EntityNative.SeaBoat | EntityNative.SeaSpan(length);
         }
         if (entity is EntityAgent rider && rider.MountedOn?.Entity is { } mount && IsBoat(mount))
         {
             // A reference comparison with the local player entity.
-            return 0x10000 | (entity == (object)self ? 0x40000 : 0);
+            return EntityNative.RidesSea | (entity == (object)self ? EntityNative.SeaEye : 0);
         }
         return 0;
     }
@@ -1478,11 +1478,11 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
             && SendIfStale(itemAtlas, api.ItemTextureAtlas.AtlasTextures, EntityNative.SetItemAtlas, now);
         if (entitySent)
         {
-            AuxAtlasMaterials.Send(api, handle, 0, api.EntityTextureAtlas, packFolder, api.Logger);
+            AuxAtlasMaterials.Send(api, handle, AuxAtlasMaterials.EntitySlot, api.EntityTextureAtlas, packFolder, api.Logger);
         }
         if (itemSent)
         {
-            AuxAtlasMaterials.Send(api, handle, 1, api.ItemTextureAtlas, packFolder, api.Logger);
+            AuxAtlasMaterials.Send(api, handle, AuxAtlasMaterials.ItemSlot, api.ItemTextureAtlas, packFolder, api.Logger);
         }
         // Cleared after both stale checks have read it. An atlas still settling keeps its
         // DirtySinceMs, so its resend is not lost.
@@ -1541,13 +1541,13 @@ internal sealed partial class EntityLink : IRenderer, IDisposable, IPoseSink
         int blockPages;
         if (EntityNative.BlockAtlasPages(live, &blockPages) != 1) blockPages = -1;
         int entityFirst, entityCount;
-        if (EntityNative.AuxAtlasPages(live, 0, &entityFirst, &entityCount) != 1)
+        if (EntityNative.AuxAtlasPages(live, AuxAtlasMaterials.EntitySlot, &entityFirst, &entityCount) != 1)
         {
             entityFirst = -1;
             entityCount = 0;
         }
         int itemFirst, itemCount;
-        if (EntityNative.AuxAtlasPages(live, 1, &itemFirst, &itemCount) != 1)
+        if (EntityNative.AuxAtlasPages(live, AuxAtlasMaterials.ItemSlot, &itemFirst, &itemCount) != 1)
         {
             itemFirst = -1;
             itemCount = 0;
