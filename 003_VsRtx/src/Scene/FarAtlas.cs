@@ -116,7 +116,6 @@ internal sealed class FarAtlas
             return;
         }
 
-        const int swatchTexels = SwatchTexels;
         byte[] strip = new byte[SlotTexels * SlotTexels * 4];
         for (int y = 0; y < SlotTexels; y++)
         {
@@ -125,7 +124,7 @@ internal sealed class FarAtlas
                 // The cell index is row * 16 + column, matching Swatch; for example, texel (40,
                 // 20) lies in cell 1 * 16 + 2 = 18. Cells beyond the colours given get a dark
                 // grey.
-                int index = y / swatchTexels * swatchTexels + x / swatchTexels;
+                int index = y / SwatchTexels * SwatchTexels + x / SwatchTexels;
                 FarRgb c = index < swatches.Length
                     ? swatches[index]
                     : new(0.2f, 0.2f, 0.2f);
@@ -430,7 +429,7 @@ internal sealed class FarAtlas
         uint flatNormal = System.Buffers.Binary.BinaryPrimitives
             .ReadUInt32LittleEndian(new byte[] { 128, 128, 255, 128 });
         uint flatSurface = System.Buffers.Binary.BinaryPrimitives
-            .ReadUInt32LittleEndian(new byte[] { 230, 0, 0, 255 });
+            .ReadUInt32LittleEndian(new byte[] { Roughness, 0, 0, 255 });
         for (int k = 0; k < pages; k++)
         {
             // Every byte is written by the fills below, so the zeroing the
@@ -441,10 +440,8 @@ internal sealed class FarAtlas
             idPages[k] = new ushort[texels];
             // Casting to uint fills four bytes per step. On a little-endian machine, reading the
             // pattern as little-endian puts its bytes back in the listed order.
-            Span<uint> n = MemoryMarshal.Cast<byte, uint>(normalPages[k].AsSpan());
-            n.Fill(flatNormal);
-            Span<uint> s = MemoryMarshal.Cast<byte, uint>(surfacePages[k].AsSpan());
-            s.Fill(flatSurface);
+            MemoryMarshal.Cast<byte, uint>(normalPages[k].AsSpan()).Fill(flatNormal);
+            MemoryMarshal.Cast<byte, uint>(surfacePages[k].AsSpan()).Fill(flatSurface);
         }
 
         LiveNative.Material[] table = [new() { Authored = 1u }];
@@ -460,27 +457,27 @@ internal sealed class FarAtlas
 
         try
         {
-            byte*[] np = new byte*[pages], sp = new byte*[pages];
-            ushort*[] ip = new ushort*[pages];
+            byte*[] normals = new byte*[pages], surfaces = new byte*[pages];
+            ushort*[] ids = new ushort*[pages];
             for (int k = 0; k < pages; k++)
             {
-                np[k] = (byte*)Pin(normalPages[k]);
-                sp[k] = (byte*)Pin(surfacePages[k]);
-                ip[k] = (ushort*)Pin(idPages[k]);
+                normals[k] = (byte*)Pin(normalPages[k]);
+                surfaces[k] = (byte*)Pin(surfacePages[k]);
+                ids[k] = (ushort*)Pin(idPages[k]);
             }
 
             // The pointer arrays are fixed as well, giving the byte** and ushort** fields of
             // Materials.
             fixed (LiveNative.Material* tablePointer = table)
-            fixed (byte** np2 = np)
-            fixed (byte** sp2 = sp)
-            fixed (ushort** ip2 = ip)
+            fixed (byte** normalsP = normals)
+            fixed (byte** surfacesP = surfaces)
+            fixed (ushort** idsP = ids)
             {
                 LiveNative.Materials materials = new()
                 {
-                    NormalPages = np2,
-                    SurfacePages = sp2,
-                    IdPages = ip2,
+                    NormalPages = normalsP,
+                    SurfacePages = surfacesP,
+                    IdPages = idsP,
                     Table = tablePointer,
                     MaterialCount = 1u,
                 };
@@ -525,7 +522,7 @@ internal sealed class FarAtlas
     // theirs as they land. Runs on a worker.
     unsafe bool SendBlank(nint live)
     {
-        long filled = Stopwatch.GetTimestamp();
+        long started = Stopwatch.GetTimestamp();
         // Every byte 110.
         byte[][] blank = new byte[pages][];
         for (int k = 0; k < pages; k++)
@@ -553,7 +550,7 @@ internal sealed class FarAtlas
             // read lock.
             int result = FarNative.SetAtlas(live, width, height, pages, pointers);
             capi.Logger.Notification(string.Create(CultureInfo.InvariantCulture,
-                $"{LogPrefix}Far terrain atlas: {pages} blank page(s) made on a worker in {Stopwatch.GetElapsedTime(filled, handedOver).TotalMilliseconds:0.0} ms and handed over in {Stopwatch.GetElapsedTime(handedOver).TotalMilliseconds:0.0}"));
+                $"{LogPrefix}Far terrain atlas: {pages} blank page(s) made on a worker in {Stopwatch.GetElapsedTime(started, handedOver).TotalMilliseconds:0.0} ms and handed over in {Stopwatch.GetElapsedTime(handedOver).TotalMilliseconds:0.0}"));
             if (result == 1)
             {
                 return true;
