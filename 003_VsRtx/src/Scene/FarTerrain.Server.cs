@@ -78,7 +78,7 @@ public sealed class FarTerrainServer : ModSystem
     /// Before the cache key exists these fall back to 128 and 512, so a hello sent while the far
     /// field is unavailable still carries sizes.
     /// </summary>
-    private int GridSize { get => cacheKey?.GridSize ?? 128; }
+    private int GridSize { get => cacheKey?.GridSize ?? FarTerrainGrid.DefaultGridSize; }
     private int RegionSize { get => cacheKey?.RegionSize ?? 512; }
 
     /// <summary>
@@ -194,7 +194,7 @@ public sealed class FarTerrainServer : ModSystem
         {
             // The clock only winds forward: at hour 20, asking for 6 gives -14, so 10 hours are
             // added and the clock stops at 6 on the next day.
-            float wound = hour - (float)sapi.World.Calendar.HourOfDay;
+            float wound = hour - sapi.World.Calendar.HourOfDay;
             sapi.World.Calendar.Add(wound < 0 ? wound + 24 : wound);
             clock = string.Create(CultureInfo.InvariantCulture,
                 $", clock wound to {hour:F1}");
@@ -227,7 +227,7 @@ public sealed class FarTerrainServer : ModSystem
             CultureInfo.InvariantCulture,
             out int configured)
             ? Math.Clamp(configured, 1, 8)
-            : 3;
+            : FarTerrainGrid.DefaultSupersample;
 
         // Surfaces from vanilla's block layers and tree species where they can be read;
         // otherwise the client guesses them from the climate.
@@ -245,11 +245,11 @@ public sealed class FarTerrainServer : ModSystem
         cacheKey = new FarTerrainCacheKey(
             api.World.Seed,
             api.WorldManager.RegionSize,
-            128,
+            FarTerrainGrid.DefaultGridSize,
             api.WorldManager.MapSizeY,
             api.World.SeaLevel,
             tag,
-            1,
+            FarTerrainGrid.DefaultMargin,
             supersample);
         // One folder per savegame, chosen from its identifier under the vspt/farterrain data path,
         // so two saves never share region files.
@@ -744,13 +744,13 @@ public sealed class FarTerrainServer : ModSystem
         int[] realArray = realHeights.ToArray();
         // The sampler is captured here, so Dispose setting the field to null does not affect a
         // task already running.
-        TerrainSamplerShim shown = sampler;
+        TerrainSamplerShim capturedSampler = sampler;
         CancellationToken stop = cancel.Token;
         _ = Task.Run(() =>
         {
             try
             {
-                FarColumn column = shown.Sample(request.X, request.Z);
+                FarColumn column = capturedSampler.Sample(request.X, request.Z);
                 reply.SampledHeight = column.Height;
                 reply.SampledClimateColour = column.ClimateColour;
                 reply.SampledRainfall = column.Rainfall;
@@ -770,7 +770,7 @@ public sealed class FarTerrainServer : ModSystem
                     int[] heights = new int[realArray.Length];
                     // The comparison below pairs heights[i] with realArray[i], the point at
                     // xsArray[i], zsArray[i].
-                    shown.SampleInto(xsArray, zsArray, heights, stop);
+                    capturedSampler.SampleInto(xsArray, zsArray, heights, stop);
                     clock.Stop();
 
                     long sum = 0;
