@@ -179,7 +179,7 @@ public sealed class FarTerrainClient
     /// size is in cells per side.
     /// </summary>
     int regionSize = 512;
-    int gridSize = 128;
+    int gridSize = FarTerrainGrid.DefaultGridSize;
     int seaLevel;
     long bytesReceived;
     int packetsReceived;
@@ -194,7 +194,7 @@ public sealed class FarTerrainClient
     readonly Dictionary<long, long> regionLatest = [];
 
     /// <summary>The far terrain distance the settings last asked for, in blocks.</summary>
-    int radiusBlocks = 2048;
+    int radiusBlocks = SettingsRules.DefaultFarTerrainDistance;
 
     /// <summary>Regions held that are beyond the radius around the watched region.</summary>
     readonly HashSet<long> outOfReach = [];
@@ -773,8 +773,8 @@ public sealed class FarTerrainClient
 
             // One slot for each region in the (2r + 1) square plus 27 more. For example, r = 4
             // gives 81 + 27 = 108 slots.
-            var region = 2 * radiusRegions + 1;
-            farAtlas = new FarAtlas(capi, region * region + 27);
+            var regionsAcross = 2 * radiusRegions + 1;
+            farAtlas = new FarAtlas(capi, regionsAcross * regionsAcross + 27);
         }
 
         // When Follow returns false the tick ends here. Otherwise the swatches are sent again, and
@@ -1550,8 +1550,8 @@ public sealed class FarTerrainClient
                     // Voxel meshes use a step of 4 for full-resolution tiles and 8 otherwise. The
                     // smooth shape uses the regular builder with the tile and no per-cell tints.
                     meshes = walls is not null
-                        ? FarTerrainMesh.BuildVoxels(columns, size, texels == size ? 4 : 8, covered, farTile, walls, sea, crowns, 64)
-                        : FarTerrainMesh.Build(columns, size, surfaces, default, covered, default, sea, 64, farTile, crowns);
+                        ? FarTerrainMesh.BuildVoxels(columns, size, texels == size ? 4 : 8, covered, farTile, walls, sea, crowns, FarTerrainMesh.DefaultSkirtDepth)
+                        : FarTerrainMesh.Build(columns, size, surfaces, default, covered, default, sea, FarTerrainMesh.DefaultSkirtDepth, farTile, crowns);
                     if (crowns is not null) { Interlocked.Add(ref crownsBuilt, crowns.Count); }
                 }
                 else
@@ -1560,7 +1560,7 @@ public sealed class FarTerrainClient
                     // climate rules, and per-point climate tints.
                     var cells = columns.HasSurfaces ? VanillaCells(columns, regionX, regionZ, size) : Materials(columns);
                     var tints = TintPerPoint(columns);
-                    meshes = FarTerrainMesh.Build(columns, size, surfaces, cells, covered, tints, sea, 64, null, null);
+                    meshes = FarTerrainMesh.Build(columns, size, surfaces, cells, covered, tints, sea, FarTerrainMesh.DefaultSkirtDepth, null, null);
                 }
 
                 var millis = (int)(capi.ElapsedMilliseconds - meshStarted);
