@@ -276,7 +276,7 @@ public static class FarTerrainMesh
         var columnsPerSide = regionSize / voxelBlocks;
         // The number of grid cells along one column edge. For example, 32 / 8 gives a column of 4
         // by 4 cells.
-        var per = voxelBlocks / step;
+        var cellsPerColumn = voxelBlocks / step;
         var covered = cellCovered.IsEmpty ? null : cellCovered.ToArray();
 
         // Grid cells fold up into columns: a column is covered when any cell of it is, so the
@@ -287,12 +287,13 @@ public static class FarTerrainMesh
             {
                 return false;
             }
-            for (var dz = 0; dz < per; dz++)
+            for (var dz = 0; dz < cellsPerColumn; dz++)
             {
-                for (var dx = 0; dx < per; dx++)
+                for (var dx = 0; dx < cellsPerColumn; dx++)
                 {
-                    // Cell (col * per + dx, row * per + dz) in the gridSize-wide covered array.
-                    if (covered[(row * per + dz) * gridSize + col * per + dx])
+                    // Cell (col * cellsPerColumn + dx, row * cellsPerColumn + dz) in the
+                    // gridSize-wide covered array.
+                    if (covered[(row * cellsPerColumn + dz) * gridSize + col * cellsPerColumn + dx])
                     {
                         return true;
                     }
@@ -303,7 +304,7 @@ public static class FarTerrainMesh
         // The heights the walls are measured between: every column's, plus one ring of
         // neighbours each way beyond the region.
         var heights = new int[(columnsPerSide + 2) * (columnsPerSide + 2)];
-        int ring = columnsPerSide + 2;
+        int heightsStride = columnsPerSide + 2;
         for (var row = -1; row <= columnsPerSide; row++)
         {
             for (var col = -1; col <= columnsPerSide; col++)
@@ -313,13 +314,13 @@ public static class FarTerrainMesh
                 var height = FarTerrainTexture.HeightAt(
                     columns, step, (col + 0.5f) * voxelBlocks, (row + 0.5f) * voxelBlocks);
                 // MathF.Round rounds halves to even, so 2.5 becomes 2 and 3.5 becomes 4.
-                heights[(row + 1) * ring + col + 1] = (int)MathF.Round(height);
+                heights[(row + 1) * heightsStride + col + 1] = (int)MathF.Round(height);
             }
         }
 
         var uvMap = new TileUv(tile, regionSize);
         (float U, float V) UvAt(float x, float z) => uvMap.At(x, z);
-        var columnHeight = (int col, int row) => heights[(row + 1) * ring + col + 1];
+        var columnHeight = (int col, int row) => heights[(row + 1) * heightsStride + col + 1];
         // An empty normal array and no tints are passed because this builder only makes Free
         // vertices, through TopQuad, Wall and Crown, which never read either.
         var builder = new Builder(new FarSurface(tile.AtlasPage, 0f, 0f), FarTerrainGrid.PointsPerSide(gridSize),
@@ -342,7 +343,7 @@ public static class FarTerrainMesh
                 builder.TopQuad(x0, z0, x1, z1, y, uvMap);
                 // A column whose ground is a soil-topped kind gets a soil band under its top
                 // and rock below that.
-                var ground = columns.Ground[columns.At(Math.Min(col * per + per / 2, gridSize), Math.Min(row * per + per / 2, gridSize))];
+                var ground = columns.Ground[columns.At(Math.Min(col * cellsPerColumn + cellsPerColumn / 2, gridSize), Math.Min(row * cellsPerColumn + cellsPerColumn / 2, gridSize))];
                 // A ground value past the end of SoilTopped counts as not soil-topped rather than
                 // throwing.
                 var soilTopped = ground < walls.SoilTopped.Count && walls.SoilTopped[ground];
@@ -708,7 +709,7 @@ public static class FarTerrainMesh
             float runX = (bx - ax) * step;
             // The horizontal normal comes from the edge direction: an edge running along +X gives
             // (0, 0, -run), and one running along +Z gives (run, 0, 0).
-            var normal = OctahedralNormal.Pack((float)((bz - az) * step), 0f, -runX);
+            var normal = OctahedralNormal.Pack((bz - az) * step, 0f, -runX);
             var heightA = columns.Heights[columns.At(ax, az)];
             var heightB = columns.Heights[columns.At(bx, bz)];
             var topA = Add(ax * step, heightA, az * step, pointA, normal);
