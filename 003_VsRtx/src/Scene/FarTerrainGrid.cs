@@ -81,6 +81,6 @@ public static class FarTerrainGrid
         int final = (mixed ^ mixed >>> 15) * -2073254261;
         // Shifting right by 8 keeps the top 24 bits of the mix, and dividing by 2^24 gives a float
         // in [0, 1) that never reaches 1, because 24 bits fit a float's mantissa exactly.
-        return (float)(uint)((final ^ final >>> 16) >>> 8) / 16777216f;
+        return (uint)((final ^ final >>> 16) >>> 8) / 16777216f;
     }
 }
