@@ -70,9 +70,9 @@ public static class FarTint
         var mapHeight = season.OuterHeight - 2 * season.Padding;
         // The noise moves the season column by at most 0.05 either way: seasonRel 0.5 with noise 2
         // reads 0.55.
-        var delta = Math.Clamp(seasonRel + noise / 40f, 0.01f, 0.99f);
+        var seasonColumn = Math.Clamp(seasonRel + noise / 40f, 0.01f, 0.99f);
         // Keeps the row between half a pixel and 15.5 pixels down the usable height.
-        var gradient = Math.Clamp(climateStr, 0.5f / mapHeight, 15.5f / mapHeight);
+        var seasonRow = Math.Clamp(climateStr, 0.5f / mapHeight, 15.5f / mapHeight);
         // Temperature on a 0..255 scale plus 1.5 per block above sea level: byte 100 at 20 blocks
         // up gives 130.
         var i = u * 255f + Math.Max(0f, (y - seaLevel) * 1.5f);
@@ -87,7 +87,7 @@ public static class FarTint
             return tint;
         }
 
-        return FarRgb.Lerp(tint, Pixel(season, delta, gradient), k);
+        return FarRgb.Lerp(tint, Pixel(season, seasonColumn, seasonRow), k);
     }
 
     /// <summary>The map's pixel at u along its width and v down its height, inside the padding.</summary>
@@ -146,10 +146,10 @@ public static class FarTint
         var ng = Frac(Perm(a2 + cz + 1) / 41);
         var nh = Frac(Perm(b2 + cz + 1) / 41);
         // Blends along z, then x, then y; each step is a convex mix, so the result stays in 0..1.
-        var nw = ne * sz + na * (1 - sz);
-        var ny = nf * sz + nb * (1 - sz);
-        var nuw = ng * sz + nc * (1 - sz);
-        var nab = nh * sz + nd * (1 - sz);
-        return (nab * sx + nuw * (1 - sx)) * sy + (ny * sx + nw * (1 - sx)) * (1 - sy);
+        var n00 = ne * sz + na * (1 - sz);
+        var n10 = nf * sz + nb * (1 - sz);
+        var n01 = ng * sz + nc * (1 - sz);
+        var n11 = nh * sz + nd * (1 - sz);
+        return (n11 * sx + n01 * (1 - sx)) * sy + (n10 * sx + n00 * (1 - sx)) * (1 - sy);
     }
 }
