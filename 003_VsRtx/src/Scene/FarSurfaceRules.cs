@@ -197,17 +197,17 @@ internal sealed class FarSurfaceRules
         var surface = column.Height;
         // The two climate bytes come out of the packed colour: bits 16 to 23 feed temperature and
         // bits 8 to 15 feed rainfall.
-        var miny = column.ClimateColour >> 16 & 0xff;
-        var mins = column.ClimateColour >> 8 & 0xff;
+        var temperatureByte = column.ClimateColour >> 16 & 0xff;
+        var rainfallByte = column.ClimateColour >> 8 & 0xff;
         // The offset is truncated toward zero, so noise values between -5 and 5 add nothing.
         var noise = (int)(distortX.Noise(x, z) / 5.0);
 
         // What feeds it, measured where vanilla measures it: at the
         // surface, here at the height of the distort noise it stands on.
-        var temperature = Climate.GetScaledAdjustedTemperatureFloat(miny,
+        var temperature = Climate.GetScaledAdjustedTemperatureFloat(temperatureByte,
             surface - seaLevel + noise);
 
-        var rainFall = Climate.GetRainFall(mins, surface + noise);
+        var rainFall = Climate.GetRainFall(rainfallByte, surface + noise);
         var rf = rainFall / 255f;
 
         // Underwater columns take the lake bed layer's block and get no snow or canopy. With no
@@ -224,7 +224,7 @@ internal sealed class FarSurfaceRules
         // divided by 4, a different offset from the one that shifted the climate.
         var distorted = surface + (int)(distortX.Noise(-x, -z) / 4.0);
         var normalFertility = Climate.GetFertilityFromUnscaledTemp(
-            (int)(rf * 255f), miny, (distorted - seaLevel) / (float)(mapSizeY - seaLevel)) / 255f;
+            (int)(rf * 255f), temperatureByte, (distorted - seaLevel) / (float)(mapSizeY - seaLevel)) / 255f;
 
         // The first layer in order whose climate band catches the cell, at
         // the block GetBlockId settles on when it has no rock underneath it.
@@ -276,7 +276,7 @@ internal sealed class FarSurfaceRules
         // the chunk's own trees were lifted out of.
         var tree = DominantLeaves(in column, surface);
         canopy = tree.Code;
-        var invChance = tree.Chance;
+        var treeChance = tree.Chance;
         // An empty code means no species voted, and cover stays 0.
         if (canopy.Length == 0)
         {
@@ -285,23 +285,23 @@ internal sealed class FarSurfaceRules
 
         // The climate at the surface rather than the distorted one, which
         // vegetation never sees.
-        var rainAtTree = Climate.GetRainFall(mins, surface) / 255f;
+        var rainAtTree = Climate.GetRainFall(rainfallByte, surface) / 255f;
         // Forestry lies between 0.2 and 1. Rain 0.75 with temperature byte 128 gives 2·(-0.5)
         // clamped to 0, so forestry is 1. Rain 0.25 with temperature 0.8 of 255 gives 2·0.55 =
         // 1.1, clamped to 0.8, so forestry is 0.2.
         var forestry = 1f -
-            Math.Clamp(2f * (1f - rainAtTree - 0.5f + 1.5f * Math.Max(miny / 255f - 0.6f, 0f)),
+            Math.Clamp(2f * (1f - rainAtTree - 0.5f + 1.5f * Math.Max(temperatureByte / 255f - 0.6f, 0f)),
                 0f, 0.8f);
         // Only rain above 0.75 boosts growth, up to 1.75 at full rain.
         var moist = 1f + 3f * Math.Max(0f, rainAtTree - 0.75f);
 
         // Forestation enters squared, and the chunk's own measured total
         // chance scales the expected number of trees.
-        var inv = column.ForestDensity + globalForestation;
-        // The square is floored at 0.0025, the square of 0.05. With inv 0.5, forestry 1, moist 1
-        // and chance 0.8, the mean is 70 × 0.25 × 0.8 = 14.
-        var mean = TreesPerChunk * Math.Max(0.0025f, inv * inv) * forestry * moist *
-            invChance;
+        var forestation = column.ForestDensity + globalForestation;
+        // The square is floored at 0.0025, the square of 0.05. With forestation 0.5, forestry 1,
+        // moist 1 and chance 0.8, the mean is 70 × 0.25 × 0.8 = 14.
+        var mean = TreesPerChunk * Math.Max(0.0025f, forestation * forestation) * forestry * moist *
+            treeChance;
         // This is the share of the cell outside every crown when crowns fall independently. A mean
         // of 14 gives 1 − exp(−14 × 25 / 1024) ≈ 0.29.
         cover = 1f - MathF.Exp(-mean * CrownArea / ChunkArea);
@@ -319,8 +319,8 @@ internal sealed class FarSurfaceRules
         static float Reject(float z) => Math.Max(0f, 1.2f * z * z - 1f);
 
         var rain = Climate.GetRainFall(column.ClimateColour >> 8 & 0xff, y);
-        var miny = Climate.GetScaledAdjustedTemperature(column.ClimateColour >> 16 & 0xff, y - seaLevel);
-        var fertility = Climate.GetFertility(rain, miny,
+        var temperature = Climate.GetScaledAdjustedTemperature(column.ClimateColour >> 16 & 0xff, y - seaLevel);
+        var fertility = Climate.GetFertility(rain, temperature,
             (y - seaLevel) / (float)(mapSizeY - seaLevel));
         // Forest density is scaled to the 0 to 255 range in which the compared ForestMid is given.
         var forest = (int)(column.ForestDensity * 255f);
@@ -335,7 +335,7 @@ internal sealed class FarSurfaceRules
             // that range.
             var fert = Math.Abs(fertility - tree.FertMid) / tree.FertRange;
             var r = Math.Abs(rain - tree.RainMid) / tree.RainRange;
-            var t = Math.Abs(miny - tree.TempMid) / tree.TempRange;
+            var t = Math.Abs(temperature - tree.TempMid) / tree.TempRange;
             var f = Math.Abs(forest - tree.ForestMid) / tree.ForestRange;
             var h = Math.Abs(height - tree.HeightMid) / tree.HeightRange;
 
