@@ -93,21 +93,21 @@ public static class FarTerrainCache
         palette.CopyTo(dst);
 
         // GetMaxCompressedLength sizes the buffer for the worst case of this input.
-        byte[] deflated = new byte[BrotliEncoder.GetMaxCompressedLength(raw.Length)];
-        bool ok = BrotliEncoder.TryCompress(raw, deflated, out int deflatedLen, BrotliQuality, BrotliWindow);
+        byte[] compressed = new byte[BrotliEncoder.GetMaxCompressedLength(raw.Length)];
+        bool ok = BrotliEncoder.TryCompress(raw, compressed, out int compressedLength, BrotliQuality, BrotliWindow);
         // A payload that does not compress is stored raw with a negative length.
         if (!ok)
-            deflatedLen = 0;
+            compressedLength = 0;
 
-        var body = new byte[BodyHeaderBytes + (deflatedLen > 0 ? deflatedLen : raw.Length)];
+        var body = new byte[BodyHeaderBytes + (compressedLength > 0 ? compressedLength : raw.Length)];
         BinaryPrimitives.WriteInt32LittleEndian(body, columns.GridSize);
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(4), columns.Margin);
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(8), columns.MinHeight);
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(12), columns.MaxHeight);
         // The header always stores the uncompressed length; negated, it tells Decode that raw
         // bytes follow, and because raw is never empty the sign is never ambiguous.
-        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(16), deflatedLen > 0 ? raw.Length : -raw.Length);
-        (deflatedLen > 0 ? deflated.AsSpan(0, deflatedLen) : raw).CopyTo(body.AsSpan(BodyHeaderBytes));
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(16), compressedLength > 0 ? raw.Length : -raw.Length);
+        (compressedLength > 0 ? compressed.AsSpan(0, compressedLength) : raw).CopyTo(body.AsSpan(BodyHeaderBytes));
         return body;
     }
 
@@ -124,20 +124,20 @@ public static class FarTerrainCache
         int margin = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(4));
         int minHeight = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(8));
         int maxHeight = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(12));
-        int deflatedLen = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(16));
+        int signedRawLength = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(16));
         // These ranges are checked before FarRegionColumns allocates its planes, so a corrupt
         // header cannot ask for a huge page or a negative margin.
         if (gridSize is < 1 or > 4096 || margin is < 0 or > 8) return null;
         var result = new FarRegionColumns(gridSize, margin);
         int expected = result.Heights.Length * BytesPerColumn;
-        int rawLen = Math.Abs(deflatedLen);
+        int rawLen = Math.Abs(signedRawLength);
         // The payload has to hold the 13 bytes per column plus at least the palette's 4-byte
         // count, and no more than 1 MiB of palette beyond that.
         if (rawLen < expected + 4 || rawLen > expected + 1_048_576) return null; // planes + palette fits any real palette
 
         var compressed = body.AsSpan(BodyHeaderBytes);
         byte[] raw;
-        if (deflatedLen < 0)
+        if (signedRawLength < 0)
         {
             // A raw payload has to fill the rest of the body exactly.
             if (compressed.Length != rawLen) return null;
