@@ -249,7 +249,7 @@ public static class FarTerrainTexture
 
         // Counts whole block steps down to the neighbour being faced. Heights 70.6 here and 66.2
         // there give 70 - 66 = 4 steps.
-        var surface = MathF.Floor(height) - MathF.Floor(HeightAt(columns, step, wx + dx + 0.5f, wz + dz + 0.5f));
+        var stepsDown = MathF.Floor(height) - MathF.Floor(HeightAt(columns, step, wx + dx + 0.5f, wz + dz + 0.5f));
 
         // These are the same central differences again, now signed, for the smooth normal.
         // BlockVariation halves them, so du = -2 becomes an x component of 1 before normalising.
@@ -260,7 +260,7 @@ public static class FarTerrainTexture
         face = Vector3.UnitY;
 
         // A drop to the lower neighbour: blend in the soil or rock face, shaded by which way it faces.
-        var drop = inputs.Staircase ? surface : 0f;
+        var drop = inputs.Staircase ? stepsDown : 0f;
         // Flat blocks, blocks facing a rise, and bakes without terracing (drop forced to 0) keep
         // the plain colour and a straight-up face.
         if (drop > 0f)
