@@ -392,8 +392,8 @@ internal sealed class FireParticle : AdvancedParticleProperties, IParticleProper
 
         heat = MathF.Pow(Random.Shared.NextSingle(), profile.HotBias);
 
-        float smoke = 200 + 55 * heat;
-        return Pack(Mix(Cool.R, Hot.R), Mix(Cool.G, Hot.G), Mix(Cool.B, Hot.B), smoke);
+        float alpha = 200 + 55 * heat;
+        return Pack(Mix(Cool.R, Hot.R), Mix(Cool.G, Hot.G), Mix(Cool.B, Hot.B), alpha);
     }
 
     /// <summary>
