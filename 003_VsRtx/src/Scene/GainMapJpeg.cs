@@ -125,9 +125,8 @@ internal static class GainMapJpeg
         var q = 0;
         IsoUrn.CopyTo(payload, q); q += IsoUrn.Length;
         metadata.CopyTo(payload, q); q += metadata.Length;
-        var detailed = InsertAfterSoi(gainJpeg, Segment(App2, payload));
-        var combined = Assemble(baseJpeg, detailed);
-        File.WriteAllBytes(path, combined);
+        var gainWithMetadata = InsertAfterSoi(gainJpeg, Segment(App2, payload));
+        File.WriteAllBytes(path, Assemble(baseJpeg, gainWithMetadata));
     }
 
     /// <summary>The base's HDR presentation, or null for one this does not write.</summary>
@@ -352,11 +351,10 @@ internal static class GainMapJpeg
     {
         const int App2 = 0xE2;
 
-        var urn = IsoUrn;
-        var preamble = Segment(App2, [.. urn, 0, 0, 0, 0]);
-        var detailed = Segment(App2, new byte[86]);
-        var carrier = InsertAfterApps(baseJpeg, [.. preamble, .. detailed]);
-        var tiff = IndexOf(carrier, detailed);
+        var preamble = Segment(App2, [.. IsoUrn, 0, 0, 0, 0]);
+        var mpfSegment = Segment(App2, new byte[86]);
+        var carrier = InsertAfterApps(baseJpeg, [.. preamble, .. mpfSegment]);
+        var tiff = IndexOf(carrier, mpfSegment);
         var window = carrier.AsSpan(tiff + 8);
         "MPF\0"u8.CopyTo(carrier.AsSpan(tiff + 4));
         window[0] = 0x4D;
