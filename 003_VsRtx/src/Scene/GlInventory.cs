@@ -235,7 +235,7 @@ internal sealed class GlInventory(ICoreClientAPI api)
     /// </summary>
     private int Limit(int of)
     {
-        var point = of switch
+        var generated = of switch
         {
             0 => GL.GenTexture(),
             1 => GL.GenBuffer(),
@@ -243,11 +243,11 @@ internal sealed class GlInventory(ICoreClientAPI api)
         };
         switch (of)
         {
-            case 0: GL.DeleteTexture(point); break;
-            case 1: GL.DeleteBuffer(point); break;
-            default: GL.DeleteRenderbuffer(point); break;
+            case 0: GL.DeleteTexture(generated); break;
+            case 1: GL.DeleteBuffer(generated); break;
+            default: GL.DeleteRenderbuffer(generated); break;
         }
-        var limit = Math.Max(point, highest[of]);
+        var limit = Math.Max(generated, highest[of]);
         if (of == 0)
             foreach (var id in known.Keys)
                 limit = Math.Max(limit, id);
@@ -334,9 +334,9 @@ internal sealed class GlInventory(ICoreClientAPI api)
             what = "buffer texture";
             return 0;
         }
-        int Level(int level, GetTextureParameter useful)
+        int Level(int level, GetTextureParameter parameter)
         {
-            GL.GetTextureLevelParameter(id, level, useful, out var value);
+            GL.GetTextureLevelParameter(id, level, parameter, out var value);
             return value;
         }
         var width = Level(0, GetTextureParameter.TextureWidth);
@@ -405,18 +405,18 @@ internal sealed class GlInventory(ICoreClientAPI api)
     /// </summary>
     private static long RenderbufferBytes(int id)
     {
-        int Get(RenderbufferParameterName useful)
+        int Get(RenderbufferParameterName parameter)
         {
-            GL.GetNamedRenderbufferParameter(id, useful, out var value);
+            GL.GetNamedRenderbufferParameter(id, parameter, out var value);
             return value;
         }
-        var block = Get(RenderbufferParameterName.RenderbufferRedSize)
-                  + Get(RenderbufferParameterName.RenderbufferGreenSize)
-                  + Get(RenderbufferParameterName.RenderbufferBlueSize)
-                  + Get(RenderbufferParameterName.RenderbufferAlphaSize)
-                  + Get(RenderbufferParameterName.RenderbufferDepthSize)
-                  + Get(RenderbufferParameterName.RenderbufferStencilSize);
-        return TexelBytes(block)
+        var bitsPerTexel = Get(RenderbufferParameterName.RenderbufferRedSize)
+                         + Get(RenderbufferParameterName.RenderbufferGreenSize)
+                         + Get(RenderbufferParameterName.RenderbufferBlueSize)
+                         + Get(RenderbufferParameterName.RenderbufferAlphaSize)
+                         + Get(RenderbufferParameterName.RenderbufferDepthSize)
+                         + Get(RenderbufferParameterName.RenderbufferStencilSize);
+        return TexelBytes(bitsPerTexel)
             * Math.Max(0, Get(RenderbufferParameterName.RenderbufferWidth))
             * Math.Max(0, Get(RenderbufferParameterName.RenderbufferHeight))
             * Math.Max(1, Get(RenderbufferParameterName.RenderbufferSamples));
@@ -426,25 +426,25 @@ internal sealed class GlInventory(ICoreClientAPI api)
     // window's size, times its samples
     private static long WindowBytes(Vintagestory.Client.NoObf.ClientMain game)
     {
-        int Get(FramebufferAttachment attachment, FramebufferParameterName useful)
+        int Get(FramebufferAttachment attachment, FramebufferParameterName parameter)
         {
-            GL.GetNamedFramebufferAttachmentParameter(0, attachment, useful, out var value);
+            GL.GetNamedFramebufferAttachmentParameter(0, attachment, parameter, out var value);
             return value;
         }
         // The size comes from the game's platform, not from OpenGL; name 0 in the queries is the
         // default framebuffer.
         var width = game.Platform.WindowSize.Width;
         var height = game.Platform.WindowSize.Height;
-        var block = Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentRedSize)
-                  + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentGreenSize)
-                  + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentBlueSize)
-                  + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentAlphaSize);
+        var colourBits = Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentRedSize)
+                       + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentGreenSize)
+                       + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentBlueSize)
+                       + Get(FramebufferAttachment.BackLeft, FramebufferParameterName.FramebufferAttachmentAlphaSize);
         var depth = Get(FramebufferAttachment.Depth, FramebufferParameterName.FramebufferAttachmentDepthSize)
                   + Get(FramebufferAttachment.Stencil, FramebufferParameterName.FramebufferAttachmentStencilSize);
         var samples = Math.Max(1, GL.GetInteger(GetPName.Samples));
         // Depth and stencil bits are summed and sized as one texel. Example: RGBA8 plus D24S8 at
         // 1920x1080 with one sample gives (2x4+4) x 2,073,600 bytes, about 23.7 MiB.
-        return (2 * TexelBytes(block) + (depth > 0 ? TexelBytes(depth) : 0))
+        return (2 * TexelBytes(colourBits) + (depth > 0 ? TexelBytes(depth) : 0))
              * Math.Max(0, width) * Math.Max(0, height) * samples;
     }
 
@@ -502,9 +502,9 @@ internal sealed class GlInventory(ICoreClientAPI api)
         var t = building;
         // The four texture categories make the texture total; Named is already part of Textures,
         // so it is left out.
-        var objects = t.Framebuffers + t.ShadowMaps + t.Atlases + t.Textures;
+        var textureBytes = t.Framebuffers + t.ShadowMaps + t.Atlases + t.Textures;
         var text = new StringBuilder(string.Create(CultureInfo.InvariantCulture,
-            $"{t.TextureCount} textures of {Mib(objects)} MiB (vanilla's framebuffers {Mib(t.Framebuffers)}, shadow maps {Mib(t.ShadowMaps)}, the atlases {Mib(t.Atlases)}, "
+            $"{t.TextureCount} textures of {Mib(textureBytes)} MiB (vanilla's framebuffers {Mib(t.Framebuffers)}, shadow maps {Mib(t.ShadowMaps)}, the atlases {Mib(t.Atlases)}, "
             + $"others {Mib(t.Textures)} of which {Mib(t.Named)} loaded by asset; those over memory shared with the tracer are among the others), "
             + $"{t.BufferCount} buffers of {Mib(t.Buffers)} MiB, {t.RenderbufferCount} renderbuffers of {Mib(t.Renderbuffers)} MiB, the window's own {Mib(t.Window)} MiB; "
             + $"swept in {sweepWorkMs:0.0} ms of the main thread over {sweepFrames} frames, names to {highest[0]}, {highest[1]} and {highest[2]}"));
