@@ -45,7 +45,7 @@ internal sealed class GpuBreakdownPie : IDisposable
     private long readAt;
     private bool split;
     private float total;
-    private bool have;
+    private bool haveTimings;
 
     public GpuBreakdownPie(ICoreClientAPI api)
     {
@@ -66,8 +66,8 @@ internal sealed class GpuBreakdownPie : IDisposable
         int count;
         try { count = LiveNative.GpuBreakdown(live, slices, Capacity, &traceSplit); }
         catch (EntryPointNotFoundException) { count = 0; }
-        have = count > 0;
-        if (!have) return;
+        haveTimings = count > 0;
+        if (!haveTimings) return;
         Array.Clear(groupMs);
         for (int i = 0; i < Math.Min(count, Capacity); i++)
             groupMs[GpuBreakdownGroups.GroupOf(LiveLink.Utf8(slices[i].Name))] += slices[i].Ms;
@@ -95,8 +95,8 @@ internal sealed class GpuBreakdownPie : IDisposable
         int slot = 0;
         float sum = 0f;
         // Shares are taken against this sum over the ordered groups, not against total.
-        for (int o = 0; o < order.Length && have; o++) sum += groupMs[order[o]];
-        for (int o = 0; o < order.Length && have && sum > 0f; o++)
+        for (int o = 0; o < order.Length && haveTimings; o++) sum += groupMs[order[o]];
+        for (int o = 0; o < order.Length && haveTimings && sum > 0f; o++)
         {
             int groupIndex = order[o];
             // For example, 3 ms out of a 12 ms sum gives 0.25 * 120 = 30 slots.
@@ -122,7 +122,7 @@ internal sealed class GpuBreakdownPie : IDisposable
                     GpuBreakdownGroups.Groups[groupIndex].B, 255);
             }
         }
-        // Hides the unused slots, which is all of them when have is false or the sum is zero.
+        // Hides the unused slots, which is all of them when haveTimings is false or the sum is zero.
         for (; slot < Wedges; slot++) bars.Hide(first + slot);
     }
 
@@ -143,20 +143,20 @@ internal sealed class GpuBreakdownPie : IDisposable
             }
         }
 
-        int number = 0;
-        SetRow(number++, -1, have
+        int nextRow = 0;
+        SetRow(nextRow++, -1, haveTimings
             ? string.Create(CultureInfo.InvariantCulture,
                 $"GPU {total:0.0} ms a frame{(split ? "" : ", the trace not yet split")}")
             : "GPU time a frame: waiting for the first half second");
-        for (int o = 0; o < order.Length && number < Rows; o++)
+        for (int o = 0; o < order.Length && nextRow < Rows; o++)
         {
             int groupIndex = order[o];
             // Groups under 0.05 ms would print as 0.00, so they get no row.
-            if (!have || groupMs[groupIndex] < 0.05f) continue;
-            SetRow(number++, groupIndex, string.Create(CultureInfo.InvariantCulture,
+            if (!haveTimings || groupMs[groupIndex] < 0.05f) continue;
+            SetRow(nextRow++, groupIndex, string.Create(CultureInfo.InvariantCulture,
                 $"{GpuBreakdownGroups.Groups[groupIndex].Name}  {groupMs[groupIndex]:0.00} ms  ({groupMs[groupIndex] / total * 100f:0}%)"));
         }
-        while (number < Rows) SetRow(number++, -1, " ");
+        while (nextRow < Rows) SetRow(nextRow++, -1, " ");
 
         // For example, a rowHeight of 20 gives an 11 px swatch centred 4.5 px down the row, with
         // text starting 16 px in.
