@@ -70,10 +70,10 @@ internal sealed class RowLayout
             // Button width is the label's width converted back from scaled pixels, rounded up,
             // plus 20px padding; e.g. a 60px label at scale 1.5 gives 40 + 20 = 60, leaving the
             // title 420 − 70 = 350 wide, with the button right-aligned in the column.
-            var button = Math.Ceiling(CairoFont.SmallButtonText().GetTextExtents(label).Width / RuntimeEnv.GUIScale) + 20;
-            width -= button + 10;
+            var buttonWidth = Math.Ceiling(CairoFont.SmallButtonText().GetTextExtents(label).Width / RuntimeEnv.GUIScale) + 20;
+            width -= buttonWidth + 10;
             composer.AddSmallButton(
-                label, () => { onClick(); return true; }, ElementBounds.Fixed(x + ColumnWidth - button, y, button, 26),
+                label, () => { onClick(); return true; }, ElementBounds.Fixed(x + ColumnWidth - buttonWidth, y, buttonWidth, 26),
                 key: code);
         }
         var extra = ExtraLines(font, title, width);
@@ -184,16 +184,16 @@ internal sealed class RowLayout
         return 0;
     }
 
-    private double Label((string English, string Tooltip) english)
+    private double Label((string English, string Tooltip) label)
     {
-        var text = Tr.Get(english.English);
-        var tooltip = Tr.Get(english.Tooltip);
+        var shown = Tr.Get(label.English);
+        var tooltip = Tr.Get(label.Tooltip);
         var font = CairoFont.WhiteSmallishText();
-        var extra = ExtraLines(font, text, LabelWidth);
+        var extra = ExtraLines(font, shown, LabelWidth);
         // The label sits 3px below the row top, and its bounds are also used as the hover area for
         // the tooltip.
         var bounds = ElementBounds.Fixed(x, y + 3, LabelWidth, 25 + extra);
-        composer.AddStaticText(text, font, bounds);
+        composer.AddStaticText(shown, font, bounds);
         if (!string.IsNullOrEmpty(tooltip))
         {
             composer.AddHoverText(tooltip, CairoFont.WhiteSmallText(), 320, bounds.FlatCopy());
