@@ -177,7 +177,7 @@ public sealed class GraphicsTabContent(
         // The slider runs from 10 to 200 percent in steps of 10.
         gameFrameRateSlider.SetValues(
             this.read().GameFrameRatePercent / GameFrameRateStep * GameFrameRateStep,
-            GameFrameRateStep, 200, GameFrameRateStep, "");
+            GameFrameRateStep, SettingsRules.MaxGameFrameRatePercent, GameFrameRateStep, "");
     }
 
     private void ToggleRayTracing(bool on)
@@ -185,14 +185,14 @@ public sealed class GraphicsTabContent(
         write(read() with { RayTracing = on });
         // Copied into a local so the queued task uses the callback that was current at the toggle,
         // even if a later AddElements replaces the field.
-        Action? again = this.recomposeTab;
+        Action? recompose = this.recomposeTab;
         // Queued for the main thread, so the recompose runs after this callback returns rather
         // than during it.
         this.capi.Event.EnqueueMainThreadTask(() =>
         {
             // Once the toggle has landed, restore the window mode and compose the tab again.
             WindowModes.TakeOver();
-            again?.Invoke();
+            recompose?.Invoke();
         }, "vsrtx-graphics-recompose");
     }
 
