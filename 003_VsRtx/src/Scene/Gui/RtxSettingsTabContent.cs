@@ -139,13 +139,13 @@ public sealed class RtxSettingsTabContent
     private const double RowsY = 116;
 
     // The menus' extra "off" entry, a value outside the enum.
-    private const CausticsLook WaterCausticsOff = (CausticsLook)(-1);
+    private const CausticsLook WaterCausticsOff = SettingsText.CausticsOff;
     /// <summary>
     /// The particle menu shows this entry while the particle layer is off, and the caustics menu
     /// shows the other while caustics are off. Either way the stored look is left untouched, so
     /// turning the feature back on brings that look back.
     /// </summary>
-    private const SmoothParticleShapes SmoothParticlesOff = (SmoothParticleShapes)(-1);
+    private const SmoothParticleShapes SmoothParticlesOff = SettingsText.SmoothParticlesOff;
 
     /// <summary>The reset button of every section on the page, and what it resets.</summary>
     private readonly List<(string Setting, Func<RtxSettings, RtxSettings> Reset)> resets = [];
@@ -187,7 +187,7 @@ public sealed class RtxSettingsTabContent
         var inactive = CairoFont.WhiteSmallishText();
         var active = CairoFont.WhiteSmallishText().Clone().WithColor(GuiStyle.ActiveButtonTextColor);
         // Narrower when the view strip shares the row.
-        var pageTabsWidth = timePreview is null ? 880 : 420;
+        var pageTabsWidth = timePreview is null ? RowLayout.FullWidth : RowLayout.ColumnWidth;
         // ShowPage(int) receives the DataInt of each clicked tab.
         composer.AddHorizontalTabs(tabs, ElementBounds.Fixed(0, FirstRowY, pageTabsWidth, PageTabsHeight),
             ShowPage, inactive, active, "pages");
@@ -464,7 +464,8 @@ public sealed class RtxSettingsTabContent
     /// <summary>
     /// The colour sliders' lowest stop, 900, is the block's own colour, stored as 0.
     /// </summary>
-    private static int FromLightColourSlider(int stop) => stop > OwnLightColourStop ? stop : 0;
+    private static int FromLightColourSlider(int stop) =>
+        stop > OwnLightColourStop ? stop : SettingsRules.OwnLightColour;
 
     private void AddPicture(RowLayout rows, RtxSettings settings)
     {
@@ -909,29 +910,33 @@ public sealed class RtxSettingsTabContent
     {
         composer.GetSwitch("rayTracing").SetValue(settings.RayTracing);
         // Range 1 to 8, the same range Change uses when it refreshes this slider in place.
-        composer.GetSlider("bounces").SetValues(settings.MaxBounces, 1, 8, 1);
+        composer.GetSlider("bounces").SetValues(settings.MaxBounces,
+            SettingsRules.MinBounces, SettingsRules.MaxBounces, 1);
         composer.GetSwitch("radianceCache").SetValue(settings.RadianceCache);
         // Only adjustable while the radiance cache is on and light reuse leaves it a part.
         var extraRays = composer.GetSlider("cacheExtraRays");
         extraRays.OnSliderTooltip = v => SettingsText.OffOrCount(v);
-        extraRays.SetValues(settings.CacheExtraRays, 0, 7, 1);
+        extraRays.SetValues(settings.CacheExtraRays,
+            SettingsRules.MinCacheExtraRays, SettingsRules.MaxCacheExtraRays, 1);
         extraRays.Enabled = settings.RadianceCache && settings.LightReuse != LightReuse.RtxdiOnly;
         composer.GetSwitch("fog").SetValue(settings.Fog);
         composer.GetSwitch("waterScattering").SetValue(settings.WaterScattering);
 
         var foam = composer.GetSlider("oceanFoam");
         foam.OnSliderTooltip = v => SettingsText.Percent(v);
-        foam.SetValues(settings.OceanFoamPercent / OceanFoamStep * OceanFoamStep, 0, 200, OceanFoamStep);
+        foam.SetValues(settings.OceanFoamPercent / OceanFoamStep * OceanFoamStep,
+            SettingsRules.MinOceanFoamPercent, SettingsRules.MaxOceanFoamPercent, OceanFoamStep);
 
         var waterSteps = composer.GetSlider("waterSteps");
         waterSteps.OnSliderTooltip = v => v == 0 ? Tr.Get("off") : SettingsText.Percent(v);
         // Stop 0 reads off. The range is 0 to 400 in steps of 25, so a stored 110 shows as 100.
         waterSteps.SetValues(settings.WaterStepsPercent / WaterStepsStep * WaterStepsStep,
-            0, 400, WaterStepsStep);
+            SettingsRules.MinWaterStepsPercent, SettingsRules.MaxWaterStepsPercent, WaterStepsStep);
 
         var meshLevels = composer.GetSlider("oceanMeshLevels");
         meshLevels.OnSliderTooltip = v => SettingsText.OceanMeshArea(v);
-        meshLevels.SetValues(settings.OceanMeshLevels, 3, 6, 1);
+        meshLevels.SetValues(settings.OceanMeshLevels,
+            SettingsRules.MinOceanMeshLevels, SettingsRules.MaxOceanMeshLevels, 1);
         // Range 3 to 6, adjustable only in the geometry wave mode.
         meshLevels.Enabled = settings.OceanWaves == OceanWaves.Geometry;
 
@@ -939,7 +944,7 @@ public sealed class RtxSettingsTabContent
         fogDensity.OnSliderTooltip = v => SettingsText.Percent(v);
         // The lowest stop is one step, 10, and the highest is 400.
         fogDensity.SetValues(settings.FogDensityPercent / FogStep * FogStep,
-            FogStep, 400, FogStep);
+            FogStep, SettingsRules.MaxFogDensityPercent, FogStep);
         fogDensity.Enabled = settings.Fog;
 
         composer.GetSwitch("frameGenerationInMenus").SetValue(settings.FrameGenerationInMenus);
@@ -969,18 +974,21 @@ public sealed class RtxSettingsTabContent
         var sceneBudget = composer.GetSlider("sceneBudget");
         sceneBudget.OnSliderTooltip = v => SettingsText.GeometryBudget(v);
         // 0 to 64 in steps of 8.
-        sceneBudget.SetValues(settings.SceneVertexMillions, 0, 64, SceneBudgetStep);
+        sceneBudget.SetValues(settings.SceneVertexMillions, 0, SettingsRules.MaxSceneVertexMillions,
+            SceneBudgetStep);
 
         var farDistance = composer.GetSlider("farTerrainDistance");
         farDistance.OnSliderTooltip = v => SettingsText.Blocks(v);
         // 512 to 8192 blocks in steps of 512, greyed while the far terrain shape is off, as is the
         // budget below.
-        farDistance.SetValues(settings.FarTerrainDistance, 512, 8192, 512);
+        farDistance.SetValues(settings.FarTerrainDistance, SettingsRules.MinFarTerrainDistance,
+            SettingsRules.MaxFarTerrainDistance, SettingsRules.FarTerrainDistanceStep);
         farDistance.Enabled = settings.FarTerrainShape != FarTerrainShape.Off;
 
         var terrainBudget = composer.GetSlider("terrainBudget");
         terrainBudget.OnSliderTooltip = v => SettingsText.TerrainBudgetSplit(v);
-        terrainBudget.SetValues(settings.FarTerrainBudgetPercent, 0, 75, 5);
+        terrainBudget.SetValues(settings.FarTerrainBudgetPercent, SettingsRules.MinFarTerrainBudgetPercent,
+            SettingsRules.MaxFarTerrainBudgetPercent, SettingsRules.FarTerrainBudgetStep);
         terrainBudget.Enabled = settings.FarTerrainShape != FarTerrainShape.Off;
 
         var cloudDistance = composer.GetSlider("cloudDistance");
@@ -988,23 +996,27 @@ public sealed class RtxSettingsTabContent
             ? Tr.Get("Off: to the horizon (Volumetric), the game's own (Classic)")
             : SettingsText.Blocks(v);
         // Stop 0 is described by the tooltip above; other stops run in steps of 1024 up to 8192.
-        cloudDistance.SetValues(settings.CloudDistance, 0, 8192, 1024);
+        cloudDistance.SetValues(settings.CloudDistance, SettingsRules.MinCloudDistance,
+            SettingsRules.MaxCloudDistance, SettingsRules.CloudDistanceStep);
 
         var cloudHeight = composer.GetSlider("cloudHeight");
         cloudHeight.OnSliderTooltip = v => SettingsText.CloudHeightValue(v);
         // -96 to 384 in steps of 16.
-        cloudHeight.SetValues(settings.CloudHeight, -96, 384, 16);
+        cloudHeight.SetValues(settings.CloudHeight, SettingsRules.MinCloudHeight,
+            SettingsRules.MaxCloudHeight, SettingsRules.CloudHeightStep);
 
         var cloudCurve = composer.GetSlider("cloudCurve");
         // The tooltip pairs the curve with where the clouds meet the sea at the cloud distance
         // read for this build.
         cloudCurve.OnSliderTooltip = v => SettingsText.CloudCurveValue(v,
             SettingsRules.CloudsMeetSeaAt(v, settings.CloudDistance));
-        cloudCurve.SetValues(settings.CloudCurvePercent, 0, 400, 10);
+        cloudCurve.SetValues(settings.CloudCurvePercent, SettingsRules.MinCurvePercent,
+            SettingsRules.MaxCurvePercent, SettingsRules.CurvePercentStep);
 
         var worldCurve = composer.GetSlider("worldCurve");
         worldCurve.OnSliderTooltip = v => SettingsText.WorldCurveValue(v);
-        worldCurve.SetValues(settings.WorldCurvePercent, 0, 400, 10);
+        worldCurve.SetValues(settings.WorldCurvePercent, SettingsRules.MinCurvePercent,
+            SettingsRules.MaxCurvePercent, SettingsRules.CurvePercentStep);
     }
 
     private static void ComposedMaterials(GuiComposer composer, RtxSettings settings)
@@ -1016,27 +1028,31 @@ public sealed class RtxSettingsTabContent
         var normal = composer.GetSlider("normalStrength");
         normal.OnSliderTooltip = v => SettingsText.Percent(v);
         normal.SetValues(settings.NormalStrengthPercent / NormalStrengthStep * NormalStrengthStep,
-            0, 200, NormalStrengthStep);
+            SettingsRules.MinNormalStrengthPercent, SettingsRules.MaxNormalStrengthPercent,
+            NormalStrengthStep);
 
         var glassNormal = composer.GetSlider("glassNormalStrength");
         glassNormal.OnSliderTooltip = v => SettingsText.Percent(v);
         glassNormal.SetValues(settings.GlassNormalStrengthPercent / NormalStrengthStep * NormalStrengthStep,
-            0, 200, NormalStrengthStep);
+            SettingsRules.MinGlassNormalStrengthPercent, SettingsRules.MaxGlassNormalStrengthPercent,
+            NormalStrengthStep);
 
         var translucency = composer.GetSlider("translucency");
         translucency.OnSliderTooltip = v => SettingsText.Percent(v);
         translucency.SetValues(settings.TranslucencyPercent / TranslucencyStep * TranslucencyStep,
-            0, 200, TranslucencyStep);
+            SettingsRules.MinTranslucencyPercent, SettingsRules.MaxTranslucencyPercent, TranslucencyStep);
 
         var lamp = composer.GetSlider("lampBrightness");
         lamp.OnSliderTooltip = v => SettingsText.Percent(v);
         lamp.SetValues(settings.LampBrightnessPercent / LampBrightnessStep * LampBrightnessStep,
-            50, 800, LampBrightnessStep);
+            SettingsRules.MinLampBrightnessPercent, SettingsRules.MaxLampBrightnessPercent,
+            LampBrightnessStep);
 
         var puddles = composer.GetSlider("puddles");
         puddles.OnSliderTooltip = v => v == 0 ? Tr.Get("off") : SettingsText.Percent(v);
         // Puddles round down to tens, from 0 to 100.
-        puddles.SetValues(settings.PuddlesPercent / 10 * 10, 0, 100, 10);
+        puddles.SetValues(settings.PuddlesPercent / 10 * 10,
+            SettingsRules.MinPuddlesPercent, SettingsRules.MaxPuddlesPercent, 10);
 
         // One shine slider per block family.
         foreach (var (name, percent) in new[]
@@ -1051,7 +1067,8 @@ public sealed class RtxSettingsTabContent
             var slider = composer.GetSlider(name);
             slider.OnSliderTooltip = v => v == 0 ? Tr.Get("matte") : SettingsText.Percent(v);
             // All five share 0 to 100 in steps of 5, and stop 0 reads matte.
-            slider.SetValues(percent / ShineStep * ShineStep, 0, 100, ShineStep);
+            slider.SetValues(percent / ShineStep * ShineStep,
+                SettingsRules.MinShinePercent, SettingsRules.MaxShinePercent, ShineStep);
         }
 
         // Own colour is the lowest stop, stored as 0.
@@ -1070,8 +1087,11 @@ public sealed class RtxSettingsTabContent
                 : SettingsText.Kelvin(v);
             // Example: 0 shows at the 900 own-colour stop, and 2750 rounds down to 2700. The range
             // is 900 to 6500 in hundreds.
-            var value = kelvin == 0 ? OwnLightColourStop : kelvin / 100 * 100;
-            slider.SetValues(value, OwnLightColourStop, 6500, 100);
+            var value = kelvin == SettingsRules.OwnLightColour
+                ? OwnLightColourStop
+                : kelvin / SettingsRules.LightKelvinStep * SettingsRules.LightKelvinStep;
+            slider.SetValues(value, OwnLightColourStop, SettingsRules.MaxLightKelvin,
+                SettingsRules.LightKelvinStep);
         }
     }
 
@@ -1116,7 +1136,8 @@ public sealed class RtxSettingsTabContent
         {
             menuBackground.OnSliderTooltip = v => SettingsText.Percent(v);
             menuBackground.SetValues(settings.MenuBackgroundPercent / MenuBackgroundStep * MenuBackgroundStep,
-                0, 90, MenuBackgroundStep);
+                SettingsRules.MinMenuBackgroundPercent, SettingsRules.MaxMenuBackgroundPercent,
+                MenuBackgroundStep);
             menuBackground.Enabled = settings.MenuSeeThrough;
             // Skipped when the reflection lookup found nothing.
             TriggerOnlyOnMouseUp?.Invoke(menuBackground, [true]);
@@ -1137,18 +1158,19 @@ public sealed class RtxSettingsTabContent
         var vanillaLook = composer.GetSlider("vanillaLook");
         vanillaLook.OnSliderTooltip = v => v == 0 ? Tr.Get("Off") : SettingsText.Percent(v);
         vanillaLook.SetValues(settings.VanillaLookPercent / VanillaLookStep * VanillaLookStep,
-            0, 150, VanillaLookStep);
+            SettingsRules.MinVanillaLookPercent, SettingsRules.MaxVanillaLookPercent, VanillaLookStep);
 
         var highlightWhitening = composer.GetSlider("highlightWhitening");
         highlightWhitening.OnSliderTooltip = v => v == 0 ? Tr.Get("Off") : SettingsText.Percent(v);
         highlightWhitening.SetValues(settings.HighlightWhiteningPercent / 10 * 10,
-            0, 100, 10);
+            SettingsRules.MinHighlightWhiteningPercent, SettingsRules.MaxHighlightWhiteningPercent, 10);
         // Greyed under Gt7 and Agx.
         highlightWhitening.Enabled = settings.ToneMapping is not (ToneMapping.Gt7 or ToneMapping.Agx);
 
         var reduceHarshness = composer.GetSlider("reduceHarshness");
         reduceHarshness.OnSliderTooltip = v => v == 0 ? Tr.Get("Off") : SettingsText.Percent(v);
-        reduceHarshness.SetValues(settings.ReduceHarshnessPercent / 10 * 10, 0, 200, 10);
+        reduceHarshness.SetValues(settings.ReduceHarshnessPercent / 10 * 10,
+            SettingsRules.MinReduceHarshnessPercent, SettingsRules.MaxReduceHarshnessPercent, 10);
         // Only the Standard curve leaves it adjustable.
         reduceHarshness.Enabled = settings.ToneMapping == ToneMapping.Standard;
 
@@ -1169,7 +1191,8 @@ public sealed class RtxSettingsTabContent
 
         var vanillaSky = composer.GetSlider("vanillaSky");
         vanillaSky.OnSliderTooltip = v => v == 0 ? Tr.Get("Off") : SettingsText.Percent(v);
-        vanillaSky.SetValues(settings.VanillaSkyPercent / 10 * 10, 0, 100, 10);
+        vanillaSky.SetValues(settings.VanillaSkyPercent / 10 * 10,
+            SettingsRules.MinVanillaSkyPercent, SettingsRules.MaxVanillaSkyPercent, 10);
 
         foreach (var (name, percent) in new[]
         {
@@ -1183,7 +1206,8 @@ public sealed class RtxSettingsTabContent
         {
             var slider = composer.GetSlider(name);
             slider.OnSliderTooltip = v => v == 0 ? Tr.Get("off") : SettingsText.Percent(v);
-            slider.SetValues(percent / PerceptionStep * PerceptionStep, 0, 100, PerceptionStep);
+            slider.SetValues(percent / PerceptionStep * PerceptionStep,
+                SettingsRules.MinPerceptionPercent, SettingsRules.MaxPerceptionPercent, PerceptionStep);
         }
 
         composer.GetSwitch("handsInFront").SetValue(settings.HandsInFront);
@@ -1194,12 +1218,12 @@ public sealed class RtxSettingsTabContent
         var waterWaves = composer.GetSlider("waterWaves");
         waterWaves.OnSliderTooltip = v => v == 0 ? Tr.Get("flat") : SettingsText.Percent(v);
         waterWaves.SetValues(settings.WaterWavePercent / 10 * 10,
-            0, 200, 10);
+            SettingsRules.MinWaterWavePercent, SettingsRules.MaxWaterWavePercent, 10);
 
         var murk = composer.GetSlider("underwaterMurk");
         murk.OnSliderTooltip = v => v == 0 ? Tr.Get("off") : SettingsText.Percent(v);
         murk.SetValues(settings.UnderwaterMurkPercent / 10 * 10,
-            0, 200, 10);
+            SettingsRules.MinUnderwaterMurkPercent, SettingsRules.MaxUnderwaterMurkPercent, 10);
 
         var underwaterExposure = composer.GetSlider("underwaterExposure");
         underwaterExposure.OnSliderTooltip = v => SettingsText.Stops(v / 3f);
@@ -1208,15 +1232,18 @@ public sealed class RtxSettingsTabContent
         var brightness = composer.GetSlider("seaBlue");
         brightness.OnSliderTooltip = v => v == 0 ? Tr.Get("the climate's") : SettingsText.Percent(v);
         // Steps of 5, from 0 to 100; stop 0 reads as the climate's own.
-        brightness.SetValues(settings.SeaBluePercent / 5 * 5, 0, 100, 5);
+        brightness.SetValues(settings.SeaBluePercent / 5 * 5,
+            SettingsRules.MinSeaBluePercent, SettingsRules.MaxSeaBluePercent, 5);
 
         var aeAdaptation = composer.GetSlider("autoExposureAdaptation");
         aeAdaptation.OnSliderTooltip = v => SettingsText.Percent(v);
-        aeAdaptation.SetValues(settings.AutoExposureAdaptationPercent / 10 * 10, 0, 100, 10);
+        aeAdaptation.SetValues(settings.AutoExposureAdaptationPercent / 10 * 10,
+            SettingsRules.MinAutoExposurePercent, SettingsRules.MaxAutoExposurePercent, 10);
 
         var aeProtection = composer.GetSlider("autoExposureProtection");
         aeProtection.OnSliderTooltip = v => v == 0 ? Tr.Get("Off") : SettingsText.Percent(v);
-        aeProtection.SetValues(settings.AutoExposureHighlightProtectionPercent / 10 * 10, 0, 100, 10);
+        aeProtection.SetValues(settings.AutoExposureHighlightProtectionPercent / 10 * 10,
+            SettingsRules.MinAutoExposurePercent, SettingsRules.MaxAutoExposurePercent, 10);
 
         var aeLow = composer.GetSlider("autoExposureLowest");
         aeLow.OnSliderTooltip = v => SettingsText.Stops(v / 3f);
@@ -1250,10 +1277,12 @@ public sealed class RtxSettingsTabContent
         var history = composer.GetSlider("reuseHistoryFrames");
         history.OnSliderTooltip = v => v <= 0 ? Tr.Get("off") : SettingsText.Frames(v);
         // 0 to 20 frames; 0 or less reads off.
-        history.SetValues(settings.ReuseHistoryFrames, 0, 20, 1);
+        history.SetValues(settings.ReuseHistoryFrames,
+            SettingsRules.MinReuseHistoryFrames, SettingsRules.MaxReuseHistoryFrames, 1);
 
         var candidates = composer.GetSlider("reuseCandidates");
-        candidates.SetValues(settings.ReuseCandidates, 1, 32, 1);
+        candidates.SetValues(settings.ReuseCandidates,
+            SettingsRules.MinReuseCandidates, SettingsRules.MaxReuseCandidates, 1);
 
         composer.GetSwitch("reuseBrdfCandidate").SetValue(settings.ReuseBrdfCandidate);
         composer.GetSwitch("reuseInitialVisibility").SetValue(settings.ReuseInitialVisibility);
@@ -1261,30 +1290,37 @@ public sealed class RtxSettingsTabContent
         composer.GetSwitch("reusePermutation").SetValue(settings.ReusePermutation);
 
         var samples = composer.GetSlider("reuseSpatialSamples");
-        samples.SetValues(settings.ReuseSpatialSamples, 1, 8, 1);
+        samples.SetValues(settings.ReuseSpatialSamples,
+            SettingsRules.MinReuseSpatialSamples, SettingsRules.MaxReuseSpatialSamples, 1);
 
         var spatialRadius = composer.GetSlider("reuseSpatialRadius");
         spatialRadius.OnSliderTooltip = v => SettingsText.Pixels(v);
-        spatialRadius.SetValues(settings.ReuseSpatialRadius, 4, 64, 1);
+        spatialRadius.SetValues(settings.ReuseSpatialRadius,
+            SettingsRules.MinReuseSpatialRadius, SettingsRules.MaxReuseSpatialRadius, 1);
 
         var boost = composer.GetSlider("reuseDisocclusionBoost");
         boost.OnSliderTooltip = v => SettingsText.OffOrCount(v);
-        boost.SetValues(settings.ReuseDisocclusionBoost, 0, 16, 1);
+        boost.SetValues(settings.ReuseDisocclusionBoost,
+            SettingsRules.MinReuseDisocclusionBoost, SettingsRules.MaxReuseDisocclusionBoost, 1);
 
         var cellSize = composer.GetSlider("regirCellSize");
         cellSize.OnSliderTooltip = v => SettingsText.Blocks(v / 4f);
         // Quarters of a block: 1 to 64 is 0.25 to 16 blocks.
-        cellSize.SetValues(settings.RegirCellQuarters, 1, 64, 1);
+        cellSize.SetValues(settings.RegirCellQuarters,
+            SettingsRules.MinRegirCellQuarters, SettingsRules.MaxRegirCellQuarters, 1);
 
         var lightDistance = composer.GetSlider("lightDistance");
         lightDistance.OnSliderTooltip = v => SettingsText.Blocks(v);
         // 16 to 512 blocks in steps of 16.
-        lightDistance.SetValues(settings.LightDistance, 16, 512, 16);
+        lightDistance.SetValues(settings.LightDistance, SettingsRules.MinLightDistance,
+            SettingsRules.MaxLightDistance, SettingsRules.LightDistanceStep);
 
         var ppp = composer.GetSlider("pathsPerPixel");
         ppp.OnSliderTooltip = v => SettingsText.PathsPerPixelTooltip(v);
-        ppp.SetValues(settings.PathsPerPixel, 1, 8, 1);
-        composer.GetSlider("lightCandidates").SetValues(settings.LightCandidates, 1, 32, 1);
+        ppp.SetValues(settings.PathsPerPixel,
+            SettingsRules.MinPathsPerPixel, SettingsRules.MaxPathsPerPixel, 1);
+        composer.GetSlider("lightCandidates").SetValues(settings.LightCandidates,
+            SettingsRules.MinLightCandidates, SettingsRules.MaxLightCandidates, 1);
         composer.GetSwitch("historyMask").SetValue(settings.HistoryMask);
         // The update checks switch is on this page, in its last section.
         composer.GetSwitch("updateChecks").SetValue(settings.UpdateChecks);
@@ -1293,7 +1329,7 @@ public sealed class RtxSettingsTabContent
         heldLampShare.OnSliderTooltip = v => SettingsText.Percent(v);
         // 0 to 90 in steps of 5.
         heldLampShare.SetValues(settings.HeldLampSharePercent / HeldLampShareStep * HeldLampShareStep,
-            0, 90, HeldLampShareStep);
+            SettingsRules.MinHeldLampSharePercent, SettingsRules.MaxHeldLampSharePercent, HeldLampShareStep);
 
         composer.GetSwitch("cacheResponsiveLamps").SetValue(settings.CacheResponsiveLamps);
         composer.GetSwitch("profileOneInFour").SetValue(settings.ProfileOneInFour);
@@ -1301,7 +1337,8 @@ public sealed class RtxSettingsTabContent
         var ceiling = composer.GetSlider("denoiserCeiling");
         ceiling.OnSliderTooltip = v => SettingsText.DenoiserCeilingValue(v);
         // 0 to 15, one stop per step.
-        ceiling.SetValues(settings.DenoiserCeilingStops, 0, 15, 1);
+        ceiling.SetValues(settings.DenoiserCeilingStops,
+            SettingsRules.MinDenoiserCeilingStops, SettingsRules.MaxDenoiserCeilingStops, 1);
     }
 
     /// <summary>
@@ -1325,7 +1362,8 @@ public sealed class RtxSettingsTabContent
             composed.GetDropDown("dlssMode")
                 .SetSelectedIndex(RowLayout.IndexOf(SettingsText.DlssModeNames, updated.DlssMode));
             // Uses the same 1 to 8 range as ComposedQuality.
-            composed.GetSlider("bounces").SetValues(updated.MaxBounces, 1, 8, 1);
+            composed.GetSlider("bounces").SetValues(updated.MaxBounces,
+                SettingsRules.MinBounces, SettingsRules.MaxBounces, 1);
         }
 
         // The reset buttons follow every change.
