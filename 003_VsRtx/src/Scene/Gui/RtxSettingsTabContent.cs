@@ -1110,7 +1110,7 @@ public sealed class RtxSettingsTabContent
             : SettingsText.Nits(v);
         // Rounded to the nearest 25 rather than down: 1010 nits gives 40.4, which rounds to 40, so
         // the slider shows 1000.
-        peak.SetValues((int)MathF.Round(settings.PeakNits / (float)PeakStep) * PeakStep, 0, 10000, PeakStep);
+        peak.SetValues((int)MathF.Round(settings.PeakNits / PeakStep) * PeakStep, 0, 10000, PeakStep);
 
         // The white the display would give at the effective peak; it is used only for the tooltip
         // at stop 79.
@@ -1280,8 +1280,7 @@ public sealed class RtxSettingsTabContent
         history.SetValues(settings.ReuseHistoryFrames,
             SettingsRules.MinReuseHistoryFrames, SettingsRules.MaxReuseHistoryFrames, 1);
 
-        var candidates = composer.GetSlider("reuseCandidates");
-        candidates.SetValues(settings.ReuseCandidates,
+        composer.GetSlider("reuseCandidates").SetValues(settings.ReuseCandidates,
             SettingsRules.MinReuseCandidates, SettingsRules.MaxReuseCandidates, 1);
 
         composer.GetSwitch("reuseBrdfCandidate").SetValue(settings.ReuseBrdfCandidate);
@@ -1289,8 +1288,7 @@ public sealed class RtxSettingsTabContent
         composer.GetSwitch("reuseBiasRays").SetValue(settings.ReuseBiasRays);
         composer.GetSwitch("reusePermutation").SetValue(settings.ReusePermutation);
 
-        var samples = composer.GetSlider("reuseSpatialSamples");
-        samples.SetValues(settings.ReuseSpatialSamples,
+        composer.GetSlider("reuseSpatialSamples").SetValues(settings.ReuseSpatialSamples,
             SettingsRules.MinReuseSpatialSamples, SettingsRules.MaxReuseSpatialSamples, 1);
 
         var spatialRadius = composer.GetSlider("reuseSpatialRadius");
