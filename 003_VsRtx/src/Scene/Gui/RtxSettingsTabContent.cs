@@ -794,10 +794,10 @@ public sealed class RtxSettingsTabContent
             return true;
         }, ElementBounds.Fixed(sliderX, top + 1, sliderWidth, 20), "timeOfDay");
 
-        var switchesBounds = ElementBounds.Fixed(seeThroughOffset, top, seeThroughWidth, 25);
-        composer.AddStaticText(seeThrough, font, switchesBounds);
+        var seeThroughLabelBounds = ElementBounds.Fixed(seeThroughOffset, top, seeThroughWidth, 25);
+        composer.AddStaticText(seeThrough, font, seeThroughLabelBounds);
         composer.AddHoverText(Tr.Get(SettingsText.MenuSeeThrough.Tooltip), CairoFont.WhiteSmallText(),
-            320, switchesBounds.FlatCopy());
+            320, seeThroughLabelBounds.FlatCopy());
         // The switch sits at x 850, the edge the label is measured back from, at the tab row's top
         // and height. It recomposes so the menu background slider's greying follows it.
         composer.AddSwitch(on => Change(s => s with { MenuSeeThrough = on }, recompose: true),
@@ -957,9 +957,9 @@ public sealed class RtxSettingsTabContent
         composer.GetSwitch("cloudHighLayer").SetValue(settings.CloudHighLayer);
         composer.GetSwitch("rainCurtains").SetValue(settings.RainCurtains);
 
-        var upscalerBox = composer.GetDropDown("dlssMode");
+        var dlssModeBox = composer.GetDropDown("dlssMode");
         // Checked for null, unlike the sliders. The menu is greyed while no upscaler is chosen.
-        if (upscalerBox is not null) upscalerBox.Enabled = settings.Upscaler != Upscaler.Off;
+        if (dlssModeBox is not null) dlssModeBox.Enabled = settings.Upscaler != Upscaler.Off;
 
         var fgBox = composer.GetDropDown("frameGeneration");
         if (fgBox is not null)
@@ -1229,10 +1229,10 @@ public sealed class RtxSettingsTabContent
         underwaterExposure.OnSliderTooltip = v => SettingsText.Stops(v / 3f);
         underwaterExposure.SetValues((int)MathF.Round(settings.UnderwaterExposureStops * 3), -9, 9, 1);
 
-        var brightness = composer.GetSlider("seaBlue");
-        brightness.OnSliderTooltip = v => v == 0 ? Tr.Get("the climate's") : SettingsText.Percent(v);
+        var seaBlue = composer.GetSlider("seaBlue");
+        seaBlue.OnSliderTooltip = v => v == 0 ? Tr.Get("the climate's") : SettingsText.Percent(v);
         // Steps of 5, from 0 to 100; stop 0 reads as the climate's own.
-        brightness.SetValues(settings.SeaBluePercent / 5 * 5,
+        seaBlue.SetValues(settings.SeaBluePercent / 5 * 5,
             SettingsRules.MinSeaBluePercent, SettingsRules.MaxSeaBluePercent, 5);
 
         var aeAdaptation = composer.GetSlider("autoExposureAdaptation");
@@ -1313,9 +1313,9 @@ public sealed class RtxSettingsTabContent
         lightDistance.SetValues(settings.LightDistance, SettingsRules.MinLightDistance,
             SettingsRules.MaxLightDistance, SettingsRules.LightDistanceStep);
 
-        var ppp = composer.GetSlider("pathsPerPixel");
-        ppp.OnSliderTooltip = v => SettingsText.PathsPerPixelTooltip(v);
-        ppp.SetValues(settings.PathsPerPixel,
+        var pathsPerPixel = composer.GetSlider("pathsPerPixel");
+        pathsPerPixel.OnSliderTooltip = v => SettingsText.PathsPerPixelTooltip(v);
+        pathsPerPixel.SetValues(settings.PathsPerPixel,
             SettingsRules.MinPathsPerPixel, SettingsRules.MaxPathsPerPixel, 1);
         composer.GetSlider("lightCandidates").SetValues(settings.LightCandidates,
             SettingsRules.MinLightCandidates, SettingsRules.MaxLightCandidates, 1);
@@ -1374,9 +1374,9 @@ public sealed class RtxSettingsTabContent
     private void Recompose()
     {
         // Deferred to the main thread, outside the handler of the element being rebuilt.
-        var again = recomposeTab;
+        var recompose = recomposeTab;
         // The field is copied first, so the queued task calls the action that was current when it
         // was queued. A null action makes the task do nothing, and the name labels the task.
-        capi.Event.EnqueueMainThreadTask(() => again?.Invoke(), "vsrtx-settings-recompose");
+        capi.Event.EnqueueMainThreadTask(() => recompose?.Invoke(), "vsrtx-settings-recompose");
     }
 }
