@@ -30,9 +30,8 @@ internal static class MenuConfirm
     {
         // The screen manager is read from a private field of the concrete client API object; if
         // the field is gone or holds something else, screens is null and nothing is shown.
-        object? screenManagerObject = ((object)api).GetType()
-            .GetField("screenManager", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(api);
-        ScreenManager? screens = screenManagerObject as ScreenManager;
+        ScreenManager? screens = api.GetType()
+            .GetField("screenManager", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(api) as ScreenManager;
         if (screens == null)
         {
             api.Logger.Warning(LogPrefix + "Main menu question: the main menu has no screen manager to show it with.");
@@ -78,7 +77,7 @@ internal static class MenuConfirm
             // main thread, where the screen change and the caller's actions run just as they would
             // for a real click.
             _ = System.Threading.Tasks.Task.Delay(3000).ContinueWith(_ =>
-                ((Vintagestory.API.Common.IEventAPI)api.Event).EnqueueMainThreadTask(() => pressed(true), "vspt-menu-confirm-auto"),
+                api.Event.EnqueueMainThreadTask(() => pressed(true), "vspt-menu-confirm-auto"),
                 System.Threading.Tasks.TaskScheduler.Default);
         }
         // True only means the window is up; the answer arrives later through the callbacks, and
