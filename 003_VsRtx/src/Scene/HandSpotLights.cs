@@ -102,8 +102,8 @@ internal sealed class HandSpotLights
         // -1 marks that no point applies when no lens is held.
         u = v = -1f;
         // Either hand counts; an empty slot or an item without the lens attribute is ignored.
-        var holdsLens = HasLens((capi.World.Player?.Entity as EntityPlayer)?.RightHandItemSlot?.Itemstack)
-                     || HasLens((capi.World.Player?.Entity as EntityPlayer)?.LeftHandItemSlot?.Itemstack);
+        var holdsLens = HasLens(capi.World.Player?.Entity?.RightHandItemSlot?.Itemstack)
+                     || HasLens(capi.World.Player?.Entity?.LeftHandItemSlot?.Itemstack);
         if (!holdsLens) return false;
         // With the cursor grabbed, or a zero-sized frame, the screen centre is probed. Otherwise
         // the mouse becomes a frame fraction clamped to [0, 1]: X 480 on a 1920-wide frame gives u
@@ -195,7 +195,7 @@ internal sealed class HandSpotLights
     {
         if (stack == null) return false;
         var a = stack.Collectible?.Attributes?["vsptSpotLens"];
-        return a != null && ((JsonObject)a).Exists;
+        return a != null && a.Exists;
     }
 
     /// <summary>
@@ -246,17 +246,17 @@ internal sealed class HandSpotLights
         var stack = slot?.Itemstack;
         if (stack == null) return false;
         var lens = stack.Collectible?.Attributes?["vsptSpotLens"];
-        var point4 = lens?["point"].AsArray<double>();
-        var axis4  = lens?["axis"]?.AsArray<double>();
+        var point = lens?["point"].AsArray<double>();
+        var axis  = lens?["axis"]?.AsArray<double>();
         var camera = new Vec3d();
         // The held pose is used only when point and axis both have three elements and the link
         // reports a pose for that hand; camera then comes from that report.
-        var modelKnown = point4 != null && point4.Length == 3 && axis4?.Length == 3
+        var modelKnown = point != null && point.Length == 3 && axis?.Length == 3
                        && entityLink() is { } ents && ents.HeldPose(entity.EntityId, right, heldModel, out camera);
         var aimed = false;
         // The arm is aimed before the on switch is read, so it tracks the target even while the
         // light is off.
-        if (modelKnown && target != null) { aim.Aim(entity, slot, right, heldModel, camera, target!, point4!, axis4!); aimed = true; }
+        if (modelKnown && target != null) { aim.Aim(entity, slot, right, heldModel, camera, target!, point!, axis!); aimed = true; }
         var attr = stack.Attributes?.GetTreeAttribute("vsptSpot");
         // Without a vsptSpot tree, or with on false, no light is added, but whether the arm was
         // aimed is still returned.
@@ -267,29 +267,29 @@ internal sealed class HandSpotLights
             // The same mapping as the held point in HandAim.Residual: camera plus the column-major
             // held matrix applied to point.
             var origin = new Vec3d(
-                camera.X + heldModel[0] * point4![0] + heldModel[4] * point4[1] + heldModel[8]  * point4[2] + heldModel[12],
-                camera.Y + heldModel[1] * point4[0]  + heldModel[5] * point4[1] + heldModel[9]  * point4[2] + heldModel[13],
-                camera.Z + heldModel[2] * point4[0]  + heldModel[6] * point4[1] + heldModel[10] * point4[2] + heldModel[14]);
+                camera.X + heldModel[0] * point![0] + heldModel[4] * point[1] + heldModel[8]  * point[2] + heldModel[12],
+                camera.Y + heldModel[1] * point[0]  + heldModel[5] * point[1] + heldModel[9]  * point[2] + heldModel[13],
+                camera.Z + heldModel[2] * point[0]  + heldModel[6] * point[1] + heldModel[10] * point[2] + heldModel[14]);
             // Direction only: the translation column does not enter.
             var dir = new Vec3f(
-                (float)(heldModel[0] * axis4![0] + heldModel[4] * axis4[1] + heldModel[8]  * axis4[2]),
-                (float)(heldModel[1] * axis4[0]  + heldModel[5] * axis4[1] + heldModel[9]  * axis4[2]),
-                (float)(heldModel[2] * axis4[0]  + heldModel[6] * axis4[1] + heldModel[10] * axis4[2]));
+                (float)(heldModel[0] * axis![0] + heldModel[4] * axis[1] + heldModel[8]  * axis[2]),
+                (float)(heldModel[1] * axis[0]  + heldModel[5] * axis[1] + heldModel[9]  * axis[2]),
+                (float)(heldModel[2] * axis[0]  + heldModel[6] * axis[1] + heldModel[10] * axis[2]));
             // A direction shorter than 1e-6 falls through to the eye-relative fallback instead of
             // adding a light with no beam direction.
             if (dir.Length() > 1e-6f) { found.Add((origin.DistanceTo(eye), origin, dir.Normalize(), attr, ownFirstPerson)); return aimed; }
         }
 
         // Hinted: right of the body (left of it for the left hand), ahead, below.
-        var r   = right ? 1f : -1f;
-        var fwd = new Vec3d(-view.Z, 0, view.X);                  // sideways on the horizontal
+        var r        = right ? 1f : -1f;
+        var sideways = new Vec3d(-view.Z, 0, view.X);             // on the horizontal
         // Normalising over X and Z keeps the side offset Side long at any pitch. Looking straight
         // down, both are zero, the side offset vanishes and the light sits 0.25 + 0.30 = 0.55
         // below the eye.
-        var len = Math.Max(Math.Sqrt(fwd.X * fwd.X + fwd.Z * fwd.Z), 1e-6);
-        var pos = new Vec3d(eyeOf.X + r * Side * fwd.X / len + Ahead * view.X,
+        var len = Math.Max(Math.Sqrt(sideways.X * sideways.X + sideways.Z * sideways.Z), 1e-6);
+        var pos = new Vec3d(eyeOf.X + r * Side * sideways.X / len + Ahead * view.X,
                             eyeOf.Y - Below + Ahead * view.Y,
-                            eyeOf.Z + r * Side * fwd.Z / len + Ahead * view.Z);
+                            eyeOf.Z + r * Side * sideways.Z / len + Ahead * view.Z);
         // The fallback beam points along the gaze.
         found.Add((pos.DistanceTo(eye), pos, view, attr, ownFirstPerson));
         return aimed;
