@@ -42,9 +42,8 @@ internal sealed class LanternCells
     // world has no block accessor yet.
     public System.Func<int, int, int, bool> For(int originX, int originY, int originZ, int dimension)
     {
-        // Fetched only while the cache is empty. It stays null when the world is not an
-        // IWorldAccessor.
-        var reader = accessor ??= (api.World as IWorldAccessor)?.GetLockFreeBlockAccessor();
+        // Fetched only while the cache is empty. It stays null while the client has no world.
+        var reader = accessor ??= api.World?.GetLockFreeBlockAccessor();
         if (reader == null) return null;
         return (int x, int y, int z) =>
         {
@@ -94,7 +93,7 @@ internal sealed class LanternCells
         if (atlas == null || atlas.x2 <= atlas.x1 || atlas.y2 <= atlas.y1) return null;
         // For example, x1 = 0.25 and x2 = 0.2578125 give a texel width of 0.0078125 / 32 =
         // 0.000244140625.
-        return ((int)atlas.atlasNumber, atlas.x1, atlas.y1,
+        return (atlas.atlasNumber, atlas.x1, atlas.y1,
                 (atlas.x2 - atlas.x1) / 32f, (atlas.y2 - atlas.y1) / 32f);
     }
 
