@@ -67,7 +67,7 @@ namespace VsRtx.Scene
             TextureAtlasPosition? texture = api.BlockTextureAtlas?[HostTexture];
             // A texture of zero or negative width or height counts as missing.
             if (texture is null || texture.x2 <= texture.x1 || texture.y2 <= texture.y1) return null;
-            return ((int)texture.atlasNumber, texture.x1, texture.y1, texture.x2 - texture.x1, texture.y2 - texture.y1);
+            return (texture.atlasNumber, texture.x1, texture.y1, texture.x2 - texture.x1, texture.y2 - texture.y1);
         }
 
         /// <summary>Drops the cached accessor, so the next patch fetches a fresh one.</summary>
