@@ -51,7 +51,7 @@ internal sealed class OilLampCells(ICoreClientAPI api)
     {
         var position = api.BlockTextureAtlas?[FireTexture];
         if (position is null || !(position.x2 > position.x1) || !(position.y2 > position.y1)) return null;
-        return ((int)position.atlasNumber, position.x1, position.y1, position.x2 - position.x1, position.y2 - position.y1);
+        return (position.atlasNumber, position.x1, position.y1, position.x2 - position.x1, position.y2 - position.y1);
     }
 
     /// <summary>A held lamp's mesh with its flame packed into the fire cell's window; a copy, never the game's.</summary>
