@@ -247,15 +247,13 @@ internal static class ModInventory
         {
             if (property.Value.ValueKind == JsonValueKind.String)
             {
-                string text;
                 if (property.Name.Equals("modid", StringComparison.OrdinalIgnoreCase))
                 {
                     id = property.Value.GetString();
                 }
                 else if (property.Name.Equals("version", StringComparison.OrdinalIgnoreCase))
                 {
-                    text = property.Value.GetString() ?? version;
-                    version = text;
+                    version = property.Value.GetString() ?? version;
                 }
             }
         }
