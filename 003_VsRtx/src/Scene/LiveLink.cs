@@ -236,7 +236,7 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
     /// </summary>
     readonly LiveHandover handover = Environment.GetEnvironmentVariable("VS_RTX_LIVE_HANDOVER") == "0"
         ? new LiveHandover(0, 0, 0)
-        : new LiveHandover(750, 15000, 90000);
+        : new LiveHandover(LiveHandover.DefaultSettleMs, LiveHandover.DefaultStallMs, LiveHandover.DefaultCeilingMs);
     readonly bool handoverTrace = Environment.GetEnvironmentVariable("VS_RTX_LIVE_HANDOVER_TRACE") == "1";
     long lastHandoverTraceMs;
     /// <summary>
@@ -457,7 +457,7 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
         var desc = BuildDesc(api, settings, overlay, out var vertexMillions);
         // This extra flag bit is set only on the early path; the constructor's description does
         // not carry it.
-        desc.Flags |= 4u;
+        desc.Flags |= LiveNative.FlagStartAsync;
         var handle = LiveNative.Create(&desc);
         // A failed early start is not an error: early stays null and the constructor creates the
         // core itself.
@@ -489,10 +489,10 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
         LiveNative.UseLibraryDirectory(paths.NativeDirectory);
 
         var abi = LiveNative.GetAbiVersion();
-        if (abi != 72u)
+        if (abi != LiveNative.AbiVersion)
         {
             // Name both numbers: a stale native deployment is the most likely cause.
-            throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture, $"vspt_native.dll speaks ABI version {abi}, this mod {72u}. Deploy them together (scripts/deploy.ps1)."));
+            throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture, $"vspt_native.dll speaks ABI version {abi}, this mod {LiveNative.AbiVersion}. Deploy them together (scripts/deploy.ps1)."));
         }
 
         // Native log messages are forwarded only from here on.
@@ -1072,13 +1072,12 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
         var view = overlay
             ? (visible ? (handover.Done ? "overlay on" : "overlay waiting for the world") : "overlay off")
             : "own window";
-        var line = $"{(stats.Failed != 0 ? "FAILED, see the log; " : "")}{view}, {stats.Chunks} chunk units ({stats.PendingChunks} pending, {stats.DroppedChunks} dropped), "
-                 + $"{stats.Vertices.ToString("N0", inv)} vertices, {stats.SwayingVertices.ToString("N0", inv)} swaying in {stats.SwayingChunks} chunks, {stats.Samples} spp, {stats.FramesPerSecond.ToString("F0", inv)} fps, "
-                 + $"{(stats.Hdr != 0 ? "HDR" : "SDR")}, {(stats.DlssFeature == 1 ? "DLSS Ray Reconstruction" : stats.DlssFeature == 2 ? "DLSS Super Resolution" : "reference")}, "
-                 + $"materials {(diffuseOnly ? "off" : "on")}, frost: {FrostBake.Summary(api.Render.ShaderUniforms.SeasonTemperature)}, "
-                 + $"bakes kept {bakeCache.Count} ({bakeCache.Hits} hits, {bakeCache.Misses} misses), "
-                 + $"decor lifted {DecorLift.Lifted.ToString("N0", inv)} vertices";
-        return line;
+        return $"{(stats.Failed != 0 ? "FAILED, see the log; " : "")}{view}, {stats.Chunks} chunk units ({stats.PendingChunks} pending, {stats.DroppedChunks} dropped), "
+             + $"{stats.Vertices.ToString("N0", inv)} vertices, {stats.SwayingVertices.ToString("N0", inv)} swaying in {stats.SwayingChunks} chunks, {stats.Samples} spp, {stats.FramesPerSecond.ToString("F0", inv)} fps, "
+             + $"{(stats.Hdr != 0 ? "HDR" : "SDR")}, {(stats.DlssFeature == 1 ? "DLSS Ray Reconstruction" : stats.DlssFeature == 2 ? "DLSS Super Resolution" : "reference")}, "
+             + $"materials {(diffuseOnly ? "off" : "on")}, frost: {FrostBake.Summary(api.Render.ShaderUniforms.SeasonTemperature)}, "
+             + $"bakes kept {bakeCache.Count} ({bakeCache.Hits} hits, {bakeCache.Misses} misses), "
+             + $"decor lifted {DecorLift.Lifted.ToString("N0", inv)} vertices";
     }
 
     /// <summary>Whether a dialog (not a HUD element) is open.</summary>
@@ -1935,8 +1934,7 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
         // changed while it baked.
         var epoch = worldEpoch;
         // The bake runs on a worker; the main thread only reads the pages back.
-        var bakeTask = Task.Run(() => BakeAndSendAtlas(handle, epoch, capture, watch, readMs));
-        atlasBaking = bakeTask;
+        atlasBaking = Task.Run(() => BakeAndSendAtlas(handle, epoch, capture, watch, readMs));
     }
 
     /// <summary>
