@@ -345,7 +345,7 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
             ? nightVision
             : null;
     bool windHeld = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VS_RTX_LIVE_SHOT"));
-    (float night, float glint, float atlasWidth, float atlasHeight)? heldWind;
+    (float night, float glint, float atlasWidth, float atlasHeight)? heldNightGlintAtlas;
 
     /// <summary>
     /// The tint last sent, so the same colour maps, season and sea level are not sent again.
@@ -1017,29 +1017,29 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
 
         var inv = CultureInfo.InvariantCulture;
         // Room for 21 floats; a core older than the export reads as -1.
-        var m = stackalloc float[21];
+        var meter = stackalloc float[21];
         int read;
-        try { read = LiveNative.ExposureReading(live, m, 21); }
+        try { read = LiveNative.ExposureReading(live, meter, 21); }
         catch (EntryPointNotFoundException) { read = -1; }
         // The native reading is used only when it filled all 21 slots and its first slot is set.
-        var bridged = read >= 21 && m[0] > 0.5f;
+        var bridged = read >= 21 && meter[0] > 0.5f;
         // Harshness applies only with Standard tone mapping; otherwise it reads 0.
         var harsh = t.Tone == ToneMapping.Standard ? Stops(-t.Harshness) : "0";
         var lines = new List<string>();
         // The meter's wish is compared with the ceiling and floor: above the ceiling it is held by
         // the ceiling, below the floor held by the floor, otherwise free.
         lines.Add(bridged
-            ? $"Exposure {Figure(m[9])}, {(m[6] > m[8] ? "held by the ceiling" : m[6] < m[7] ? "held by the floor" : "free")} (meter wants {Figure(m[6])})"
+            ? $"Exposure {Figure(meter[9])}, {(meter[6] > meter[8] ? "held by the ceiling" : meter[6] < meter[7] ? "held by the floor" : "free")} (meter wants {Figure(meter[6])})"
             : read < 0 ? "Exposure: vspt_native.dll is too old to say" : "Exposure: no reading yet");
-        lines.Add($"Ceiling {(bridged ? Figure(m[8]) : "?")}: {Stops(t.HighestSent)} stops = setting {Stops(t.HighestSetting)}, harshness {harsh}, echo {Stops(-t.EchoCut)}");
-        lines.Add($"Floor {(bridged ? Figure(m[7]) : "?")}: {Stops(t.LowestSent)} stops = setting {Stops(t.LowestSetting)}");
+        lines.Add($"Ceiling {(bridged ? Figure(meter[8]) : "?")}: {Stops(t.HighestSent)} stops = setting {Stops(t.HighestSetting)}, harshness {harsh}, echo {Stops(-t.EchoCut)}");
+        lines.Add($"Floor {(bridged ? Figure(meter[7]) : "?")}: {Stops(t.LowestSent)} stops = setting {Stops(t.LowestSetting)}");
         lines.Add($"Bias {Stops(t.BiasSent)} stops = setting {Stops(t.BiasSetting)}, harshness {harsh}{(t.UnderWater ? ", under water " + Stops(t.UnderwaterStops) : "")}");
         if (bridged)
         {
             // The meter's span in stops, log2 of brightest over scene: 800 over 100 nits gives +3.
             // It is 0 when either is missing.
-            var meterEv = m[3] > 0 && m[1] > 0 ? MathF.Log2(m[3] / m[1]) : 0;
-            lines.Add($"Scene {Figure(m[1])} nits, brightest {Figure(m[3])} ({Stops(meterEv)} stops); on screen x{Figure(m[10])}");
+            var meterEv = meter[3] > 0 && meter[1] > 0 ? MathF.Log2(meter[3] / meter[1]) : 0;
+            lines.Add($"Scene {Figure(meter[1])} nits, brightest {Figure(meter[3])} ({Stops(meterEv)} stops); on screen x{Figure(meter[10])}");
         }
         if (t.EchoBlocks is { } echo)
         {
@@ -1385,8 +1385,8 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
             regionPuddleTicks = 0;
             regionKeyTicks = 0;
             // With no core this returns 0, as if nothing had been staged.
-            var mint = live == 0 ? 0 : SendRegion(true, originX, originY, originZ, dimension, edge, rainHeights, parts);
-            if (ChangeTrace.On && mint != 0)
+            var ticket = live == 0 ? 0 : SendRegion(true, originX, originY, originZ, dimension, edge, rainHeights, parts);
+            if (ChangeTrace.On && ticket != 0)
             {
                 // Converts Stopwatch ticks to milliseconds for the trace lines.
                 var msPerTick = 1000.0 / Stopwatch.Frequency;
@@ -1397,9 +1397,9 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
                 // Tickets are remembered only while the change trace is on, so CommitStaged can
                 // name the chunk.
                 lock (stagedKeys)
-                    stagedKeys[mint] = (originX, originY, originZ, dimension, edge);
+                    stagedKeys[ticket] = (originX, originY, originZ, dimension, edge);
             }
-            return mint;
+            return ticket;
         }
         catch (Exception e)
         {
@@ -1607,17 +1607,16 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
         // Liquid directly above fills the block to its top.
         if (LiquidAt(blocks, x, y + 1, z)) return 1;
 
-        // The corners sit at dx, dz of (-1,-1), (1,-1), (-1,1) and (1,1); the names are kept as
-        // they stand.
-        var west = CornerHeight(blocks, x, y, z, -1, -1);
-        var east = CornerHeight(blocks, x, y, z, 1, -1);
-        var north = CornerHeight(blocks, x, y, z, -1, 1);
-        var south = CornerHeight(blocks, x, y, z, 1, 1);
+        // The corners sit at dx, dz of (-1,-1), (1,-1), (-1,1) and (1,1); -Z is north.
+        var northWest = CornerHeight(blocks, x, y, z, -1, -1);
+        var northEast = CornerHeight(blocks, x, y, z, 1, -1);
+        var southWest = CornerHeight(blocks, x, y, z, -1, 1);
+        var southEast = CornerHeight(blocks, x, y, z, 1, 1);
         // Blends along x first, then along z. With corners 1, 0.5, 1, 0.5 and fx 0.5, both edges
         // give 0.75.
-        var low = west + (east - west) * fx;
-        var high = north + (south - north) * fx;
-        return low + (high - low) * fz;
+        var northEdge = northWest + (northEast - northWest) * fx;
+        var southEdge = southWest + (southEast - southWest) * fx;
+        return northEdge + (southEdge - northEdge) * fz;
     }
 
     /// <summary>
@@ -1688,8 +1687,8 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
             return FogValues.Of(ambient);
 
         var fog = ambient.Base;
-        var d = fog.FogDensity.Value;
-        var mn = fog.FogMin.Value;
+        var density = fog.FogDensity.Value;
+        var minimum = fog.FogMin.Value;
         var red = fog.FogColor.Value[0];
         var green = fog.FogColor.Value[1];
         var blue = fog.FogColor.Value[2];
@@ -1707,15 +1706,15 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
             w = modifier.FogDensity.Weight;
             // Density blends with squared weights: w 0.5 gives a quarter of the modifier plus a
             // quarter of the running value.
-            d = w * w * modifier.FogDensity.Value + (1 - w) * (1 - w) * d;
+            density = w * w * modifier.FogDensity.Value + (1 - w) * (1 - w) * density;
             w = modifier.FogMin.Weight;
-            mn = w * modifier.FogMin.Value + (1 - w) * mn;
+            minimum = w * modifier.FogMin.Value + (1 - w) * minimum;
         }
 
         // The colour is scaled by scene and fog brightness; density and minimum are kept at zero
         // or above.
         var level = ambient.BlendedSceneBrightness * ambient.BlendedFogBrightness;
-        return new FogValues(Math.Max(0, d), Math.Max(0, mn), new Vec4f(red * level, green * level, blue * level, 1));
+        return new FogValues(Math.Max(0, density), Math.Max(0, minimum), new Vec4f(red * level, green * level, blue * level, 1));
     }
 
     /// <summary>
@@ -1896,10 +1895,10 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
     void FollowBlockAtlasGrowth()
     {
         var now = api.ElapsedMilliseconds;
-        var gluedTasks = atlasBaking;
+        var baking = atlasBaking;
         // Skips before the first handover, while a bake is running, and within a second of the
         // last check.
-        if (!atlasSent || (gluedTasks is not null && !gluedTasks.IsCompleted) || now - atlasGrowthCheckedMs < 1000) return;
+        if (!atlasSent || (baking is not null && !baking.IsCompleted) || now - atlasGrowthCheckedMs < 1000) return;
 
         atlasGrowthCheckedMs = now;
         var pages = api.BlockTextureAtlas.AtlasTextures.Count;
@@ -1914,10 +1913,10 @@ internal sealed partial class LiveLink : IRenderer, IDisposable
 
     void SendAtlas()
     {
-        var finishedTasks = atlasBaking;
+        var baking = atlasBaking;
         // Stops for five reasons: no core, already sent, a bake still running, or this epoch
         // already baked.
-        if (live == 0 || atlasSent || (finishedTasks is not null && !finishedTasks.IsCompleted) || Volatile.Read(ref atlasBakedEpoch) == worldEpoch) return;
+        if (live == 0 || atlasSent || (baking is not null && !baking.IsCompleted) || Volatile.Read(ref atlasBakedEpoch) == worldEpoch) return;
 
         var watch = Stopwatch.StartNew();
         var capture = new SceneCapture();
