@@ -153,13 +153,13 @@ internal sealed class HeldItemClamp
         else towardX = towardZ = 0;
         state.Level = Ease(state.Level, sideways, deltaTime);
 
-        // The horizontal retreat points from the centre back towards the eye; power holds its x
-        // part and height its z part.
-        var power = -towardX * state.Level;
-        var height = -towardZ * state.Level;
+        // The horizontal retreat points from the centre back towards the eye; shiftX holds its x
+        // part and shiftZ its z part.
+        var shiftX = -towardX * state.Level;
+        var shiftZ = -towardZ * state.Level;
         // Re-placing the corners with that shift lets the second pass measure only what is still
         // in the way after the sideways move.
-        Corners(matrix, box, power, height, out centreX, out centreY, out centreZ);
+        Corners(matrix, box, shiftX, shiftZ, out centreX, out centreY, out centreZ);
         towardX = centreX - eye.X;
         var towardY = centreY - eye.Y;
         var towardZC = centreZ - eye.Z;
@@ -178,9 +178,9 @@ internal sealed class HeldItemClamp
 
         // The returned offset is the sum of both eased retreats.
         var result = new Vec3f(
-            (float)(power - towardX * state.ToEye),
+            (float)(shiftX - towardX * state.ToEye),
             (float)(-towardY * state.ToEye),
-            (float)(height - towardZC * state.ToEye));
+            (float)(shiftZ - towardZC * state.ToEye));
         // Entries 12 to 14 are the translation of the column-major matrix, which is changed in
         // place.
         matrix[12] += result.X;
@@ -276,8 +276,7 @@ internal sealed class HeldItemClamp
     private double FirstHit(double ox, double oy, double oz, double dx, double dy, double dz, int dimension, out bool vertical)
     {
         vertical = false;
-        var world = api.World;
-        var blockAccessor = world.BlockAccessor;
+        var blockAccessor = api.World.BlockAccessor;
         // The walk starts in the block holding the eye.
         var x = (int)Math.Floor(ox);
         var y = (int)Math.Floor(oy);
@@ -353,11 +352,11 @@ internal sealed class HeldItemClamp
         // Support beams belong to block entities rather than to blocks, so they are tested apart.
         for (var i = 0; i < beams.Count; i += 6)
         {
-            var hit = EnterBeam(ox, oy, oz, dx, dy, dz, i, out var onTop);
+            var hit = EnterBeam(ox, oy, oz, dx, dy, dz, i, out var beamVertical);
             if (hit < closest)
             {
                 closest = hit;
-                vertical = onTop;
+                vertical = beamVertical;
             }
         }
         return closest;
@@ -431,9 +430,9 @@ internal sealed class HeldItemClamp
     /// How far into the ray the beam is first entered, where a beam is a capsule of
     /// <see cref="BeamRadius"/> around its segment: a tube along it and a sphere at each end.
     /// </summary>
-    private double EnterBeam(double ox, double oy, double oz, double dx, double dy, double dz, int index, out bool fromAbove)
+    private double EnterBeam(double ox, double oy, double oz, double dx, double dy, double dz, int index, out bool vertical)
     {
-        fromAbove = false;
+        vertical = false;
         // Segment start, and its vector to the end.
         var bx = beams[index]; var by = beams[index + 1]; var bz = beams[index + 2];
         var ex = beams[index + 3] - bx; var ey = beams[index + 4] - by; var ez = beams[index + 5] - bz;
@@ -507,7 +506,7 @@ internal sealed class HeldItemClamp
         // A hit beyond the ray's length means nothing lies before the corner.
         if (hit >= reach) return 1;
         // A hit mostly from above or below counts as a vertical one.
-        fromAbove = Math.Abs(hy) > Math.Max(Math.Abs(hx), Math.Abs(hz));
+        vertical = Math.Abs(hy) > Math.Max(Math.Abs(hx), Math.Abs(hz));
         return hit / reach;
     }
 
