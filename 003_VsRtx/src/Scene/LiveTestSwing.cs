@@ -197,12 +197,11 @@ internal sealed partial class LiveTestSwing : IRenderer, IDisposable
         if (all.Length == 0) return;
         // Ticks per millisecond: at 10,000,000 ticks per second, a gap of 25,000 ticks reads as
         // 2.5 ms.
-        double ms = Stopwatch.Frequency / 1000d;
-        double Ms(long from, long to) => (to - from) / ms;
+        double ticksPerMs = Stopwatch.Frequency / 1000d;
+        double Ms(long from, long to) => (to - from) / ticksPerMs;
         string path = Path.Combine(GamePaths.Logs,
             string.Create(CultureInfo.InvariantCulture, $"vspt-swing-sends-{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.csv"));
-        string path2 = path;
-        File.WriteAllLines(path2, all.Select(r =>
+        File.WriteAllLines(path, all.Select(r =>
                 string.Create(CultureInfo.InvariantCulture, $"{r.due},{r.woke},{r.before},{r.after},{r.counts}"))
             .Prepend("due_qpc,woke_qpc,before_send_qpc,after_send_qpc,counts # qpc_frequency=" +
                      Stopwatch.Frequency));
