@@ -157,8 +157,8 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
         // Per gap: processor time gained by each process, how often each thread was running,
         // and which states the game thread was seen in. The first sample of a gap only sets
         // the baseline.
-        var startCpu = new Dictionary<int, long>();
-        var inGap = new Dictionary<(int Process, uint Thread), int>();
+        var cpuInGap = new Dictionary<int, long>();
+        var runningInGap = new Dictionary<(int Process, uint Thread), int>();
         var inGapState = new Dictionary<string, int>();
         long gapFrom = 0;
         int samples = 0;
@@ -184,8 +184,8 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
                     if (gapFrom != done)
                     {
                         gapFrom = done;
-                        startCpu.Clear();
-                        inGap.Clear();
+                        cpuInGap.Clear();
+                        runningInGap.Clear();
                         inGapState.Clear();
                         samples = 0;
                         sampleMs = 0;
@@ -204,12 +204,12 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
                             // first sample.
                             if (previousCpu.TryGetValue(p, out var was) && c > was)
                             {
-                                startCpu[p] = startCpu.GetValueOrDefault(p) + (c - was);
+                                cpuInGap[p] = cpuInGap.GetValueOrDefault(p) + (c - was);
                             }
                         }
                         foreach (var r in running)
                         {
-                            inGap[r] = inGap.GetValueOrDefault(r) + 1;
+                            runningInGap[r] = runningInGap.GetValueOrDefault(r) + 1;
                         }
                     }
                     // The baseline moves forward on every successful sample, so each difference
@@ -229,7 +229,7 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
                 if (samples > 0 && ms >= 2 * thresholdTicks * 1000.0 / Stopwatch.Frequency && logged < 2000)
                 {
                     logged++;
-                    Log(ms, samples, sampleMs, inGapState, startCpu, inGap);
+                    Log(ms, samples, sampleMs, inGapState, cpuInGap, runningInGap);
                 }
                 gapFrom = 0;
             }
@@ -258,8 +258,8 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
         report.Append("; running in most samples: ");
         // Percentages are of the post-baseline samples, so a thread running in 3 of 4 samples
         // shows 75%.
-        report.Append(string.Join(", ", runningInGap.Where(r => r.Key.Item1 != 0).OrderByDescending(r => r.Value).Take(6)
-            .Select(r => string.Create(CultureInfo.InvariantCulture, $"{Name(r.Key.Item1)}/{r.Key.Item2} {100.0 * r.Value / samples:0}%"))));
+        report.Append(string.Join(", ", runningInGap.Where(r => r.Key.Process != 0).OrderByDescending(r => r.Value).Take(6)
+            .Select(r => string.Create(CultureInfo.InvariantCulture, $"{Name(r.Key.Process)}/{r.Key.Thread} {100.0 * r.Value / samples:0}%"))));
         api.Logger.Notification(report.ToString());
     }
 
@@ -320,10 +320,8 @@ internal sealed class LiveTestStallSampler : IRenderer, IDisposable
                 var id = (uint)*(long*)(thread + 48);
                 if (process == ownProcess && id == gameThread)
                 {
-                    var s = state;
-                    var w = *(int*)(thread + 72);
-                    gameState = s;
-                    gameWait = w;
+                    gameState = state;
+                    gameWait = *(int*)(thread + 72);
                 }
                 // State 2 is "running", so the threads in that state are the ones on a processor
                 // at this moment.
