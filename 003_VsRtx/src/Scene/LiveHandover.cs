@@ -132,8 +132,7 @@ internal sealed class LiveHandover
             else
             {
                 // ViewAlone flags a build that looks settled while ready is still false.
-                var nodeAlone = settleable && !ready;
-                return new Step(false, false, Reason.None, 0, ViewAlone: nodeAlone);
+                return new Step(false, false, Reason.None, 0, ViewAlone: settleable && !ready);
             }
         }
 
