@@ -31,7 +31,7 @@ internal static class MenuGate
             // translated text is produced only when it is shown.
             return ("VSPT is off: the engine is " + EngineState.Describe(),
                 () => EngineState.Kind == EngineKind.Patched
-                    ? Tr.Format("VSPT is off: the engine is patched, but with hook version {0} where this mod needs {1}", EngineState.HookVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "none", 12)
+                    ? Tr.Format("VSPT is off: the engine is patched, but with hook version {0} where this mod needs {1}", EngineState.HookVersion?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "none", EngineState.ExpectedHookVersion)
                     : Tr.Get("VSPT is off: the engine is the game's own (no hooks)"));
         }
 
