@@ -27,11 +27,11 @@ internal static class MenuNotice
     private static bool installed;
     private static bool shown;
 
-    public static void Install(string why, Func<string> shown)
+    public static void Install(string why, Func<string> windowReason)
     {
         reason = why;
         // Kept as a function so the text shown in the window is built when the window opens.
-        shownReason = shown;
+        shownReason = windowReason;
         if (installed) { return; }
         installed = true;
         RtxMenu.MainMenuStarted += OnMainMenuStarted;
@@ -56,7 +56,7 @@ internal static class MenuNotice
         // Only a plan that needs the player's answer is offered; anything else is logged.
         SetupPlan plan = SetupPlan.Decide(EngineState.Kind, ModInventory.OnDisk(),
             VsRtx.Settings.Companions.Required, SetupModSystem.ReadMachine(api), false,
-            "1.22.7", true,
+            SetupPlan.SupportedGameVersion, true,
             SetupLauncher.Host());
         if (plan.Action != SetupAction.Dialog)
         {
