@@ -206,10 +206,10 @@ internal sealed class LiveFrameGraph : IRenderer
         var game = api.World as ClientMain;
         var overlays = game != null && game.ShouldRender2DOverlays;
         var fpsGraph = overlays && Shown();
-        var full = fpsGraph && FullDebugField?.GetValue(debugScreen) is bool f5 && f5;
+        var full = fpsGraph && FullDebugField?.GetValue(debugScreen) is bool fullDebugOn && fullDebugOn;
         // Once graph-only mode is off, the chart flag is cleared, so the next graph-only view
         // starts with the graphs alone.
-        if (!(debugScreen != null && GraphOnlyField?.GetValue(debugScreen) is bool f7 && f7)) withCharts = false;
+        if (!(debugScreen != null && GraphOnlyField?.GetValue(debugScreen) is bool graphOnlyOn && graphOnlyOn)) withCharts = false;
         // Full debug info, or graph-only mode with withCharts, shows everything. Graph-only mode
         // alone, or an open settings window, shows just the graphs.
         var both = fpsGraph && (full || withCharts);
@@ -261,8 +261,8 @@ internal sealed class LiveFrameGraph : IRenderer
     /// </summary>
     bool CycleGraphs(KeyCombination keys)
     {
-        var graphOnly = debugScreen != null && GraphOnlyField?.GetValue(debugScreen) is bool g1 && g1;
-        var full = debugScreen != null && FullDebugField?.GetValue(debugScreen) is bool g && g;
+        var graphOnly = debugScreen != null && GraphOnlyField?.GetValue(debugScreen) is bool graphOnlyOn && graphOnlyOn;
+        var full = debugScreen != null && FullDebugField?.GetValue(debugScreen) is bool fullDebugOn && fullDebugOn;
         if (viewShownNow && !full && graphOnly && !withCharts) { withCharts = true; return true; }
         withCharts = false;
         return gameGraphKey?.Invoke(keys) ?? false;
@@ -293,8 +293,8 @@ internal sealed class LiveFrameGraph : IRenderer
         // The screen must be open, receiving render events and in one of its two display modes.
         if (debugScreen == null || !debugScreen.IsOpened() || !debugScreen.ShouldReceiveRenderEvents())
             return false;
-        return FullDebugField?.GetValue(debugScreen) is bool f && f
-            || GraphOnlyField?.GetValue(debugScreen) is bool g1 && g1;
+        return FullDebugField?.GetValue(debugScreen) is bool fullDebugOn && fullDebugOn
+            || GraphOnlyField?.GetValue(debugScreen) is bool graphOnlyOn && graphOnlyOn;
     }
 
     /// <summary>
@@ -325,18 +325,18 @@ internal sealed class LiveFrameGraph : IRenderer
 
     void Draw(ClientMain game, float deltaTime, nint live, bool graphsOnly)
     {
-        var gs = (float)GuiElement.scaled(1);
+        var guiScale = (float)GuiElement.scaled(1);
         // Rounding the GUI scale to a whole number, at least 1, keeps every time bar a whole
         // number of pixels wide.
-        var scaleInt = Math.Max(1, (int)Math.Round(gs));
+        var scaleInt = Math.Max(1, (int)Math.Round(guiScale));
         float width = TimeBars * scaleInt;
-        var height = MathF.Round(80 * gs);
-        var pad = MathF.Round(4 * gs);
-        var ow = api.Render.FrameWidth;
-        var oh = api.Render.FrameHeight;
-        var x1 = ow - 10 - width;
-        float bottom = oh - 120;
-        var topT = bottom - height;
+        var height = MathF.Round(80 * guiScale);
+        var pad = MathF.Round(4 * guiScale);
+        var frameWidth = api.Render.FrameWidth;
+        var frameHeight = api.Render.FrameHeight;
+        var x1 = frameWidth - 10 - width;
+        float bottom = frameHeight - 120;
+        var timeTop = bottom - height;
 
         var avail = Math.Min(Math.Min(added, TimeBars), HistoryCapacity);
         sorted.Clear();
@@ -359,25 +359,25 @@ internal sealed class LiveFrameGraph : IRenderer
         var fpsMax = FpsRanges.FirstOrDefault(r => r >= shownPeak * 1.1f, FpsRanges[^1]);
 
         // The blocks stack upwards from the frame time graph.
-        var titleRow = MathF.Round(20 * gs);
-        var compileRow = MathF.Round(16 * gs);
+        var titleRow = MathF.Round(20 * guiScale);
+        var compileRow = MathF.Round(16 * guiScale);
         var rateTitleRows = titleRow + compileRow;
-        var rateBottom = topT - titleRow - pad * 4;
+        var rateBottom = timeTop - titleRow - pad * 4;
         var rateTop = rateBottom - height;
-        var pieSize = MathF.Round(64 * gs);
+        var pieSize = MathF.Round(64 * guiScale);
         var pieBottom = rateTop - rateTitleRows - pad * 4;
         var pieTop = pieBottom - GpuBreakdownPie.Height(pieSize, pad);
         // The GPU pie block, minus its padding, is split into 12 legend rows, and the memory pie
         // legend uses the same row height.
         var legendRow = MathF.Floor((pieBottom - pieTop - pad * 2) / 12f);
 
-        var statusLine = MathF.Round(15 * gs);
-        var statusTitles = MathF.Round(5 * gs);
+        var statusLine = MathF.Round(15 * guiScale);
+        var statusTitles = MathF.Round(5 * guiScale);
         var statusBottom = pieTop - pad * 2;
         var statusTop = statusBottom - statusLine * statusLines.Length - statusTitles - pad * 3;
 
         var memory = memoryPie.Available;
-        var memoryPieSize = MathF.Round(52 * gs);
+        var memoryPieSize = MathF.Round(52 * guiScale);
         var memoryBottom = statusTop - pad * 2;
         var memoryTop = memoryBottom - VideoMemoryPie.Height(memoryPieSize, pad, legendRow);
         var memIconTop = memoryTop + pad + VideoMemoryPie.TitleHeight(legendRow);
@@ -388,7 +388,7 @@ internal sealed class LiveFrameGraph : IRenderer
 
         // Dim panels behind the whole block rather than behind each line.
         var panel = new Vec4f(0, 0, 0, 0.45f);
-        game.Render2DTexture(game.WhiteTexture(), x1 - pad, topT - titleRow - pad * 2,
+        game.Render2DTexture(game.WhiteTexture(), x1 - pad, timeTop - titleRow - pad * 2,
             width + pad * 2, height + titleRow + pad * 3, 50f, panel);
         game.Render2DTexture(game.WhiteTexture(), x1 - pad, rateTop - rateTitleRows - pad * 2,
             width + pad * 2, height + rateTitleRows + pad * 3, 50f, panel);
@@ -419,7 +419,7 @@ internal sealed class LiveFrameGraph : IRenderer
         // every frame.
         bars ??= new Bars(api, TimeBars * 2 + RateColumns * 2 + PieQuads * 2);
         var quad = 0;
-        var thick = MathF.Max(1, MathF.Round(2 * gs));
+        var thick = MathF.Max(1, MathF.Round(2 * guiScale));
         for (var col = 0; col < TimeBars; col++)
         {
             var x = x1 + col * scaleInt;
@@ -433,19 +433,19 @@ internal sealed class LiveFrameGraph : IRenderer
                 continue;
             }
             ref var s = ref FromNewest(back);
-            var top = MathF.Min(s.IntervalMs / msMax, 1f) * height;
+            var barHeight = MathF.Min(s.IntervalMs / msMax, 1f) * height;
             // Real frames over twice the median are drawn in an alert tone.
             const byte caveatR = 255, caveatG = 90, caveatB = 70;
             // With a median of 16.7 ms, a real frame of 40 ms is over 33.4 and is drawn in the
             // alert tone.
             var unusual = s.IntervalMs > median * 2;
             if (s.GameplayStandIn)
-                bars.Set(quad++, x, x + scaleInt, bottom, bottom - top,
+                bars.Set(quad++, x, x + scaleInt, bottom, bottom - barHeight,
                     GameplayStandInR, GameplayStandInG, GameplayStandInB, 230);
             else if (s.StandIn)
-                bars.Set(quad++, x, x + scaleInt, bottom, bottom - top, StandInR, StandInG, StandInB, 230);
+                bars.Set(quad++, x, x + scaleInt, bottom, bottom - barHeight, StandInR, StandInG, StandInB, 230);
             else
-                bars.Set(quad++, x, x + scaleInt, bottom, bottom - top,
+                bars.Set(quad++, x, x + scaleInt, bottom, bottom - barHeight,
                     unusual ? caveatR : (byte)110, unusual ? caveatG : (byte)170, unusual ? caveatB : (byte)255, 230);
 
             // A thin mark at the GPU's busy time for this frame, clamped to the scale.
@@ -456,10 +456,10 @@ internal sealed class LiveFrameGraph : IRenderer
             else
             {
                 var busy = bottom - MathF.Min(s.GpuBusyMs / msMax, 1f) * height;
-                const byte gr = 255, gg = 210, gb = 60;
+                const byte busyR = 255, busyG = 210, busyB = 60;
                 // The mark is thick pixels tall, centred on the busy time; at scale 1 that is 2
                 // pixels, one on each side.
-                bars.Set(quad++, x, x + scaleInt, busy + thick / 2, busy - thick / 2, gr, gg, gb, 255);
+                bars.Set(quad++, x, x + scaleInt, busy + thick / 2, busy - thick / 2, busyR, busyG, busyB, 255);
             }
         }
 
@@ -476,19 +476,19 @@ internal sealed class LiveFrameGraph : IRenderer
                 bars.Hide(quad++);
                 continue;
             }
-            var top1 = rateBottom - MathF.Min(rateTraced[b] / fpsMax, 1f) * height;
+            var tracedTop = rateBottom - MathF.Min(rateTraced[b] / fpsMax, 1f) * height;
             if (rateStandIn[b] == StandInKind.Full)
-                bars.Set(quad++, cx, cx + columnWidth, rateBottom, top1, StandInR, StandInG, StandInB, 200);
+                bars.Set(quad++, cx, cx + columnWidth, rateBottom, tracedTop, StandInR, StandInG, StandInB, 200);
             else if (rateStandIn[b] == StandInKind.Gameplay)
-                bars.Set(quad++, cx, cx + columnWidth, rateBottom, top1,
+                bars.Set(quad++, cx, cx + columnWidth, rateBottom, tracedTop,
                     GameplayStandInR, GameplayStandInG, GameplayStandInB, 200);
             else
-                bars.Set(quad++, cx, cx + columnWidth, rateBottom, top1, 110, 170, 255, 200);
+                bars.Set(quad++, cx, cx + columnWidth, rateBottom, tracedTop, 110, 170, 255, 200);
 
-            var top2 = rateBottom - MathF.Min(rateShown[b] / fpsMax, 1f) * height;
+            var shownTop = rateBottom - MathF.Min(rateShown[b] / fpsMax, 1f) * height;
             // The shown rate is drawn as a thin green line over the traced bar, and it may sit
             // above the bar when frames are generated.
-            bars.Set(quad++, cx, cx + columnWidth, top2 + thick / 2, top2 - thick / 2, 120, 230, 120, 255);
+            bars.Set(quad++, cx, cx + columnWidth, shownTop + thick / 2, shownTop - thick / 2, 120, 230, 120, 255);
         }
 
         if (graphsOnly)
@@ -503,17 +503,17 @@ internal sealed class LiveFrameGraph : IRenderer
 
         // Bars.Render draws the mesh directly, so the GUI shader's uniforms and texture are set
         // here before the call.
-        var gpu = game.guiShaderProg;
+        var guiShader = game.guiShaderProg;
         game.Platform.BindTexture2d(game.WhiteTexture());
-        gpu.RgbaIn = new Vec4f(1, 1, 1, 1);
-        gpu.ExtraGlow = 0;
-        gpu.ApplyColor = 1;
-        gpu.AlphaTest = 0;
-        gpu.DarkEdges = 0;
-        gpu.NoTexture = 1;
-        gpu.Tex2d2D = game.WhiteTexture();
-        gpu.ProjectionMatrix = game.CurrentProjectionMatrix;
-        gpu.ModelViewMatrix = game.CurrentModelViewMatrix;
+        guiShader.RgbaIn = new Vec4f(1, 1, 1, 1);
+        guiShader.ExtraGlow = 0;
+        guiShader.ApplyColor = 1;
+        guiShader.AlphaTest = 0;
+        guiShader.DarkEdges = 0;
+        guiShader.NoTexture = 1;
+        guiShader.Tex2d2D = game.WhiteTexture();
+        guiShader.ProjectionMatrix = game.CurrentProjectionMatrix;
+        guiShader.ModelViewMatrix = game.CurrentModelViewMatrix;
         bars.Render();
 
         // Separator lines, locked to each graph's ruler.
@@ -539,7 +539,7 @@ internal sealed class LiveFrameGraph : IRenderer
         game.Platform.GlToggleBlend(true, EnumBlendMode.Standard);
 
         RefreshTitles(median, p99);
-        timeTitle.Render(x1, topT - titleRow - pad + (titleRow - timeTitle.Height) / 2f);
+        timeTitle.Render(x1, timeTop - titleRow - pad + (titleRow - timeTitle.Height) / 2f);
         rateTitle.Render(x1, rateTop - rateTitleRows - pad + (titleRow - rateTitle.Height) / 2f);
         compileTitle.Render(x1, rateTop - compileRow - pad + (compileRow - compileTitle.Height) / 2f);
         // Both compile notices share one spot; RefreshTitles leaves at most one of them non-blank.
@@ -637,8 +637,8 @@ internal sealed class LiveFrameGraph : IRenderer
     {
         timeTitle ??= new AsyncTextTexture(api, () => Font(12f));
         rateTitle ??= new AsyncTextTexture(api, () => Font(12f));
-        compileTitle ??= new AsyncTextTexture(api, () => Font(12f).WithColor([1, 150 / 255d, 30 / 255d, 1]));
-        gameplayCompileTitle ??= new AsyncTextTexture(api, () => Font(12f).WithColor([190 / 255d, 110 / 255d, 1, 1]));
+        compileTitle ??= new AsyncTextTexture(api, () => Font(12f).WithColor([StandInR / 255d, StandInG / 255d, StandInB / 255d, 1]));
+        gameplayCompileTitle ??= new AsyncTextTexture(api, () => Font(12f).WithColor([GameplayStandInR / 255d, GameplayStandInG / 255d, GameplayStandInB / 255d, 1]));
         var now = Environment.TickCount64;
         if (titlesAt != 0 && now - titlesAt < 500) return;
         titlesAt = now;
