@@ -140,13 +140,13 @@ internal sealed class HighlightLink : IRenderer
 
         bool Shows((int, int, int) across, (int, int, int) beside, (int, int, int) diagonal)
         {
-            bool p = cells.Contains(across), q = cells.Contains(beside), d = cells.Contains(diagonal);
+            bool acrossIn = cells.Contains(across), besideIn = cells.Contains(beside), diagonalIn = cells.Contains(diagonal);
             var owner = (x, y, z);
-            if ((p && Comparer<(int, int, int)>.Default.Compare(across, owner) < 0)
-                || (q && Comparer<(int, int, int)>.Default.Compare(beside, owner) < 0)
-                || (d && Comparer<(int, int, int)>.Default.Compare(diagonal, owner) < 0)) return false;
-            var filled = 1 + (p ? 1 : 0) + (q ? 1 : 0) + (d ? 1 : 0);
-            return filled switch { 4 => false, 2 => d, _ => true };
+            if ((acrossIn && Comparer<(int, int, int)>.Default.Compare(across, owner) < 0)
+                || (besideIn && Comparer<(int, int, int)>.Default.Compare(beside, owner) < 0)
+                || (diagonalIn && Comparer<(int, int, int)>.Default.Compare(diagonal, owner) < 0)) return false;
+            var filled = 1 + (acrossIn ? 1 : 0) + (besideIn ? 1 : 0) + (diagonalIn ? 1 : 0);
+            return filled switch { 4 => false, 2 => diagonalIn, _ => true };
         }
     }
 
