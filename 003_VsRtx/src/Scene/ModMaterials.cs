@@ -120,11 +120,11 @@ internal static class ModMaterials
             found = [];
         }
 
-        // Maps are visited sorted by origin name with ordinal comparison, so problems come out in
-        // the same order on every run.
-        foreach (var map in index.Maps.OrderBy(m => m.Item4, StringComparer.Ordinal))
+        // Maps are visited sorted by the file they came from, with ordinal comparison, so problems
+        // come out in the same order on every run.
+        foreach (var map in index.Maps.OrderBy(m => m.File, StringComparer.Ordinal))
         {
-            (string domain, string path, string role, string origin, int number) = map;
+            (string domain, string path, string suffix, string file, int layer) = map;
             // A map whose texture the index reports as present needs no check against the asset
             // manager.
             if (index.HasPicture(domain, path))
@@ -136,11 +136,11 @@ internal static class ModMaterials
             // path block/stone is checked as game:textures/block/stone.png.
             if (!api.Assets.Exists(new AssetLocation(domain, "textures/" + path + ".png")))
             {
-                // The role picks the wording: empty is the base colour, _n is a normal map, and
+                // The suffix picks the wording: empty is the base colour, _n is a normal map, and
                 // any other suffix is a surface map.
-                string kind = role.Length == 0 ? "base colour" : role == "_n" ? "normal map" : "surface map";
-                // The number is one-based, hence the minus one when indexing Origins.
-                found.Add(ModMaterialIndex.Where(index.Origins[number - 1], origin)
+                string kind = suffix.Length == 0 ? "base colour" : suffix == "_n" ? "normal map" : "surface map";
+                // The layer is one-based, hence the minus one when indexing Origins.
+                found.Add(ModMaterialIndex.Where(index.Origins[layer - 1], file)
                     + $": a {kind} for {domain}:{path}, but no mod and not the game has a texture there"
                     + $" (assets/{domain}/textures/{path}.png), so it is never used."
                     + " Check the path and the domain folder.");
