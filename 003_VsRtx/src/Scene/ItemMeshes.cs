@@ -88,7 +88,7 @@ namespace VsRtx.Scene
             (int Base, int Count)[] held = [entity, item];
             for (int p = 0; p < pools.Length; p++)
             {
-                (int optionBase, int optionCount) = held[p];
+                (int poolBase, int poolCount) = held[p];
                 List<LoadedTexture> layers = pools[p].AtlasTextures;
                 for (int i = 0; i < layers.Count; i++)
                 {
@@ -96,7 +96,7 @@ namespace VsRtx.Scene
                     // With entity (4, 2) and 3 layers: layer 0 gives 4, layer 1 gives 5, and layer
                     // 2 goes to notHeld. A negative Base sends every layer of that pool to
                     // notHeld.
-                    if (optionBase >= 0 && i < optionCount) pageOfTexture[layers[i].TextureId] = optionBase + i;
+                    if (poolBase >= 0 && i < poolCount) pageOfTexture[layers[i].TextureId] = poolBase + i;
                     else notHeld.Add(layers[i].TextureId);
                 }
             }
@@ -346,8 +346,8 @@ namespace VsRtx.Scene
                         // The texture is baked first, because its first file name is what gets
                         // inserted into the item atlas. The id that comes back is kept as the
                         // baked sub id, which lets tesselation find it.
-                        api.ItemTextureAtlas.GetOrInsertTexture(texture.Baked.TextureFilenames[0], out int page, out _);
-                        texture.Baked.TextureSubId = page;
+                        api.ItemTextureAtlas.GetOrInsertTexture(texture.Baked.TextureFilenames[0], out int subId, out _);
+                        texture.Baked.TextureSubId = subId;
                     });
             }
             TesselationMetaData meta = new()
