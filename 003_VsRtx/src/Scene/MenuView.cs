@@ -296,7 +296,7 @@ internal sealed partial class MenuView : IDisposable
         capturing = false;
         if (wasCapturing)
         {
-            int background = layer.End();
+            int image = layer.End();
             // Once the overlay has shown, the menu background is drawn again before the captured
             // GUI texture is drawn over the window.
             if (haveBackground && shown)
@@ -310,7 +310,7 @@ internal sealed partial class MenuView : IDisposable
                     10f);
             }
 
-            layer.DrawOverWindow(background, width, height);
+            layer.DrawOverWindow(image, width, height);
         }
 
         // If the layer has failed, the overlay is torn down for good.
@@ -436,9 +436,9 @@ internal sealed partial class MenuView : IDisposable
 
         string? stop = null;
         LiveNative.Stats stats = default;
-        uint progress = 0;
-        uint ignored = 0;
-        uint targetThousandths = 0;
+        uint elapsedMs = 0;
+        uint compiled = 0;
+        uint total = 0;
         if (live == 0 || !wanted)
         {
             stop = "the path traced view is off";
@@ -453,11 +453,12 @@ internal sealed partial class MenuView : IDisposable
             // level is up.
             stop = "the live view has the screen";
         }
-        else if (LiveNative.PipelineProgress(live, &progress, &ignored, &targetThousandths) == 1
-            && progress >= 2000
+        else if (LiveNative.PipelineProgress(live, &elapsedMs, &compiled, &total) == 1
+            && elapsedMs >= 2000
             && sinceLevelFinalized.Elapsed.TotalSeconds >= 2.0)
         {
-            // The pipelines are ready and the level finalized at least two seconds ago.
+            // The shaders have been compiling for at least two seconds, so the loading cover shows
+            // them, and the level finalized at least two seconds ago.
             stop = "the path traced view is compiling its shaders, and the loading cover shows it";
         }
         else if (holdingFor.Elapsed.TotalSeconds > 60.0)
