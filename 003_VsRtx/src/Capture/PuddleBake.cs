@@ -60,44 +60,44 @@ public static class PuddleBake
 
         // The heightmap window starts 4 blocks before the origin on both axes.
         int baseX = originX - 4, baseZ = originZ - 4;
-        int[] windows = null;
-        uint[] soak = null;
+        int[] window = null;
+        uint[] words = null;
         // A trailing group of fewer than four vertices is ignored.
-        for (int base_ = 0; base_ + 3 < vertices; base_ += 4)
+        for (int first = 0; first + 3 < vertices; first += 4)
         {
-            var normal = VertexFlags.Normal(flags[base_]);
+            var normal = VertexFlags.Normal(flags[first]);
             // walled and walledZ record which horizontal axis a wall faces and its sign; a normal
             // not within 0.9 of an axis leaves both at zero.
             int walled = normal.X > 0.9f ? 1 : normal.X < -0.9f ? -1 : 0;
             int walledZ = normal.Z > 0.9f ? 1 : normal.Z < -0.9f ? -1 : 0;
             bool top = normal.Y > 0.9f;
             bool side = walled != 0 || walledZ != 0;
-            var model = Vector3.Zero;
+            var centre = Vector3.Zero;
             // Each vertex can clear top or side, and the loop stops early once both are false. The
             // summed positions become the centroid after the quarter scale, e.g. corner x values
             // 0, 1, 1 and 0 give 0.5.
             for (int n = 0; n < 4 && (top || side); n++)
             {
-                var n2 = VertexFlags.Normal(flags[base_ + n]);
-                top &= n2.Y > 0.9f;
-                side &= MathF.Abs(n2.X * walled + n2.Z * walledZ) > 0.9f;
-                model += new Vector3(xyz[(base_ + n) * 3], xyz[(base_ + n) * 3 + 1], xyz[(base_ + n) * 3 + 2]);
+                var vertexNormal = VertexFlags.Normal(flags[first + n]);
+                top &= vertexNormal.Y > 0.9f;
+                side &= MathF.Abs(vertexNormal.X * walled + vertexNormal.Z * walledZ) > 0.9f;
+                centre += new Vector3(xyz[(first + n) * 3], xyz[(first + n) * 3 + 1], xyz[(first + n) * 3 + 2]);
             }
             if (!top && !side) continue;
-            model *= SideWet;
+            centre *= SideWet;
 
-            if (windows is null)
+            if (window is null)
             {
                 // The window is read once per call and shared by every later quad; each column is
                 // sampled at originY.
-                windows = new int[WindowSize * WindowSize];
+                window = new int[WindowSize * WindowSize];
                 for (int z = 0; z < WindowSize; z++)
                     for (int x = 0; x < WindowSize; x++)
-                        windows[z * WindowSize + x] = rainHeightAt(baseX + x, originY, baseZ + z);
+                        window[z * WindowSize + x] = rainHeightAt(baseX + x, originY, baseZ + z);
             }
             // A top's centroid lies on a block boundary, so 0.01 is taken off to land in the block
             // under the surface; a top at local y 3.0 gives floor(2.99) = 2.
-            int blockY = originY + (int)MathF.Floor(model.Y - (top ? 0.01f : 0f));
+            int blockY = originY + (int)MathF.Floor(centre.Y - (top ? 0.01f : 0f));
 
             if (side)
             {
@@ -105,19 +105,19 @@ public static class PuddleBake
                 // block, in window coordinates, and adding walled or walledZ below picks the
                 // column in front. For example, a +X face at local x 5.0 gives floor(4.5) = 4 for
                 // the wall and 5 for the front.
-                int blockX = originX + (int)MathF.Floor(model.X - 0.5f * walled) - baseX;
-                int blockZ = originZ + (int)MathF.Floor(model.Z - 0.5f * walledZ) - baseZ;
+                int blockX = originX + (int)MathF.Floor(centre.X - 0.5f * walled) - baseX;
+                int blockZ = originZ + (int)MathF.Floor(centre.Z - 0.5f * walledZ) - baseZ;
                 // The step direction runs along the wall: along Z for an X-facing wall and along X
                 // for a Z-facing one.
-                uint grade = SideCorners(windows, WindowSize, blockX + walled, blockZ + walledZ, walledZ != 0 ? 1 : 0, walled != 0 ? 1 : 0, blockY, baseX, baseZ, solidAt);
+                uint grade = SideCorners(window, WindowSize, blockX + walled, blockZ + walledZ, walledZ != 0 ? 1 : 0, walled != 0 ? 1 : 0, blockY, baseX, baseZ, solidAt);
                 if (grade == 0) continue;
                 int quadDrainage = drainageAt is null ? 0 : drainageAt(blockX + baseX, blockY, blockZ + baseZ);
                 // A drainage of 15 drops the quad; any other value is clamped to 0..7 and stored
                 // in the three bits at DrainageShift, above the twenty corner bits.
                 if (quadDrainage == 15) continue;
-                grade |= (uint)(Math.Clamp(quadDrainage, 0, 7) << DrainageShift);
-                soak ??= new uint[vertices];
-                for (int n = 0; n < 4; n++) soak[base_ + n] = grade;
+                grade |= (uint)(Math.Clamp(quadDrainage, 0, (int)DrainageMax) << DrainageShift);
+                words ??= new uint[vertices];
+                for (int n = 0; n < 4; n++) words[first + n] = grade;
                 continue;
             }
 
@@ -126,43 +126,43 @@ public static class PuddleBake
             float x0 = float.MaxValue, x1 = float.MinValue, z0 = float.MaxValue, z1 = float.MinValue;
             for (int n = 0; n < 4; n++)
             {
-                int v = base_ + n;
+                int v = first + n;
                 x0 = MathF.Min(x0, xyz[v * 3]); x1 = MathF.Max(x1, xyz[v * 3]);
                 z0 = MathF.Min(z0, xyz[v * 3 + 2]); z1 = MathF.Max(z1, xyz[v * 3 + 2]);
             }
             int cellX0 = originX + (int)MathF.Round(x0) - baseX, cellX1 = originX + (int)MathF.Round(x1) - baseX;
             int cellZ0 = originZ + (int)MathF.Round(z0) - baseZ, cellZ1 = originZ + (int)MathF.Round(z1) - baseZ;
-            uint potential = Corners(windows, WindowSize, cellX0, cellZ0, cellX1, cellZ1, blockY, baseX, baseZ, solidAt, false);
+            uint potential = Corners(window, WindowSize, cellX0, cellZ0, cellX1, cellZ1, blockY, baseX, baseZ, solidAt, false);
             // Caches the drainage lookup so that the leaf path and the final step call drainageAt
             // at most once for this quad.
             int? localDrainage = null;
             if (potential == 0)
             {
                 // Nothing from the heightmap: the leaf pass applies, but only where the drainage is 7.
-                uint leaf = Corners(windows, WindowSize, cellX0, cellZ0, cellX1, cellZ1, blockY, baseX, baseZ, solidAt, true);
+                uint leaf = Corners(window, WindowSize, cellX0, cellZ0, cellX1, cellZ1, blockY, baseX, baseZ, solidAt, true);
                 if (leaf != 0)
                 {
-                    localDrainage ??= drainageAt is null ? 0 : drainageAt(originX + (int)MathF.Floor(model.X), blockY, originZ + (int)MathF.Floor(model.Z));
+                    localDrainage ??= drainageAt is null ? 0 : drainageAt(originX + (int)MathF.Floor(centre.X), blockY, originZ + (int)MathF.Floor(centre.Z));
                     if (localDrainage == 7) potential = leaf;
                 }
             }
             if (potential == 0) continue;
-            int quadDrainage2 = localDrainage ?? (drainageAt is null ? 0 : drainageAt(originX + (int)MathF.Floor(model.X), blockY, originZ + (int)MathF.Floor(model.Z)));
-            if (quadDrainage2 == 15) continue;
+            int topDrainage = localDrainage ?? (drainageAt is null ? 0 : drainageAt(originX + (int)MathF.Floor(centre.X), blockY, originZ + (int)MathF.Floor(centre.Z)));
+            if (topDrainage == 15) continue;
             // The quad's own soak is the fallback for any corner where Soak finds no qualifying
             // floor.
-            int step = SoakOf(quadDrainage2);
+            int ownSoak = SoakOf(topDrainage);
             // Each corner's two-bit soak sits above its three potential bits inside its five-bit
             // slot; for example, corner 2's soak starts at bit 2*5+3 = 13.
-            potential |= Soak(cellX0, cellZ0, blockY, step, baseX, baseZ, solidAt, drainageAt) << PotentialBits
-                       | Soak(cellX1, cellZ0, blockY, step, baseX, baseZ, solidAt, drainageAt) << (CornerBits + PotentialBits)
-                       | Soak(cellX1, cellZ1, blockY, step, baseX, baseZ, solidAt, drainageAt) << (2 * CornerBits + PotentialBits)
-                       | Soak(cellX0, cellZ1, blockY, step, baseX, baseZ, solidAt, drainageAt) << (3 * CornerBits + PotentialBits);
-            potential |= (uint)(Math.Clamp(quadDrainage2, 0, 7) << DrainageShift);
-            soak ??= new uint[vertices];
-            for (int n = 0; n < 4; n++) soak[base_ + n] = potential;
+            potential |= Soak(cellX0, cellZ0, blockY, ownSoak, baseX, baseZ, solidAt, drainageAt) << PotentialBits
+                       | Soak(cellX1, cellZ0, blockY, ownSoak, baseX, baseZ, solidAt, drainageAt) << (CornerBits + PotentialBits)
+                       | Soak(cellX1, cellZ1, blockY, ownSoak, baseX, baseZ, solidAt, drainageAt) << (2 * CornerBits + PotentialBits)
+                       | Soak(cellX0, cellZ1, blockY, ownSoak, baseX, baseZ, solidAt, drainageAt) << (3 * CornerBits + PotentialBits);
+            potential |= (uint)(Math.Clamp(topDrainage, 0, (int)DrainageMax) << DrainageShift);
+            words ??= new uint[vertices];
+            for (int n = 0; n < 4; n++) words[first + n] = potential;
         }
-        return soak;
+        return words;
     }
 
     /// <summary>Soak a drainage value stands for: 2 for 3 and 6, 3 for 4 and 5, otherwise 0.</summary>
@@ -216,17 +216,17 @@ public static class PuddleBake
         uint u0 = Potential(Step(-1, ref s) * SideWet), u1 = Potential(Step(1, ref s) * SideWet);
         // Which slots take the -1 end depends on the step axis: along Z, corners 0 and 1 take it;
         // along X, corners 0 and 3 do.
-        return sx == 0 ? (uint)(u0 | u0 << CornerBits | u1 << (2 * CornerBits) | u1 << (3 * CornerBits))
-                       : (uint)(u0 | u1 << CornerBits | u1 << (2 * CornerBits) | u0 << (3 * CornerBits));
+        return sx == 0 ? u0 | u0 << CornerBits | u1 << (2 * CornerBits) | u1 << (3 * CornerBits)
+                       : u0 | u1 << CornerBits | u1 << (2 * CornerBits) | u0 << (3 * CornerBits);
     }
 
     /// <summary>Top quad: one <see cref="Corner"/> per footprint corner, packed <see cref="CornerBits"/> apart.</summary>
     private static uint Corners(int[] heights, int size, int x0, int z0, int x1, int z1, int y, int baseX, int baseZ, Func<int, int, int, bool> solidAt, bool leaf)
     {
-        return (uint)(Corner(heights, size, x0, z0, y, baseX, baseZ, solidAt, leaf)
-                      | Corner(heights, size, x1, z0, y, baseX, baseZ, solidAt, leaf) << CornerBits
-                      | Corner(heights, size, x1, z1, y, baseX, baseZ, solidAt, leaf) << (2 * CornerBits)
-                      | Corner(heights, size, x0, z1, y, baseX, baseZ, solidAt, leaf) << (3 * CornerBits));
+        return Corner(heights, size, x0, z0, y, baseX, baseZ, solidAt, leaf)
+               | Corner(heights, size, x1, z0, y, baseX, baseZ, solidAt, leaf) << CornerBits
+               | Corner(heights, size, x1, z1, y, baseX, baseZ, solidAt, leaf) << (2 * CornerBits)
+               | Corner(heights, size, x0, z1, y, baseX, baseZ, solidAt, leaf) << (3 * CornerBits);
     }
 
     /// <summary>
