@@ -85,10 +85,10 @@ public sealed class SidecarMaterial
         (BlendedLayer ? MaterialSidecarFormat.FlagBlendedLayer : 0)
         | (Solid == true ? MaterialSidecarFormat.FlagSolid : 0)
         | (Solid == false ? MaterialSidecarFormat.FlagThin : 0)
-        | ((uint)ShineClass << 8)
+        | ((uint)ShineClass << ShineClasses.FlagShift)
         | ((uint)MathF.Round(Math.Clamp(BodyTransmission, 0f, 1f) * 255f)
           << MaterialSidecarFormat.BodyTransmissionShift)
-        | (((uint)LightKind & 7u) << 24);
+        | (((uint)LightKind & LightKinds.FlagMask) << LightKinds.FlagShift);
 
     /// <summary>How much of the light reaching this material's body, behind the surface, passes through
     /// it rather than stopping, from 0 to 1.</summary>
@@ -337,11 +337,11 @@ public static class MaterialSidecarFormat
             material.BlendedLayer = (flags & FlagBlendedLayer) != 0;
             // Three bits each for shine class and light kind, so only the values 0 to 7
             // round-trip.
-            material.ShineClass = (ShineClass)((flags >> 8) & 7u);
+            material.ShineClass = (ShineClass)((flags >> ShineClasses.FlagShift) & 7u);
             material.Solid = (flags & FlagSolid) != 0 ? true : (flags & FlagThin) != 0 ? false : null;
             material.BodyTransmission =
-                (float)((flags >> BodyTransmissionShift) & 0xFF) / 255f;
-            material.LightKind = (LightKind)((flags >> 24) & 7u);
+                ((flags >> BodyTransmissionShift) & 0xFF) / 255f;
+            material.LightKind = (LightKind)((flags >> LightKinds.FlagShift) & LightKinds.FlagMask);
 
             // Version 3 added the refraction index, the flicker and the absorption;
             // an older file predates them all and leaves them unset.
