@@ -88,8 +88,8 @@ public static class MaterialPackBuilder {
 
         // Every texture this project declares; its maps are built only once its size is known.
         foreach (var source in sources.Values.OrderBy(s => s.Domain + ":" + s.Path, StringComparer.Ordinal)) {
-            string maps = Path.Combine(output, "assets", source.Domain, "textures");
-            string ready = Path.Combine(output, "assets", source.Domain, "materials", "textures");
+            string texturesFolder = Path.Combine(output, "assets", source.Domain, "textures");
+            string mapsFolder = Path.Combine(output, "assets", source.Domain, "materials", "textures");
             // Keyed by channel name, including "_n" and "_m", so a ready map is also decoded and
             // its size is checked.
             var images = new Dictionary<string, RgbaImage>();
@@ -111,29 +111,29 @@ public static class MaterialPackBuilder {
             // The albedo is copied byte for byte, not re-encoded, to
             // assets/{domain}/textures/<path>.png. The traced albedo goes to the same relative
             // path under materials/textures instead.
-            if (source.Files.TryGetValue("albedo", out string? albedo)) File.Copy(albedo, Target(maps, source.Path), true);
-            if (source.Files.TryGetValue("tracedalbedo", out string? traced_)) {
-                File.Copy(traced_, Target(ready, source.Path), true); traced++;
+            if (source.Files.TryGetValue("albedo", out string? albedo)) File.Copy(albedo, Target(texturesFolder, source.Path), true);
+            if (source.Files.TryGetValue("tracedalbedo", out string? tracedAlbedo)) {
+                File.Copy(tracedAlbedo, Target(mapsFolder, source.Path), true); traced++;
             }
             // A ready _n map wins over normal and height images. Gather has already reported when
             // both exist.
             if (source.Files.TryGetValue("_n", out string? readyNormal)) {
-                File.Copy(readyNormal, Target(ready, source.Path, "_n"), true); normalMaps++;
+                File.Copy(readyNormal, Target(mapsFolder, source.Path, "_n"), true); normalMaps++;
             }
             else {
                 // Returns null when the texture has neither a normal nor a height channel, and
                 // then no _n file is written.
                 RgbaImage? normal = NormalMap(project, source, images, width, height, problems);
-                if (normal != null) { PngWriter.Write(normal, Target(ready, source.Path, "_n"), PngWriter.Channels.Rgba); normalMaps++; }
+                if (normal != null) { PngWriter.Write(normal, Target(mapsFolder, source.Path, "_n"), PngWriter.Channels.Rgba); normalMaps++; }
             }
             if (source.Files.TryGetValue("_m", out string? readyMaps)) {
-                File.Copy(readyMaps, Target(ready, source.Path, "_m"), true); surfaceMaps++;
+                File.Copy(readyMaps, Target(mapsFolder, source.Path, "_m"), true); surfaceMaps++;
             }
             else {
                 // Null when no surface channel is present, so a texture with only an albedo gets
                 // no _m map.
                 RgbaImage? surface = SurfaceMap(images, width, height);
-                if (surface != null) { PngWriter.Write(surface, Target(ready, source.Path, "_m"), PngWriter.Channels.Rgba); surfaceMaps++; }
+                if (surface != null) { PngWriter.Write(surface, Target(mapsFolder, source.Path, "_m"), PngWriter.Channels.Rgba); surfaceMaps++; }
             }
 
             // A per-texture rules file goes into its domain's materials object, keyed by the texture path.
@@ -160,13 +160,13 @@ public static class MaterialPackBuilder {
         foreach (var (domain, ofDomain) in rulesByDomain.OrderBy(m => m.Key, StringComparer.Ordinal)) {
             // Shape of the generated file: { "contract": "1.12", "materials": { "<path>": { ... }
             // } }.
-            var files = new JsonObject { ["contract"] = Contract, ["materials"] = ofDomain };
+            var ruleDocument = new JsonObject { ["contract"] = Contract, ["materials"] = ofDomain };
             // One generated file per domain, named after the mod id. A file of the same name under
             // rules/{domain}/ is copied later with overwrite and replaces it.
             string destination = Path.Combine(output, "assets", domain, "materials",
                 project.ModId + "-textures.json");
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-            File.WriteAllText(destination, files.ToJsonString(new JsonSerializerOptions { WriteIndented = true }) + "\n");
+            File.WriteAllText(destination, ruleDocument.ToJsonString(new JsonSerializerOptions { WriteIndented = true }) + "\n");
             ruleFiles++;
         }
 
@@ -198,14 +198,14 @@ public static class MaterialPackBuilder {
         int i = 0;
         foreach (var origin in indexed) all[i++] = origin;
         all[i] = new MaterialOrigin(project.ModId, Path.Combine(output, "assets"));
-        var list = ModMaterialIndex.Scan(all);
+        var finalIndex = ModMaterialIndex.Scan(all);
         // The checks run over the pack as written, so they see the copied rules and the generated
         // files alike.
-        problems.AddRange(ModMaterialCheck.Check(list, game, list.Origins.Count));
+        problems.AddRange(ModMaterialCheck.Check(finalIndex, game, finalIndex.Origins.Count));
 
         // The first count is every texture key gathered, including those skipped for unreadable or
         // mismatched images.
-        return new MaterialPackReport(sources.Count, normalMaps, surfaceMaps, traced, ruleFiles, problems, list.Notes);
+        return new MaterialPackReport(sources.Count, normalMaps, surfaceMaps, traced, ruleFiles, problems, finalIndex.Notes);
     }
 
     /// <summary>
@@ -267,8 +267,8 @@ public static class MaterialPackBuilder {
         }
         // The traced albedo is the plain <path>.png in the chosen folder. It is copied, not
         // re-encoded.
-        string traced_ = Path.Combine(folder, Native(path) + ".png");
-        if (File.Exists(traced_)) { File.Copy(traced_, stem + ".tracedalbedo.png", true); written.Add(stem + ".tracedalbedo.png"); }
+        string tracedAlbedo = Path.Combine(folder, Native(path) + ".png");
+        if (File.Exists(tracedAlbedo)) { File.Copy(tracedAlbedo, stem + ".tracedalbedo.png", true); written.Add(stem + ".tracedalbedo.png"); }
         return written;
     }
 
@@ -377,7 +377,7 @@ public static class MaterialPackBuilder {
                         ); continue;
                     }
                 }
-                else if (ready.Length > 0) { string baked = stem[..^2]; channel = ready; path = baked; }
+                else if (ready.Length > 0) { channel = ready; path = stem[..^2]; }
                 else {
                     problems.Add($"textures/{relative}: say which channel it is: {stem}.albedo.png replaces the texture "
                         + $"for everyone, {stem}.tracedalbedo.png only in the path tracer, and "
