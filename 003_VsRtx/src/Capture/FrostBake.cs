@@ -166,7 +166,7 @@ public static class FrostBake {
 		float cx20 = Wrap(originX * 0.5), cy20 = Wrap(originY * 0.5), cz20 = Wrap(originZ * 0.5);
 		float cx2 = Wrap(originX * 2.0), cy2 = Wrap(originY * 2.0), cz2 = Wrap(originZ * 2.0);
 		long coldest = 256;
-		var sunLightAlpha = new byte[vertices];
+		var frost = new byte[vertices];
 		for (int i = 0; i < vertices; i++) {
 			int flag = words[i * perVertex];
 			if ((flag & FrostableBit) == 0) continue;
@@ -216,7 +216,7 @@ public static class FrostBake {
 				// With strength 1, a noise of 0.4 after the penalty gives 0.4 / 2 × 255 + 0.5 =
 				// 51.5, stored as 51. The floor of 1 keeps a frosted vertex distinct from the zero
 				// meaning none, and the ceiling of 255 holds higher strengths.
-				sunLightAlpha[i] = (byte)Math.Clamp((int)(noise * strength / 2 * 255 + 0.5f), 1, 255);
+				frost[i] = (byte)Math.Clamp((int)(noise * strength / 2 * 255 + 0.5f), 1, 255);
 				done++;
 			}
 		}
@@ -234,22 +234,21 @@ public static class FrostBake {
 		Interlocked.Add(ref lookupsShade, shade);
 		Interlocked.Add(ref lookupsDark, dark);
 		Interlocked.Add(ref bakeTicks, Stopwatch.GetTimestamp() - start);
-		return sunLightAlpha;
+		return frost;
 	}
 
 	static float ValueNoise(float px, float py, float pz) {
 		float fx = MathF.Floor(px), fy = MathF.Floor(py), fz = MathF.Floor(pz);
 		float dx = Smooth(px - fx), dy = Smooth(py - fy), dz = Smooth(pz - fz);
-		float i = fx, j = fy, k = fz;
-		int i0 = (int)i;
+		int i0 = (int)fx;
 		// The coordinates must lie in [0, 289). Then g and h are at most 288, a PermTable index is
 		// at most 288 + 288 + 1 = 577, and the largest CornerTable index, g1 + 1, is at most 577,
 		// within the 1024 entries.
 		int g = PermTable[i0], h = PermTable[i0 + 1];
-		int g0 = PermTable[g + (int)j] + (int)k;
-		int h0 = PermTable[h + (int)j] + (int)k;
-		int g1 = PermTable[g + (int)j + 1] + (int)k;
-		int h1 = PermTable[h + (int)j + 1] + (int)k;
+		int g0 = PermTable[g + (int)fy] + (int)fz;
+		int h0 = PermTable[h + (int)fy] + (int)fz;
+		int g1 = PermTable[g + (int)fy + 1] + (int)fz;
+		int h1 = PermTable[h + (int)fy + 1] + (int)fz;
 		// CornerTable[index] is Frac(Perm(index) / 41), so the sample is an index
 		// and no division.
 		float o = Mix(CornerTable[g0], CornerTable[g0 + 1], dz);
@@ -262,8 +261,8 @@ public static class FrostBake {
 	// The hash: (x * 34 + 1) * x, taken mod 289.
 	static float Perm(float x) {
 		// Example: Perm(3) is 103 × 3 = 309, and 309 - 289 leaves 20.
-		float u1 = (x * 34 + 1) * x;
-		return u1 - MathF.Floor(u1 * (1f / 289)) * 289;
+		float product = (x * 34 + 1) * x;
+		return product - MathF.Floor(product * (1f / 289)) * 289;
 	}
 
 	static float Frac(float x) => x - MathF.Floor(x);
