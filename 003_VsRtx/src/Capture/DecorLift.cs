@@ -94,11 +94,11 @@ public static partial class DecorLift
 
         for (int m = 0; m < meshes.Length; m++)
         {
-            var msh = meshes[m];
+            var mesh = meshes[m];
             // Walks whole triangles; one or two trailing indices past a multiple of three are
             // ignored.
-            for (int i = 0; i + 2 < msh.IndexCount; i += 3)
-                if (InPlane(msh, m, i, out var tri) && tri.Bias > 0)
+            for (int i = 0; i + 2 < mesh.IndexCount; i += 3)
+                if (InPlane(mesh, m, i, out var tri) && tri.Bias > 0)
                 {
                     s.Candidates.Add(tri);
                     Scratch.Add(s.CandidatePlanes, tri.Direction, tri.Plane);
@@ -108,14 +108,14 @@ public static partial class DecorLift
 
         for (int m = 0; m < meshes.Length; m++)
         {
-            var msh = meshes[m];
-            if (msh.RenderPass is not (OpaquePass or TransparentPass or TopSoilPass)) continue;
+            var mesh = meshes[m];
+            if (mesh.RenderPass is not (OpaquePass or TransparentPass or TopSoilPass)) continue;
             // A face counts toward cover only on a plane some candidate uses, and only if it is
             // unbiased or in the transparent pass. Every cell of its bounding rectangle is marked.
-            for (int i = 0; i + 2 < msh.IndexCount; i += 3)
-                if (InPlane(msh, m, i, out var tri)
+            for (int i = 0; i + 2 < mesh.IndexCount; i += 3)
+                if (InPlane(mesh, m, i, out var tri)
                     && Scratch.Has(s.CandidatePlanes, tri.Direction, tri.Plane)
-                    && (tri.Bias == 0 || msh.RenderPass == TransparentPass))
+                    && (tri.Bias == 0 || mesh.RenderPass == TransparentPass))
                 {
                     Scratch.Add(s.CoveredPlanes, tri.Direction, tri.Plane);
                     for (int u = tri.U0; u < tri.U1; u++)
@@ -131,30 +131,29 @@ public static partial class DecorLift
         if (s.Covered.Count == 0) return 0;
 
         int n = 0;
-        var meshesRef = meshes;
         // Consecutive candidates that SameFace joins form one group. If any member is covered, all
         // members are lifted, so a face split into triangles moves as a whole.
         for (int start = 0; start < s.Candidates.Count;)
         {
             int end = start + 1;
-            while (end < s.Candidates.Count && SameFace(meshesRef, s.Candidates[end - 1], s.Candidates[end])) end++;
+            while (end < s.Candidates.Count && SameFace(meshes, s.Candidates[end - 1], s.Candidates[end])) end++;
 
             bool covered = false;
             for (int i = start; i < end && !covered; i++) covered = Covers(s.Candidates[i], s);
             for (int i = start; i < end && covered; i++)
             {
                 var tri = s.Candidates[i];
-                var me = meshesRef[tri.Mesh];
+                var mesh = meshes[tri.Mesh];
                 for (int k = 0; k < 3; k++)
                 {
-                    int v = me.Indices[tri.First + k];
+                    int v = mesh.Indices[tri.First + k];
                     // The key packs the mesh index and vertex index, so a vertex shared by several
                     // triangles is lifted once.
                     if (s.Lifted.Add(((long)tri.Mesh << 32) | (uint)v))
                     {
                         // Direction >> 1 is the axis and its low bit the sign, so a face with a
                         // negative normal moves toward negative.
-                        me.Xyz[v * 3 + (tri.Direction >> 1)] += (tri.Direction & 1) != 0 ? SurfaceLift : -SurfaceLift;
+                        mesh.Xyz[v * 3 + (tri.Direction >> 1)] += (tri.Direction & 1) != 0 ? SurfaceLift : -SurfaceLift;
                         n++;
                     }
                 }
