@@ -71,21 +71,20 @@ public static partial class PngReader
             var filter = raw[row];
             var line = raw.Slice(row + 1, stride);
             var above = y == 0 ? default : raw.Slice(row - stride, stride);
-            ReadOnlySpan<byte> up = above;
             // Runs left to right in place, so left and the row above already hold reconstructed
             // bytes when they are used, as the filters require.
             for (var x = 0; x < stride; x++)
             {
                 var left = x >= bytesPerPixel ? line[x - bytesPerPixel] : 0;
-                var above2 = up.IsEmpty ? 0 : up[x];
-                var upLeft = up.IsEmpty || x < bytesPerPixel ? 0 : up[x - bytesPerPixel];
+                var up = above.IsEmpty ? 0 : above[x];
+                var upLeft = above.IsEmpty || x < bytesPerPixel ? 0 : above[x - bytesPerPixel];
                 var predictor = filter switch
                 {
                     0 => 0,
                     1 => left,
-                    2 => above2,
-                    3 => (left + above2) / 2,
-                    4 => Paeth(left, above2, upLeft),
+                    2 => up,
+                    3 => (left + up) / 2,
+                    4 => Paeth(left, up, upLeft),
                     _ => throw new InvalidDataException($"Unknown PNG filter {filter}."),
                 };
                 // The byte cast wraps the sum modulo 256, which is the arithmetic the filters are
