@@ -347,7 +347,7 @@ public static class SettingsRules
         {
             // Always the version this class understands: a very old file has none (0) and a file
             // from this mod's future must not claim to be current.
-            Version = 16,
+            Version = RtxSettings.CurrentVersion,
             // The three cached strings are never null.
             SetupResultShown = settings.SetupResultShown ?? string.Empty,
             UpdateCheckedAt = settings.UpdateCheckedAt ?? string.Empty,
