@@ -50,30 +50,30 @@ public sealed class CompositeName
         string[] raw = text.Split("++");
         var parts = new List<CompositePart>();
         string domain = "game";
-        for (int modifier = 0; modifier < raw.Length; modifier++)
+        for (int partIndex = 0; partIndex < raw.Length; partIndex++)
         {
-            string text2 = raw[modifier];
+            string partText = raw[partIndex];
             // Every part after the first leads with its blend mode and a tilde.
             int blendMode = 0;
             // The blend mode must be plain digits before the first tilde. A missing or leading
             // tilde or a non-numeric mode rejects the whole name.
-            if (modifier > 0)
+            if (partIndex > 0)
             {
-                int blendTilde = text2.IndexOf('~', StringComparison.Ordinal);
-                if (blendTilde <= 0 || !int.TryParse(text2.AsSpan(0, blendTilde),
+                int blendTilde = partText.IndexOf('~', StringComparison.Ordinal);
+                if (blendTilde <= 0 || !int.TryParse(partText.AsSpan(0, blendTilde),
                     NumberStyles.None, CultureInfo.InvariantCulture, out blendMode)) return null;
-                text2 = text2[(blendTilde + 1)..];
+                partText = partText[(blendTilde + 1)..];
             }
-            int colon = text2.IndexOf(':', StringComparison.Ordinal);
+            int colon = partText.IndexOf(':', StringComparison.Ordinal);
             // A colon at position 0 names no domain but is still dropped, so ':b' means the
             // inherited domain with path 'b'.
-            string partDomain = colon > 0 ? text2[..colon] : domain;
-            string path = colon < 0 ? text2 : text2[(colon + 1)..];
+            string partDomain = colon > 0 ? partText[..colon] : domain;
+            string path = colon < 0 ? partText : partText[(colon + 1)..];
             // A tilde left in any path, the base's included, or an empty path rejects the whole
             // name.
             if (path.Length == 0 || path.Contains('~', StringComparison.Ordinal)) return null;
             // An unqualified path in a modifier follows the base's domain.
-            if (modifier == 0) domain = partDomain;
+            if (partIndex == 0) domain = partDomain;
             parts.Add(new CompositePart(blendMode, partDomain, path));
         }
         return new CompositeName(parts, rotation, alpha);
