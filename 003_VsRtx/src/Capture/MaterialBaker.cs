@@ -295,7 +295,7 @@ public static class MaterialBaker
         bool composite = rest.Contains("++", StringComparison.Ordinal)
             || rest.Contains('@', StringComparison.Ordinal)
             || rest.Contains('~', StringComparison.Ordinal)
-            || rest.Contains('å', StringComparison.Ordinal);
+            || rest.Contains(CompositeName.AlphaSeparator, StringComparison.Ordinal);
         return (domain, rest, composite);
     }
 
@@ -478,8 +478,8 @@ public static class MaterialBaker
                     && rgb.ValueKind == JsonValueKind.Array && rgb.GetArrayLength() == 3
                     && rgb.EnumerateArray().All(c => c.ValueKind == JsonValueKind.Number
                         && c.TryGetSingle(out float value) && value is >= 0f and <= 1f)
-                    && absorption.TryGetProperty("distance", out JsonElement density)
-                    && density.ValueKind == JsonValueKind.Number && density.TryGetSingle(out float distance)
+                    && absorption.TryGetProperty("distance", out JsonElement distanceJson)
+                    && distanceJson.ValueKind == JsonValueKind.Number && distanceJson.TryGetSingle(out float distance)
                     && distance > 0f)
                 {
                     material.AbsorptionR = rgb[0].GetSingle();
