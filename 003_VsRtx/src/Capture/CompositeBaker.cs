@@ -51,25 +51,25 @@ public static class CompositeBaker
         bool authored = false;
         int imagesMissing = 0;
         // The base's maps are the starting point.
-        CompositePartMaps hit = parts[0];
+        CompositePartMaps baseMaps = parts[0];
         for (int i = 0; i < pixels; i++)
         {
             // Default pixel before any authored map: a flat tangent-space normal, and the first
             // two surface channels picked by the base's fallback flag.
             normals[i * 4] = 128; normals[i * 4 + 1] = 128; normals[i * 4 + 2] = 255; normals[i * 4 + 3] = 128;
-            surfaces[i * 4] = hit.MetalFallback ? FallbackMetalRoughness : FallbackRoughness;
-            surfaces[i * 4 + 1] = hit.MetalFallback ? (byte)255 : (byte)0;
+            surfaces[i * 4] = baseMaps.MetalFallback ? FallbackMetalRoughness : FallbackRoughness;
+            surfaces[i * 4 + 1] = baseMaps.MetalFallback ? (byte)255 : (byte)0;
             surfaces[i * 4 + 3] = 255;
         }
         // An authored base map overwrites every default pixel and marks the result as authored.
-        if (hit.Normal != null) { hit.Normal.Pixels.AsSpan(0, pixels * 4).CopyTo(normals); authored = true; }
-        if (hit.Surface != null) { hit.Surface.Pixels.AsSpan(0, pixels * 4).CopyTo(surfaces); authored = true; }
+        if (baseMaps.Normal != null) { baseMaps.Normal.Pixels.AsSpan(0, pixels * 4).CopyTo(normals); authored = true; }
+        if (baseMaps.Surface != null) { baseMaps.Surface.Pixels.AsSpan(0, pixels * 4).CopyTo(surfaces); authored = true; }
         // A colour image is only built on an opaque base colour of the source size.
-        bool imageComplete = name.Alpha == 255 && hit.Colour != null
-            && Compatible(hit.Colour, sourceWidth, sourceHeight);
-        bool mightOverride = hit.ColourIsOverride;
+        bool imageComplete = name.Alpha == 255 && baseMaps.Colour != null
+            && Compatible(baseMaps.Colour, sourceWidth, sourceHeight);
+        bool mightOverride = baseMaps.ColourIsOverride;
         // A copy, so blending overlays never writes into the base's own pixel array.
-        byte[] composite = imageComplete ? hit.Colour.Pixels.AsSpan(0, pixels * 4).ToArray() : null;
+        byte[] composite = imageComplete ? baseMaps.Colour.Pixels.AsSpan(0, pixels * 4).ToArray() : null;
         for (int i = 1; i < parts.Count; i++)
         {
             var part = parts[i];
