@@ -191,19 +191,19 @@ public static class JonasLampLight
         // Triangle k of the new index list belongs to face k, because both were built in the same
         // order over faces; done again keeps a shared copy from moving twice.
         bool[] done = new bool[outputVertices];
-        int trianglesInFace = 0;
+        int faceIndex = 0;
         foreach (Face face in faces)
         {
             for (int corner = 0; corner < 3; corner++)
             {
-                int vertex = extracted.Indices[(trianglesInFace * 3) + corner];
+                int vertex = extracted.Indices[(faceIndex * 3) + corner];
                 if (!done[vertex])
                 {
                     done[vertex] = true;
                     MoveVertex(extracted.Xyz, extracted.Uv, vertex, vertex, in face);
                 }
             }
-            trianglesInFace++;
+            faceIndex++;
         }
         // Pointing all three corners at the first makes each original triangle zero-area, so it
         // draws nothing. Find skips such triangles, so a later call does not pick them up again.
@@ -246,16 +246,16 @@ public static class JonasLampLight
 
         // A mesh with no glowing vertex at all returns before any triangle is examined.
         bool any = false;
-        for (int corner = 0; corner < vertexCount && !any; corner++) any = VertexFlags.GlowLevel(flags[corner]) != 0;
+        for (int vertex = 0; vertex < vertexCount && !any; vertex++) any = VertexFlags.GlowLevel(flags[vertex]) != 0;
         if (!any) return faces;
 
         // One texel's size in UV units: a width of 0.0625 gives about 0.00195.
-        float blockWidth = width / SheetTexels;
-        float blockHeight = height / SheetTexels;
+        float texelWidth = width / SheetTexels;
+        float texelHeight = height / SheetTexels;
 
         // A hundredth of a texel of margin in every direction against rounding in the atlas arithmetic.
-        float epsilonU = blockWidth * 0.01f;
-        float epsilonV = blockHeight * 0.01f;
+        float epsilonU = texelWidth * 0.01f;
+        float epsilonV = texelHeight * 0.01f;
 
         // The kind at each cell is asked once per cell, however many triangles it owns.
         Dictionary<(int X, int Y, int Z), JonasLampKind> cache = [];
@@ -285,11 +285,11 @@ public static class JonasLampLight
             }
             if (kind == JonasLampKind.None) continue;
 
-            (int x, int y) first2 = FirstTexel(kind);
-            // The kind's block spans texels first2.x to first2.x + 4, widened by the margin; for
-            // Gas that is u0 + 4·blockWidth to u0 + 8·blockWidth.
-            float lowU = u0 + blockWidth * first2.x - epsilonU, highU = u0 + blockWidth * (first2.x + Texels) + epsilonU;
-            float lowV = v0 + blockHeight * first2.y - epsilonV, highV = v0 + blockHeight * (first2.y + Texels) + epsilonV;
+            (int x, int y) wickTexel = FirstTexel(kind);
+            // The kind's block spans texels wickTexel.x to wickTexel.x + 4, widened by the margin;
+            // for Gas that is u0 + 4·texelWidth to u0 + 8·texelWidth.
+            float lowU = u0 + texelWidth * wickTexel.x - epsilonU, highU = u0 + texelWidth * (wickTexel.x + Texels) + epsilonU;
+            float lowV = v0 + texelHeight * wickTexel.y - epsilonV, highV = v0 + texelHeight * (wickTexel.y + Texels) + epsilonV;
 
             bool inBlock(int corner) => uv[corner * 2] >= lowU && uv[corner * 2] <= highU
                 && uv[corner * 2 + 1] >= lowV && uv[corner * 2 + 1] <= highV;
@@ -317,8 +317,8 @@ public static class JonasLampLight
         }
 
         // The target window is three texels, one less than the block.
-        float uSpan = blockWidth * 3;
-        float vSpan = blockHeight * 3;
+        float uSpan = texelWidth * 3;
+        float vSpan = texelHeight * 3;
         foreach (var candidate in candidates)
         {
             int a = indices[candidate.FirstCorner];
@@ -341,8 +341,8 @@ public static class JonasLampLight
             (int x, int y) first = FirstTexel(candidate.Kind);
             // Two texels into the four-texel block is its centre, where the UV window's centre is
             // placed.
-            float toU = u0 + (blockWidth * (first.x + 2));
-            float toV = v0 + (blockHeight * (first.y + 2));
+            float toU = u0 + (texelWidth * (first.x + 2));
+            float toV = v0 + (texelHeight * (first.y + 2));
             // Non-gas faces keep Scale 1 and a zero pivot, so MoveVertex changes only their UVs.
             Face face = new(candidate.FirstCorner, 0.5f * (lowU + highU), 0.5f * (lowV + highV), toU, toV, uvScale, 0f, 0f, 0f, 1f);
             if (candidate.Kind == JonasLampKind.Gas && gasBoxes.TryGetValue(candidate.Cell, out var gasBox))
