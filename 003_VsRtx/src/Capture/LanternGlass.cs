@@ -220,10 +220,10 @@ public static class LanternGlass
         }
 
         // A hundredth of a texel of slack on either side of the first texel.
-        var du01 = Math.Abs(du) * 0.01f;
+        var slackU = Math.Abs(du) * 0.01f;
         // Slack is taken from the size of each step, so the sign of du and dv does not affect it.
         // For example, u0 = 0.25 and du = 0.01 give a u range of 0.2499 to 0.2601.
-        var dv01 = Math.Abs(dv) * 0.01f;
+        var slackV = Math.Abs(dv) * 0.01f;
 
         // Whether each vertex lies on the first flame texel, decided once per vertex.
         var inFirstTexel = new bool[vertexCount];
@@ -232,8 +232,8 @@ public static class LanternGlass
         for (var v = 0; v < vertexCount; v++)
         {
             inFirstTexel[v] =
-                uv[v * 2] >= u0 - du01 && uv[v * 2] <= u0 + du + du01
-                && uv[v * 2 + 1] >= v0 - dv01 && uv[v * 2 + 1] <= v0 + dv + dv01;
+                uv[v * 2] >= u0 - slackU && uv[v * 2] <= u0 + du + slackU
+                && uv[v * 2 + 1] >= v0 - slackV && uv[v * 2 + 1] <= v0 + dv + slackV;
         }
 
         bool InFirstTexel(int v) => inFirstTexel[v];
@@ -242,15 +242,15 @@ public static class LanternGlass
 
         // First-texel complexes, each with the centroid of the triangle that started it and the
         // vertices it has gathered.
-        var open = new List<(float X, float Y, float Z, List<int> Vertices)>();
+        var firstTexelComplexes = new List<(float X, float Y, float Z, List<int> Vertices)>();
         // Vertices of glowing lantern triangles that are off the first texel; any still unmoved at
         // the end lose their glow.
-        var closed = new HashSet<int>();
+        var offTexelVertices = new HashSet<int>();
         // Off-texel candidates: their cell, the index of their triangle's first corner, and the
         // strongest glow of its three corners.
         var cands = new List<((int, int, int) Cell, int A, int Glow)>();
         // Cells with at least one first-texel triangle; their candidates are never stretched.
-        var openParents = new HashSet<(int, int, int)>();
+        var firstTexelCells = new HashSet<(int, int, int)>();
         // Marks vertices already texel-shifted or stretched, so none is moved twice and none of
         // them loses its glow.
         var moved = new bool[vertexCount];
@@ -286,9 +286,9 @@ public static class LanternGlass
             {
                 // A vertex may end up both here and in a moved complex; the moved flag decides at
                 // the end.
-                closed.Add(a);
-                closed.Add(b);
-                closed.Add(c);
+                offTexelVertices.Add(a);
+                offTexelVertices.Add(b);
+                offTexelVertices.Add(c);
                 cands.Add((cell,
                     t,
                     Math.Max(VertexFlags.GlowLevel(flags[a]),
@@ -298,7 +298,7 @@ public static class LanternGlass
 
             // The whole triangle lies on the first texel, so its cell counts as having a flame of
             // its own.
-            openParents.Add(cell);
+            firstTexelCells.Add(cell);
 
             // Triangles whose centroids lie within SameFlame of each other form one complex.
             var centreX = (xyz[a * 3] + xyz[b * 3] + xyz[c * 3]) / 3;
@@ -308,7 +308,7 @@ public static class LanternGlass
             // A triangle joins the first complex whose starting centroid lies within SameFlame on
             // every axis. The starting centroid never changes: with a seed at Y 0.5, triangles at
             // 0.55 and 0.57 join it, and one at 0.6 starts a new complex.
-            foreach (var g in open)
+            foreach (var g in firstTexelComplexes)
             {
                 if (Math.Abs(g.X - centreX) < SameFlame
                     && Math.Abs(g.Y - centreY) < SameFlame
@@ -321,12 +321,12 @@ public static class LanternGlass
             if (group == null)
             {
                 group = new List<int>();
-                open.Add((centreX, centreY, centreZ, group));
+                firstTexelComplexes.Add((centreX, centreY, centreZ, group));
             }
 
             // Each vertex moves one texel on, once.
-            ReadOnlySpan<int> row = [a, b, c];
-            foreach (var v in row)
+            ReadOnlySpan<int> corners = [a, b, c];
+            foreach (var v in corners)
             {
                 // Each vertex joins the complex of the first triangle that reaches it, so no
                 // vertex belongs to two complexes.
@@ -344,10 +344,10 @@ public static class LanternGlass
         }
 
         // Each complex is stretched about its horizontal centre and upwards from its base.
-        foreach (var sheet in open)
+        foreach (var complex in firstTexelComplexes)
         {
             // The top of the complex is not needed, because Y grows from the base.
-            var vs = sheet.Vertices;
+            var vs = complex.Vertices;
             var minX = float.MaxValue;
             var minY = float.MaxValue;
             var minZ = float.MaxValue;
@@ -375,63 +375,63 @@ public static class LanternGlass
         }
 
         // In cells without a first-texel complex, only the brightest candidates count.
-        var parentOwn = 0.0f;
-        var parentGlow = 0;
+        var flameArea = 0.0f;
+        var flameGlow = 0;
         // Strongest candidate glow per cell, for cells with no first-texel triangle.
-        var parents = new Dictionary<(int, int, int), int>();
+        var strongestGlowByCell = new Dictionary<(int, int, int), int>();
         foreach (var c in cands)
         {
-            if (!openParents.Contains(c.Cell))
+            if (!firstTexelCells.Contains(c.Cell))
             {
-                parents[c.Cell] = Math.Max(c.Glow, parents.GetValueOrDefault(c.Cell));
+                strongestGlowByCell[c.Cell] = Math.Max(c.Glow, strongestGlowByCell.GetValueOrDefault(c.Cell));
             }
         }
 
-        var groups = new List<(float X, float Y, float Z, List<int> Vertices)>();
+        var groups = new List<(float X, float Y, float Z, List<int> TriangleStarts)>();
         foreach (var c in cands)
         {
             // Only candidates matching their cell's strongest glow go on; ties all go on.
-            if (!parents.TryGetValue(c.Cell, out var glow) || c.Glow != glow)
+            if (!strongestGlowByCell.TryGetValue(c.Cell, out var glow) || c.Glow != glow)
             {
                 continue;
             }
             // Triangles already passed the bounds check, so their three indices can be read again
             // safely.
-            var x = c.A;
-            var by = indices[x];
-            var cy = indices[x + 1];
-            var ay = indices[x + 2];
-            var cx = (xyz[by * 3] + xyz[cy * 3] + xyz[ay * 3]) / 3;
-            var cy3 = (xyz[by * 3 + 1] + xyz[cy * 3 + 1] + xyz[ay * 3 + 1]) / 3;
-            var cz = (xyz[by * 3 + 2] + xyz[cy * 3 + 2] + xyz[ay * 3 + 2]) / 3;
+            var first = c.A;
+            var va = indices[first];
+            var vb = indices[first + 1];
+            var vc = indices[first + 2];
+            var centreX = (xyz[va * 3] + xyz[vb * 3] + xyz[vc * 3]) / 3;
+            var centreY = (xyz[va * 3 + 1] + xyz[vb * 3 + 1] + xyz[vc * 3 + 1]) / 3;
+            var centreZ = (xyz[va * 3 + 2] + xyz[vb * 3 + 2] + xyz[vc * 3 + 2]) / 3;
 
             List<int>? group = null;
             // Grouping here compares against each group's starting centroid, as above, and takes
             // no account of cells.
             foreach (var g in groups)
             {
-                if (Math.Abs(g.X - cx) < SameFlame
-                    && Math.Abs(g.Y - cy3) < SameFlame
-                    && Math.Abs(g.Z - cz) < SameFlame)
+                if (Math.Abs(g.X - centreX) < SameFlame
+                    && Math.Abs(g.Y - centreY) < SameFlame
+                    && Math.Abs(g.Z - centreZ) < SameFlame)
                 {
-                    group = g.Vertices;
+                    group = g.TriangleStarts;
                     break;
                 }
             }
             if (group == null)
             {
                 group = new List<int>();
-                groups.Add((cx, cy3, cz, group));
+                groups.Add((centreX, centreY, centreZ, group));
             }
 
             // These groups hold triangle starts, not vertices; each corner is read back through
             // indices.
-            group.Add(x);
+            group.Add(first);
         }
 
         foreach (var group in groups)
         {
-            var vs = group.Vertices;
+            var starts = group.TriangleStarts;
             var minX = float.MaxValue;
             var minY = float.MaxValue;
             var minZ = float.MaxValue;
@@ -439,11 +439,11 @@ public static class LanternGlass
             var maxY = float.MinValue;
             var maxZ = float.MinValue;
             // Unlike the first-texel stretch, the Y maximum is measured here for the size test.
-            foreach (var x in vs)
+            foreach (var first in starts)
             {
                 for (var corner = 0; corner < 3; corner++)
                 {
-                    var v = indices[x + corner];
+                    var v = indices[first + corner];
                     minX = Math.Min(minX, xyz[v * 3]);
                     maxX = Math.Max(maxX, xyz[v * 3]);
                     minY = Math.Min(minY, xyz[v * 3 + 1]);
@@ -460,31 +460,31 @@ public static class LanternGlass
             }
 
             // A set, so a vertex shared by several triangles in the group is stretched only once.
-            var parentRows = new HashSet<int>();
-            foreach (var x in vs)
+            var groupVertices = new HashSet<int>();
+            foreach (var first in starts)
             {
-                var oy = indices[x];
-                var by = indices[x + 1];
-                var cy = indices[x + 2];
+                var va = indices[first];
+                var vb = indices[first + 1];
+                var vc = indices[first + 2];
                 // The area is read before the positions are stretched, so it is scaled by scale
                 // squared: with scale 2.4, a triangle of 0.001 counts as 0.00576.
-                parentOwn += TriangleArea(xyz, oy, by, cy) * scale * scale;
-                parentGlow = Math.Max(parentGlow,
-                    Math.Max(VertexFlags.GlowLevel(flags[oy]),
-                        Math.Max(VertexFlags.GlowLevel(flags[by]), VertexFlags.GlowLevel(flags[cy]))));
+                flameArea += TriangleArea(xyz, va, vb, vc) * scale * scale;
+                flameGlow = Math.Max(flameGlow,
+                    Math.Max(VertexFlags.GlowLevel(flags[va]),
+                        Math.Max(VertexFlags.GlowLevel(flags[vb]), VertexFlags.GlowLevel(flags[vc]))));
                 // These vertices are marked moved so they keep their glow, although their atlas
                 // coordinates are not shifted.
-                moved[oy] = moved[by] = moved[cy] = true;
-                parentRows.Add(oy);
-                parentRows.Add(by);
-                parentRows.Add(cy);
+                moved[va] = moved[vb] = moved[vc] = true;
+                groupVertices.Add(va);
+                groupVertices.Add(vb);
+                groupVertices.Add(vc);
             }
 
             var cX = (minX + maxX) / 2;
             var cZ = (minZ + maxZ) / 2;
             // Groups that failed the size test are skipped above, so their vertices stay unmoved
             // and lose their glow below.
-            foreach (var v in parentRows)
+            foreach (var v in groupVertices)
             {
                 xyz[v * 3] = cX + (xyz[v * 3] - cX) * scale;
                 xyz[v * 3 + 1] = minY + (xyz[v * 3 + 1] - minY) * scale;
@@ -494,10 +494,10 @@ public static class LanternGlass
 
         // Area and glow are summed over every cell's stretched groups in the mesh; both are 0 if
         // none qualified.
-        own = new LanternFlame(parentOwn, parentGlow);
+        own = new LanternFlame(flameArea, flameGlow);
 
         // What was neither moved nor stretched loses its glow.
-        foreach (var v in closed)
+        foreach (var v in offTexelVertices)
         {
             if (!moved[v])
             {
