@@ -131,7 +131,7 @@ public sealed class FolderMaterialTextures : IMaterialTextures
         var index = ModMaterialIndex.Scan(mods);
         // Only the mod index's problems reach the callback; the plain layer's own problems stay in
         // its Problems list.
-        foreach (var problem_ in index.Problems) problem?.Invoke(problem_);
+        foreach (var line in index.Problems) problem?.Invoke(line);
         return new LayeredMaterialTextures(textures, index, problem);
     }
 
