@@ -153,7 +153,7 @@ public sealed class ModMaterialIndex
         // An origin with no assets folder adds nothing, not even a summary or a problem.
         if (!Directory.Exists(origin.AssetsFolder)) return;
 
-        int readMaps = 0, readSets = 0, readPictures = 0;
+        int readMaps = 0, readRuleFiles = 0, readPictures = 0;
         // With a Domain set, the assets folder itself is that domain's folder; otherwise each
         // subfolder is a domain, sorted ordinally so the reading order, and so which file wins,
         // does not depend on the file system.
@@ -163,12 +163,12 @@ public sealed class ModMaterialIndex
                 .Order(StringComparer.Ordinal)
                 .Select(folder => (Name: Path.GetFileName(folder), Folder: folder));
 
-        foreach (var (domainName, domain) in domains)
+        foreach (var (folderName, domainFolder) in domains)
         {
             // The game lowercases asset paths; a file is found by its lowercased domain too.
-            string name = domainName.ToLowerInvariant();
+            string domain = folderName.ToLowerInvariant();
 
-            var textures = Path.Combine(domain, "textures");
+            var textures = Path.Combine(domainFolder, "textures");
             if (Directory.Exists(textures))
             {
                 // Every PNG under textures/ is a picture of the block type named by its lowercased
@@ -179,7 +179,7 @@ public sealed class ModMaterialIndex
                 {
                     string relative = Relative(textures, file);
                     string block = relative[..^4];
-                    AddPicture(name, block, layer, file);
+                    AddPicture(domain, block, layer, file);
                     readPictures++;
 
                     // A picture ending in _n or _m with a sibling of the same name without the
@@ -188,12 +188,12 @@ public sealed class ModMaterialIndex
                     string suffix = ModMaterialIndex.MapSuffix(block);
                     if (suffix.Length > 0 && File.Exists(file[..^(suffix.Length + 4)] + ".png"))
                     {
-                        problems.Add($"{ModMaterialIndex.Where(origin, file)}: looks like a {Describe(suffix)} beside its texture. Maps go in assets/{name}/materials/textures/{block}.png: in textures/ the game treats it as a texture of its own, and a block type that names its textures with a wildcard will draw it.");
+                        problems.Add($"{ModMaterialIndex.Where(origin, file)}: looks like a {Describe(suffix)} beside its texture. Maps go in assets/{domain}/materials/textures/{block}.png: in textures/ the game treats it as a texture of its own, and a block type that names its textures with a wildcard will draw it.");
                     }
                 }
             }
 
-            var materials = Path.Combine(domain, "materials");
+            var materials = Path.Combine(domainFolder, "materials");
             if (!Directory.Exists(materials)) continue;
 
             string mapFolder = Path.Combine(materials, "textures");
@@ -214,7 +214,7 @@ public sealed class ModMaterialIndex
                     // Strips the suffix from the path for the key, so
                     // materials/textures/block/stone/granite_n.png is stored as
                     // block/stone/granite with _n; with no suffix, ^0 keeps the whole path.
-                    maps[ModMaterialIndex.MapKey(name, block[..^suffix.Length], suffix)] = (layer, file);
+                    maps[ModMaterialIndex.MapKey(domain, block[..^suffix.Length], suffix)] = (layer, file);
                     readMaps++;
                     // A PNG without _n or _m is stored with an empty suffix and stands in for the
                     // picture, so a name that follows another map convention is reported.
@@ -223,7 +223,7 @@ public sealed class ModMaterialIndex
                         string? misnamed = LooksLikeMisnamedMap(block);
                         if (misnamed is not null)
                         {
-                            problems.Add($"{ModMaterialIndex.Where(origin, file)}: taken as a base colour for the ray tracer, replacing the texture {name}:{block}. {misnamed}");
+                            problems.Add($"{ModMaterialIndex.Where(origin, file)}: taken as a base colour for the ray tracer, replacing the texture {domain}:{block}. {misnamed}");
                         }
                     }
                 }
@@ -232,8 +232,8 @@ public sealed class ModMaterialIndex
                     // The rule file is listed before it is checked, so a file with problems is
                     // still handed on through RuleFiles.
                     string json = File.ReadAllText(file);
-                    ruleFiles.Add(new MaterialRuleFile(name, file, json, layer));
-                    readSets++;
+                    ruleFiles.Add(new MaterialRuleFile(domain, file, json, layer));
+                    readRuleFiles++;
 
                     CheckRuleFile(origin, file, json);
                 }
@@ -247,9 +247,9 @@ public sealed class ModMaterialIndex
         }
 
         // An origin that shipped nothing readable gets no summary line.
-        if (readMaps > 0 || readSets > 0 || readPictures > 0)
+        if (readMaps > 0 || readRuleFiles > 0 || readPictures > 0)
         {
-            summaries.Add(new MaterialOriginSummary(origin, layer, readMaps, readSets, readPictures));
+            summaries.Add(new MaterialOriginSummary(origin, layer, readMaps, readRuleFiles, readPictures));
         }
     }
 
