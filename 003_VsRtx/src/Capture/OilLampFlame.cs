@@ -71,10 +71,10 @@ public static class OilLampFlame
 
         // A mesh with no glowing vertex returns 0 before anything is allocated, and the loop stops
         // at the first glowing vertex it meets.
-        var adds = false;
-        for (var v = 0; v < vertexCount && !adds; v++)
-            adds = VertexFlags.GlowLevel(flags[v]) != 0;
-        if (!adds)
+        var anyGlow = false;
+        for (var v = 0; v < vertexCount && !anyGlow; v++)
+            anyGlow = VertexFlags.GlowLevel(flags[v]) != 0;
+        if (!anyGlow)
             return 0;
 
         const float SheetSlackFactor = 0.01f;
