@@ -132,64 +132,64 @@ public static class PlaqueFinish
         // Each custom stream's total length is divided by vertexCount to give its per-vertex
         // width, so 24 ints over 8 vertices give 3 per vertex; a zero length gives width zero, and
         // that stream's copy is skipped.
-        var ints = Stride(streams.CustomIntCount, vertexCount);
-        var shorts = Stride(streams.CustomShortCount, vertexCount);
-        var floats = Stride(streams.CustomFloatCount, vertexCount);
+        var intStride = Stride(streams.CustomIntCount, vertexCount);
+        var shortStride = Stride(streams.CustomShortCount, vertexCount);
+        var floatStride = Stride(streams.CustomFloatCount, vertexCount);
         // Colour is copied only when the source holds four bytes for every vertex; otherwise the
         // new mesh gets an empty colour array.
         var haveColour = streams.Rgba is not null && streams.Rgba.Length >= vertexCount * 4;
 
-        // old maps a source vertex to its index in the new mesh, with -1 meaning not yet copied,
-        // so a shared vertex is copied once and stays shared: claimed triangles (4,5,6) and
-        // (6,5,9) give remap 4,5,6,9 and indices 0,1,2,2,1,3.
-        var old = new int[vertexCount];
-        Array.Fill(old, -1);
-        var remap = new List<int>();
+        // newIndexOf maps a source vertex to its index in the new mesh, with -1 meaning not yet
+        // copied, so a shared vertex is copied once and stays shared: claimed triangles (4,5,6)
+        // and (6,5,9) give sourceVertices 4,5,6,9 and newIndices 0,1,2,2,1,3.
+        var newIndexOf = new int[vertexCount];
+        Array.Fill(newIndexOf, -1);
+        var sourceVertices = new List<int>();
         var remappedMoves = new List<Move>();
-        var kept = new List<int>();
+        var newIndices = new List<int>();
         foreach (var (start, applying) in claimed)
         {
             for (var i = 0; i < 3; i++)
             {
                 var v = indices[start + i];
-                if (old[v] < 0)
+                if (newIndexOf[v] < 0)
                 {
-                    old[v] = remap.Count;
-                    remap.Add(v);
+                    newIndexOf[v] = sourceVertices.Count;
+                    sourceVertices.Add(v);
                     // A shared vertex keeps the move of the first claimed triangle that reached
                     // it, as in Apply.
                     remappedMoves.Add(applying);
                 }
-                kept.Add(old[v]);
+                newIndices.Add(newIndexOf[v]);
             }
         }
 
-        var count = remap.Count;
+        var count = sourceVertices.Count;
         var mesh = new ExtractedMesh
         {
             VertexCount = count,
             Xyz = new float[count * 3],
             Uv = new float[count * 2],
             Flags = new int[count],
-            Indices = kept.ToArray(),
-            CustomInts = new int[count * ints],
-            CustomShorts = new short[count * shorts],
-            CustomFloats = new float[count * floats],
+            Indices = newIndices.ToArray(),
+            CustomInts = new int[count * intStride],
+            CustomShorts = new short[count * shortStride],
+            CustomFloats = new float[count * floatStride],
             Rgba = haveColour ? new byte[count * 4] : [],
         };
 
         for (var j = 0; j < count; j++)
         {
-            var v = remap[j];
+            var v = sourceVertices[j];
             Array.Copy(xyz, v * 3, mesh.Xyz, j * 3, 3);
             Array.Copy(uv, v * 2, mesh.Uv, j * 2, 2);
             mesh.Flags[j] = flags[v];
-            if (ints > 0)
-                Array.Copy(streams.CustomInts, v * ints, mesh.CustomInts, j * ints, ints);
-            if (shorts > 0)
-                Array.Copy(streams.CustomShorts, v * shorts, mesh.CustomShorts, j * shorts, shorts);
-            if (floats > 0)
-                Array.Copy(streams.CustomFloats, v * floats, mesh.CustomFloats, j * floats, floats);
+            if (intStride > 0)
+                Array.Copy(streams.CustomInts, v * intStride, mesh.CustomInts, j * intStride, intStride);
+            if (shortStride > 0)
+                Array.Copy(streams.CustomShorts, v * shortStride, mesh.CustomShorts, j * shortStride, shortStride);
+            if (floatStride > 0)
+                Array.Copy(streams.CustomFloats, v * floatStride, mesh.CustomFloats, j * floatStride, floatStride);
             if (haveColour)
                 Array.Copy(streams.Rgba!, v * 4, mesh.Rgba, j * 4, 4);
 
@@ -203,9 +203,9 @@ public static class PlaqueFinish
         // later Apply or Extract on the same mesh does not claim them again.
         foreach (var (start, _) in claimed)
         {
-            var d = indices[start];
-            indices[start + 1] = d;
-            indices[start + 2] = d;
+            var first = indices[start];
+            indices[start + 1] = first;
+            indices[start + 2] = first;
         }
 
         // The counter grows by the number of distinct vertices copied, the same quantity Apply
