@@ -41,8 +41,8 @@ public static class PngWriter
         byte colourType = channels switch { Channels.Rgba => (byte)6, Channels.Rgb => 2, _ => 0 };
 
         // The leading channels of each RGBA pixel, alpha dropped for RGB.
-        int row = image.Width * bytesPerPixel;
-        var scan = new byte[row * image.Height];
+        int rowBytes = image.Width * bytesPerPixel;
+        var scan = new byte[rowBytes * image.Height];
         // The source index always steps by 4 because Pixels is read as four bytes per pixel, while
         // the destination steps by the output width; with Grey only the first of the four bytes is
         // copied.
@@ -51,19 +51,19 @@ public static class PngWriter
                 scan[d + c] = image.Pixels[s + c];
 
         // One filter byte prefix per row, best of 0/Sub/Up/Average/Paeth by sum of absolute residuals.
-        var filtered = new byte[(row + 1) * image.Height];
-        var residual = new byte[row];
+        var filtered = new byte[(rowBytes + 1) * image.Height];
+        var residual = new byte[rowBytes];
         for (int y = 0; y < image.Height; y++)
         {
-            var line = scan.AsSpan(y * row, row);
+            var line = scan.AsSpan(y * rowBytes, rowBytes);
             // On the first row the span above is empty, so Up, Average and Paeth treat the missing
             // row as zeros.
-            var above = y == 0 ? default : scan.AsSpan((y - 1) * row, row);
+            var above = y == 0 ? default : scan.AsSpan((y - 1) * rowBytes, rowBytes);
             long best = long.MaxValue;
             for (byte filter = 0; filter <= 4; filter++)
             {
                 long sum = 0;
-                for (int x = 0; x < row; x++)
+                for (int x = 0; x < rowBytes; x++)
                 {
                     // Bytes in the first pixel of a row have no left neighbour and predict from 0;
                     // with RGB, for example, byte 5 predicts from byte 2.
@@ -90,8 +90,8 @@ public static class PngWriter
                 // buffer is overwritten by the next filter tried.
                 if (sum >= best) continue;
                 best = sum;
-                filtered[y * (row + 1)] = filter;
-                residual.CopyTo(filtered.AsSpan(y * (row + 1) + 1));
+                filtered[y * (rowBytes + 1)] = filter;
+                residual.CopyTo(filtered.AsSpan(y * (rowBytes + 1) + 1));
             }
         }
 
