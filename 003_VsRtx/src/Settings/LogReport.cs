@@ -98,10 +98,10 @@ public static class LogReport
                 // 08:00 in began, so the CSV joins that archived session.
                 if (began.Length > 0)
                 {
-                    (DateTime Start, string Session) by = began.MaxBy(s => s.Start);
+                    (DateTime Start, string Session) owner = began.MaxBy(s => s.Start);
                     // The session's start is kept beside the file only for the ordering below;
                     // kind is the index into CsvLogs.
-                    csvs.Add((by.Start, kind, new ReportFile(path, "Logs/" + name, CsvLogs[kind], by.Session)));
+                    csvs.Add((owner.Start, kind, new ReportFile(path, "Logs/" + name, CsvLogs[kind], owner.Session)));
                 }
             }
         }
@@ -134,7 +134,7 @@ public static class LogReport
     {
         // Archive names use underscores between the time parts, unlike the hyphens in CSV names; a
         // null or unmatched name leaves only the log's time.
-        DateTime? name = archiveName is null || !DateTime.TryParseExact(archiveName, "yyyy-MM-dd_HH_mm_ss",
+        DateTime? start = archiveName is null || !DateTime.TryParseExact(archiveName, "yyyy-MM-dd_HH_mm_ss",
             CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime archived)
             ? null : archived;
 
@@ -155,7 +155,7 @@ public static class LogReport
                     CultureInfo.CurrentCulture, DateTimeStyles.None, out started)))
                 {
                     // The earlier of the two.
-                    name = name is { } then && then < started ? then : started;
+                    start = start is { } then && then < started ? then : started;
                 }
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -164,7 +164,7 @@ public static class LogReport
         }
 
         // Null when neither the name nor the log gives a time.
-        return name;
+        return start;
     }
 
     /// <summary>Replaces the user's home directory and the account name after a Users separator with
@@ -301,9 +301,9 @@ public static class LogReport
         // Because the zip is built in a separate file and moved at the end, a report that fails
         // partway never replaces an existing zip, and the .part file stays behind.
         string part = zipPath + ".part";
-        // omitted lists files that failed to read; readWithGap gets one summary line per CSV,
+        // omitted lists files that failed to read; csvLines gets one summary line per CSV,
         // whether kept or left out.
-        List<string> omitted = [], readWithGap = [];
+        List<string> omitted = [], csvLines = [];
         using (FileStream stream = new(part, FileMode.Create, FileAccess.Write))
         using (ZipArchive zip = new(stream, ZipArchiveMode.Create))
         {
@@ -324,7 +324,7 @@ public static class LogReport
                         // Plan puts the newest session's CSVs first, so once the budget reaches
                         // zero or below, the older sessions' CSVs are the ones reduced to this
                         // line.
-                        readWithGap.Add(file.NameInZip + " (" + file.Session + "): left out, the report's " +
+                        csvLines.Add(file.NameInZip + " (" + file.Session + "): left out, the report's " +
                             "room for CSVs went to newer ones");
                     }
                     else
@@ -337,7 +337,7 @@ public static class LogReport
                         // budget can fall below zero and shut out the CSVs that follow.
                         csvBudget -= Encoding.UTF8.GetByteCount(tail.Text);
                         written.Add((file.NameInZip, Redact(tail.Text, userProfile, userName)));
-                        readWithGap.Add(file.NameInZip + " (" + file.Session + "): " + Describe(tail));
+                        csvLines.Add(file.NameInZip + " (" + file.Session + "): " + Describe(tail));
                     }
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -349,11 +349,11 @@ public static class LogReport
                 }
             }
 
-            // readWithGap is empty only when the plan held no CSVs at all.
+            // csvLines is empty only when the plan held no CSVs at all.
             string body = summary +
-                (readWithGap.Count == 0
+                (csvLines.Count == 0
                     ? "\nFrame and memory CSVs: none for these sessions\n"
-                    : "\nFrame and memory CSVs, the end of each:\n" + string.Join("\n", readWithGap) + "\n") +
+                    : "\nFrame and memory CSVs, the end of each:\n" + string.Join("\n", csvLines) + "\n") +
                 (omitted.Count == 0 ? string.Empty : "\nCould not be read:\n" + string.Join("\n", omitted) + "\n");
             // Redacting the whole body covers paths in the caller's summary and in exception
             // messages.
@@ -463,42 +463,42 @@ public static class LogReport
         string body = Encoding.UTF8.GetString(rest, align, aligned - align);
 
         // Where each row starts.
-        List<int> formed = [];
+        List<int> rowStarts = [];
         // body is empty or ends in a newline, so IndexOf always finds one and the loop stops
         // exactly at body.Length.
         for (int at = 0; at < body.Length; at = body.IndexOf('\n', at) + 1)
         {
-            formed.Add(at);
+            rowStarts.Add(at);
         }
 
         // Rows older than the window before the last row, or without a time, are left out.
-        double? last = formed.Count > 0 ? Seconds(Line(formed.Count - 1)) : null;
+        double? last = rowStarts.Count > 0 ? Seconds(Line(rowStarts.Count - 1)) : null;
         int cutRow = 0;
         // Example: rows at 0, 30, 70 and 100 seconds with a 60-second window give threshold 40, so
         // rows 0 and 30 are skipped. Untimed rows are skipped only before the first row inside the
         // window; the last row always stays.
-        while (last is { } newest && cutRow < formed.Count - 1
+        while (last is { } newest && cutRow < rowStarts.Count - 1
             && !(Seconds(Line(cutRow)) is { } clock && clock >= newest - kind.Window.TotalSeconds))
         {
             cutRow++;
         }
 
-        int cut = formed.Count > 0 ? formed[cutRow] : 0;
+        int cut = rowStarts.Count > 0 ? rowStarts[cutRow] : 0;
         // Bytes of rows between the first data row and the first kept row, dropped by MaxBytes or
         // by the window; origin + align is the file offset where body starts.
         long cutBytes = (origin + align + Encoding.UTF8.GetByteCount(body.AsSpan(0, cut))) - start;
         // If the head ended before any data row, the body's first row gives the file's first time
         // only when nothing was cut.
-        first ??= cutBytes == 0 && formed.Count > 0 ? Seconds(Line(0)) : null;
-        double? sessionStart = formed.Count > 0 ? Seconds(Line(cutRow)) : null;
+        first ??= cutBytes == 0 && rowStarts.Count > 0 ? Seconds(Line(0)) : null;
+        double? firstKeptTime = rowStarts.Count > 0 ? Seconds(Line(cutRow)) : null;
 
         // Seconds spans the file's first data row to the last row; it is null when either time is
         // missing.
-        return new CsvTail(keep + body[cut..], formed.Count - cutRow, total, cutBytes,
-            last is { } l && first is { } f ? l - f : null, last is { } n && sessionStart is { } s ? n - s : null);
+        return new CsvTail(keep + body[cut..], rowStarts.Count - cutRow, total, cutBytes,
+            last is { } l && first is { } f ? l - f : null, last is { } n && firstKeptTime is { } s ? n - s : null);
 
         // A row's text, newline included, from its start to the next row's start.
-        string Line(int i) => body[formed[i]..(i + 1 < formed.Count ? formed[i + 1] : body.Length)];
+        string Line(int i) => body[rowStarts[i]..(i + 1 < rowStarts.Count ? rowStarts[i + 1] : body.Length)];
 
         double? Seconds(string row)
         {
