@@ -46,8 +46,8 @@ public sealed record UpdatePlan(IReadOnlyList<(string Id, string Installed, stri
         Dictionary<string, string> newest = new(StringComparer.OrdinalIgnoreCase);
         foreach (JsonProperty item in data.EnumerateObject())
         {
-            string[] key = item.Name.Split('@', 2);
-            string? version = key.Length == 2 ? key[1] : null;
+            string[] parts = item.Name.Split('@', 2);
+            string? version = parts.Length == 2 ? parts[1] : null;
             if (version is null && item.Value.ValueKind == JsonValueKind.Object
                 && item.Value.TryGetProperty("fileName", out JsonElement file) && file.ValueKind == JsonValueKind.String)
             {
@@ -56,7 +56,7 @@ public sealed record UpdatePlan(IReadOnlyList<(string Id, string Installed, stri
                 int cut = name.LastIndexOf('_');
                 version = cut >= 0 ? name[(cut + 1)..] : null;
             }
-            if (version is { Length: > 0 }) newest[key[0]] = version;
+            if (version is { Length: > 0 }) newest[parts[0]] = version;
         }
         return newest;
     }
