@@ -57,7 +57,7 @@ public class GraphsPanelAndBakeTests
     public void ThePackToolBakesACaptureFromTheGameFindingItsEntriesByName()
     {
         string capture = Path.Combine(World.Value.Data, "vspt", "captures", "c1.vsrtxcap"), root = Directory.CreateTempSubdirectory("graphs-pack-").FullName;
-        string tool = GameStandIn.Built("Game").Replace("/stubs/Game/bin/", "/003_VsRtx/tool/bin/").Replace("Vintagestory.dll", "vspt-pack.dll");
+        string tool = GameStandIn.Built("Game").Replace("/stubs/Game/bin/", "/VsRtx/tool/bin/").Replace("Vintagestory.dll", "vspt-pack.dll");
         string Pack(params string[] arguments)
         {
             using var process = Process.Start(new ProcessStartInfo("dotnet", [tool, .. arguments]) { RedirectStandardOutput = true, WorkingDirectory = root })!;

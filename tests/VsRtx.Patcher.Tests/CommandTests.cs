@@ -91,7 +91,7 @@ public sealed class CommandTests : IDisposable
         known[original] = "the stand-in engine";
         try
         {
-            var (patch, said) = Run("patch", "--game", Game, "--data", Data, "--hooks", ReferenceTests.Built("002_VsRtxEngine", "VsRtx.Hooks.dll"));
+            var (patch, said) = Run("patch", "--game", Game, "--data", Data, "--hooks", ReferenceTests.Built("VsRtx.Engine", "VsRtx.Hooks.dll"));
             Assert.True(patch == 0, said);
             Assert.Contains("Patched 174 sites.", said);
             Assert.NotEqual(original, Install.Hash(engine));

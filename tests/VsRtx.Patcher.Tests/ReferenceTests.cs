@@ -1,6 +1,6 @@
 /*
  * Runs `reference` and `apply` through Main on the stand-in engine and the hooks the build puts in
- * stubs/VintagestoryLib and 002_VsRtxEngine: the reference copy is opened up for the hooks, with
+ * stubs/VintagestoryLib and VsRtx.Engine: the reference copy is opened up for the hooks, with
  * the fields Members adds and its symbols, and apply finds every site.
  */
 using Mono.Cecil;
@@ -38,7 +38,7 @@ public sealed class ReferenceTests : IDisposable
     public void ApplyFindsEverySiteOfTheStandIn()
     {
         var (code, printed) = CommandTests.Run("apply", Built("stubs/VintagestoryLib", "VintagestoryLib.dll"),
-            Built("002_VsRtxEngine", "VsRtx.Hooks.dll"), Path.Combine(folder, "VintagestoryLib.dll"));
+            Built("VsRtx.Engine", "VsRtx.Hooks.dll"), Path.Combine(folder, "VintagestoryLib.dll"));
 
         Assert.Equal(0, code);
         Assert.Contains("Patched 174 sites", printed);
