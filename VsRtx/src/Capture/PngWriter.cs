@@ -38,7 +38,7 @@ public static class PngWriter
         ArgumentNullException.ThrowIfNull(image);
         ArgumentNullException.ThrowIfNull(stream);
         int bytesPerPixel = channels switch { Channels.Rgba => 4, Channels.Rgb => 3, _ => 1 };
-        byte colourType = channels switch { Channels.Rgba => (byte)6, Channels.Rgb => 2, _ => 0 };
+        byte colourType = channels switch { Channels.Rgba => 6, Channels.Rgb => 2, _ => 0 };
 
         // The leading channels of each RGBA pixel, alpha dropped for RGB.
         int rowBytes = image.Width * bytesPerPixel;

@@ -20,7 +20,7 @@ internal sealed class HighlightLink : IRenderer
     const int Slot = 1;
     const string HarmonyId = "vspt.highlights";
     /// <summary>The game's default highlight colour when a call gives none: a light green.</summary>
-    const int DefaultColour = unchecked((int)0x5000FF00);
+    const int DefaultColour = 0x5000FF00;
 
     /// <summary>Each slot's highlighted blocks with their colours; written by the postfix on the main thread.</summary>
     static readonly Dictionary<int, (List<BlockPos> Blocks, List<int>? Colours, bool Relative)> Slots = [];

@@ -97,7 +97,7 @@ internal sealed class VanillaDraws
     {
         // Delegates compare equal on the same instance and method, so the hook is cleared only
         // while it is still this one's, and a hook installed later is left alone.
-        if (RtxWorldDraws.RendererMode == (Func<IRenderer, string, EnumRenderStage, RtxRendererMode>)Mode)
+        if (RtxWorldDraws.RendererMode == Mode)
         {
             RtxWorldDraws.RendererMode = null;
         }
