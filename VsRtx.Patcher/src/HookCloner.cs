@@ -117,9 +117,7 @@ internal sealed class HookCloner
         // The clone is the generic context, so a base such as Base<T> binds T to the clone's own
         // parameter.
         to.BaseType = from.BaseType is null ? null : Type(from.BaseType, to);
-        for (var i = 0; i < from.GenericParameters.Count; i++)
-            foreach (var c in from.GenericParameters[i].Constraints)
-                to.GenericParameters[i].Constraints.Add(new GenericParameterConstraint(Type(c.ConstraintType, to)));
+        Constraints(from, to);
         foreach (var i in from.Interfaces)
             to.Interfaces.Add(new InterfaceImplementation(Type(i.InterfaceType, to)));
 
@@ -152,9 +150,7 @@ internal sealed class HookCloner
                 clone.GenericParameters.Add(new GenericParameter(p.Name, clone) { Attributes = p.Attributes });
             // Add the method before reading its signature, so generic parameters have an owner.
             to.Methods.Add(clone);
-            for (var i = 0; i < method.GenericParameters.Count; i++)
-                foreach (var c in method.GenericParameters[i].Constraints)
-                    clone.GenericParameters[i].Constraints.Add(new GenericParameterConstraint(Type(c.ConstraintType, clone)));
+            Constraints(method, clone);
             clone.ReturnType = Type(method.ReturnType, clone);
             foreach (var p in method.Parameters)
             {
@@ -204,6 +200,17 @@ internal sealed class HookCloner
         }
         // The type's own attributes are copied last, after all of its members.
         Attributes(from, to, to);
+    }
+
+    /// <summary>
+    /// Copies each generic parameter's type constraints, translated with the clone as the generic
+    /// context, so a constraint may name the clone's own parameters.
+    /// </summary>
+    private void Constraints(IGenericParameterProvider from, IGenericParameterProvider to)
+    {
+        for (var i = 0; i < from.GenericParameters.Count; i++)
+            foreach (var c in from.GenericParameters[i].Constraints)
+                to.GenericParameters[i].Constraints.Add(new GenericParameterConstraint(Type(c.ConstraintType, to)));
     }
 
     /// <summary>
