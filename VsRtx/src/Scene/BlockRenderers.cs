@@ -211,7 +211,7 @@ internal sealed class BlockRenderers : IPoseSource
             !floats.Instanced || floats.InterleaveStride != InstanceStride) return;
         // Size estimate of 40 bytes per vertex and 4 per index: 1000 vertices and 3000 indices
         // count as 52,000 bytes.
-        long bytes = data.VerticesCount * 40L + data.IndicesCount * 4L;
+        long bytes = SizeOf(data);
         // Before refusing, the total is recounted from the copies still held, so replaced or
         // collected copies no longer count.
         if (captured + bytes > CaptureBudgetBytes) captured = CapturedBytes();
@@ -230,8 +230,8 @@ internal sealed class BlockRenderers : IPoseSource
         data.CustomFloats = null;
         try
         {
-            // A buffer uploaded again replaces its earlier copy. captured still adds the new
-            // bytes.
+            // A buffer uploaded again replaces its earlier copy. captured adds the new bytes;
+            // the replaced copy's stay counted until the recount above.
             instanced.AddOrUpdate(floats, data.Clone());
             captured += bytes;
         }
@@ -246,10 +246,12 @@ internal sealed class BlockRenderers : IPoseSource
         long total = 0;
         foreach (KeyValuePair<CustomMeshDataPartFloat, MeshData> pair in instanced)
         {
-            total += pair.Value.VerticesCount * 40L + pair.Value.IndicesCount * 4L;
+            total += SizeOf(pair.Value);
         }
         return total;
     }
+
+    private static long SizeOf(MeshData mesh) => mesh.VerticesCount * 40L + mesh.IndicesCount * 4L;
 
     private void Firepit(IPoseSink sink, Vec3d camera, FirepitContentsRenderer firepit)
     {
