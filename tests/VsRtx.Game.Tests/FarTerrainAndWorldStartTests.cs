@@ -48,6 +48,10 @@ public class FarTerrainAndWorldStartTests
         // The slab room's roof stands over the generated ground in the player's column, which the probe compares.
         Assert.Matches(@"height differs by -\d+ blocks", first);
         Assert.True(Number(again, @"(\d+) from cache") > 0, again);
+        // Regions cached with 3x3 taps a point are sampled anew with 2x2.
+        string resampled = Run(data, "world\nframes 200\n.vspt farterrain\nframes 60\nquit\n", Path.Combine(data, "extra"),
+            ("VS_RTX_RAM_LEDGER", "0"), ("VS_RTX_FAR_TERRAIN_SUPERSAMPLE", "2"));
+        Assert.Equal(0, Number(resampled, @"(\d+) from cache"));
         Assert.Contains("[vspt] Far terrain unavailable: Algernon's Terrain Sampler is not installed.", PlainRun.Value.Output);
     }
 

@@ -40,7 +40,7 @@ public sealed record FarTerrainCacheKey(
 public static class FarTerrainCache
 {
     /// <summary>The format version written into every file's header.</summary>
-    public const int FormatVersion = 3;
+    public const int FormatVersion = 4;
 
     /// <summary>
     /// Column bytes in a body: u16 height (2) + i32 climate (4) + seven byte planes (7).
@@ -215,7 +215,7 @@ public static class FarTerrainCache
         ArgumentNullException.ThrowIfNull(body);
         // leaveOpen keeps the caller's stream usable after this writer is disposed.
         using var writer = new BinaryWriter(target, Encoding.UTF8, leaveOpen: true);
-        // The header order is the 8 magic bytes, the int32 format version, the int64 seed, four
+        // The header order is the 8 magic bytes, the int32 format version, the int64 seed, five
         // int32 key fields and the length-prefixed sampler tag, then the body's int32 length and
         // its bytes.
         writer.Write(Magic);
@@ -225,6 +225,7 @@ public static class FarTerrainCache
         writer.Write(key.GridSize);
         writer.Write(key.MapSizeY);
         writer.Write(key.SeaLevel);
+        writer.Write(key.Supersample);
         writer.Write(key.SamplerTag);
         writer.Write(body.Length);
         writer.Write(body);
@@ -236,7 +237,7 @@ public static class FarTerrainCache
     /// </summary>
     /// <summary>
     /// The body of a cache file that <see cref="Write"/> wrote for this same key, or null when the
-    /// file is from another format, world, sampler or margin, or is cut short.
+    /// file is from another format, world, sampler, supersampling or margin, or is cut short.
     /// </summary>
     public static byte[]? TryReadBody(Stream source, FarTerrainCacheKey key)
     {
@@ -247,7 +248,8 @@ public static class FarTerrainCache
         {
             if (!reader.ReadBytes(Magic.Length).AsSpan().SequenceEqual(Magic) || reader.ReadInt32() != FormatVersion
                 || reader.ReadInt64() != key.Seed || reader.ReadInt32() != key.RegionSize || reader.ReadInt32() != key.GridSize
-                || reader.ReadInt32() != key.MapSizeY || reader.ReadInt32() != key.SeaLevel || reader.ReadString() != key.SamplerTag)
+                || reader.ReadInt32() != key.MapSizeY || reader.ReadInt32() != key.SeaLevel || reader.ReadInt32() != key.Supersample
+                || reader.ReadString() != key.SamplerTag)
                 return null;
             int length = reader.ReadInt32();
             if (length < BodyHeaderBytes) return null;
