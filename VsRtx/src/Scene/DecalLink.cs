@@ -4,7 +4,8 @@
  * most the sixteen nearest to the native tracer as position, stage and texture rotation. Nothing
  * is sent until DecalAtlas.Follow reports the crack atlas's page. A send happens only when the
  * list differs from the last one sent, and only a successful send is remembered. Any reflection
- * mismatch sets stopped, as Stop does, and Collect then returns at once.
+ * mismatch sets stopped, and Collect then returns at once. Stop forgets what was sent, so a remade
+ * tracer is sent the atlas and the list again.
  */
 using System;
 using System.Collections;
@@ -234,8 +235,6 @@ internal sealed partial class DecalLink : IPoseSource
     /// </summary>
     public void Stop()
     {
-        // From here on, Collect returns at once.
-        this.stopped = true;
         this.atlas.Stop();
 
         // The tracer starts empty when it is remade, so the next frame has to send again.

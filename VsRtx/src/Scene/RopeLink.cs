@@ -147,7 +147,6 @@ internal sealed class RopeLink : IPoseSource
     /// <summary>The simulations hold the world's ropes; nothing needs releasing.</summary>
     public void Stop()
     {
-        stopped = true;
         cloth = null;
         section = null;
         slotsWithMesh = 0;
